@@ -1,0 +1,49 @@
+namespace AM.Web.Utilities
+{
+    using System;
+    using AutomationMachine.Data.BusinessObjects;
+    using AutomationMachine.Data.BusinessObjects.Server.ServiceContracts;
+    using AutomationMachine.Data.BusinessObjects.Utilities;
+    using AutomationMachine.Data.Domain.Models;
+    using AutomationMachine.Data.Entities;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
+
+    public static class DataPortalUtilities
+    {
+        public static DataPortalRequest CreateDataPortalRequest(
+            string environmentId,
+            Type objectType,
+            string objectId)
+        {
+            var criteria = new Criteria(objectType, objectId, environmentId);
+
+            var retVal = new DataPortalRequest(
+                criteria,
+                new ContextInfo(new Guid(environmentId), string.Empty));
+
+            return retVal;
+        }
+
+        private const string AmDomainAsseblyName = "AM.Data.Domain";
+
+        public static object GetRequestObject(DataPortalRequest request)
+        {
+            var jrequestObject = (request.Request as JObject);
+            var requestObjectText = jrequestObject.ToString();
+            var requestType = Type.GetType($"{request.RequestType}, {AmDomainAsseblyName}");
+            var requestSerializerSettings = AmJsonSerializerSettings.GetDeserializerSettings();
+            var requestSimulated = JsonConvert.DeserializeObject(requestObjectText, requestType, requestSerializerSettings);
+
+            return requestSimulated;
+        }
+
+        public static Criteria GetCriteria(DataPortalRequest request)
+        {
+            var jrequestCriteria = (request.Request as JObject);
+            var requestCriteriaText = jrequestCriteria.ToString();
+            var criteriaObject = JsonConvert.DeserializeObject<Criteria>(requestCriteriaText);
+            return criteriaObject;
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using AM.Web.Models.DataHouseKeeping;
+using AM.Web.Models.Utilities;
+using AM.Web.Services.DataHouseKeeping;
+using AM.Web.Services.File.LogFile;
+using AutomationMachine.Data.BusinessObjects.Exceptions;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace AM.Web.Controllers.Api.Utilities
+{
+    [Authorize]
+    [Route("api/datahousekeeping")]
+    public class DataHousekeepingApiController : Controller
+    {
+        private readonly ILogFileMaintenanceService _logFileMaintenanceService;
+        private readonly IDataHouseKeepingSettingsService _dataHouseKeepingSettingsService;
+
+        public DataHousekeepingApiController(ILogFileMaintenanceService logFileMaintenanceService, IDataHouseKeepingSettingsService dataHouseKeepingSettingsService)
+        {
+            _logFileMaintenanceService = logFileMaintenanceService;
+            _dataHouseKeepingSettingsService = dataHouseKeepingSettingsService;
+        }
+
+        [HttpGet]
+        public IActionResult GetLogFileHousekeepingSettings()
+        {
+            var logFileSettings = _logFileMaintenanceService.GetLogFileMaintenanceSettings();
+            var reportSumaryMaintenanceSettings = _dataHouseKeepingSettingsService.GetReportSumaryMaintenanceSettings();
+            
+            return new JsonResult(new
+            {
+                daysToKeepRawAppReportData = reportSumaryMaintenanceSettings.DaysToKeepRawAppReportData,
+                daysToKeepRawUserReportData = reportSumaryMaintenanceSettings.DaysToKeepRawUserReportData,
+                daysToKeepLogFiles = logFileSettings.DaysToKeepLogFiles,
+                logFilesMaintenenseServiceIsRunning = logFileSettings.ServiceIsRunning,
+                rawAppDataServiceIsRunning = reportSumaryMaintenanceSettings.RawAppReportDataServiceIsRunning,
+                rawUserDataServiceIsRunning = reportSumaryMaintenanceSettings.RawUserReportDataServiceIsRunning
+            });
+        }
+
+        [HttpPost]
+        public IActionResult SetLogFileHousekeepingSettings([FromBody] SaveHouseKeepingSettingsRequest request)
+        {
+            if (request == null)
+                return BadRequest("Error occured while reading settings.");
+
+            if (request.DaysToKeepLogFiles < 0)
+                throw new InvalidArgumentException("Days to keep log files can not be a negative number.");
+
+            if (request.DaysToKeepRawAppReportData < 0)
+                throw new InvalidArgumentException("Days to keep raw app report data can not be a negative number.");
+
+            if (request.DaysToKeepRawUserReportData < 0)
+                throw new InvalidArgumentException("Days to keep raw user report data can not be a negative number.");
+
+            var logFileMaintenanceSettings = new LogFileMaintenanceSettings
+            {
+                DaysToKeepLogFiles = request.DaysToKeepLogFiles,
+                ServiceIsRunning = request.LogFilesMaintenenseServiceIsRunning
+            };
+
+            logFileMaintenanceSettings = _logFileMaintenanceService.SetLogFileMaintenanceSettings(logFileMaintenanceSettings);
+            
+            var dataAnonymizationSettings = new DataHouseKeepingSettings
+            {
+                DaysToKeepRawAppReportData = request.DaysToKeepRawAppReportData,
+                DaysToKeepRawUserReportData = request.DaysToKeepRawUserReportData,
+                RawAppReportDataServiceIsRunning = request.RawAppDataServiceIsRunning,
+                RawUserReportDataServiceIsRunning = request.RawUserDataServiceIsRunning
+            };
+
+            _dataHouseKeepingSettingsService.SaveReportSumaryMaintenanceSettings(dataAnonymizationSettings);
+
+            return new JsonResult(new
+            {
+                logFilesMaintenenseServiceIsRunning = logFileMaintenanceSettings.ServiceIsRunning,
+                rawAppDataServiceIsRunning = dataAnonymizationSettings.RawAppReportDataServiceIsRunning,
+                rawUserDataServiceIsRunning = dataAnonymizationSettings.RawUserReportDataServiceIsRunning,
+                daysToKeepLogFiles = logFileMaintenanceSettings.DaysToKeepLogFiles,
+                daysToKeepRawAppReportData = dataAnonymizationSettings.DaysToKeepRawAppReportData,
+                daysToKeepRawUserReportData = dataAnonymizationSettings.DaysToKeepRawUserReportData
+            });
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using AM.Web.Models.File;
+using AM.Web.Models.Variables;
+using BraviDor.Data.Domain.Models;
+
+namespace AM.Web.Models
+{
+    public class AmImportedFileVariableModel : AmVariableModel
+    {
+        public UploadedVariableInfo UploadInfo { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AM.Web.Models.Data
+{
+    public class NewEnvironmentModel : EnvironmentModel
+    {
+        public string TemplateEnvironmentId { get; set; }
+    }
+}

@@ -1,0 +1,49 @@
+using AM.Data.Manager.Images.Scheduling;
+using AutomationMachine.Data.BusinessObjects;
+using AutomationMachine.Data.Domain.Models.Scripting;
+using AutomationMachine.Data.Domain.Models.Scripting.ScriptLanguages;
+using System;
+using System.Collections.Generic;
+using AutomationMachine.Data.Types;
+
+namespace AM.Web.Models.Imaging.Extensions
+{
+    public static class ImageCaptureModelConversions
+    {
+        public static List ToAmVariableValue(this ImageFinalizationActionType finalizationAction)
+        {
+            return new List()
+            {
+                PossibleValues = new List<string>()
+                {
+                    "Do nothing",
+                    "Store disk",
+                    "Convert to template"
+                },
+                Value = finalizationAction.ToAmVariableValueString(),
+            };
+        }
+
+        private static string ToAmVariableValueString(this ImageFinalizationActionType imageFinalizationActionType)
+        {
+            return imageFinalizationActionType switch
+            {
+                ImageFinalizationActionType.DoNothing => "Do nothing",
+                ImageFinalizationActionType.StoreDisk => "Store disk",
+                ImageFinalizationActionType.ConvertToTemplate => "Convert to template",
+                _ => "Do nothing"
+            };
+        }
+
+        public static ImageFinalizationActionType ConvertImageFinalizationActionToEnum(string value)
+        {
+            return value switch
+            {
+                "Do nothing" => ImageFinalizationActionType.DoNothing,
+                "Store disk" => ImageFinalizationActionType.StoreDisk,
+                "Convert to template" => ImageFinalizationActionType.ConvertToTemplate,
+                _ => ImageFinalizationActionType.DoNothing
+            };
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using AM.Web.Models.Imaging.PartialObjects;
+using AutomationMachine.Data.Domain.Models.Scripting;
+using AutomationMachine.Data.Domain.Models.Scripting.AmVariables;
+using AutomationMachine.Data.Domain.Models.Scripting.ScriptLanguages;
+
+namespace AM.Web.Models.Imaging
+{
+    public class LayerListDetails
+    {
+        public List<AmVariablesContainerModel> AvailableLayers { get; set; }
+        public List<AmVariablesContainerModel> EntityLayers { get; set; }
+
+        public LayerListDetails()
+        {
+            AvailableLayers = new List<AmVariablesContainerModel>();
+            EntityLayers = new List<AmVariablesContainerModel>();
+        }
+    }
+}

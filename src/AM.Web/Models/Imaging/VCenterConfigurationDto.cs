@@ -1,0 +1,18 @@
+namespace AM.Web.Models.Imaging
+{
+    public class VCenterConfigurationDto : VCenterConfigurationModel
+    {
+        public bool IsServiceAccountPasswordSet { get; set; }
+        public static VCenterConfigurationDto FromVCenterConfigurationModel(VCenterConfigurationModel model)
+        {
+            return new VCenterConfigurationDto
+            {
+                ServiceAccount = model.ServiceAccount,
+                ServiceAccountPassword = string.Empty,
+                Server = model.Server,
+                AcceptAllCertificates = model.AcceptAllCertificates,
+                IsServiceAccountPasswordSet = model.ServiceAccountPassword != string.Empty
+            };
+        }
+    }
+}

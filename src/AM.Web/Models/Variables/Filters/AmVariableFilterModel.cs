@@ -1,0 +1,15 @@
+using AM.Web.Models.Imaging;
+using BraviDor.Data.BusinessObjects;
+using BraviDor.Data.Domain.Models;
+using System;
+namespace AM.Web.Models.Variables.Filters
+{
+    public class AmVariableFilterModel
+    {
+        public Guid Id { get; set; }
+        public string FilterExpression { get; set; }
+        public int Priority { get; set; }
+        public AmVariableType Type { get; set; }
+        public object Value { get; set; }        
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace AM.Web.Services.Actions
+{
+    public interface IComputerErrorService
+    {
+        void ClearErrors(Guid environmentId, Guid computerId);
+    }
+}

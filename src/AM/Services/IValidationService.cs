@@ -1,0 +1,7 @@
+namespace AM.Web.Services
+{
+    public interface IValidationService
+    {
+        bool ValidateEnvironmentId(string environmentId);
+    }
+}

@@ -1,0 +1,12 @@
+using BraviDor.Data.Api;
+using BraviDor.Data.BusinessObjects;
+using System.Collections.Generic;
+
+namespace AM.Web.Services
+{
+    public interface ILightweightService
+    {
+        IEnumerable<IBusinessPlaceholderItem> GetAllObjectsByType(AmObjectType objectType, string environmentId);
+        IEnumerable<IBusinessPlaceholderItem> GetEnvironments();
+    }
+}

@@ -1,0 +1,10 @@
+namespace AM.Web.Models.Imaging.Images
+{
+    public enum ImageStatus
+    {
+        Loading,
+        Exists,
+        NotExists,
+        Unknown
+    }
+}

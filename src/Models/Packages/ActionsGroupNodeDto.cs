@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using AM.Web.Models.Variables;
+
+namespace AM.Web.Models.Packages
+{
+    public class ActionsGroupNodeDto : PackgeActionTreeNodeDto<ActionsSetNodeDto>
+    {
+        public List<AmVariableModel> Variables { get; set; }
+    }
+}

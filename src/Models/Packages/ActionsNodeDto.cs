@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using AM.Data.WellKnown;
+using AM.Web.Models.Variables;
+
+namespace AM.Web.Models.Packages
+{
+    public class ActionsNodeDto : PackgeActionTreeNodeDto<ActionsNodeDto>
+    {
+        public List<AmVariableModel> Variables { get; set; }
+        public Guid? ActionItemTemplateId { get; set; }
+        public string ActionItemTemplateName { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AM.Web.Models.Packages
+{
+    public class SavePackageCategoryRequestDto
+    {
+        public string Name { get; set; }
+    }
+}

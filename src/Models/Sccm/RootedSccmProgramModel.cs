@@ -1,0 +1,7 @@
+namespace AM.Web.Models.Sccm
+{
+    public class RootedSccmProgramModel : SccmProgramModel
+    {
+        public string EnvironmentId { get; set; }
+    }
+}

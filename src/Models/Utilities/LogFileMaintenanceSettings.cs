@@ -1,0 +1,8 @@
+namespace AM.Web.Models.Utilities
+{
+    public class LogFileMaintenanceSettings
+    {
+        public bool ServiceIsRunning { get; set; }
+        public int DaysToKeepLogFiles { get; set; }
+    }
+}

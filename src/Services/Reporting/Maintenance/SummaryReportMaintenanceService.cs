@@ -1,0 +1,85 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using AM.Reporting.Summary;
+using Microsoft.Extensions.Logging;
+
+namespace AM.Web.Services.Reporting.Summary
+{
+	public class SummaryReportMaintenanceService : ISummaryReportMaintenanceService
+	{
+		private CancellationTokenSource _cancellationTokenSource;
+
+		private string _taskStartTime           = "01:05:00";
+		private readonly int _maintenanceCycleInMilliseconds;
+
+		private readonly ISummaryReportService _summaryReportService;
+		private readonly IUserUsageSummaryReportService _userUsageSummaryReportService;
+		
+		private readonly ILogger<SummaryReportMaintenanceService> _logger;
+
+		public SummaryReportMaintenanceService(
+			ISummaryReportService      summaryReportService,
+			IUserUsageSummaryReportService userUsageSummaryReportService,
+			ILogger<SummaryReportMaintenanceService> logger)
+		{
+			_maintenanceCycleInMilliseconds = (int)TimeSpan.FromDays(1).TotalMilliseconds;
+			_summaryReportService = summaryReportService;
+			_userUsageSummaryReportService = userUsageSummaryReportService;
+			_logger = logger;
+		}
+		
+		public void StartSummaryCreation()
+		{
+			StopPreviousTask();
+			_cancellationTokenSource = new CancellationTokenSource();
+			var token = _cancellationTokenSource.Token;
+		
+			var delay = _taskStartTime.ToScheduledTimeSpan();
+		
+			Task.Run(() => ScheduleSummaryReportTask(delay, token), token);
+		}
+
+		private async Task ScheduleSummaryReportTask(TimeSpan delay, CancellationToken token)
+		{
+			await Task.Delay(delay, token);
+
+			while (!_cancellationTokenSource.Token.IsCancellationRequested)
+			{
+				await StartSummaryReportJob(token);
+				_cancellationTokenSource.Token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
+			}
+		}
+
+		public async Task StartSummaryReportJob(CancellationToken cancellationToken)
+		{
+			try
+			{
+				await _summaryReportService.CreateApplicationUsageSummary();
+			}
+			catch (Exception e)
+			{
+				_logger.LogError(e.ToString());
+			}
+
+			try
+			{
+				await _userUsageSummaryReportService.CreateUserUsageSummary();
+			}
+			catch (Exception e)
+			{
+				_logger.LogError(e.ToString());
+			}
+		}
+
+		private void StopPreviousTask()
+		{
+			if (_cancellationTokenSource != null)
+			{
+				_cancellationTokenSource.Cancel();
+				_cancellationTokenSource.Dispose();
+			}
+		}
+		
+	}
+}

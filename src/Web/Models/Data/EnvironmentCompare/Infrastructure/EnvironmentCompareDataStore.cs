@@ -1,0 +1,28 @@
+using AM.Data.WellKnown.Envs;
+using AM.Web.Models.Data.EnvironmentCompare.Values;
+using AM.Web.Utilities.Startup.Authorization;
+using AM.Web.Utilities.Startup.Factories;
+using BraviDor.Data.Domain.Models.Environment;
+using BraviDor.Data.Domain.Models.Lightweight;
+using BraviDor.Data.Repository;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace AM.Web.Models.Data.EnvironmentCompare.Infrastructure
+{
+    public interface IEnvironmentCompareDataStore
+    {
+        EnvironmentCompareKey EnvironmentKey { get; set; }
+        Task GatherData(AmAuthorizationContext authorizationContext);
+        EnvironmentModel GetEnvironment();
+        AmLockableLightweightObject GetCollection(Guid id);
+        IEnumerable<AmLockableLightweightObject> GetCollections();
+        AmLockableLightweightObject GetLayer(Guid id);
+        IEnumerable<AmLockableLightweightObject> GetLayers();
+        AmLightweightObject GetPackageCategory(Guid id);
+        AmLockableLightweightObject GetPackage(Guid id);
+        IEnumerable<AmLockableLightweightObject> GetPackages();
+        IEnumerable<AmLightweightObject> GetPackageCategories();
+    }
+}

@@ -1,0 +1,9 @@
+namespace AM.Web.Models.Data.Update
+{
+    public enum DataUpdateType
+    {
+        Created,
+        Modified,
+        Deleted
+    }
+}

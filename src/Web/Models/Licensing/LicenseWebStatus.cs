@@ -1,0 +1,11 @@
+namespace AM.Web.Models.Licensing
+{
+    public enum LicenseWebStatus
+    {
+        NoLicense,
+        Invalid,
+        Expired,
+        UnlicensedDomain,
+        Valid
+    }
+}

@@ -1,0 +1,10 @@
+namespace AM.Web.Models
+{
+    public enum LoginType
+    {
+        ActiveDirectory,
+        Google,
+        Microsoft,
+        Facebook
+    }
+}

@@ -1,0 +1,9 @@
+namespace AM.Web.Models.Packages
+{
+    public enum ActionComponentType
+    {
+        ActionGroup,
+        ActionSet,
+        Action
+    }
+}

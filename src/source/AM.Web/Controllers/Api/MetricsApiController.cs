@@ -1,0 +1,33 @@
+using BraviDor.Data;
+using BraviDor.Data.BusinessObjects.Dependencies;
+using BraviDor.Data.Domain.Persistence;
+using BraviDor.Data.Exceptions;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using System;
+using System.Collections.Generic;
+
+namespace AM.Web.Controllers.Api
+{
+    [Authorize]
+    [Route("api/data")]
+    public class MetricsApiController : Controller
+    {
+        [HttpGet("environments/{environmentId}/computers/{computerId}/metrics")]
+        public List<BraviDor.Data.DashboardComputerParamaterData> GetMetrics(Guid environmentId, Guid computerId)
+        {
+            var container = ApplicationContext.Current.GetContext<IDataManagerContainer>();
+            var environment = container.GetById(environmentId);
+            var computer = environment.Repository.GetComputer(computerId);
+
+            if (computer == null)
+            {
+                throw new ObjectNotFoundException($"Computer with {computerId} not found");
+            }
+
+            var result = environment.Repository.ReadComputerMetrics(computerId);
+
+            return result;
+        }
+    }
+}

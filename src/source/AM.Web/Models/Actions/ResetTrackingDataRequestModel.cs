@@ -1,0 +1,6 @@
+namespace AM.Web.Models.Actions {
+  public class ResetTrackingDataRequestModel {
+    public string[] PackageIds;
+    public string[] ActionIds;
+  }
+}
