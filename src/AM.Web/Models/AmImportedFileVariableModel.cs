@@ -1,6 +1,6 @@
 using AM.Web.Models.File;
 using AM.Web.Models.Variables;
-using BraviDor.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Models;
 
 namespace AM.Web.Models
 {

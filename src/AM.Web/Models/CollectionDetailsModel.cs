@@ -1,5 +1,5 @@
 using System;
-using BraviDor.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Models;
 
 namespace AM.Web.Models
 {

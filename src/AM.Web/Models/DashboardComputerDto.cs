@@ -1,5 +1,5 @@
 using System;
-using BraviDor.Data.BusinessObjects;
+using AutomationMachine.Data.BusinessObjects;
 
 namespace AM.Web.Models
 {

@@ -1,5 +1,5 @@
-using BraviDor.Data.Api;
-using BraviDor.Data.BusinessObjects;
+using AutomationMachine.Data.Api;
+using AutomationMachine.Data.BusinessObjects;
 using System.Collections.Generic;
 
 namespace AM.Web.Services

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
 
 namespace AM.Web.Imaging
 {

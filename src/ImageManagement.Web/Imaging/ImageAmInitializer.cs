@@ -5,17 +5,17 @@ using System.Threading.Tasks;
 using AM.Web.Models.Imaging;
 using AM.Web.Services.Hypervisors;
 using AM.Web.Services.ProgressReporting;
-using BraviDor.Data;
-using BraviDor.Data.Domain;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.Domain.Powershell;
-using BraviDor.Data.Threading;
-using BraviDor.Hypervisor.Entities;
-using BraviDor.PowerShellHost;
-using BraviDor.PowerShellHost.Utilities.Events;
+using AutomationMachine.Data;
+using AutomationMachine.Data.Domain;
+using AutomationMachine.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.Domain.Powershell;
+using AutomationMachine.Data.Threading;
+using AutomationMachine.Hypervisor.Entities;
+using AutomationMachine.PowerShellHost;
+using AutomationMachine.PowerShellHost.Utilities.Events;
 using Microsoft.Extensions.Logging;
-using ConnectionInfo = BraviDor.Hypervisor.Entities.ConnectionInfo;
+using ConnectionInfo = AutomationMachine.Hypervisor.Entities.ConnectionInfo;
 
 namespace AM.Web.Imaging
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AM.Web.Models.Data;
-using AM.Web.Models.Extensions;
 using AM.Web.Services.Data;
 using AM.Web.Services.DataHouseKeeping;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using AM.Data.WellKnown;
-using AM.Web.Models.Data.Repositories;
 using AM.Web.Models.Imaging;
 using AM.Web.Services.Actions;
 using AM.Web.Services.Hypervisors;

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
-using BraviDor.Data.BusinessObjects;
-using BraviDor.Data.BusinessObjects.Dependencies;
-using BraviDor.Data.BusinessObjects.Server.ServiceContracts;
-using BraviDor.Data.BusinessObjects.Validation;
-using BraviDor.Data.BusinessObjects.Validation.Rules;
-using BraviDor.Data.Domain.Models;
+using AutomationMachine.Data.BusinessObjects;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.BusinessObjects.Server.ServiceContracts;
+using AutomationMachine.Data.BusinessObjects.Validation;
+using AutomationMachine.Data.BusinessObjects.Validation.Rules;
+using AutomationMachine.Data.Domain.Models;
 
 namespace AM.Web.Models.Validation
 {

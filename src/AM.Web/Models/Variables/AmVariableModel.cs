@@ -5,12 +5,12 @@ using AM.Web.Models.Imaging;
 using AM.Web.Models.Utilities;
 using AM.Web.Models.Variables.Filters;
 using AM.Web.Utilities.Json;
-using BraviDor.Data;
-using BraviDor.Data.BusinessObjects;
-using BraviDor.Data.Domain.Models;
+using AutomationMachine.Data;
+using AutomationMachine.Data.BusinessObjects;
+using AutomationMachine.Data.Domain.Models;
 using Newtonsoft.Json;
 using System.Diagnostics.CodeAnalysis;
-using BraviDor.Data.Variables;
+using AutomationMachine.Data.Variables;
 
 namespace AM.Web.Models.Variables
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using AM.Web.Models.Data.EnvironmentCompare;
 using AM.Web.Models.Data.EnvironmentCompare.Values;
 using AM.Web.Models.Imaging.PartialObjects;
-using BraviDor.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Models;
 
 namespace AM.Web.Models.Variables.Overrides
 {

@@ -3,7 +3,7 @@ using AM.Web.Models.Account;
 using AM.Web.Services.Jwt;
 using AM.Web.Utilities;
 using AM.Web.ViewModels.Account;
-using BraviDor.Data.Domain.Persistence;
+using AutomationMachine.Data.Domain.Persistence;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using AM.Web.Hubs;
 using AM.Web.Imaging.Progress;
 using AM.Web.Services.ProgressReporting;
-using AM.Web.Utilities.Progress;
 using AutomationMachine.Data;
 using AutomationMachine.Data.Domain.Models;
 using AutomationMachine.Data.Threading;

@@ -1,8 +1,8 @@
 namespace AM.Web.Services.Packaging;
 
-using BraviDor.Data.BusinessObjects.Dependencies;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Domain.Persistence;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Persistence;
 using AM.Web.Models.Packages;
 using AM.Web.Models.Utilities;
 using AM.Web.Models.Variables;

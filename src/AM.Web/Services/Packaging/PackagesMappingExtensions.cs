@@ -1,8 +1,5 @@
-using AM.Web.Models.Packaging;
 using AM.Web.Models.Utilities;
 using AM.Web.Models.Variables;
-using AM.Web.Models.Windows;
-using AM.Web.Utilities.Extensions;
 using AutomationMachine.Data;
 using AutomationMachine.Data.Domain.Models;
 

@@ -5,7 +5,7 @@ using System;
 /// <summary>
 /// A wrapper class around C# Progress class
 /// </summary>
-public class AmProgress : Progress<BraviDor.Data.Threading.IProgressInfo>
+public class AmProgress : Progress<AutomationMachine.Data.Threading.IProgressInfo>
 {
     /// <summary>
     /// The progress identifier - unique client tool stack session

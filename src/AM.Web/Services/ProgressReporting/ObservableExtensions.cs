@@ -1,6 +1,6 @@
 namespace AM.Web.Services.ProgressReporting;
 
-using BraviDor.Data.Threading;
+using AutomationMachine.Data.Threading;
 using Microsoft.AspNetCore.SignalR;
 using System;
 using System.Reactive.Linq;

@@ -1,6 +1,6 @@
 namespace AM.Web.Services.ProgressReporting;
 
-using BraviDor.Data.Threading;
+using AutomationMachine.Data.Threading;
 
 /// <summary>
 /// Represents the Progress payload that goes down to the Progress Dialog.

@@ -1,8 +1,8 @@
 namespace AM.Web.Services.ProgressReporting;
 
 using AM.Web.Hubs;
-using BraviDor.Data.BusinessObjects.Utilities;
-using BraviDor.Data.Threading;
+using AutomationMachine.Data.BusinessObjects.Utilities;
+using AutomationMachine.Data.Threading;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using System;
@@ -11,7 +11,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using AM.Web.Services.DomainServices;
 
 using Serilog;
 

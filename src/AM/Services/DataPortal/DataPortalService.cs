@@ -1,4 +1,4 @@
-using BraviDor.Data.BusinessObjects.Server.ServiceContracts;
+using AutomationMachine.Data.BusinessObjects.Server.ServiceContracts;
 using AM.Web.Services.ProgressReporting;
 using System.Threading.Tasks;
 

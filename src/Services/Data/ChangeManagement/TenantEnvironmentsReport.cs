@@ -12,12 +12,4 @@ namespace AM.Web.Models.Data.EnvironmentCompare
         SingleInstance = 2,
         Unequal = 3,
     }
-
-    public enum ObjectType
-    {
-        Collection = 0,
-        Layer = 1,
-        PackageCategory = 2,
-        Package = 3    
-    }
 }

@@ -1,5 +1,4 @@
 using AM.Reporting.Summary;
-using AM.Web.Services.Hosting;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 

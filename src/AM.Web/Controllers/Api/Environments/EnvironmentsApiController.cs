@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AM.Data.Manager.Export;
 using AM.Web.Models;
-using AM.Web.Model.Home;
 using AM.Web.Models.Data;
 using AM.Web.Services.Data;
 using AM.Web.Utilities.Startup.Authorization;

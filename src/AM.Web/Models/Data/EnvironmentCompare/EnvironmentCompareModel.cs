@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AM.Web.Models.AmObjects;
 using AutomationMachine.Data.Domain.Models.Lightweight;
 
 namespace AM.Web.Models.Data.EnvironmentCompare.Values

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using AM.Data.Manager.Changes;
 using AM.Data.Manager.Changes.Models;
-using AM.Web.Api;
 using AM.Web.Controllers.Api;
-using AM.Web.Models.AmObjects;
 using AM.Web.Services.Data.ChangeManagement;
-using AM.Web.Services.Miscellaneous;
 using AutomationMachine.Data;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 

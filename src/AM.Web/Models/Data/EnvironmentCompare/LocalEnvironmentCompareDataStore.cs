@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using AM.Web.Models.AmObjects;
 using AM.Web.Utilities.Startup.Authorization;
 using AutomationMachine.Data;
 using AutomationMachine.Data.BusinessObjects;

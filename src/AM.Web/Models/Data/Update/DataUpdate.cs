@@ -36,12 +36,4 @@ namespace AM.Web.Models.Data.Update
             }
         }
     }
-
-    public enum EntityType
-    {
-        Unknown,
-        PackageCategory,
-        Collection,
-        Package
-    }
 }

@@ -1,6 +1,6 @@
 using AM.Web.Models.Imaging;
-using BraviDor.Data.BusinessObjects;
-using BraviDor.Data.Domain.Models;
+using AutomationMachine.Data.BusinessObjects;
+using AutomationMachine.Data.Domain.Models;
 using System;
 namespace AM.Web.Models.Variables.Filters
 {

@@ -6,10 +6,10 @@ using AM.Logging;
 using AM.Web.Models.Data.EnvironmentCompare;
 using AM.Web.Services.Data.ChangeManagement;
 using AM.Web.Services.Data.TenantReport;
-using BraviDor.Data.BusinessObjects;
-using BraviDor.Data.Domain.Models.Environment;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.Exceptions;
+using AutomationMachine.Data.BusinessObjects;
+using AutomationMachine.Data.Domain.Models.Environment;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
@@ -17,7 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Dependencies = BraviDor.Data.BusinessObjects.Dependencies;
+using Dependencies = AutomationMachine.Data.BusinessObjects.Dependencies;
 
 namespace AM.Web.Controllers.Api.Dashboard
 {

@@ -4,9 +4,9 @@ using AM.Web.Imaging;
 using AM.Web.Services.Hypervisors;
 using AM.Web.Services.ProgressReporting;
 using AM.Web.Utilities;
-using BraviDor.Data;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.Threading;
+using AutomationMachine.Data;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.Threading;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 using System;
@@ -52,7 +52,7 @@ namespace AM.Web.Services.Actions
             }
         }
 
-        private BraviDor.Hypervisor.Entities.ConnectionInfo GetConnectionInfo(Guid environmentId, Guid recipeId)
+        private AutomationMachine.Hypervisor.Entities.ConnectionInfo GetConnectionInfo(Guid environmentId, Guid recipeId)
         {
             ValidateGoldenImageRecipe(environmentId, recipeId);
             return HypervisorConnectionHelper.GetConnectionInfo(environmentId, recipeId);

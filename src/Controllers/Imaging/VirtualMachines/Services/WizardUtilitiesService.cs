@@ -8,16 +8,16 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Types;
-using BraviDor.Hypervisor.Entities;
+using AutomationMachine.Data.Domain.Models;
+using AutomationMachine.Data.Types;
+using AutomationMachine.Hypervisor.Entities;
 using AM.Data.WellKnown;
 using AM.Web.Imaging;
 using AM.Web.Models.Imaging;
 using AM.Web.Models.Imaging.Configuration;
 using AM.Web.Models.Imaging.Extensions;
 using AM.Web.Models.Utilities;
-using ConnectionInfo = BraviDor.Hypervisor.Entities.ConnectionInfo;
+using ConnectionInfo = AutomationMachine.Hypervisor.Entities.ConnectionInfo;
 using VirtualMachineDetails = AM.Web.Models.Imaging.VirtualMachineDetailsModel;
 
 #region ThisAssemblyUsings

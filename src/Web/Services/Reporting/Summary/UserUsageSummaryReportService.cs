@@ -13,7 +13,6 @@ using AM.Reporting.Summary;
 using AM.Web.Models.Data;
 using AM.Web.Models.Reporting.UsageReporting;
 using AM.Web.Services.Data;
-using AM.Web.Services.Reporting.Server;
 
 namespace AM.Web.Services.Reporting.Summary;
 

@@ -12,12 +12,12 @@ using AM.Web.Services;
 using AM.Web.Services.Imaging;
 using AM.Web.Services.ProgressReporting;
 using AM.Web.Services.Wizard;
-using BraviDor.Data;
-using BraviDor.Data.BusinessObjects.Dependencies;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Domain.Models.Lightweight;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.Types;
+using AutomationMachine.Data;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Models.Lightweight;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.Types;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -192,7 +192,7 @@ namespace AM.Web.Controllers.Api
                 var result = _partialObjectService.GetPackageListDetails(Guid.Parse(environmentId), Guid.Parse(collectionId), Models.Data.Update.EntityType.Collection, false, false);
                 return new JsonResult(result);
             }
-            catch (BraviDor.Data.BusinessObjects.Validation.ValidationException)
+            catch (AutomationMachine.Data.BusinessObjects.Validation.ValidationException)
             {
                 return new BadRequestResult();
             }
@@ -215,7 +215,7 @@ namespace AM.Web.Controllers.Api
                 var result = _partialObjectService.GetLayerListDetails(Guid.Parse(environmentId), Guid.Parse(collectionId), false);
                 return new JsonResult(result);
             }
-            catch(BraviDor.Data.BusinessObjects.Validation.ValidationException)
+            catch(AutomationMachine.Data.BusinessObjects.Validation.ValidationException)
             {
                 return new BadRequestResult();
             }

@@ -1,9 +1,9 @@
 using AM.Web.Models.Licensing;
 using AM.Web.Utilities;
-using BraviDor.Data.Exceptions;
-using BraviDor.Licensing.AMLicenseReader;
-using BraviDor.Licensing.AMLicenseReader.Exceptions;
-using BraviDor.Licensing.Exceptions;
+using AutomationMachine.Data.Exceptions;
+using AutomationMachine.Licensing.AMLicenseReader;
+using AutomationMachine.Licensing.AMLicenseReader.Exceptions;
+using AutomationMachine.Licensing.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -1,13 +1,12 @@
 using System;
 using System.Threading.Tasks;
 using AM.Web.Imaging;
-using AM.Web.Imaging.Deployment.Services;
-using BraviDor.Logging;
+using AutomationMachine.Logging;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using BraviDor.Data.BusinessObjects.Dependencies;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.Exceptions;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.Exceptions;
 
 namespace AM.Web.Controllers.Api
 {
@@ -62,7 +61,7 @@ namespace AM.Web.Controllers.Api
                 throw new ObjectNotFoundException($"Computer with {computerId} not found");
             }
 
-            var collection = BraviDor.Data.Domain.Models.AmCollection.GetCollection(computer.CollectionId, environmentId);
+            var collection = AutomationMachine.Data.Domain.Models.AmCollection.GetCollection(computer.CollectionId, environmentId);
             var imageCreationPluginVariablesHandler = new ImageCreationPluginVariablesHandler();
             var serviceAccount = imageCreationPluginVariablesHandler.GetServiceAccount(collection);
  

@@ -1,7 +1,7 @@
-using BraviDor.Data;
-using BraviDor.Data.BusinessObjects.Dependencies;
-using BraviDor.Data.Domain.Persistence;
-using BraviDor.Data.Exceptions;
+using AutomationMachine.Data;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
@@ -14,7 +14,7 @@ namespace AM.Web.Controllers.Api
     public class MetricsApiController : Controller
     {
         [HttpGet("environments/{environmentId}/computers/{computerId}/metrics")]
-        public List<BraviDor.Data.DashboardComputerParamaterData> GetMetrics(Guid environmentId, Guid computerId)
+        public List<AutomationMachine.Data.DashboardComputerParamaterData> GetMetrics(Guid environmentId, Guid computerId)
         {
             var container = ApplicationContext.Current.GetContext<IDataManagerContainer>();
             var environment = container.GetById(environmentId);

@@ -3,9 +3,9 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using BraviDor.Data;
-using BraviDor.Data.Domain.Persistence;
-using Dependencies = BraviDor.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data;
+using AutomationMachine.Data.Domain.Persistence;
+using Dependencies = AutomationMachine.Data.BusinessObjects.Dependencies;
 
 namespace AM.Web.Controllers.Api.Environments
 {

@@ -1,11 +1,10 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using AM.Web.Infrastructure;
 using AM.Web.Models.Data;
 using System.Threading.Tasks;
 using AM.Web.Services.Data;
 using AM.Web.Services.File;
-using BraviDor.Data;
+using AutomationMachine.Data;
 using Microsoft.Extensions.Logging;
 
 

@@ -5,22 +5,15 @@ using AM.Data.WellKnown.Envs;
 using AM.Web.Services.Data.Layers;
 using AM.Web.Models.Data.Layers;
 using AM.Web.Services.Wizard;
-using AM.Web.Services.Wizard.CategoryExtractors;
 using System.Collections.Generic;
 using System;
 using AM.Web.Services.Imaging;
-using AM.Web.Services.Persistence;
-using BraviDor.Data.Domain.Models.Environment;
+using AutomationMachine.Data.Domain.Models.Environment;
 using AM.Web.Models;
 using AM.Web.Controllers.Api.Actions;
-using AM.Web.Controllers.Api.Imaging;
-using BraviDor.Data.Domain.Iterators;
-using AM.Web.Infrastructure;
-using AM.Web.Models.Imaging.Packages;
-using AM.Web.Resources;
+using AutomationMachine.Data.Domain.Iterators;
 using AM.Web.Services.File;
 using AM.Web.Imaging.Progress;
-using AM.Web.Services.Imaging.Packages;
 
 namespace AM.Web.Controllers.Api.Environments
 {

@@ -3,23 +3,19 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using AM.Web.Services.Data.Layers;
 using AM.Web.Services.Wizard;
-using AM.Web.Services.Wizard.CategoryExtractors;
 using System;
-using BraviDor.Data;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Domain.Models.Environment;
-using BraviDor.Data.Domain.Persistence;
+using AutomationMachine.Data;
+using AutomationMachine.Data.Domain.Models;
+using AutomationMachine.Data.Domain.Models.Environment;
+using AutomationMachine.Data.Domain.Persistence;
 using AM.Web.Models;
 using AM.Web.Models.Imaging;
 using AM.Web.Models.Packages;
-using AM.Web.DataAccess.EntityFramework;
-using AM.Web.Infrastructure;
 using System.Collections.Generic;
 using AM.Web.Services.Packaging;
-using AM.Web.Models.Imaging.Packages;
 using AM.Web.Models.Validation;
-using Dependencies = BraviDor.Data.BusinessObjects.Dependencies;
-using Exceptions = BraviDor.Data.Exceptions;
+using Dependencies = AutomationMachine.Data.BusinessObjects.Dependencies;
+using Exceptions = AutomationMachine.Data.Exceptions;
 
 namespace AM.Web.Controllers.Api.Environments
 {

@@ -1,10 +1,9 @@
 using AM.Data.WellKnown.Envs;
 using AM.Web.Models.Data.EnvironmentCompare.Values;
 using AM.Web.Utilities.Startup.Authorization;
-using AM.Web.Utilities.Startup.Factories;
-using BraviDor.Data.Domain.Models.Environment;
-using BraviDor.Data.Domain.Models.Lightweight;
-using BraviDor.Data.Repository;
+using AutomationMachine.Data.Domain.Models.Environment;
+using AutomationMachine.Data.Domain.Models.Lightweight;
+using AutomationMachine.Data.Repository;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

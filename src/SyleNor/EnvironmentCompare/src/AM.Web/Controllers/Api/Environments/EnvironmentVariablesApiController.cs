@@ -18,11 +18,9 @@ using AM.Web.Services.Data.Collections;
 using AM.Web.Services.Data.Layers;
 using AM.Web.Services.Data.EnvironmentCompare;
 using AM.Web.Utilities;
-using AM.Web.Utilities.Interfaces;
-using AM.Web.Utilities.Storage;
 using AM.Web.Utilities.Transport;
-using BraviDor.Data;
-using BraviDor.Data.Configuration;
+using AutomationMachine.Data;
+using AutomationMachine.Data.Configuration;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -34,9 +32,6 @@ using AM.Data.Manager.Variables.Interfaces;
 using AM.Data.VariableFilterMatches;
 using AM.Web.Models.Imaging;
 using AM.Web.Models.Imaging.PartialObjects;
-using AM.Web.Services.Configuration.Http;
-using AM.Web.Services.Data.Packages;
-using AM.Web.Utilities.Helpers.Configuration;
     
 namespace AM.Web.Controllers.Api.Environments
 {

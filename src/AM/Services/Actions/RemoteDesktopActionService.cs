@@ -1,9 +1,0 @@
-using System;
-
-namespace AM.Web.Services.Actions
-{
-    public interface IRemoteDesktopActionService
-    {
-        string GetRdpFileContent(Guid environmentId, Guid computerId);
-    }
-}
