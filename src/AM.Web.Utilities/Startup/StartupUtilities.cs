@@ -79,7 +79,7 @@ namespace AM.Web.Utilities.Startup {
             }
         }
 
-        private static async Task AddGroupToUserIfNotAddedYet(UserManager<User> userManager, User newUser,
+        public static async Task AddGroupToUserIfNotAddedYet(UserManager<User> userManager, User newUser,
                                                               string roleName) {
             User user = await userManager.FindByNameAsync(newUser.UserName);
 
@@ -92,7 +92,7 @@ namespace AM.Web.Utilities.Startup {
             }
         }
 
-        private static async Task<User> CreateUserIfDoesntExist(UserManager<User> userManager, User newUser) {
+        public static async Task<User> CreateUserIfDoesntExist(UserManager<User> userManager, User newUser) {
             User user = await userManager.FindByNameAsync(newUser.UserName);
 
             if (user == null) {

@@ -18,9 +18,7 @@ namespace AM.Web.Utilities.Startup.Authorization {
             get { return "AutomationMachine"; }
         }
 
-        public static string TokenSecret {
-            get { return "<token-secret>"; }
-        }
+        public static string TokenSecret { get; set; }
 
         public static int TokenLifetimeInMinutes {
             get => 120;

@@ -40,7 +40,7 @@ namespace AM.Web.Services.Account
             var result = await this.SignIn(model);
             if (result.Succeeded)
             {
-                var user = await _userManager.FindByNameAsync(model.Username);
+                var user = await _userManager.FindByNameAsync(model.Username.Contains("@") ? await ResolveAtSignInUserName(model.Username) : model.Username);
                 if (user != null)
                 {
                     return new AmTokenModel()

@@ -6,7 +6,7 @@ namespace AM.Web.Utilities
     {
         public static string GetDatabasePath()
         {
-            return $@"{AmRegistry.GetCentralPath()}\{DataFilePath.AMDatabaseDirectory}";
+            return Path.Combine(AmRegistry.GetCentralPath(), DataFilePath.AMDatabaseDirectory);
         }
 
         public static string GetUsersDatabasePath()

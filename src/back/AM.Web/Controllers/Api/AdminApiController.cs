@@ -197,7 +197,7 @@ namespace AM.Web.Controllers.Api
             foreach (var user in userModels
                 .Where(delegate(UserViewModel userModel) { return ValidateUser(userModel, false); })
                 .Select(delegate(UserViewModel userViewModel)
-                    { return _userService.GetUser(userViewModel.UserId); }))
+                    { return _userService.GetUser(userViewModel.UserId, u => u.Roles); }))
             {
                 if (user == null) return false;
 

@@ -3,7 +3,6 @@ using AM.Web.Utilities;
 using AutomationMachine.Data.Exceptions;
 using AutomationMachine.Licensing.AMLicenseReader;
 using AutomationMachine.Licensing.AMLicenseReader.Exceptions;
-using AutomationMachine.Licensing.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AutomationMachine.Data.Domain.Persistence;
+
+namespace AutomationMachine.Data
+{
+    /// <summary>
+    /// The object graph of one environment.
+    /// </summary>
+    public class Environment
+    {
+        public Guid Id { get; set; }
+
+        public string Name { get; set; }
+    }
+
+    public class EnvironmentDataManager
+    {
+        public IEnumerable<Environment> Environments
+        {
+            get
+            {
+                return AmRepository.GetDtapRepository().GetAllEnvironments()
+                                   .Select(e => AmRepository.GetDataManagerRepository(e.Id)?.GetEnvironment())
+                                   .Where(e => e != null)
+                                   .ToList();
+            }
+        }
+    }
+}
