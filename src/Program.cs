@@ -1,12 +1,21 @@
+using AM.Data.Services.Configuration;
 using AM.Web.Hubs;
 using AM.Web.Models;
 using AM.Web.Models.Reporting.UsageReporting;
 using AM.Web.Services;
 using AM.Web.Services.Account;
+using AM.Web.Services.Configuration;
+using AM.Web.Services.Data;
 using AM.Web.Services.Jwt;
+using AM.Web.Services.ProgressReporting;
+using AM.Web.Services.Servers;
 using AM.Web.Utilities;
 using AM.Web.Utilities.Startup;
 using AM.Web.Utilities.Startup.Authorization;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.XmlPersistor.Dtap;
+using AutomationMachine.Data.XmlPersistor.Utilities.Environment;
 using AutomationMachine.Licensing.AMLicenseReader;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Diagnostics;
@@ -45,6 +54,16 @@ builder.Services.AddTransient<IUserService, UserService>();
 builder.Services.AddTransient<ITokenIssuer, TokenIssuer>();
 builder.Services.AddTransient<IAmAuthenticationService, AmAuthenticationService>();
 builder.Services.AddSingleton<ILicenseManager, LicenseManager>();
+builder.Services.AddTransient<IDataPortalEnvironmentService, DataPortalEnvironmentService>();
+builder.Services.AddTransient<IDtoService, DtoService>();
+builder.Services.AddTransient<IEnvironmentsService, EnvironmentsService>();
+builder.Services.AddTransient<ITenantsService, TenantsService>();
+builder.Services.AddSingleton<IProgressTaskManager, ProgressTaskManager>();
+builder.Services.AddTransient<IAmServerConfigurationService, AmServerConfigurationService>();
+builder.Services.AddTransient<IAmServerService, AmServerService>();
+EnvironmentsInfoUtilities.RegisterEnvironments();
+ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
+builder.Services.AddAmDataServices();
 
 var app = builder.Build();
 

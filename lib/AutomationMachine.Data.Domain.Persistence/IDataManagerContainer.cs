@@ -9,8 +9,12 @@ namespace AutomationMachine.Data.Domain.Persistence
 
     public interface IDataManagerContainer
     {
+        IEnvironmentManager Current { get; }
+
         IEnvironmentManager GetById(Guid environmentId);
 
         IAmDtapRepository GetEnvironmentsRepository();
+
+        void Register(IEnvironmentManager manager);
     }
 }

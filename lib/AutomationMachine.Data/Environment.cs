@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AutomationMachine.Data.Domain.Models;
 using AutomationMachine.Data.Domain.Persistence;
 
 namespace AutomationMachine.Data
@@ -8,11 +9,13 @@ namespace AutomationMachine.Data
     /// <summary>
     /// The object graph of one environment.
     /// </summary>
-    public class Environment
+    public partial class Environment
     {
         public Guid Id { get; set; }
 
         public string Name { get; set; }
+
+        public List<AmComputer> Computers { get; set; } = new List<AmComputer>();
     }
 
     public class EnvironmentDataManager

@@ -11,10 +11,8 @@ using AM.Web.Utilities.Transport;
 using AutomationMachine.Data.Configuration;
 using AutomationMachine.Data.Domain.Models.Environment;
 using AutomationMachine.Data.Domain.Persistence;
-using AutomationMachine.Data.XmlPersistor.Persistors.Helpers;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using AmEnvironment = AM.Web.Models.Data.EnvironmentModel;
 
 namespace AM.Web.Services.Data
 {

@@ -103,7 +103,7 @@ public class ProgressTaskManager : IProgressTaskManager
         }
         catch (Exception ex)
         {
-            taskResult.ResultType = AmTaskResultType.Failure;
+            taskResult.ResultType = AmTaskResultType.Error;
             taskResult.Message = ex.Message;
             task.Result = taskResult;
             Log.Error(ex, "Task failed");
@@ -143,7 +143,7 @@ public class ProgressTaskManager : IProgressTaskManager
         }
         catch (Exception ex)
         {
-            taskResult.ResultType = AmTaskResultType.Failure;
+            taskResult.ResultType = AmTaskResultType.Error;
             taskResult.Message = ex.Message;
             task.Result = taskResult;
 
@@ -172,7 +172,7 @@ public class ProgressTaskManager : IProgressTaskManager
             task.Result = new AmTaskResult<TResult>()
             {
                 Message = ex.Message,
-                ResultType = AmTaskResultType.Failure,
+                ResultType = AmTaskResultType.Error,
             };
             Log.Error(ex, "Task failed");
         }

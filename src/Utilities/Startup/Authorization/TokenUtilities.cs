@@ -18,12 +18,14 @@ namespace AM.Web.Utilities.Startup.Authorization
             var claims = new List<Claim>
             {
                 new Claim(AuthorizationConstants.UsernameClaimType, authorizationContext.UserName), 
+                new Claim(ClaimTypes.Name, authorizationContext.UserName),
                 new Claim(JwtRegisteredClaimNames.Jti, System.Guid.NewGuid().ToString()),
             };
 
             var token = new JwtSecurityToken(
                 issuer: AuthorizationConstants.TokenIssuer,
                 claims: claims,
+                expires: System.DateTime.UtcNow.AddMinutes(AuthorizationConstants.TokenLifetimeInMinutes),
                 signingCredentials: new SigningCredentials(GetTokenSecurityKey(), SecurityAlgorithms.HmacSha256));
 
             return token;

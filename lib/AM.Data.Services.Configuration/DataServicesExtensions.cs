@@ -1,0 +1,21 @@
+using AM.Data.Manager.Export;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.XmlPersistor;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AM.Data.Services.Configuration
+{
+    public static class DataServicesExtensions
+    {
+        /// <summary>
+        /// Registers the data store: the environments' repositories in the application context and the data services.
+        /// </summary>
+        public static IServiceCollection AddAmDataServices(this IServiceCollection services)
+        {
+            ApplicationContext.Current.RegisterContext<IDataManagerContainer>(new DataManagerContainer());
+            services.AddTransient<IEnvironmentExportService, EnvironmentExportService>();
+            return services;
+        }
+    }
+}

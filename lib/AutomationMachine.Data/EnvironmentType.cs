@@ -1,0 +1,10 @@
+namespace AutomationMachine.Data
+{
+    public enum EnvironmentType
+    {
+        Development,
+        Test,
+        Acceptance,
+        Production
+    }
+}

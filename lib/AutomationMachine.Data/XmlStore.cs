@@ -1,0 +1,50 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Xml.Serialization;
+
+namespace AutomationMachine.Data
+{
+    /// <summary>
+    /// Reads and writes the XML files of the central data folder.
+    /// </summary>
+    public static class XmlStore
+    {
+        private static readonly ConcurrentDictionary<string, object> Locks = new ConcurrentDictionary<string, object>();
+
+        public static object LockOf(string path)
+        {
+            return Locks.GetOrAdd(Path.GetFullPath(path), _ => new object());
+        }
+
+        public static T Load<T>(string path) where T : new()
+        {
+            lock (LockOf(path))
+            {
+                if (!File.Exists(path))
+                {
+                    return new T();
+                }
+
+                using (var stream = File.OpenRead(path))
+                {
+                    return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
+                }
+            }
+        }
+
+        public static void Save<T>(string path, T data)
+        {
+            lock (LockOf(path))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                var temporary = path + ".tmp";
+                using (var stream = File.Create(temporary))
+                {
+                    new XmlSerializer(typeof(T)).Serialize(stream, data);
+                }
+
+                File.Move(temporary, path, true);
+            }
+        }
+    }
+}
