@@ -1,5 +1,6 @@
 using AM.Data.Manager.Export;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
+using AutomationMachine.Data.BusinessObjects.Validation;
 using AutomationMachine.Data.Domain.Persistence;
 using AutomationMachine.Data.XmlPersistor;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,6 +15,7 @@ namespace AM.Data.Services.Configuration
         public static IServiceCollection AddAmDataServices(this IServiceCollection services)
         {
             ApplicationContext.Current.RegisterContext<IDataManagerContainer>(new DataManagerContainer());
+            ApplicationContext.Current.RegisterContext<IComplexValidationContainer>(new ComplexValidationContainer());
             services.AddTransient<IEnvironmentExportService, EnvironmentExportService>();
             return services;
         }

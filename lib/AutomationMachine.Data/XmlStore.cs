@@ -32,6 +32,20 @@ namespace AutomationMachine.Data
             }
         }
 
+        /// <summary>
+        /// A deep copy of an object, made through its XML form.
+        /// </summary>
+        public static T Clone<T>(T data)
+        {
+            var serializer = new XmlSerializer(typeof(T));
+            using (var stream = new MemoryStream())
+            {
+                serializer.Serialize(stream, data);
+                stream.Position = 0;
+                return (T)serializer.Deserialize(stream);
+            }
+        }
+
         public static void Save<T>(string path, T data)
         {
             lock (LockOf(path))

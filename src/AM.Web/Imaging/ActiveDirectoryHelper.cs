@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Alphaleonis.Win32.Filesystem;
 using AM.Web.Models.Imaging;
 using AM.Web.Services.ProgressReporting;
 using AutomationMachine.Data.BusinessObjects.Dependencies;

@@ -6,7 +6,6 @@ using AM.Web.Services.ProgressReporting;
 using Microsoft.Extensions.Logging;
 using AutomationMachine.Data.Domain.Models;
 using AutomationMachine.Data.Threading;
-using AutomationMachine.Data.Utilities;
 using AM.Web.Services.Imaging;
 using AutomationMachine.PowerShellHost.Utilities;
 using AM.Data.WellKnown;

@@ -9,7 +9,6 @@ using AutomationMachine.Data.Domain.Models.Environment;
 using AutomationMachine.Data.Domain.Persistence;
 using AutomationMachine.Data.Threading;
 using AutomationMachine.Data.Types;
-using AutomationMachine.Data.Utilities;
 using AutomationMachine.PowerShellHost;
 using AutomationMachine.PowerShellHost.Utilities;
 using AutomationMachine.PowerShellHost.Utilities.Events;

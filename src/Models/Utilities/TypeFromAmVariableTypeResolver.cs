@@ -13,7 +13,7 @@ namespace AM.Web.Models.Utilities
             if (type == AmVariableType.String) return typeof(string);
             if (type == AmVariableType.Password) return typeof(AMPassword);
             if (type == AmVariableType.Credentials) return typeof(Credentials);
-            if (type == AmVariableType.File) return typeof(File);
+            if (type == AmVariableType.File) return typeof(AutomationMachine.Data.Types.File);
             if (type == AmVariableType.Folder) return typeof(Folder);
             if (type == AmVariableType.List) return typeof(List);
             if (type == AmVariableType.ImportedFile) return typeof(ImportedFile);

@@ -4,7 +4,6 @@ using System.Linq;
 using AM.Data.Domain.Extensions;
 using AM.Data.Manager.Images.Scheduling;
 using AM.Data.WellKnown;
-using AM.Data.WellKnown.Entities.Plugin;
 using AM.Data.WellKnown.Interfaces;
 using AM.Web.Models.Imaging;
 using AM.Web.Models.Imaging.Configuration;
@@ -15,7 +14,6 @@ using AM.Web.Services.File;
 using AutomationMachine.Data;
 using AutomationMachine.Data.Domain.Extensions;
 using AutomationMachine.Data.Domain.Models;
-using AutomationMachine.Data.Entities.Interfaces;
 using AutomationMachine.Data.Types;
 using AutomationMachine.Hypervisor.Entities;
 

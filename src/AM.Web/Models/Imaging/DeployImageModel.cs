@@ -1,6 +1,5 @@
 using System;
 using AutomationMachine.Data.BusinessObjects;
-using AutomationMachine.Data.Domain.Utilities;
 
 namespace AM.Web.Models.Imaging
 {

@@ -1,9 +1,5 @@
-using AM.Data.Manager.Collections;
 using AM.Web.Utilities;
 using AutomationMachine.Data.BusinessObjects;
-using AutomationMachine.Data.Domain.Models.Scripting;
-using AutomationMachine.Data.Domain.Models.Scripting.AmVariables;
-using AutomationMachine.Data.Domain.Models.Scripting.ScriptLanguages;
 
 namespace AM.Web.Models.Imaging
 {

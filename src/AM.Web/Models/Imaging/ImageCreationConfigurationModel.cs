@@ -1,4 +1,3 @@
-using AM.Data.Utilities;
 using AM.Web.Models.Imaging.Configuration;
 using AutomationMachine.Data.Types;
 

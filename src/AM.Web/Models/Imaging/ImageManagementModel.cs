@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AM.Data.Utilities;
 using AM.Web.Models.Imaging.Configuration;
 using AM.Web.Models.Imaging.PartialObjects;
 using AM.Web.Models.Utilities;

@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 using AM.Web.Models.Imaging.PartialObjects;
-using AutomationMachine.Data.Domain.Models.Packaging;
-using AutomationMachine.Data.Domain.Models.Scripting;
-using AutomationMachine.Data.Domain.Models.Scripting.AmVariables;
-using AutomationMachine.Data.Domain.Models.Scripting.ScriptLanguages;
 
 namespace AM.Web.Models.Imaging
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AM.Data.Utilities;
 using AM.Web.Models.Imaging.Configuration;
 using AM.Web.Models.Imaging.PartialObjects;
 using AutomationMachine.Data.Types;

@@ -10,7 +10,6 @@ using AutomationMachine.Data.BusinessObjects;
 using AutomationMachine.Data.Domain.Models;
 using Newtonsoft.Json;
 using System.Diagnostics.CodeAnalysis;
-using AutomationMachine.Data.Variables;
 
 namespace AM.Web.Models.Variables
 {

@@ -221,7 +221,7 @@ namespace AM.Web.Services.Data
                     {
                         Name = packageCategory.Name, Id = packageCategory.Id,
                     },
-                    UpdateType = _packageInfo.PackageCategoryInfo.AlreadyExists ? DataUpdateType.Modify : DataUpdateType.Add
+                    UpdateType = _packageInfo.PackageCategoryInfo.AlreadyExists ? DataUpdateType.Modified : DataUpdateType.Created
                 });
             }
 
@@ -238,7 +238,7 @@ namespace AM.Web.Services.Data
                         Description = package.Description,
                         Id = package.Id
                     },
-                    UpdateType = _packageInfo.Package.AlreadyExists ? DataUpdateType.Modify : DataUpdateType.Add
+                    UpdateType = _packageInfo.Package.AlreadyExists ? DataUpdateType.Modified : DataUpdateType.Created
                 });
             }
 
@@ -252,7 +252,7 @@ namespace AM.Web.Services.Data
                 dataUpdates.Add(new DataUpdate<CollectionDto>
                 {
                     Data = collectionDto,
-                    UpdateType = _collectionPackageInfo.AlreadyExists ? DataUpdateType.Modify : DataUpdateType.Add
+                    UpdateType = _collectionPackageInfo.AlreadyExists ? DataUpdateType.Modified : DataUpdateType.Created
                 });
             }
             

@@ -5,7 +5,6 @@ namespace AM.Web.Utilities
     using AutomationMachine.Data.BusinessObjects.Server.ServiceContracts;
     using AutomationMachine.Data.BusinessObjects.Utilities;
     using AutomationMachine.Data.Domain.Models;
-    using AutomationMachine.Data.Entities;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
 

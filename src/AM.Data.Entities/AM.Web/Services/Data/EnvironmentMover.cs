@@ -48,6 +48,7 @@ namespace AM.Web.Services.Data
         {
             var dbName = "ApplicationUsage.db";
             var dbContext = new ApplicationUsageServerDbContext(DataFilePath.GetServersidePathToDb(dbName));
+            dbContext.Database.EnsureCreated();
 
             var dtap = dbContext.Dtaps.FirstOrDefault(d => d.Id == targetDtapId.ToString());
             var env = dbContext.Environments.FirstOrDefault(e => e.Id == environmentId.ToString());

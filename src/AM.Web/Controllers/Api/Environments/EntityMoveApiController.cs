@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using AM.Data.Utilities.Ssh;
 using AM.Web.Models.Data;
 using AM.Web.Models.Data.EnvironmentCompare;
 using AM.Web.Services.Configuration;

@@ -14,7 +14,6 @@ using AutomationMachine.Data.Domain.Persistence;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using LogLevel = AutomationMachine.Data.LogLevel;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 
 namespace AM.Web.Controllers.Api.Environments

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AM.Data.Manager.Changes;
 using AM.Data.Manager.Changes.Models;
 using AM.Web.Controllers.Api;
 using AM.Web.Services.Data.ChangeManagement;

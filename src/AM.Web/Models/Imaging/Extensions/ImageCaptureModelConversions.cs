@@ -1,7 +1,5 @@
 using AM.Data.Manager.Images.Scheduling;
 using AutomationMachine.Data.BusinessObjects;
-using AutomationMachine.Data.Domain.Models.Scripting;
-using AutomationMachine.Data.Domain.Models.Scripting.ScriptLanguages;
 using System;
 using System.Collections.Generic;
 using AutomationMachine.Data.Types;

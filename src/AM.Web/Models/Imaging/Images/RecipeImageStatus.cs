@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AM.VMWare.Deranged;
 
 namespace AM.Web.Models.Imaging.Images
 {

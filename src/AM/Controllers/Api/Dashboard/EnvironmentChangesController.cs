@@ -2,7 +2,6 @@ using AM.Data.Auditing.Charts;
 using AM.Data.Auditing.Charts.Models;
 using AM.Data.Dto;
 using AM.Data.Manager.Changes.Models;
-using AM.Logging;
 using AM.Web.Models.Data.EnvironmentCompare;
 using AM.Web.Services.Data.ChangeManagement;
 using AM.Web.Services.Data.TenantReport;

@@ -11,7 +11,6 @@ using AM.Web.Services.Packaging;
 using AM.Web.Services.Wizard;
 using AutomationMachine.Data;
 using AutomationMachine.Data.BusinessObjects;
-using AutomationMachine.Data.Domain.Iterators;
 using AutomationMachine.Data.Domain.Models.Environment;
 using AM.Web.Models.Packages;
 using AM.Web.Services.File;

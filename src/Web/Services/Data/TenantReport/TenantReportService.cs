@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using AutomationMachine.Data.BusinessObjects;
 using AutomationMachine.Data.Domain.Models.Environment;
 using AutomationMachine.Data.Domain.Models.Lightweight;
-using AutomationMachine.Data.Domain.Persistence.Container;
 using ItemType = AM.Data.Manager.Changes.Models.ItemType;
 
 namespace AM.Web.Services.Data.TenantReport

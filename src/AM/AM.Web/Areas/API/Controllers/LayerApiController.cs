@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
-using AM.Data.WellKnown.Envs;
 using AM.Web.Services.Data.Layers;
 using AM.Web.Models.Data.Layers;
 using AM.Web.Services.Wizard;
@@ -11,7 +10,6 @@ using AM.Web.Services.Imaging;
 using AutomationMachine.Data.Domain.Models.Environment;
 using AM.Web.Models;
 using AM.Web.Controllers.Api.Actions;
-using AutomationMachine.Data.Domain.Iterators;
 using AM.Web.Services.File;
 using AM.Web.Imaging.Progress;
 

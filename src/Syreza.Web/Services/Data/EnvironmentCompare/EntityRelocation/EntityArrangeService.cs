@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using AM.Data.Utilities;
 using AM.Web.Models.Data.EnvironmentCompare;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 using AutomationMachine.Data.Domain.Persistence;

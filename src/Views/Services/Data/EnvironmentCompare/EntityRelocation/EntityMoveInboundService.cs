@@ -14,7 +14,6 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
     using AutomationMachine.Data.BusinessObjects.Dependencies;
     using AutomationMachine.Data.Domain.Persistence;
     using AutomationMachine.Data.Threading;
-    using AutomationMachine.Utilities.IO;
 
     using Microsoft.AspNetCore.SignalR;
     using Microsoft.Extensions.Logging;

@@ -1,9 +1,7 @@
-using AM.Data.WellKnown.Envs;
 using AM.Web.Models.Data.EnvironmentCompare.Values;
 using AM.Web.Utilities.Startup.Authorization;
 using AutomationMachine.Data.Domain.Models.Environment;
 using AutomationMachine.Data.Domain.Models.Lightweight;
-using AutomationMachine.Data.Repository;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using AM.Data.Entities.Imaging;
-using AM.Logging.Interface;
 using AM.Web.Filters;
 using AM.Web.Models.Data.EnvironmentCompare;
 using AM.Web.Models.Data.Layers;
@@ -27,9 +25,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using AM.Web.Utilities.Startup.Authorization;
 using AM.Data.Manager.Changes.Models;
-using AM.Data.Manager.Variables.Filters;
-using AM.Data.Manager.Variables.Interfaces;
-using AM.Data.VariableFilterMatches;
 using AM.Web.Models.Imaging;
 using AM.Web.Models.Imaging.PartialObjects;
     

@@ -1,0 +1,39 @@
+using System;
+using Newtonsoft.Json;
+
+namespace AutomationMachine.Data
+{
+    /// <summary>
+    /// Writes the value of a variable as text for the XML files, and reads it back as the variable's type.
+    /// </summary>
+    public static class StoredValue
+    {
+        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+
+        public static string Write(object value)
+        {
+            return value == null ? null : JsonConvert.SerializeObject(value, Settings);
+        }
+
+        public static object Read(string text, Type type)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return null;
+            }
+
+            var value = JsonConvert.DeserializeObject(text, type ?? typeof(object), Settings);
+            return value;
+        }
+
+        public static string TypeName(Type type)
+        {
+            return type?.FullName;
+        }
+
+        public static Type TypeOf(string name)
+        {
+            return string.IsNullOrEmpty(name) ? null : Type.GetType(name);
+        }
+    }
+}
