@@ -61,6 +61,9 @@ builder.Services.AddTransient<ITenantsService, TenantsService>();
 builder.Services.AddSingleton<IProgressTaskManager, ProgressTaskManager>();
 builder.Services.AddTransient<IAmServerConfigurationService, AmServerConfigurationService>();
 builder.Services.AddTransient<IAmServerService, AmServerService>();
+// vCenter stand-in (issue 9, hypervisor part): the VMware services of the DI file
+builder.Services.AddTransient<AM.Web.Services.Hypervisors.IHypervisorService, AM.Web.Services.Hypervisors.VmWareVimService>();
+builder.Services.AddTransient<AM.Web.Services.Hypervisors.IVmWareFileService, AM.Web.Services.Hypervisors.VmWareFileService>();
 EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();
