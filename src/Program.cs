@@ -75,6 +75,9 @@ builder.Services.AddTransient<IFileVariableService, FileVariableService>();
 builder.Services.AddTransient<ILayerManagementService, LayerManagementService>();
 builder.Services.AddTransient<ISccmConversionService, SccmConversionService>();
 builder.Services.AddTransient<IValidationService, ValidationService>();
+// vCenter stand-in (issue 9, hypervisor part): the VMware services of the DI file
+builder.Services.AddTransient<AM.Web.Services.Hypervisors.IHypervisorService, AM.Web.Services.Hypervisors.VmWareVimService>();
+builder.Services.AddTransient<AM.Web.Services.Hypervisors.IVmWareFileService, AM.Web.Services.Hypervisors.VmWareFileService>();
 EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();
