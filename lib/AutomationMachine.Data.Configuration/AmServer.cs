@@ -14,11 +14,8 @@ namespace AutomationMachine.Data.Configuration
         public string Address { get; set; }
 
         [XmlIgnore]
-        public string Url
-        {
-            get => Address?.TrimEnd('/');
-            set => Address = value;
-        }
+        [JsonIgnore]
+        public string Url => Address?.TrimEnd('/');
 
         [XmlIgnore]
         [JsonIgnore]

@@ -6,7 +6,7 @@ using AutomationMachine.Data.Domain.Models;
 namespace AutomationMachine.Data.Domain.Models.Variables
 {
     /// <summary>
-    /// The plugin variables as an object sees them: the plugin's values with the object's overrides applied.
+    /// The plugin variables as an object sees them: the plugin's variables with the object's overridden values.
     /// </summary>
     public class AmVariableHandler
     {
@@ -43,14 +43,26 @@ namespace AutomationMachine.Data.Domain.Models.Variables
             }
 
             var overrides = _overrides().ToList();
-            return plugin.GlobalVariables
-                         .Select(v => (IAmVariable)overrides.FirstOrDefault(o => o.OriginId == v.Id) ?? v)
-                         .ToList();
+            return plugin.GlobalVariables.Select(v =>
+            {
+                var overridden = overrides.FirstOrDefault(o => o.OriginId == v.Id);
+                return (IAmVariable)new AmVariable
+                {
+                    Id = v.Id,
+                    Name = v.Name,
+                    FriendlyName = v.FriendlyName,
+                    Description = v.Description,
+                    Type = v.Type,
+                    VariableScope = v.VariableScope,
+                    Value = overridden != null ? overridden.Value : v.Value,
+                    VariableFilters = overridden != null ? overridden.VariableFilters : v.VariableFilters
+                };
+            }).ToList();
         }
 
         public IAmVariable GetVariable(Guid variableId, Guid pluginId)
         {
-            return GetPluginVariables(pluginId).FirstOrDefault(v => v.Id == variableId || v.OriginId == variableId);
+            return GetPluginVariables(pluginId).FirstOrDefault(v => v.Id == variableId);
         }
     }
 }

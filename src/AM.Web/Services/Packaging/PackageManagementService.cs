@@ -419,7 +419,7 @@ namespace AM.Web.Services.Packaging
             var actionGroupEnabled = plugin.GlobalVariables.FirstOrDefault(variable => variable.Id == wellKnownId);
 
             var actionGroupEnabledOverride = AmOverriddenVariable.OverrideVariable(actionGroupEnabled);
-            actionGroupEnabledOverride.Value = actionGroup.Variables.FirstOrDefault(variable => variable.Id == WellKnown.Plugins.Deployment.ExecuteDeploymentActionsVariable.Id.ToString()).Value;
+            actionGroupEnabledOverride.Value = actionGroup.Variables.FirstOrDefault(variable => variable.Id == wellKnownId.ToString()).Value;
 
             var overridenVariable = package.OverriddenVariables.FirstOrDefault(variable =>
                 variable.OriginId == actionGroupEnabledOverride.OriginId);
@@ -433,7 +433,7 @@ namespace AM.Web.Services.Packaging
                 try
                 {
                     overridenVariable.Value = actionGroup.Variables
-                        .FirstOrDefault(variable => variable.Id == WellKnown.Plugins.Deployment.ExecuteDeploymentActionsVariable.Id.ToString()).Value;
+                        .FirstOrDefault(variable => variable.Id == wellKnownId.ToString()).Value;
                 }
                 catch (System.Exception)
                 {

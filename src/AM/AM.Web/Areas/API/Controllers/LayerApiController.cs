@@ -12,6 +12,7 @@ using AM.Web.Models;
 using AM.Web.Controllers.Api.Actions;
 using AM.Web.Services.File;
 using AM.Web.Imaging.Progress;
+using AM.Web.Utilities.Startup.Authorization;
 
 namespace AM.Web.Controllers.Api.Environments
 {
@@ -73,6 +74,10 @@ namespace AM.Web.Controllers.Api.Environments
             if (serverId == Guid.Empty)
             {
                 layer = _layerManagementService.GetLayer(environmentId, layerId);
+            }
+            else
+            {
+                layer = _layerManagementService.GetRemoteLayer(serverId, environmentId, layerId, AmAuthorizationContext.FromHttpContext(HttpContext)).Result;
             }
 
             return layer;
