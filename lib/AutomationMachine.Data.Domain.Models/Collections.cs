@@ -108,7 +108,10 @@ namespace AutomationMachine.Data.Domain.Models
 
         public static AmCollection NewCollection(Guid environmentId)
         {
-            return new AmCollection { Id = Guid.NewGuid(), EnvironmentInfo = new IdObject(environmentId), IsNew = true };
+            return new AmCollection
+            {
+                Id = Guid.NewGuid(), EnvironmentInfo = new IdObject(environmentId), IsNew = true, EventMapId = AM.Data.WellKnown.WellKnown.EventMaps.DefaultEventMap.Id
+            };
         }
 
         public static bool TryGetCollection(Guid collectionId, Guid environmentId, out AmCollection collection)

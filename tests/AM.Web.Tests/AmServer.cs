@@ -33,6 +33,11 @@ namespace AM.Web.Tests
             File.WriteAllText(domainFile, "{ \"Name\": \"AMLAB\", \"Accounts\": [" +
                 "{ \"Name\": \"jdoe\", \"Sid\": \"S-1-5-21-1000-1001\", \"Password\": \"" + DomainPassword + "\" }," +
                 "{ \"Name\": \"asmith\", \"Sid\": \"S-1-5-21-1000-1002\", \"Password\": \"" + DomainPassword + "\" }] }");
+            var sccmFile = Path.Combine(CentralPath, "sccm.json");
+            File.WriteAllText(sccmFile, "{ \"Server\": \"sccm.amlab.local\", \"UserName\": \"AMLAB\\\\sccm\", \"Password\": \"Sccm-Pass1\", \"Programs\": [" +
+                "{ \"PackageId\": \"AML00001\", \"PackageName\": \"7-Zip\", \"ProgramName\": \"Install\", \"UniqueId\": \"AML00001-Install\" }," +
+                "{ \"PackageId\": \"AML00002\", \"PackageName\": \"Notepad\", \"ProgramName\": \"Install\", \"UniqueId\": \"AML00002-Install\" }] }");
+            Environment.SetEnvironmentVariable("Sccm__File", sccmFile);
             Environment.SetEnvironmentVariable("Registry__InstallPath", CentralPath);
             Environment.SetEnvironmentVariable("Domain__File", domainFile);
             Environment.SetEnvironmentVariable("TokenSecret", TokenSecret);
@@ -105,7 +110,7 @@ namespace AM.Web.Tests
         {
             var response = await client.PostAsync("/api/data/environments", Body(new
             {
-                templateEnvironmentId = "00000000-0000-0000-0000-000000000001", dtapId = tenantId, name, prefix = name, type
+                templateEnvironmentId = "00000000-0000-0000-0000-000000000001", dtapId = tenantId, name, prefix = name.Replace(" ", ""), type
             }));
             response.EnsureSuccessStatusCode();
             return await Json(response);

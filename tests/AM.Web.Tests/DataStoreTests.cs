@@ -142,7 +142,7 @@ namespace AM.Web.Tests
             var added = await AmServer.Json(await client.PostAsync("/api/amservers", AmServer.Body(new { address = _server.Second.Url })));
             Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/amservers/ping", AmServer.Body(added))).StatusCode);
 
-            var remote = Assert.Single(await AmServer.Json(await client.GetAsync("/api/data/environments/remote")));
+            var remote = (await AmServer.Json(await client.GetAsync("/api/data/environments/remote"))).Single(s => (string)s["id"] == (string)added["id"]);
             Assert.Null((string)remote["errorMessage"]);
             Assert.Contains(remote["environments"], e => (string)e["name"] == "OnSecond");
             Assert.Contains(remote["tenants"], t => t["environments"].Any(e => (string)e["name"] == "OnSecond"));
@@ -150,10 +150,10 @@ namespace AM.Web.Tests
             added["address"] = "http://127.0.0.1:1";
             await client.PutAsync("/api/amservers", AmServer.Body(added));
             Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync("/api/amservers/ping", AmServer.Body(added))).StatusCode);
-            Assert.NotNull((string)(await AmServer.Json(await client.GetAsync("/api/data/environments/remote")))[0]["errorMessage"]);
+            Assert.NotNull((string)(await AmServer.Json(await client.GetAsync("/api/data/environments/remote"))).Single(s => (string)s["id"] == (string)added["id"])["errorMessage"]);
 
             await client.DeleteAsync($"/api/amservers/{added["id"]}");
-            Assert.Empty(await AmServer.Json(await client.GetAsync("/api/amservers")));
+            Assert.DoesNotContain(await AmServer.Json(await client.GetAsync("/api/amservers")), s => (string)s["id"] == (string)added["id"]);
         }
     }
 }
