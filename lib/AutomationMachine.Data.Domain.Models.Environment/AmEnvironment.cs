@@ -12,7 +12,7 @@ namespace AutomationMachine.Data.Domain.Models.Environment
     /// <summary>
     /// An environment of AM, kept in the DTAP file of the central folder.
     /// </summary>
-    public class AmEnvironment : BusinessBase
+    public partial class AmEnvironment : BusinessBase
     {
         private const string TemplatePrefix = "00000000-0000-0000-0000-";
 

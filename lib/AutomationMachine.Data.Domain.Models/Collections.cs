@@ -57,7 +57,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// A layer: an ordered group of packages that collections take as a whole.
     /// </summary>
-    public class AmLayer : AmObject, IMediaContainer
+    public partial class AmLayer : AmObject, IMediaContainer
     {
         public List<AmEntityPackage> LayerPackages { get; set; } = new List<AmEntityPackage>();
 
@@ -80,7 +80,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// A collection: the packages and layers that the computers of the collection get, with the variables it overrides.
     /// </summary>
-    public class AmCollection : AmObject, IMediaContainer, IParent
+    public partial class AmCollection : AmObject, IMediaContainer, IParent
     {
         public Guid EventMapId { get; set; }
 

@@ -51,7 +51,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// What the business objects of an environment share: their version, lock, metadata and state.
     /// </summary>
-    public abstract class AmObject : BusinessBase
+    public abstract partial class AmObject : BusinessBase
     {
         public string Description { get; set; }
 
@@ -86,7 +86,7 @@ namespace AutomationMachine.Data.Domain.Models
         protected IAMRepository Repository => AmRepository.GetDataManagerRepository(EnvironmentInfo.Id);
     }
 
-    public class AmPackageCategory : AmObject
+    public partial class AmPackageCategory : AmObject
     {
         public Guid ParentId { get; set; }
 
@@ -173,7 +173,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// A package: the action sets that AM runs on a computer, with its variables and media.
     /// </summary>
-    public class AmPackage : AmObject, IMediaContainer, IParent, IAmVariablesContainer, IAmActionSetParent
+    public partial class AmPackage : AmObject, IMediaContainer, IParent, IAmVariablesContainer, IAmActionSetParent
     {
         public Guid CategoryId { get; set; }
 

@@ -11,7 +11,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// A plugin of an environment with the values of its global variables.
     /// </summary>
-    public class AmPlugin : BusinessBase, IAmVariablesContainer
+    public partial class AmPlugin : BusinessBase, IAmVariablesContainer
     {
         public AmVariables GlobalVariables { get; set; } = new AmVariables();
 

@@ -88,7 +88,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// A variable of a plugin or a package: a named, typed value.
     /// </summary>
-    public class AmVariable : IAmVariable, IParent
+    public partial class AmVariable : IAmVariable, IParent
     {
         public Guid Id { get; set; }
 
@@ -165,7 +165,7 @@ namespace AutomationMachine.Data.Domain.Models
     /// <summary>
     /// The value that a package or collection gives to a variable of a plugin (or of another object).
     /// </summary>
-    public class AmOverriddenVariable : AmVariable
+    public partial class AmOverriddenVariable : AmVariable
     {
         public Scope Scope { get; set; }
 
