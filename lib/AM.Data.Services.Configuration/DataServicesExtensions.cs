@@ -1,3 +1,5 @@
+using AM.Data.Auditing.Charts;
+using AM.Data.Manager.Changes.Status;
 using AM.Data.Manager.Export;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 using AutomationMachine.Data.BusinessObjects.Validation;
@@ -17,6 +19,9 @@ namespace AM.Data.Services.Configuration
             ApplicationContext.Current.RegisterContext<IDataManagerContainer>(new DataManagerContainer());
             ApplicationContext.Current.RegisterContext<IComplexValidationContainer>(new ComplexValidationContainer());
             services.AddTransient<IEnvironmentExportService, EnvironmentExportService>();
+            services.AddTransient<IItemStatusReader, ItemStatusStore>();
+            services.AddTransient<IItemStatusWriter, ItemStatusStore>();
+            services.AddTransient<IEnvironmentChangesChart, EnvironmentChangesChart>();
             return services;
         }
     }

@@ -106,7 +106,7 @@ namespace AutomationMachine.Data.Domain.Models.Environment
         }
 
         /// <summary>
-        /// A tenant holds any number of Development environments and at most one of each later stage.
+        /// A tenant holds any number of Development and Test environments, and at most one Acceptance and one Production.
         /// </summary>
         public void CanAddEnvironment(AmEnvironment environment)
         {
@@ -120,7 +120,7 @@ namespace AutomationMachine.Data.Domain.Models.Environment
 
         public void CanUpdateEnvironment(AmEnvironment environment)
         {
-            if (environment.Type != EnvironmentType.Development &&
+            if (environment.Type >= EnvironmentType.Acceptance &&
                 Exists(e => e.Id != environment.Id && e.Type == environment.Type))
             {
                 throw new ValidationException($"The tenant already has a {environment.Type} environment.");

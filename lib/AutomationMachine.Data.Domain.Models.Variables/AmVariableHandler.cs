@@ -45,10 +45,11 @@ namespace AutomationMachine.Data.Domain.Models.Variables
             var overrides = _overrides().ToList();
             return plugin.GlobalVariables.Select(v =>
             {
-                var overridden = overrides.FirstOrDefault(o => o.OriginId == v.Id);
+                var overridden = overrides.FirstOrDefault(o => o.Id == v.Id && o.OriginId == v.OriginId);
                 return (IAmVariable)new AmVariable
                 {
                     Id = v.Id,
+                    OriginId = v.OriginId,
                     Name = v.Name,
                     FriendlyName = v.FriendlyName,
                     Description = v.Description,

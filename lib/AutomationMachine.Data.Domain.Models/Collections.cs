@@ -176,7 +176,6 @@ namespace AutomationMachine.Data.Domain.Models
             clone.OverriddenVariables = OverriddenVariables.Select(v =>
             {
                 var copy = AmOverriddenVariable.OverrideVariable(v);
-                copy.OriginId = v.OriginId;
                 copy.Scope = v.Scope;
                 copy.ScopeElementId = clone.Id;
                 copy.SetParent(clone);

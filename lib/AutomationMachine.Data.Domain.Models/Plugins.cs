@@ -42,6 +42,7 @@ namespace AutomationMachine.Data.Domain.Models
                 GlobalVariables.Add(new AmVariable
                 {
                     Id = variable.Id,
+                    OriginId = plugin.Id,
                     Name = variable.Name,
                     FriendlyName = variable.FriendlyName,
                     Type = variable.Type,

@@ -45,7 +45,7 @@ namespace AutomationMachine.Data.Domain.Models
 
         Guid OriginId { get; }
 
-        object Value { get; }
+        object Value { get; set; }
 
         new string Description { get; set; }
 
@@ -86,7 +86,7 @@ namespace AutomationMachine.Data.Domain.Models
     }
 
     /// <summary>
-    /// A variable of a plugin or a package: a named, typed value.
+    /// A variable of a plugin or a package: a named, typed value. OriginId is the id of the plugin or package that owns it.
     /// </summary>
     public partial class AmVariable : IAmVariable, IParent
     {
@@ -163,7 +163,8 @@ namespace AutomationMachine.Data.Domain.Models
     }
 
     /// <summary>
-    /// The value that a package or collection gives to a variable of a plugin (or of another object).
+    /// The value that a package or collection gives to a variable of a plugin or package: it has the variable's id
+    /// and, as every variable, the id of the variable's owner as OriginId.
     /// </summary>
     public partial class AmOverriddenVariable : AmVariable
     {
@@ -180,8 +181,8 @@ namespace AutomationMachine.Data.Domain.Models
         {
             return new AmOverriddenVariable
             {
-                Id = Guid.NewGuid(),
-                OriginId = variable.Id,
+                Id = variable.Id,
+                OriginId = variable.OriginId,
                 Name = variable.Name,
                 FriendlyName = variable.FriendlyName,
                 Description = variable.Description,

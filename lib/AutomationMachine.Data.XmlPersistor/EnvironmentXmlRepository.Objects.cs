@@ -24,12 +24,19 @@ namespace AutomationMachine.Data.XmlPersistor
             return businessObject;
         }
 
+        private static readonly Dictionary<string, string> RecordedKinds = new Dictionary<string, string>
+        {
+            { Packages, "Package" }, { Layers, "Layer" }, { Collections, "Collection" }
+        };
+
         private void Upsert<T>(string kind, T item) where T : BusinessBase
         {
+            var created = false;
             Change<T>(kind, items =>
             {
                 var index = items.FindIndex(i => i.Id == item.Id);
-                if (index < 0)
+                created = index < 0;
+                if (created)
                 {
                     items.Add(item);
                 }
@@ -38,11 +45,19 @@ namespace AutomationMachine.Data.XmlPersistor
                     items[index] = item;
                 }
             });
+            if (RecordedKinds.TryGetValue(kind, out var objectType))
+            {
+                RecordChange(objectType, item.Id, created ? "Created" : "Modified");
+            }
         }
 
         private void Remove<T>(string kind, Guid id) where T : BusinessBase
         {
             Change<T>(kind, items => items.RemoveAll(i => i.Id == id));
+            if (RecordedKinds.TryGetValue(kind, out var objectType))
+            {
+                RecordChange(objectType, id, "Deleted");
+            }
         }
 
         public IEnumerable<AmPackageCategory> GetAllPackageCategories()

@@ -85,9 +85,26 @@ namespace AutomationMachine.Data.XmlPersistor
             }
         }
 
-        public virtual Environment GetEnvironment()
+        public Environment GetEnvironment()
         {
-            return new Environment { Id = EnvironmentId, Name = GetEnvironmentName(), Computers = GetAllComputers() };
+            var packages = GetAllPackages().Select(p => new Package { Id = p.Id, Name = p.Name }).ToList();
+            PackageEntry Entry(AmEntityPackage p) => new PackageEntry { Package = packages.First(package => package.Id == p.PackageId), OrderNumber = p.OrderNumber };
+            var layers = GetAllLayers().Select(l => new Layer { Id = l.Id, Name = l.Name, Packages = l.LayerPackages.Select(Entry).ToList() }).ToList();
+            var amCollections = GetAllCollections();
+            var collections = amCollections.Select(c => new Collection
+            {
+                Id = c.Id,
+                Name = c.Name,
+                EventMapId = c.EventMapId,
+                Packages = c.CollectionPackages.Select(Entry).ToList(),
+                Layers = c.CollectionLayers.Select(l => new LayerEntry { Layer = layers.First(layer => layer.Id == l.LayerId), OrderNumber = l.OrderNumber }).ToList(),
+                OverriddenVariables = c.OverriddenVariables.Select(v => new OverriddenVariable { Id = v.Id, ParentId = v.OriginId, Value = v.Value }).ToList()
+            }).ToList();
+            collections.ForEach(c => c.Parent = collections.FirstOrDefault(p => p.Id == amCollections.First(a => a.Id == c.Id).ParentId));
+            return new Environment
+            {
+                Id = EnvironmentId, Name = GetEnvironmentName(), Computers = GetAllComputers(), Packages = packages, Layers = layers, Collections = collections
+            };
         }
 
         public string GetEnvironmentPath()

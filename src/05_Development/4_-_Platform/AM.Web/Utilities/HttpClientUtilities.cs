@@ -7,7 +7,7 @@ namespace AM.Web.Utilities
     using System;
     using System.Threading.Tasks;
 
-    public class HttpClientUtilities
+    public static class HttpClientUtilities
     {
         public static async Task ValidateResponse(HttpResponseMessage response)
         {
@@ -26,6 +26,20 @@ namespace AM.Web.Utilities
                     var errorMessage = await response.Content.ReadAsStringAsync();
                     throw new Exception(errorMessage);
             }
+        }
+
+        /// <summary>
+        /// Reads the result that another AM server's remote API wrapped in its response
+        /// </summary>
+        public static async Task<RemoteApiResult<T>> GetResponse<T>(this HttpResponseMessage response)
+        {
+            var content = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode)
+            {
+                return new RemoteApiResult<T> { ErrorMessage = string.IsNullOrEmpty(content) ? response.ReasonPhrase : content };
+            }
+
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<RemoteApiResult<T>>(content);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace AM.Web.Models.Data.EnvironmentCompare.Infrastructure
     {
         public Values.EnvironmentCompareKey EnvironmentKey { get; set; } = new Values.EnvironmentCompareKey();
 
-        public Task GatherData(AmAuthorizationContext authorizationContext = null)
+        public Task GatherData(AmAuthorizationContext authorizationContext = default)
         {
             if (!EnvironmentKey.Local)
             {

@@ -47,7 +47,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                     case ItemType.Package:
                         await SavePackageStatus(change, environmentDashboardModel.TableModel.TableElements, resultChanges);
                         break;
-                    case ItemType.PackageGroup:
+                    case ItemType.Layer:
                         await SavePackageGroupStatus(change, 
                             environmentDashboardModel.TableModel.TableElements, changes, resultChanges);
                         break;
@@ -93,7 +93,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                                                                          || RejectNestedCollection(bottommostCollection, environment, i.Id))));
                 }
                 
-                await SaveSiblingStatus(change, packageGroupChanges, ItemType.PackageGroup, resultChanges);
+                await SaveSiblingStatus(change, packageGroupChanges, ItemType.Layer, resultChanges);
                 await SaveSiblingStatus(change, collectionChanges, ItemType.Collection, resultChanges);
             }
         }
@@ -235,7 +235,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                         || packageGroupChanges.Any(lc => lc.Status == ItemStatus.Approved && 
                                                         !changes.Any(c => c.Id == lc.Id 
                                                                           && c.EnvironmentId == environment.Id 
-                                                                          && c.Type == ItemType.PackageGroup 
+                                                                          && c.Type == ItemType.Layer 
                                                                           && c.Status == ItemStatus.Rejected)))
                     {
                         throw new Exception("Unable to approve the collection, because it contains " +
@@ -245,7 +245,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                     await _itemStatusWriter.SaveStatus(change);
                     await SaveSiblingStatus(change, collectionChanges, ItemType.Collection, resultChanges);
                     await SaveSiblingStatus(change, packageChanges, ItemType.Package, resultChanges);
-                    await SaveSiblingStatus(change, packageGroupChanges, ItemType.PackageGroup, resultChanges);
+                    await SaveSiblingStatus(change, packageGroupChanges, ItemType.Layer, resultChanges);
                 
                 }
             }
@@ -318,7 +318,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                     case ItemType.Package:
                         DeletePackageParentsStatuses(itemChange.Id, itemChange.EnvironmentId);
                         break;
-                    case ItemType.PackageGroup:
+                    case ItemType.Layer:
                         DeleteLayerParentsStatuses(itemChange.Id, itemChange.EnvironmentId);
                         break;
                     case ItemType.Collection:
@@ -346,7 +346,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                 .Where(c => c.Packages.Any(p => p.Package.Id == packageId)));
             
             _itemStatusWriter.DeleteStatus(packages.Select(p => p.Id).ToList(), ItemType.Package, environmentId);
-            _itemStatusWriter.DeleteStatus(layers.Select(l => l.Id).ToList(), ItemType.PackageGroup, environmentId);
+            _itemStatusWriter.DeleteStatus(layers.Select(l => l.Id).ToList(), ItemType.Layer, environmentId);
             _itemStatusWriter.DeleteStatus(bottommostCollections.Select(c => c.Id).ToList(), ItemType.Collection, 
                 environmentId);
         }
@@ -361,7 +361,7 @@ namespace AM.Web.Services.Data.ChangeManagement
             bottommostCollections.AddRange(DeleteCollectionParentsStatuses(environment.Collections
                 .Where(c => c.Layers.Any(p => p.Layer.Id == layerId)).ToList(), environment, new List<Collection>()));
 
-            _itemStatusWriter.DeleteStatus(layers.Select(l => l.Id).ToList(), ItemType.PackageGroup, environmentId);
+            _itemStatusWriter.DeleteStatus(layers.Select(l => l.Id).ToList(), ItemType.Layer, environmentId);
             _itemStatusWriter.DeleteStatus(bottommostCollections.Select(c => c.Id).ToList(), ItemType.Collection, environmentId);
         }
         

@@ -5,7 +5,6 @@ using AM.Web.Models.Variables;
 using AM.Web.Models.Variables.Filters;
 using AM.Web.Models.Variables.Overrides;
 
-using AM.Data.Manager.Images;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 using AutomationMachine.Data.Domain;
 using AutomationMachine.Data.Domain.Models;

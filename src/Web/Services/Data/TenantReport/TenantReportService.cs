@@ -58,6 +58,7 @@ namespace AM.Web.Services.Data.TenantReport
             GetEnvironmentsFromTenant(tenantId, dev, test, out AmEnvironment acceptance, out AmEnvironment prod);
 
             List<List<AmEnvironment>> allEnvironments = new List<List<AmEnvironment>>();
+            AddToEnvironmentList(allEnvironments, dev);
             AddToEnvironmentList(allEnvironments, test);
             AddToEnvironmentList(allEnvironments, acceptance);
             AddToEnvironmentList(allEnvironments, prod);

@@ -19,6 +19,7 @@ using AM.Web.Utilities;
 using AM.Web.Utilities.Transport;
 using AutomationMachine.Data;
 using AutomationMachine.Data.Configuration;
+using AutomationMachine.Data.Domain.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
