@@ -1,4 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using AM.Data.Services.Configuration;
+using AM.Reporting.AppUsage.Server;
+using AM.Reporting.AppUsage.Server.DataProcessing;
+using AM.Reporting.AppUsage.Server.Interfaces;
+using AM.Reporting.AppUsage.Server.Types;
+using AM.Reporting.Summary;
 using AM.Web.Hubs;
 using AM.Web.Models;
 using AM.Web.Models.Reporting.UsageReporting;
@@ -6,17 +14,25 @@ using AM.Web.Services;
 using AM.Web.Services.Account;
 using AM.Web.Services.Configuration;
 using AM.Web.Services.Data;
+using AM.Web.Services.DataHouseKeeping;
+using AM.Web.Services.File.LogFile;
 using AM.Web.Services.Jwt;
 using AM.Web.Services.ProgressReporting;
+using AM.Web.Services.Reporting;
+using AM.Web.Services.Reporting.AppUsage;
+using AM.Web.Services.Reporting.Summary;
 using AM.Web.Services.Servers;
 using AM.Web.Utilities;
 using AM.Web.Utilities.Startup;
 using AM.Web.Utilities.Startup.Authorization;
+using AutomationMachine.Data.Api;
+using AutomationMachine.Data.BusinessObjects;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 using AutomationMachine.Data.Domain.Persistence;
 using AutomationMachine.Data.XmlPersistor.Dtap;
 using AutomationMachine.Data.XmlPersistor.Utilities.Environment;
 using AutomationMachine.Licensing.AMLicenseReader;
+using AutomationMachine.Logging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http;
@@ -33,7 +49,8 @@ StartupUtilities.SetupNewtonsoftJsonSerializerDefaultSettings();
 builder.Host.UseSerilog((context, configuration) => configuration.ReadFrom.Configuration(context.Configuration).WriteTo.Console());
 builder.Services.AddControllersWithViews().AddNewtonsoftJson();
 builder.Services.AddDbContext<AmDbContext>();
-builder.Services.AddDbContext<UsageReportingContext>(options => options.UseSqlite(ConfigurationUtilities.GetReportingDatabasePath()));
+builder.Services.AddDbContext<UsageReportingContext>(options => options.UseSqlite(ConfigurationUtilities.GetReportingDatabasePath()),
+    optionsLifetime: ServiceLifetime.Singleton); // singleton options: the raw user data clean-up (a singleton) takes them
 builder.Services.AddIdentity<User, Role>(options =>
     {
         options.Password.RequireDigit = false;
@@ -65,6 +82,21 @@ EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();
 
+// Reporting (issue 8): usage reporting, application usage, summaries, housekeeping, logs and metrics.
+builder.Services.AddScoped<IUsageReportingRepository, UsageReportingRepository>();
+builder.Services.AddScoped<IApplicationUsageServerRepository, ApplicationUsageServerRepository>();
+builder.Services.AddTransient<IAppUsageDataProcessor, AppUsageDataProcessor>();
+builder.Services.AddTransient<IAppUsageServer, AppUsageServer>();
+builder.Services.AddTransient<ISummaryReportService, SummaryReportService>();
+builder.Services.AddSingleton<ISummaryReportMaintenanceService, SummaryReportMaintenanceService>();
+builder.Services.AddTransient<IUserUsageSummaryReportService, UserUsageSummaryReportService>();
+builder.Services.AddSingleton<IRawAppReportDataHouseKeepingService, AppUsageReportsMaintenanceService>();
+builder.Services.AddSingleton<IRawUserReportDataHouseKeepingService, UserUsageReportsMaintenanceService>();
+builder.Services.AddSingleton<IDataHouseKeepingSettingsService, DataHouseKeepingSettingsService>();
+builder.Services.AddSingleton<ILogFileMaintenanceService, LogFileMaintenanceService>();
+builder.Services.AddTransient<ILightweightService, EnvironmentsLightweightService>();
+builder.Services.AddTransient<ILogFileReader, LogFileReader>();
+
 var app = builder.Build();
 
 using (var scope = app.Services.CreateScope())
@@ -75,6 +107,12 @@ using (var scope = app.Services.CreateScope())
         new User { UserName = builder.Configuration["Administrator"] ?? "admin" });
     await StartupUtilities.AddGroupToUserIfNotAddedYet(userManager, administrator, "Administrators");
 }
+
+// Reporting (issue 8): the summaries and clean-ups run at the times that their services give.
+app.Services.GetRequiredService<ISummaryReportMaintenanceService>().StartSummaryCreation();
+app.Services.GetRequiredService<IRawAppReportDataHouseKeepingService>().StartCleanup();
+app.Services.GetRequiredService<IRawUserReportDataHouseKeepingService>().StartCleanup();
+app.Services.GetRequiredService<ILogFileMaintenanceService>().StartLogFileMaintenance();
 
 app.UseExceptionHandler(errorApp => errorApp.Run(async context =>
 {
@@ -94,4 +132,25 @@ app.Run();
 
 public partial class Program
 {
+}
+
+// Reporting (issue 8): the environments for the log-file clean-up until LightweightService
+// (en.AutomationMachine/src/AM.Web/Services/LightweightService.cs) compiles with the package/layer/collection model.
+internal class EnvironmentsLightweightService : ILightweightService
+{
+    public IEnumerable<IBusinessPlaceholderItem> GetAllObjectsByType(AmObjectType objectType, string environmentId)
+    {
+        throw new NotSupportedException("Objects by type need the package, layer and collection model.");
+    }
+
+    public IEnumerable<IBusinessPlaceholderItem> GetEnvironments()
+    {
+        return ApplicationContext.Current.GetContext<IAmDtapRepository>().GetAllEnvironments()
+            .Select(e => new EnvironmentPlaceholder { Id = e.Id }).ToList();
+    }
+
+    private class EnvironmentPlaceholder : IBusinessPlaceholderItem
+    {
+        public Guid Id { get; set; }
+    }
 }

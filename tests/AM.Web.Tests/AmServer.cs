@@ -1,6 +1,10 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,6 +33,11 @@ namespace AM.Web.Tests
             Environment.SetEnvironmentVariable("TokenSecret", "tests-token-secret-of-thirty-two-bytes-or-more");
         }
 
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureServices(services => services.AddTransient<IStartupFilter, LoopbackCaller>());
+        }
+
         public async Task<HttpResponseMessage> SignIn(string userName, string password)
         {
             return await CreateClient().PostAsJsonAsync("/account/authenticate", new { userName, password });
@@ -53,6 +62,25 @@ namespace AM.Web.Tests
         public static async Task<JToken> Json(HttpResponseMessage response)
         {
             return JToken.Parse(await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    /// <summary>
+    /// The test server's requests come from no address: they come from this computer, as a local agent's would.
+    /// </summary>
+    public class LoopbackCaller : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
+        {
+            return app =>
+            {
+                app.Use((context, nextMiddleware) =>
+                {
+                    context.Connection.RemoteIpAddress ??= IPAddress.Loopback;
+                    return nextMiddleware();
+                });
+                next(app);
+            };
         }
     }
 

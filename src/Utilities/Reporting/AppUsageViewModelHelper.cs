@@ -199,7 +199,7 @@ namespace AM.Web.Utilities.Reporting
 			{
 				var date = tempFromDate.Date;
 				var count = usages
-					.Where(u => u.DateTime >= date && u.DateTime < tempToDate)
+					.Where(u => u.DateTime >= date && u.DateTime < (i == precision - 1 ? dateTo : tempToDate.Date)) // whole days, each in one step
 					.Sum(u => u.NumberOfUses);
 
 				result.Points.Add(new IntegerPoint

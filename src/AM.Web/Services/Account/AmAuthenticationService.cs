@@ -110,7 +110,7 @@ namespace AM.Web.Services.Account
                 var computer = repository.GetComputer(model.ComputerId);
                 var hostOutput = computer.GetHostName();
                 var ipAddresses = await Dns.GetHostAddressesAsync(hostOutput);
-                if (ipAddresses.Any(ip => string.Equals(clientIpAddress.ToString(), ip.ToString())))
+                if (ipAddresses.Any(ip => (clientIpAddress.IsIPv4MappedToIPv6 ? clientIpAddress.MapToIPv4() : clientIpAddress).Equals(ip)))
                 {
                     return new AmTokenModel()
                     {

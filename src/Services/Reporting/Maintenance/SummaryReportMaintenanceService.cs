@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using AM.Reporting.Summary;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace AM.Web.Services.Reporting.Summary
@@ -13,19 +14,16 @@ namespace AM.Web.Services.Reporting.Summary
 		private string _taskStartTime           = "01:05:00";
 		private readonly int _maintenanceCycleInMilliseconds;
 
-		private readonly ISummaryReportService _summaryReportService;
-		private readonly IUserUsageSummaryReportService _userUsageSummaryReportService;
+		private readonly IServiceScopeFactory _scopeFactory;
 		
 		private readonly ILogger<SummaryReportMaintenanceService> _logger;
 
 		public SummaryReportMaintenanceService(
-			ISummaryReportService      summaryReportService,
-			IUserUsageSummaryReportService userUsageSummaryReportService,
+			IServiceScopeFactory scopeFactory,
 			ILogger<SummaryReportMaintenanceService> logger)
 		{
 			_maintenanceCycleInMilliseconds = (int)TimeSpan.FromDays(1).TotalMilliseconds;
-			_summaryReportService = summaryReportService;
-			_userUsageSummaryReportService = userUsageSummaryReportService;
+			_scopeFactory = scopeFactory;
 			_logger = logger;
 		}
 		
@@ -53,9 +51,13 @@ namespace AM.Web.Services.Reporting.Summary
 
 		public async Task StartSummaryReportJob(CancellationToken cancellationToken)
 		{
+			// The services hold scoped repositories: a scope of their own for each run.
+			using var scope = _scopeFactory.CreateScope();
+			var summaryReportService = scope.ServiceProvider.GetRequiredService<ISummaryReportService>();
+			var userUsageSummaryReportService = scope.ServiceProvider.GetRequiredService<IUserUsageSummaryReportService>();
 			try
 			{
-				await _summaryReportService.CreateApplicationUsageSummary();
+				await summaryReportService.CreateApplicationUsageSummary();
 			}
 			catch (Exception e)
 			{
@@ -64,7 +66,7 @@ namespace AM.Web.Services.Reporting.Summary
 
 			try
 			{
-				await _userUsageSummaryReportService.CreateUserUsageSummary();
+				await userUsageSummaryReportService.CreateUserUsageSummary();
 			}
 			catch (Exception e)
 			{

@@ -52,14 +52,14 @@ namespace AM.Web.Services.Reporting
 				using var summaryContext = new SummaryDbContext(_summaryDatabasePath);
 				var syncDate = date.ToLocalTime();
 				var syncDateFmt = date.ToLocalTime().ToString(ShortDateString);
-				var processed = summaryContext.UserUsageSummary.Where(us => us.EnvironmentId == env.Id && us.Date != null && us.Date == syncDateFmt).Select(e => e.EnvironmentId).Distinct().ToArray();
+				var processed = summaryContext.UserUsageSummary.Where(us => us.EnvironmentId == env.Id && us.Date != null && us.Date.CompareTo(syncDateFmt) >= 0).Select(e => e.EnvironmentId).Distinct().ToArray();
 				
 				using var ctx = new UsageReportingContext(_usageReportingContextOptions);
 
 				var deleteRange = ctx.Sessions
 					.Include(p => p.User)
 					.Include(p => p.Computer)
-					.Where(s => s.LogonTimestamp < syncDate.Ticks && !processed.Contains(s.Computer.EnvironmentId));
+					.Where(s => s.LogonTimestamp < syncDate.Ticks && processed.Contains(s.Computer.EnvironmentId));
 				
 				ctx.Sessions.RemoveRange(deleteRange);
 				ctx.SaveChanges();

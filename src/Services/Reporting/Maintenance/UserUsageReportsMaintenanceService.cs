@@ -29,7 +29,6 @@ namespace AM.Web.Services.Reporting
 
 		public UserUsageReportsMaintenanceService(
 			IEnvironmentsService                  envService,
-			UsageReportingContext  useReportingContext,
 			IDataHouseKeepingSettingsService      dataHouseKeepingSettingsService,
 			DbContextOptions<UsageReportingContext> usageReportingContextOptions)
 		{
@@ -38,7 +37,6 @@ namespace AM.Web.Services.Reporting
 			_usageReportingContextOptions = usageReportingContextOptions;
 
 			_maintenanceCycleInMilliseconds = (int)TimeSpan.FromDays(1).TotalMilliseconds;
-			_useReportingContext = useReportingContext;
 		}
 
 		public void StartCleanup()
@@ -61,10 +59,10 @@ namespace AM.Web.Services.Reporting
 		{
 			await Task.Delay(delay, token);
 
-			while (!_cancellationTokenSource.Token.IsCancellationRequested)
+			while (!token.IsCancellationRequested)
 			{
 				await StartCleanupJob(daysToKeepRawUserReportData, token);
-				_cancellationTokenSource.Token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
+				token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
 			}
 		}
 

@@ -2,6 +2,7 @@ using AM.Web.Models.DataHouseKeeping;
 using AM.Web.Models.Utilities;
 using AM.Web.Services.DataHouseKeeping;
 using AM.Web.Services.File.LogFile;
+using AM.Web.Services.Reporting;
 using AutomationMachine.Data.BusinessObjects.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -14,11 +15,16 @@ namespace AM.Web.Controllers.Api.Utilities
     {
         private readonly ILogFileMaintenanceService _logFileMaintenanceService;
         private readonly IDataHouseKeepingSettingsService _dataHouseKeepingSettingsService;
+        private readonly IRawAppReportDataHouseKeepingService _rawAppReportDataHouseKeepingService;
+        private readonly IRawUserReportDataHouseKeepingService _rawUserReportDataHouseKeepingService;
 
-        public DataHousekeepingApiController(ILogFileMaintenanceService logFileMaintenanceService, IDataHouseKeepingSettingsService dataHouseKeepingSettingsService)
+        public DataHousekeepingApiController(ILogFileMaintenanceService logFileMaintenanceService, IDataHouseKeepingSettingsService dataHouseKeepingSettingsService,
+            IRawAppReportDataHouseKeepingService rawAppReportDataHouseKeepingService, IRawUserReportDataHouseKeepingService rawUserReportDataHouseKeepingService)
         {
             _logFileMaintenanceService = logFileMaintenanceService;
             _dataHouseKeepingSettingsService = dataHouseKeepingSettingsService;
+            _rawAppReportDataHouseKeepingService = rawAppReportDataHouseKeepingService;
+            _rawUserReportDataHouseKeepingService = rawUserReportDataHouseKeepingService;
         }
 
         [HttpGet]
@@ -70,6 +76,9 @@ namespace AM.Web.Controllers.Api.Utilities
             };
 
             _dataHouseKeepingSettingsService.SaveReportSumaryMaintenanceSettings(dataAnonymizationSettings);
+            // The raw-data clean-ups read their settings when they start.
+            _rawAppReportDataHouseKeepingService.StartCleanup();
+            _rawUserReportDataHouseKeepingService.StartCleanup();
 
             return new JsonResult(new
             {

@@ -1,5 +1,4 @@
 using AM.Web.Models.Reporting.UsageReporting;
-using AutomationMachine.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -70,7 +69,7 @@ namespace AM.Web.Services.Reporting
 		        var dayIncrement = day;
 
 		        var nextDay = dayIncrement.AddDays(1);
-		        var daySessions = allSessions.Where(l => l.LogonDate >= dayIncrement && l.LogoffDate <= nextDay).ToList();
+		        var daySessions = allSessions.Where(l => l.LogonDate < nextDay && l.LogoffDate >= dayIncrement).ToList();
 		        var maxPerDay = GetHighestPerMinuteActivityInADay(day, daySessions);
 
 				returnValue.Add(new ReportItem
@@ -178,7 +177,10 @@ namespace AM.Web.Services.Reporting
 	        _context.ChangeTracker.AutoDetectChangesEnabled = false;
 	        AddUsersInfo(sessionInformation);
 	        AddComputersInfo(sessionInformation);
-	        AddSessionsInfo(sessionInformation);
+	        foreach (var chunk in sessionInformation.Chunk(500)) // SQLite takes at most 500 terms in a compound SELECT
+	        {
+		        AddSessionsInfo(chunk.ToList());
+	        }
 	        sw.Stop();
 	        return true;
         }

@@ -108,7 +108,7 @@ public class ApplicationUsageServerRepository : IApplicationUsageServerRepositor
     private List<AppUsageModel> GetUsagesByDtapAndTimeFrame(string dtapId, DateTime? fromDate = null, DateTime? toDate = null)
     {
         var applicationExclusionList = AppUsageSettingsReader.ReadApplicationExclusionList(
-            $@"{Registry.GetCentralPath()}\DTAP\{dtapId}_AppReport.xml")
+            System.IO.Path.Combine(DataFilePath.GetCentralPath(), "DTAP", $"{dtapId}_AppReport.xml"))
             .Select(e => e.ToLower())
             .ToList();
 
@@ -167,7 +167,7 @@ public class ApplicationUsageServerRepository : IApplicationUsageServerRepositor
         var tenantExclusionList = tenantIds.ToDictionary(
             tenantId => tenantId,
             tenantId => AppUsageSettingsReader.ReadApplicationExclusionList(
-                $@"{Registry.GetCentralPath()}\DTAP\{tenantId}_AppReport.xml")
+                System.IO.Path.Combine(DataFilePath.GetCentralPath(), "DTAP", $"{tenantId}_AppReport.xml"))
             .Select(e => e.ToLower())
             .ToList());
 

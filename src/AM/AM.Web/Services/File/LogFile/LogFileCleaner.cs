@@ -26,12 +26,11 @@ namespace AM.Web.Services.File.LogFile
 
             DateTime targetTime = DateTime.Now.Subtract(TimeSpan.FromDays(daysToKeepLogFiles));
 
-            var centralPath = ApplicationContext.Current
-                .GetContext<IDataManagerContainer>().Current.Repository.GetCentralPath();
+            var centralPath = AutomationMachine.Data.DataFilePath.GetCentralPath();
 
             foreach (var environment in _amEnvironments)
             {
-                var environmentPath = $"{centralPath}\\{environment.Id}\\logging\\systems";
+                var environmentPath = Path.Combine(centralPath, environment.Id.ToString(), "logging", "systems");
 
                 await Task.Run(() => DeleteOldLogFilesFromEnvironment(environmentPath, targetTime));
             }

@@ -1,0 +1,11 @@
+using System;
+
+namespace AutomationMachine.Data.BusinessObjects.Exceptions
+{
+    public class InvalidArgumentException : ArgumentException
+    {
+        public InvalidArgumentException(string message) : base(message)
+        {
+        }
+    }
+}
