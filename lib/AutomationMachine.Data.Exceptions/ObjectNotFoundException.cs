@@ -9,3 +9,13 @@ namespace AutomationMachine.Data.Exceptions
         }
     }
 }
+
+namespace AutomationMachine.Data.Exceptions
+{
+    public class FileLockedException : System.Exception
+    {
+        public FileLockedException(string message) : base(message)
+        {
+        }
+    }
+}

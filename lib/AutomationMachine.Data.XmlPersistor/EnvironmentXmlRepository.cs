@@ -214,6 +214,11 @@ namespace AutomationMachine.Data.XmlPersistor
             Repository = repository;
         }
 
+        public static IEnvironmentManager GetEnvironmentManager(Types.AMObject environment, IAMRepository repository)
+        {
+            return new EnvironmentManager(repository);
+        }
+
         public IAMRepository Repository { get; }
     }
 

@@ -41,7 +41,7 @@ public static class ObservableExtensions
               };
               Log.Information(result.Message);
               Console.WriteLine(result.Message);
-              hubContext.Clients.Group(publicGroupName).SendAsync("OnSubTaskComplete", result).Wait();
+              hubContext.Clients.Group(publicGroupName).SendAsync("OnSubtaskComplete", result).Wait();
           });
     }
 }

@@ -66,7 +66,7 @@ namespace AM.Web.Services.File
             foreach (FileInfo file in fileList)
             {
                 string filePath = file.FullName;
-                var regex = new Regex(Regex.Escape(directory.FullName + "\\"));
+                var regex = new Regex(Regex.Escape(directory.FullName + Path.DirectorySeparatorChar));
                 using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 long fileSize = stream.Length;

@@ -182,7 +182,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                                               AmTaskResult taskResult           = result.Item1;
                                               string       remoteExportedFileId = result.Item2;
 
-                                              if (taskResult.ResultType == AmTaskResultType.Failed)
+                                              if (taskResult.ResultType == AmTaskResultType.Error)
                                               {
                                                   observer.OnError(new Exception(taskResult.Message));
                                               }
@@ -281,11 +281,11 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                     await _fileClientService.UploadFile(remoteServer, exportArchiveFilename, authorizationContext, progress);
 
                 await HubContext.Clients.Group(publicSubscriberGroupName)
-                                .SendAsync("OnSubTaskComplete",
+                                .SendAsync("OnSubtaskComplete",
                                            new AmTaskResult
                                            {
                                                Message = "Upload completed.",
-                                               ResultType = AmTaskResultType.Successful,
+                                               ResultType = AmTaskResultType.Success,
                       });
 
                 observer.OnNext(uploadId);
@@ -432,7 +432,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
 
         subtaskCompleteSubject.AsObservable()
                               .Subscribe(taskResult =>
-                                      { HubContext.Clients.Group(publicSubscriberGroupName).SendAsync("OnSubTaskComplete").Wait(); }
+                                      { HubContext.Clients.Group(publicSubscriberGroupName).SendAsync("OnSubtaskComplete", taskResult).Wait(); }
                                      );
 
         Subject<AmTaskResult> completeSubject = new();

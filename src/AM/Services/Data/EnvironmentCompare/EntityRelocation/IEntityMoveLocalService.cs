@@ -28,13 +28,13 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
         /// </summary>
         /// <param name="entityMoveRequest">Entity in question</param>
         /// <param name="isSource">If is the target of exporing or importing. Determines which lock to check</param>
-        void CheckForLocks(EntityMoveRequest entityMoveRequest, bool isSource);
+        void CheckForLocks(EntityMoveRequest entityMoveRequest, bool isSource = false);
 
         /// <summary>
         /// Check if certain entity to export is free to change.
         /// </summary>
         /// <param name="objectExportRequest">Entity in question</param>
         /// <param name="isSource">If is the target of exporing or importing. Determines which lock to check</param>
-        void CheckForLocks(AmObjectExportRequest objectExportRequest, bool isSource);
+        void CheckForLocks(AmObjectExportRequest objectExportRequest, bool isSource = false);
     }
 }

@@ -118,7 +118,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
                 await this.AmObjectTransferService.ExportAmObject(
                     objectExportRequest.EnvironmentId,
                     objectExportRequest.ObjectId,
-                    false,
+                    objectExportRequest.IncludeMedia,
                     progressObservableSubject,
                     filenameIdentifier);
 
@@ -175,6 +175,12 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
         protected void CleanupAfterImport(string exportArchivePath)
         {
             var uploadDirectoryPath = Path.GetDirectoryName(exportArchivePath);
+            if (uploadDirectoryPath == Path.GetFullPath(AmTemp.GetTempPath()))
+            {
+                System.IO.File.Delete(exportArchivePath);
+                return;
+            }
+
             AmTemp.DeleteDirectory(uploadDirectoryPath, true);
         }
 
@@ -225,7 +231,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
             this.HubContext.Clients.Group(subscriberGroupName).SendAsync("OnComplete", args).Wait();
         }
 
-        public void CheckForLocks(EntityMoveRequest entityMoveRequest, bool isSource)
+        public void CheckForLocks(EntityMoveRequest entityMoveRequest, bool isSource = false)
         {
             this.DoCheckForLocks(
                 entityMoveRequest.EntityId,
@@ -233,7 +239,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
                 isSource);
         }
 
-        public void CheckForLocks(AmObjectExportRequest objectExportRequest, bool isSource)
+        public void CheckForLocks(AmObjectExportRequest objectExportRequest, bool isSource = false)
         {
             this.DoCheckForLocks(objectExportRequest.ObjectId, objectExportRequest.EnvironmentId, isSource);
         }

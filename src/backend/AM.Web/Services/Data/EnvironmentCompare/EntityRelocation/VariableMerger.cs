@@ -119,7 +119,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
         {
             //merge-update package's private variables
             foreach (var variable in _modifiedPackagePrivateVariables
-                                              .Where(v => Guid.Parse(v.OriginId) == package.Id && v.Type != AmVariableType.Unknown))
+                                              .Where(v => Guid.Parse(v.OriginId) == package.Id && v.Type != AmVariableType.Undefined))
             {
                 var packageVariable =
                     package.PrivateVariables.Union(package.GlobalVariables).FirstOrDefault(v => v.Id == Guid.Parse(variable.Id));
@@ -139,7 +139,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
             }
             //merge-update package's global variables
             foreach (var variable in _modifiedPackageGlobalVariables
-                                              .Where(v => Guid.Parse(v.OriginId) == package.Id && v.Type != AmVariableType.Unknown))
+                                              .Where(v => Guid.Parse(v.OriginId) == package.Id && v.Type != AmVariableType.Undefined))
             {
                 var packageVariable =
                     package.GlobalVariables.Union(package.PrivateVariables).FirstOrDefault(v => v.Id == Guid.Parse(variable.Id));
@@ -183,7 +183,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
 
         private void GlobalizeVariables(AmPackage package)
         {
-            foreach (var variable in _modifiedCollectionVariables.Where(v => v.Type != AmVariableType.Unknown))
+            foreach (var variable in _modifiedCollectionVariables.Where(v => v.Type != AmVariableType.Undefined))
             {
                 var packageVariable = package.PrivateVariables.FirstOrDefault(v => v.Id == Guid.Parse(variable.Id));
 
@@ -223,14 +223,14 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
 
             foreach(var variable in collection.OverriddenVariables.ToList())
             {
-                if (_modifiedCollectionVariables.FirstOrDefault(v => Guid.Parse(v.Id) == variable.Id && v.Type != AmVariableType.Unknown) == null
-                    && _modifiedPackageGlobalVariables.FirstOrDefault(v => Guid.Parse(v.Id) == variable.Id && v.Type != AmVariableType.Unknown) != null)
+                if (_modifiedCollectionVariables.FirstOrDefault(v => Guid.Parse(v.Id) == variable.Id && v.Type != AmVariableType.Undefined) == null
+                    && _modifiedPackageGlobalVariables.FirstOrDefault(v => Guid.Parse(v.Id) == variable.Id && v.Type != AmVariableType.Undefined) != null)
                 { 
                     collection.OverriddenVariables.Remove(variable);
                 }
             }
 
-            foreach (var variable in _modifiedCollectionVariables.Where(v => v.Type != AmVariableType.Unknown))
+            foreach (var variable in _modifiedCollectionVariables.Where(v => v.Type != AmVariableType.Undefined))
             {
                 var collectionVariable = collection.OverriddenVariables.FirstOrDefault(v => v.Id == Guid.Parse(variable.Id));
 
