@@ -36,7 +36,7 @@ namespace AutomationMachine.Data.Api
 
             if (!Enum.TryParse(name, true, out AmObjectType objectType) || !objectType.IsValid())
             {
-                throw new ArgumentOutOfRangeException(nameof(name), name, "Unknown object type.");
+                throw new ValidationException($"{name} is no object type.");
             }
 
             return objectType;

@@ -9,3 +9,13 @@ namespace AutomationMachine.Data.BusinessObjects.Exceptions
         }
     }
 }
+
+namespace AutomationMachine.Data.BusinessObjects.Exceptions
+{
+    public class ObjectNotFoundDataPortalException : Exception
+    {
+        public ObjectNotFoundDataPortalException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -99,6 +99,7 @@ namespace AutomationMachine.Data.Domain.Models
         public List<AmOverriddenVariable> OverriddenVariables { get; set; } = new List<AmOverriddenVariable>();
 
         [XmlIgnore]
+        [Newtonsoft.Json.JsonIgnore]
         public AmVariableHandler VariableHandler => new AmVariableHandler(EnvironmentInfo.Id, () => OverriddenVariables);
 
         public static AmCollection GetCollection(Guid collectionId, Guid environmentId)

@@ -195,6 +195,7 @@ namespace AutomationMachine.Data.Domain.Models
         public AmMediaRevision MediaRevision { get; set; }
 
         [XmlIgnore]
+        [Newtonsoft.Json.JsonIgnore]
         public AmVariableHandler VariableHandler => new AmVariableHandler(EnvironmentInfo.Id, () => OverriddenVariables);
 
         public static AmPackage GetPackage(Guid packageId, Guid environmentId)

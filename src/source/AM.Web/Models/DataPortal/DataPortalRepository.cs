@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using AM.Web.Hubs;
 using AM.Web.Services;
 using AM.Web.Services.ProgressReporting;
-using AutomationMachine.Data.BusinessObjects.Common;
 using AutomationMachine.Data.BusinessObjects.Server;
 using AutomationMachine.Data.BusinessObjects.Server.ServiceContracts;
 using AutomationMachine.Data.BusinessObjects.Server.Shared;
