@@ -78,6 +78,12 @@ builder.Services.AddTransient<IValidationService, ValidationService>();
 // vCenter stand-in (issue 9, hypervisor part): the VMware services of the DI file
 builder.Services.AddTransient<AM.Web.Services.Hypervisors.IHypervisorService, AM.Web.Services.Hypervisors.VmWareVimService>();
 builder.Services.AddTransient<AM.Web.Services.Hypervisors.IVmWareFileService, AM.Web.Services.Hypervisors.VmWareFileService>();
+// Remote actions, maintenance, errors, remote desktop and tracking data (issue 7)
+builder.Services.AddTransient<AM.Web.Services.Actions.IRemoteActionService, AM.Web.Services.Actions.RemoteActionService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.IMaintenanceActionService, AM.Web.Services.Actions.MaintenanceActionService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.IRemoteDesktopActionService, AM.Web.Services.Actions.RemoteDesktopActionService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.IComputerErrorService, AM.Web.Services.Actions.ComputerErrorService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.ITrackingDataService, AM.Web.Services.Actions.TrackingDataService>();
 EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();

@@ -32,7 +32,9 @@ namespace AutomationMachine.Data.Threading
         SuccessWithWarnings,
         Warning,
         Error,
-        Cancelled
+        Cancelled,
+        Fail = Error,
+        Failure = Error
     }
 
     public interface IAmTaskResult

@@ -26,6 +26,11 @@ namespace AM.Web.Tests
 
         public string CentralPath { get; } = Path.Combine(Path.GetTempPath(), "am-tests-" + Guid.NewGuid());
 
+        /// <summary>
+        /// The stand-in computers: a folder per host name.
+        /// </summary>
+        public string ComputersFolder => CentralPath + "-computers";
+
         public AmServer()
         {
             Directory.CreateDirectory(CentralPath);
@@ -41,6 +46,7 @@ namespace AM.Web.Tests
             Environment.SetEnvironmentVariable("Registry__InstallPath", CentralPath);
             Environment.SetEnvironmentVariable("Domain__File", domainFile);
             Environment.SetEnvironmentVariable("TokenSecret", TokenSecret);
+            Environment.SetEnvironmentVariable("Computers__Folder", ComputersFolder);
         }
 
         /// <summary>

@@ -31,6 +31,10 @@ namespace AM.Web.Imaging
             _progressTaskManager = progressTaskManager;
         }
 
+        public ProgressReporter(ProgressTask task) : this(null, new ImageCreationTaskInfo(task.Id), null, null, null, Guid.Empty, null)
+        {
+        }
+
         public void BroadcastProgressInfo(IProgressInfo progressInfo, string progressId)
         {
             var key = _taskInfo.GetTaskKeyById(progressId);

@@ -20,7 +20,7 @@ namespace AM.Web.Services.Actions
                 throw new ObjectNotFoundException(string.Format("Computer with {0} not found.", computerId));
             }
 
-            string errorsPath = string.Format("{0}\\{1}\\monitoring\\systems\\{2}\\errors", AmRegistry.GetCentralPath(), environmentId, computer.Id);
+            string errorsPath = Path.Combine(AmRegistry.GetCentralPath(), environmentId.ToString(), "monitoring", "systems", computer.Id.ToString(), "errors");
 
             if (Directory.Exists(errorsPath))
             {

@@ -23,4 +23,8 @@ public interface IProgressTaskManager
     Task<ProgressTask> StartTask(Guid id, Func<CancellationToken, Task> action, IAmTaskResult taskResult);
 
     void CancelTask(Guid taskId);
+
+    Task<ProgressTask> AddProgressTask(string subscriberId);
+
+    Task Finish(Guid taskId);
 }

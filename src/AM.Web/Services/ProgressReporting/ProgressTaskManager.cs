@@ -91,6 +91,33 @@ public class ProgressTaskManager : IProgressTaskManager
         return task;
     }
 
+    /// <summary>
+    /// Adds a task that its caller runs itself and ends with <see cref="Finish"/>
+    /// </summary>
+    /// <param name="subscriberId">the SignalR group that follows the task (its main task)</param>
+    /// <returns>the task</returns>
+    public Task<ProgressTask> AddProgressTask(string subscriberId)
+    {
+        var task = new ProgressTask(Guid.NewGuid()) { MainTaskId = Guid.TryParse(subscriberId, out var mainTaskId) ? mainTaskId : Guid.Empty };
+        this._activeTasks.TryAdd(task.Id, task);
+        return Task.FromResult(task);
+    }
+
+    /// <summary>
+    /// Ends a task added with <see cref="AddProgressTask"/>
+    /// </summary>
+    /// <param name="taskId">the task to end</param>
+    public Task Finish(Guid taskId)
+    {
+        var task = this.GetTask(taskId);
+        if (task != null)
+        {
+            this.FinishTask(task);
+        }
+
+        return Task.CompletedTask;
+    }
+
     private async Task RunTask(ProgressTask task, Func<Task> action, IAmTaskResult taskResult)
     {
         try

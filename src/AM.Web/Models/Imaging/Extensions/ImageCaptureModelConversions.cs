@@ -1,4 +1,3 @@
-using AM.Data.Manager.Images.Scheduling;
 using AutomationMachine.Data.BusinessObjects;
 using System;
 using System.Collections.Generic;
@@ -33,7 +32,7 @@ namespace AM.Web.Models.Imaging.Extensions
             };
         }
 
-        public static ImageFinalizationActionType ConvertImageFinalizationActionToEnum(string value)
+        public static ImageFinalizationActionType ConvertImageFinalizationActionToEnum(this string value)
         {
             return value switch
             {

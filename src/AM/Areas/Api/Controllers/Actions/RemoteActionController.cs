@@ -3,6 +3,8 @@ using AM.Web.Services.Actions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace AM.Web.Controllers.Api.Actions
 {
@@ -67,16 +69,19 @@ namespace AM.Web.Controllers.Api.Actions
         /// </list>
         /// </remarks>
         [HttpPost("execute")]
-        public void ExecuteAction([FromBody] AmRemoteActionModel model)
+        public async Task ExecuteAction([FromBody] AmRemoteActionModel model)
         {
+            var tasks = new List<Task>();
             foreach(var c in model.ComputerActions) {
-                _remoteActionService.Execute(
+                tasks.Add(Task.Run(() => _remoteActionService.Execute(
                     model.EnvironmentId,
                     c.ComputerId,
                     model.ActionName,
                     model.SubscriberId,
-                    c.ActionId);
+                    c.ActionId)));
             }
+
+            await Task.WhenAll(tasks);
         }
     }
 }
