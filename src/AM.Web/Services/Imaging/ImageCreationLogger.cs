@@ -45,7 +45,7 @@ namespace AM.Web.Services.Imaging
                 case AmTaskResultType.SuccessWithWarnings:
                     taskResultType = "WARN";
                     break;
-                case AmTaskResultType.Failure:
+                case AmTaskResultType.Error:
                     taskResultType = "ERROR";
                     break;
                 default:
@@ -67,7 +67,7 @@ namespace AM.Web.Services.Imaging
                     case AmTaskResultType.SuccessWithWarnings:
                         taskResult.Message = "Succeeded with warnings";
                         break;
-                    case AmTaskResultType.Failure:
+                    case AmTaskResultType.Error:
                         taskResult.Message = "One or more errors have occured";
                         break;
                     default:
