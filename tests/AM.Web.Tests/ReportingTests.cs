@@ -1,3 +1,4 @@
+using AM.Data.WellKnown;
 using System.Net;
 using System.Net.Http.Headers;
 using AM.Web.Services.Reporting;
@@ -254,25 +255,37 @@ namespace AM.Web.Tests
         }
 
         [Fact]
-        public async Task AComputersLogFilesAreReadFromTheNewestBackAndForth()
+        public async Task AComputersLogFilesAreReadFromTheNewestBackAndForthAndItsLiveLogOnTheComputer()
         {
-            var (environment, computer, _) = await NewEnvironment();
+            var (environment, computer, admin) = await NewEnvironment("reporting-host");
+            var url = $"/api/data/environments/{environment}/computers/{computer}/log";
             var logs = LogFileReader.GetLogFolder(environment, computer);
             Directory.CreateDirectory(logs);
-            var reader = new LogFileReader();
-            Assert.Null(await reader.Read(environment, computer));
+            Assert.Equal(HttpStatusCode.NoContent, (await admin.GetAsync(url)).StatusCode);
             foreach (var (name, age) in new[] { ("Deployment_b.log", 3), ("AM.log", 1), ("Deployment_a.log", 2) })
             {
                 File.WriteAllText(Path.Combine(logs, name), "text of " + name);
                 File.SetLastWriteTime(Path.Combine(logs, name), DateTime.Now.AddMinutes(-age));
             }
 
-            var newest = await reader.Read(environment, computer);
-            Assert.Equal(("AM.log", "text of AM.log"), (newest.FileName, newest.Content));
-            Assert.Equal("Deployment_a.log", (await reader.ReadPrevious(environment, computer, "AM.log")).FileName);
-            Assert.Null(await reader.ReadPrevious(environment, computer, "Deployment_b.log"));
-            Assert.Equal("AM.log", (await reader.ReadNext(environment, computer, "Deployment_a.log")).FileName);
-            Assert.Null(await reader.ReadNext(environment, computer, "AM.log"));
+            async Task<string> Name(string route) => (string)(await AmServer.Json(await admin.GetAsync(url + route)))["fileName"];
+            Assert.Equal("AM.log", await Name(""));
+            Assert.Equal("Deployment_a.log", await Name("/previous?currentFileName=AM.log"));
+            Assert.Equal("AM.log", await Name("/next?currentFileName=Deployment_a.log"));
+            Assert.Equal(HttpStatusCode.NoContent, (await admin.GetAsync(url + "/previous?currentFileName=Deployment_b.log")).StatusCode);
+
+            var repository = AmRepository.GetDataManagerRepository(environment);
+            var collection = AmCollection.NewCollection(environment);
+            collection.Name = "Reporting";
+            collection.Save();
+            var amComputer = repository.GetComputer(computer);
+            amComputer.CollectionId = collection.Id;
+            repository.UpdateComputer(amComputer);
+            var plugin = AmPlugin.GetPlugin(WellKnown.Plugins.ActiveDirectory.Id, environment);
+            plugin.GlobalVariables.GetItem(WellKnown.Plugins.ActiveDirectory.ServiceAccountVariable.Id).Value = new AutomationMachine.Data.Types.Credentials(@"AMLAB\am-service", "Service-Pass1");
+            plugin.Save();
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_server.ComputersFolder, "reporting-host")).FullName, "AM.log"), "running package 7-Zip");
+            Assert.Equal("running package 7-Zip", (string)(await AmServer.Json(await admin.GetAsync(url + "/active")))["content"]);
         }
     }
 }
