@@ -43,6 +43,9 @@ namespace AM.Web.Tests
         public async Task APackageIsCreatedGivenActionsDuplicatedDownloadedAndDeleted()
         {
             var (client, environment) = await NewEnvironment("Packages");
+            var blank = await AmServer.Json(await client.GetAsync($"{environment}/packages/{Guid.NewGuid()}"));
+            Assert.Equal(new[] { 0, 1, 2 }, blank["actionsTree"].Select(g => (int)g["nodeIndex"]));
+            Assert.All(blank["actionsTree"], g => Assert.True((bool)g["variables"][0]["value"]));
             var package = await CreatePackage(client, environment, "7-Zip");
             Assert.Equal(new[] { "RUN ONCE", "RUN EVERY BOOT", "SECURITY (Run every boot)" }, package["actionsTree"].Select(g => (string)g["title"]));
             Assert.Single(await AmServer.Json(await client.GetAsync(environment + "/packages")));

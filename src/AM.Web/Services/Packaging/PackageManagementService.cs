@@ -355,7 +355,7 @@ namespace AM.Web.Services.Packaging
                     }).ToList()
             });
 
-            return actionGroups;
+            return actionGroups.ToList();
         }
 
         private List<AmVariableModel> MapPackageVariable(params IAmVariable[] variables)

@@ -144,12 +144,12 @@ namespace AM.Web.Services.Data.TenantReport
             if (compareObject.SourceCompareState == CompareState.SingleInstance &&
                 compareObject.TargetCompareState == CompareState.Missing)
             {
-                _createdOrUpdated.Add(key, "Created");
+                _createdOrUpdated[key] = "Created";
             }
             else if (compareObject.SourceCompareState == CompareState.Unequal &&
                   compareObject.TargetCompareState == CompareState.Unequal)
             {
-                _createdOrUpdated.Add(key, "Updated");
+                _createdOrUpdated[key] = "Updated";
             }
             else if (compareObject.SourceCompareState == CompareState.Missing &&
                 compareObject.TargetCompareState == CompareState.SingleInstance)
