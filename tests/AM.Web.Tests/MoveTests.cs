@@ -54,6 +54,8 @@ namespace AM.Web.Tests
             var stages = await Stages.Create(_server, client, "Move");
             var development = AmRepository.GetDataManagerRepository(stages.Development);
             var variable = development.GetPackage(stages.Package).GlobalVariables[0];
+            string Files(Guid environment) => Path.Combine(_server.CentralPath, environment.ToString(), "config", "packages", stages.Package.ToString(), "Files");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Files(stages.Development)).FullName, "setup.cmd"), "install");
 
             var result = await Move(client, Request(stages.Development, stages.Test, stages.Package, 1, variables: new[]
             {
@@ -63,6 +65,7 @@ namespace AM.Web.Tests
             var test = AmRepository.GetDataManagerRepository(stages.Test);
             Assert.Equal(@"F:\Editor", test.GetPackage(stages.Package).GlobalVariables[0].Value);
             Assert.Equal("changed", test.GetPackage(stages.Package).Description);
+            Assert.True(File.Exists(Path.Combine(Files(stages.Test), "setup.cmd")));
 
             var layer = development.GetLayer(stages.Layer);
             layer.Name = "Base 2";

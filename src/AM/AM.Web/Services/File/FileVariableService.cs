@@ -131,7 +131,7 @@ namespace AM.Web.Services.File
             var plugin = repository.GetPlugin(variableParentId);
             if (plugin != null)
             {
-                destinationDir = $"{AmRegistry.GetCentralPath()}\\{environmentId}\\config\\files";
+                destinationDir = Path.Combine(AmRegistry.GetCentralPath(), environmentId.ToString(), "config", "files");
             }
 
             if (string.IsNullOrEmpty(destinationDir))
@@ -140,7 +140,7 @@ namespace AM.Web.Services.File
                 if (package != null)
                 {
                     destinationDir =
-                        $"{AmRegistry.GetCentralPath()}\\{environmentId}\\config\\packages\\{package.Id}\\Files";
+                        Path.Combine(AmRegistry.GetCentralPath(), environmentId.ToString(), "config", "packages", package.Id.ToString(), "Files");
                 }
             }
 

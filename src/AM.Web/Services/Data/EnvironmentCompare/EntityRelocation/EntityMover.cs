@@ -137,8 +137,8 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
 
         private void CopyFiles(Guid packageId)
         {
-            string sourceFilesFolderName = $@"{_sourceEnvironmentRepository.GetCentralPath()}\{_sourceEnvironmentId}\config\packages\{packageId}\Files";
-            string targetFilesFolderName = $@"{_targetEnvironmentRepository.GetCentralPath()}\{_targetEnvironmentId}\config\packages\{packageId}\Files";
+            string sourceFilesFolderName = System.IO.Path.Combine(_sourceEnvironmentRepository.GetCentralPath(), _sourceEnvironmentId.ToString(), "config", "packages", packageId.ToString(), "Files");
+            string targetFilesFolderName = System.IO.Path.Combine(_targetEnvironmentRepository.GetCentralPath(), _targetEnvironmentId.ToString(), "config", "packages", packageId.ToString(), "Files");
 
             if (!DirectoryUtilities.DoesDirectoryExist(sourceFilesFolderName))
             {
@@ -157,7 +157,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
 
         private void CopyCollectionFiles(AmCollection collection)
         {
-            string targetFilesFolderName = $@"{_targetEnvironmentRepository.GetCentralPath()}\{_targetEnvironmentId}\config\files";
+            string targetFilesFolderName = System.IO.Path.Combine(_targetEnvironmentRepository.GetCentralPath(), _targetEnvironmentId.ToString(), "config", "files");
 
             List<Guid> pluginIds = WellKnown.Plugins.Select(p => p.Id).ToList();
 
