@@ -1,13 +1,18 @@
+using System;
+using System.Reflection;
+using AM.Data.Manager.Images;
 using AM.Data.Services.Configuration;
 using AM.Web.Hubs;
 using AM.Web.Models;
 using AM.Web.Models.Reporting.UsageReporting;
 using AM.Web.Services;
 using AM.Web.Services.Account;
+using AM.Web.Services.Actions;
 using AM.Web.Services.Configuration;
 using AM.Web.Services.Data;
 using AM.Web.Services.Data.Layers;
 using AM.Web.Services.File;
+using AM.Web.Services.Imaging;
 using AM.Web.Services.Packaging;
 using AM.Web.Services.Sccm;
 using AM.Web.Services.Wizard;
@@ -78,6 +83,17 @@ builder.Services.AddTransient<IValidationService, ValidationService>();
 // vCenter stand-in (issue 9, hypervisor part): the VMware services of the DI file
 builder.Services.AddTransient<AM.Web.Services.Hypervisors.IHypervisorService, AM.Web.Services.Hypervisors.VmWareVimService>();
 builder.Services.AddTransient<AM.Web.Services.Hypervisors.IVmWareFileService, AM.Web.Services.Hypervisors.VmWareFileService>();
+// Image management (issue 9): vCenter, recipes, configuration and images; image records kept in the data store.
+builder.Services.AddTransient<IImageDataReader, ImageDataRepository>();
+builder.Services.AddTransient<IImageDataWriter, ImageDataRepository>();
+builder.Services.AddTransient<IImageManagementService, ImageManagementService>();
+builder.Services.AddTransient<IImageManagementConfigurationService, ImageManagementConfigurationService>();
+builder.Services.AddTransient<IWizardUtilitiesService, WizardUtilitiesService>();
+builder.Services.AddTransient<IVirtualDiskManagementService, VirtualDiskManagementService>();
+builder.Services.AddTransient<IVmWareActionService, VmWareActionService>();
+builder.Services.AddTransient<ILightweightService, LightweightService>();
+builder.Services.AddTransient(_ => DispatchProxy.Create<IImageCreationService, ImageBuildsMissing>());
+builder.Services.AddTransient(_ => DispatchProxy.Create<IDeploymentProgressFileService, ImageBuildsMissing>());
 EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();
@@ -111,4 +127,13 @@ app.Run();
 
 public partial class Program
 {
+}
+
+// Image management (issue 9): the image builds' services (issue 10) answer that they are missing until they compile.
+public class ImageBuildsMissing : DispatchProxy
+{
+    protected override object Invoke(MethodInfo targetMethod, object[] args)
+    {
+        throw new NotSupportedException("Image builds are not part of this build yet.");
+    }
 }

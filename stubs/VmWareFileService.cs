@@ -1,11 +1,13 @@
 // Stand-in for VmWareFileService, the vSphere datastore browser of a vCenter server, which this machine lacks.
 // It logs in to the stand-in vCenter of stubs/VCenter.cs (setting "VCenter:File") and lists the folders of its
 // datastores: no path gives the datastores ("[datastore1]"), a path ("[datastore1] images") gives its subfolders.
+// A blank password is the one stored in the environment's Hypervisor plugin, as for the vSphere file service.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AM.Stubs;
+using AM.Web.Services.Hypervisors.Utilities;
 using AutomationMachine.Hypervisor.Entities;
 
 namespace AM.Web.Services.Hypervisors
@@ -14,7 +16,7 @@ namespace AM.Web.Services.Hypervisors
     {
         public Task<IEnumerable<DataStoreFile>> GetDirectories(ConnectionInfo connectionInfo, Guid environmentId, string path)
         {
-            return Task.FromResult(VCenterInventory.Read(connectionInfo, inventory =>
+            return Task.FromResult(VCenterInventory.Read(connectionInfo.ResolveConnectionInfo(environmentId), inventory =>
             {
                 if (string.IsNullOrWhiteSpace(path))
                 {

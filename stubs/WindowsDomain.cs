@@ -1,7 +1,11 @@
 // Stand-in for the Windows domain (its domain controller over LDAP and the SID <-> account name lookups of
 // System.Security.Principal), which this machine lacks. The domain's accounts are kept in the JSON file that
 // the setting "Domain:File" names:
-//   { "Name": "AMLAB", "Accounts": [ { "Name": "jdoe", "Sid": "S-1-5-21-1000-1001", "Password": "..." } ] }
+//   { "Name": "AMLAB", "Accounts": [ { "Name": "jdoe", "Sid": "S-1-5-21-1000-1001", "Password": "..." } ],
+//     "OrganizationalUnits": [ { "Path": "AM/Golden images", "Writers": [ "jdoe" ] } ] }
+// "OrganizationalUnits" (optional) are the domain's OUs, each as its path from the domain root ("parent/child"; the
+// parents of a listed OU exist too) with the accounts that may create objects in it ("Writers"; absent: every account).
+// They are read through System.DirectoryServices.DirectoryEntry ("LDAP://<domain>" with an account of the domain).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +20,7 @@ namespace AM.Stubs
     {
         public string Name { get; set; }
         public List<StandInDomainAccount> Accounts { get; set; } = new List<StandInDomainAccount>();
+        public List<StandInOrganizationalUnit> OrganizationalUnits { get; set; } = new List<StandInOrganizationalUnit>();
 
         public static StandInDomain Load()
         {
@@ -48,6 +53,12 @@ namespace AM.Stubs
             var parts = (qualifiedName ?? string.Empty).Split('\\');
             return parts.Length == 2 ? FindByName(parts[0], parts[1]) : null;
         }
+    }
+
+    public class StandInOrganizationalUnit
+    {
+        public string Path { get; set; }
+        public List<string> Writers { get; set; }
     }
 
     public class StandInDomainAccount
@@ -178,5 +189,125 @@ namespace System.DirectoryServices.Protocols
         public void Dispose()
         {
         }
+    }
+}
+
+namespace System.DirectoryServices
+{
+    [Flags]
+    public enum AuthenticationTypes
+    {
+        None = 0,
+        Secure = 1
+    }
+
+    public class DirectoryServicesCOMException : Exception
+    {
+        public DirectoryServicesCOMException(string message) : base(message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// An object of the stand-in domain: its root ("LDAP://domain") or one of its OUs, reached with an account's credentials.
+    /// </summary>
+    public class DirectoryEntry
+    {
+        private readonly string _path;
+        private readonly string _userName;
+        private readonly string _password;
+        private readonly string _ouPath;
+
+        public DirectoryEntry(string path, string username, string password, AuthenticationTypes authenticationType)
+            : this(path, username, password, string.Empty)
+        {
+        }
+
+        private DirectoryEntry(string path, string username, string password, string ouPath)
+        {
+            _path = path;
+            _userName = username;
+            _password = password;
+            _ouPath = ouPath;
+            Children = new DirectoryEntries(this);
+        }
+
+        public DirectoryEntries Children { get; }
+
+        public PropertyCollection Properties { get; } = new PropertyCollection();
+
+        public void RefreshCache(string[] propertyNames)
+        {
+            var (domain, account) = Bind();
+            var ou = domain.OrganizationalUnits.FirstOrDefault(o => string.Equals(o.Path?.Trim('/'), _ouPath, StringComparison.OrdinalIgnoreCase));
+            var writable = ou != null && (ou.Writers == null || ou.Writers.Any(w => string.Equals(w, account.Name, StringComparison.OrdinalIgnoreCase)));
+            if (propertyNames.Contains("allowedAttributesEffective"))
+            {
+                Properties["allowedAttributesEffective"].Value = writable ? new[] { "name", "description", "objectClass" } : null;
+            }
+        }
+
+        internal DirectoryEntry Find(string name)
+        {
+            var (domain, _) = Bind();
+            var child = name.StartsWith("OU=", StringComparison.OrdinalIgnoreCase) ? name.Substring(3) : name;
+            var childPath = _ouPath.Length == 0 ? child : _ouPath + "/" + child;
+            if (!domain.OrganizationalUnits.Any(o => (o.Path?.Trim('/') + "/").StartsWith(childPath + "/", StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new DirectoryServicesCOMException("There is no such object on the server.");
+            }
+
+            return new DirectoryEntry(_path, _userName, _password, childPath);
+        }
+
+        private (StandInDomain Domain, StandInDomainAccount Account) Bind()
+        {
+            var domain = StandInDomain.Load();
+            var host = (_path ?? string.Empty).Replace("LDAP://", string.Empty, StringComparison.OrdinalIgnoreCase).Split('/')[0];
+            if (string.IsNullOrEmpty(domain.Name) || !(string.Equals(host, domain.Name, StringComparison.OrdinalIgnoreCase)
+                    || host.StartsWith(domain.Name + ".", StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new DirectoryServicesCOMException("The server is not operational.");
+            }
+
+            var user = _userName ?? string.Empty;
+            var qualified = user.Split('\\');
+            var name = qualified.Length == 2 ? qualified[1] : user.Split('@')[0];
+            var account = domain.Accounts.FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (account == null || account.Password != _password || (qualified.Length == 2 && !string.Equals(qualified[0], domain.Name, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new DirectoryServicesCOMException("The user name or password is incorrect.");
+            }
+
+            return (domain, account);
+        }
+    }
+
+    public class DirectoryEntries
+    {
+        private readonly DirectoryEntry _parent;
+
+        internal DirectoryEntries(DirectoryEntry parent)
+        {
+            _parent = parent;
+        }
+
+        public DirectoryEntry Find(string name)
+        {
+            return _parent.Find(name);
+        }
+    }
+
+    public class PropertyCollection
+    {
+        private readonly Dictionary<string, PropertyValueCollection> _values = new Dictionary<string, PropertyValueCollection>(StringComparer.OrdinalIgnoreCase);
+
+        public PropertyValueCollection this[string propertyName] =>
+            _values.TryGetValue(propertyName, out var value) ? value : _values[propertyName] = new PropertyValueCollection();
+    }
+
+    public class PropertyValueCollection
+    {
+        public object Value { get; set; }
     }
 }

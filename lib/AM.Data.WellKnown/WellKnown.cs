@@ -171,22 +171,22 @@ namespace AM.Data.WellKnown
         public HypervisorPlugin() : base("Hypervisor")
         {
             ServerUrlVariable = Variable("ServerUrl", "vCenter server", typeof(string), string.Empty);
-            CredentialsVariable = Variable("Credentials", "vCenter credentials", typeof(Credentials));
+            CredentialsVariable = Variable("Credentials", "vCenter credentials", typeof(Credentials), new Credentials(string.Empty, string.Empty));
             ServerAcceptAllCertificatesVariable = Variable("ServerAcceptAllCertificates", "Accept all certificates", typeof(bool), false);
-            AdCredentialsConfigVariable = Variable("AdCredentialsConfig", "Domain join credentials", typeof(Credentials));
+            AdCredentialsConfigVariable = Variable("AdCredentialsConfig", "Domain join credentials", typeof(Credentials), new Credentials(string.Empty, string.Empty));
             AdDomainConfigVariable = Variable("AdDomainConfig", "Domain", typeof(string), string.Empty);
-            LocalAdminCredentialsVariable = Variable("LocalAdminCredentials", "Local administrator credentials", typeof(Credentials));
+            LocalAdminCredentialsVariable = Variable("LocalAdminCredentials", "Local administrator credentials", typeof(Credentials), new Credentials(string.Empty, string.Empty));
             StorageNameVariable = Variable("StorageName", "Datastore", typeof(string), string.Empty);
             HostNameVariable = Variable("HostName", "Host", typeof(string), string.Empty);
             NetworkNameVariable = Variable("NetworkName", "Network", typeof(string), string.Empty);
             VmNameVariable = Variable("VmName", "Virtual machine name", typeof(string), string.Empty);
             VmCpuConfigurationVariable = Variable("VmCpuConfiguration", "Number of CPUs", typeof(string), "2");
             VmMemoryConfigurationVariable = Variable("VmMemoryConfiguration", "Memory (MB)", typeof(string), "4096");
-            CreateVmFromOptionVariable = Variable("CreateVmFromOption", "Create from", typeof(List));
+            CreateVmFromOptionVariable = Variable("CreateVmFromOption", "Create from", typeof(List), new List(new[] { "Template", "VirtualDisk" }, "Template"));
             VirtualDiskNameVariable = Variable("VirtualDiskName", "Virtual disk", typeof(string), string.Empty);
-            GuestOperatingSystemNameVariable = Variable("GuestOperatingSystemName", "Guest operating system", typeof(string), string.Empty);
-            GuestOperatingSystemFirmwareVariable = Variable("GuestOperatingSystemFirmware", "Firmware", typeof(List));
-            EfiSecureBootVariable = Variable("EfiSecureBoot", "EFI secure boot", typeof(bool), false);
+            GuestOperatingSystemNameVariable = Variable("GuestOperatingSystemName", "Guest operating system", typeof(string), "windows9Server64Guest");
+            GuestOperatingSystemFirmwareVariable = Variable("GuestOperatingSystemFirmware", "Firmware", typeof(List), new List(new[] { "BIOS", "EFI" }, "EFI"));
+            EfiSecureBootVariable = Variable("EfiSecureBoot", "EFI secure boot", typeof(bool), true);
             TemplateNameVariable = Variable("TemplateName", "Template", typeof(string), string.Empty);
             ImageLocation = Variable("ImageLocation", "Image location", typeof(string), string.Empty);
             MaxSimultaneousDeployments = Variable("MaxSimultaneousDeployments", "Simultaneous deployments", typeof(string), "2");
@@ -222,14 +222,14 @@ namespace AM.Data.WellKnown
             SealCommandParametersVariable = Variable("SealCommandParameters", "Seal command parameters", typeof(string), string.Empty);
             WaitForSealCommandVariable = Variable("WaitForSealCommand", "Wait for the seal command", typeof(bool), true);
             ShutdownMachineVariable = Variable("ShutdownMachine", "Shut down the machine", typeof(bool), true);
-            CreateSnapshotAfterSealCommandVariable = Variable("CreateSnapshotAfterSealCommand", "Create a snapshot after sealing", typeof(bool), true);
+            CreateSnapshotAfterSealCommandVariable = Variable("CreateSnapshotAfterSealCommand", "Create a snapshot after sealing", typeof(bool), false);
             ImageFinalizationAction = Variable("ImageFinalizationAction", "Image finalization", typeof(List));
             EnableAutomaticImageCreationVariable = Variable("EnableAutomaticImageCreation", "Enable automatic image creation", typeof(bool), false);
             RemoveAmAfterFirstBootVariable = Variable("RemoveAmAfterFirstBoot", "Remove AM after the first boot", typeof(bool), false);
             TemplateComputerNetbiosNameVariable = Variable("TemplateComputerNetbiosName", "Template computer NetBIOS name", typeof(string), string.Empty);
             EnableScheduledImageBuildVariable = Variable("EnableScheduledImageBuild", "Enable scheduled image builds", typeof(bool), false);
             ImageBuildStartTimeVariable = Variable("ImageBuildStartTime", "Image build start time", typeof(string), string.Empty);
-            ImageBuildRegularityVariable = Variable("ImageBuildRegularity", "Image build regularity", typeof(string), string.Empty);
+            ImageBuildRegularityVariable = Variable("ImageBuildRegularity", "Image build regularity", typeof(List));
             ImageBuildRecurrenceVariable = Variable("ImageBuildRecurrence", "Image build recurrence", typeof(string), "1");
             ImageBuildWeekDaysVariable = Variable("ImageBuildWeekDays", "Image build week days", typeof(string), string.Empty);
         }

@@ -45,7 +45,7 @@ namespace AutomationMachine.Data.Domain.Models
                     Name = variable.Name,
                     FriendlyName = variable.FriendlyName,
                     Type = variable.Type,
-                    Value = variable.DefaultValue,
+                    Value = StoredValue.Read(StoredValue.Write(variable.DefaultValue), variable.Type),
                     VariableScope = VariableScope.Global
                 });
             }

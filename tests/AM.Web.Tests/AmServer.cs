@@ -24,7 +24,11 @@ namespace AM.Web.Tests
 
         private readonly Lazy<SecondServer> _second = new Lazy<SecondServer>(() => new SecondServer());
 
+        public const string VCenterPassword = "VCenter-Pass1";
+
         public string CentralPath { get; } = Path.Combine(Path.GetTempPath(), "am-tests-" + Guid.NewGuid());
+
+        public string VCenterFile => Path.Combine(CentralPath, "vcenter.json");
 
         public AmServer()
         {
@@ -32,7 +36,17 @@ namespace AM.Web.Tests
             var domainFile = Path.Combine(CentralPath, "domain.json");
             File.WriteAllText(domainFile, "{ \"Name\": \"AMLAB\", \"Accounts\": [" +
                 "{ \"Name\": \"jdoe\", \"Sid\": \"S-1-5-21-1000-1001\", \"Password\": \"" + DomainPassword + "\" }," +
-                "{ \"Name\": \"asmith\", \"Sid\": \"S-1-5-21-1000-1002\", \"Password\": \"" + DomainPassword + "\" }] }");
+                "{ \"Name\": \"asmith\", \"Sid\": \"S-1-5-21-1000-1002\", \"Password\": \"" + DomainPassword + "\" }]," +
+                "\"OrganizationalUnits\": [ { \"Path\": \"AM/Golden images\", \"Writers\": [ \"jdoe\" ] } ] }");
+            File.WriteAllText(VCenterFile, Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                Server = "vcenter.amlab.local", User = "administrator@vsphere.local", Password = VCenterPassword, InstanceUuid = "c0ffee00-0000-4000-8000-000000000001",
+                Hosts = new[] { "esx01.amlab.local" }, Networks = new[] { "VM Network" }, GuestOperatingSystems = new[] { "windows2019srv_64Guest" },
+                DataStores = new[] { new { Name = "datastore1", Folders = new[] { "templates" }, Files = new string[0] } },
+                Machines = new[] { new { Id = "vm-1001", Name = "W2019-TPL", IsTemplate = true, Host = "esx01.amlab.local", DataStore = "datastore1",
+                    Network = "VM Network", CpuNum = 2, MemoryMb = 4096, Disks = new[] { "[datastore1] templates/W2019-TPL.vmdk" } } }
+            }));
+            Environment.SetEnvironmentVariable("VCenter__File", VCenterFile);
             var sccmFile = Path.Combine(CentralPath, "sccm.json");
             File.WriteAllText(sccmFile, "{ \"Server\": \"sccm.amlab.local\", \"UserName\": \"AMLAB\\\\sccm\", \"Password\": \"Sccm-Pass1\", \"Programs\": [" +
                 "{ \"PackageId\": \"AML00001\", \"PackageName\": \"7-Zip\", \"ProgramName\": \"Install\", \"UniqueId\": \"AML00001-Install\" }," +

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AM.Data.Domain.Extensions;
 using AM.Data.Manager.Images.Scheduling;
 using AM.Data.WellKnown;
 using AM.Data.WellKnown.Interfaces;
@@ -489,7 +488,7 @@ namespace AM.Web.Imaging
             Guid variableId, object newVariableValue)
         {
             var variableToOverride = _variablesHandler.GetHypervisorVariable(collection, variableId,
-                createIfDoesntExist: true);
+                throwException: true);
             OverrideVariableOnCollectionLevel(environmentId, collection, variableToOverride, newVariableValue);
         }
 
@@ -504,7 +503,7 @@ namespace AM.Web.Imaging
             Guid variableId, object newVariableValue)
         {
             var variableToOverride = _variablesHandler.GetImagingPluginVariable(collection, variableId,
-                createIfDoesntExist: true);
+                throwException: true);
             OverrideVariableOnCollectionLevel(environmentId, collection, variableToOverride, newVariableValue);
         }
 
@@ -531,7 +530,7 @@ namespace AM.Web.Imaging
                 variableValue = this.FileVariableService.ImportFile(environmentId, (ImportedFileSystemObject) jsonVariableValue);
             }
 
-            var existingOverriddenVariable = collection.OverriddenVariables.FirstOrDefault(ov => ov.Id == variableToOverride.Id && ov.OriginId == variableToOverride.OriginId);
+            var existingOverriddenVariable = collection.OverriddenVariables.FirstOrDefault(ov => ov.OriginId == variableToOverride.Id);
             if (variableValue != null)
             {
                 var overriddenVariable = AmOverriddenVariable.OverrideVariable(variableToOverride);

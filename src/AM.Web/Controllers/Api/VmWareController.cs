@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
+using ConnectionInfo = AutomationMachine.Hypervisor.Entities.ConnectionInfo;
 
 namespace AM.Web.Controllers.Api
 {

@@ -13,6 +13,7 @@ using AutomationMachine.Data.Domain.Persistence;
 using AutomationMachine.Data.Types;
 using AM.Web.Models.ActiveDirectory;
 using AM.Web.Utilities;
+using AutomationMachine.Data;
 using AM.Data.WellKnown;
 
 namespace AM.Web.Services.Imaging
@@ -123,12 +124,12 @@ namespace AM.Web.Services.Imaging
             return configuration;
         }
 
-        private static Data.Manager.Images.Scheduling.TaskRegularity ParseTaskRegularity(List regularityValue)
+        private static TaskRegularity ParseTaskRegularity(List regularityValue)
         {
-            var regularity = (Data.Manager.Images.Scheduling.TaskRegularity)0;
+            var regularity = (TaskRegularity)0;
             if (!string.IsNullOrEmpty(regularityValue?.Value))
             {
-                regularity = Enum.Parse<Data.Manager.Images.Scheduling.TaskRegularity>(regularityValue.Value);
+                regularity = Enum.Parse<TaskRegularity>(regularityValue.Value);
             }
 
             return regularity;
@@ -230,7 +231,7 @@ namespace AM.Web.Services.Imaging
 
                 switch (model.Regularity)
                 {
-                    case Data.Manager.Images.Scheduling.TaskRegularity.Daily:
+                    case TaskRegularity.Daily:
                         plugin.SetPluginVariableValue(environmentId,
                             WellKnown.Plugins.Imaging.ImageBuildRecurrenceVariable,
                             typeof(string),
@@ -238,7 +239,7 @@ namespace AM.Web.Services.Imaging
                             false);
 
                         break;
-                    case Data.Manager.Images.Scheduling.TaskRegularity.Weekly:
+                    case TaskRegularity.Weekly:
                         plugin.SetPluginVariableValue(environmentId,
                             WellKnown.Plugins.Imaging.ImageBuildRecurrenceVariable,
                             typeof(string),

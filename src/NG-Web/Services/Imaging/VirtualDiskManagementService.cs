@@ -72,7 +72,7 @@ namespace AM.Web.Services.Imaging
 
             var hypervisorConnectionInfo = GetHypervisorConnectionInfo(environmentId);
 
-            var disks = new List<VirtualDiskInfo>();
+            List<VirtualDiskInfo> disks = null;
             try
             {
                 disks = await _hypervisorService.GetVirtualDisks(hypervisorConnectionInfo, imageRecipeLocationVariable?.Value as string);
@@ -103,10 +103,10 @@ namespace AM.Web.Services.Imaging
                 {
                     statusList.Add(status);
 
-                    if (disks.Any())
+                    if (disks != null)
                     {
                         status.ImageStatus =
-                            disks.Any(d => d.FullName.Equals(status.ImagePath, StringComparison.InvariantCultureIgnoreCase)) ? ImageStatus.Available : ImageStatus.Missing;
+                            disks.Any(d => d.FullName.Equals(status.ImagePath, StringComparison.InvariantCultureIgnoreCase)) ? ImageStatus.Exists : ImageStatus.NotExists;
                     }
                 }
 

@@ -33,7 +33,7 @@ namespace AM.Web.Models.Imaging.Extensions
             };
         }
 
-        public static ImageFinalizationActionType ConvertImageFinalizationActionToEnum(string value)
+        public static ImageFinalizationActionType ConvertImageFinalizationActionToEnum(this string value)
         {
             return value switch
             {

@@ -73,7 +73,7 @@ namespace AM.Web.Services.Actions
                 var vCenterConfigurationModel = ImageCreationPluginVariablesHandler.GetVCenterConfigurationFromHyperVisorPlugin(environmentId);
                 var dataManager = AmRepository.GetDataManagerRepository(environmentId);
                 var environment = dataManager.GetEnvironment();
-                var amVariable = environment.GetVariable(WellKnown.Plugins.Hypervisor.StorageNameVariable.Id, WellKnown.Plugins.Hypervisor.Id, Scope.Recipe, recipeId);
+                var amVariable = environment.GetVariable(WellKnown.Plugins.Hypervisor.StorageNameVariable.Id, WellKnown.Plugins.Hypervisor.Id, Scope.Collection, recipeId);
                 await _hypervisorService.DetachVirtualDiskAndDeleteVirtualMachine(connectionInfo, vmName,
                     amVariable?.Value as string, vCenterConfigurationModel.ImageLocation, deleteFromDisk);
 
@@ -81,7 +81,7 @@ namespace AM.Web.Services.Actions
 
                 await _progressHubContext.Clients.Group(subscriberId).SendAsync("OnComplete", new AmTaskResult()
                 {
-                    ResultType = AmTaskResultType.Successful,
+                    ResultType = AmTaskResultType.Success,
                     TaskId = actionId.ToString()
                 });
             }

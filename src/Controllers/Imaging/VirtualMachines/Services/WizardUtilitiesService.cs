@@ -236,7 +236,7 @@ namespace AM.Web.Services.Imaging
                 imagingPluginId.CreateSnapshotAfterSealCommandVariable.Id, false)?.Value ?? false;
             viewModel.ImageFinalizationAction =
                 ImageCaptureModelConversions.ConvertImageFinalizationActionToEnum(GetVariableFromPlugin(environmentId,
-                    imagingPluginId.Id, imagingPluginId.ImageCaptureAction.Id, false)?.Value?.ToString());
+                    imagingPluginId.Id, imagingPluginId.ImageFinalizationAction.Id, false)?.Value?.ToString());
             return viewModel;
         }
 
@@ -366,7 +366,7 @@ namespace AM.Web.Services.Imaging
             {
                 var collection = AmCollection.GetCollection(collectionIdentifier.CollectionId,
                     collectionIdentifier.EnvironmentId);
-                from = collection.OverriddenVariables.FirstOrDefault(v => v.Id == variableId);
+                from = collection.OverriddenVariables.FirstOrDefault(v => v.OriginId == variableId);
             }
 
             return from;

@@ -83,7 +83,7 @@ namespace AM.Web.Controllers.Api
             var imageCreationTaskInfo = new ImageCreationTaskInfo(model.TaskId);
             await _imageCreationService.CreateImage(model, imageCreationTaskInfo, null);
 
-            return Utilities.AmJsonResult.NewJsonResult(imageCreationTaskInfo.TaskIdDictionary);
+            return AM.Web.Utilities.AmJsonResult.NewJsonResult(imageCreationTaskInfo.TaskIdDictionary);
         }
 
         [Route("load/{environmentId}/{collectionId}")]
@@ -263,7 +263,7 @@ namespace AM.Web.Controllers.Api
         public async Task<IActionResult> Deploy(Guid environmentId, Guid recipeId, [FromBody] Models.Imaging.DeployImageModel request)
         {
             var result = await _imageCreationService.CreateImage(environmentId, recipeId, request.VirtualDiskName, request.TaskId);
-            return Utilities.AmJsonResult.NewJsonResult(result);
+            return AM.Web.Utilities.AmJsonResult.NewJsonResult(result);
         }
 
         [Route("images/{environmentId}/{recipeId}/{imageName}/delete")]

@@ -1,0 +1,202 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace AM.Web.Tests
+{
+    [Collection("server")]
+    public class ImagingTests
+    {
+        private readonly AmServer _server;
+
+        public ImagingTests(AmServer server)
+        {
+            _server = server;
+        }
+
+        /// <summary>
+        /// Changes the stand-in vCenter's inventory.
+        /// </summary>
+        private void VCenter(Action<JObject> change)
+        {
+            var inventory = JObject.Parse(File.ReadAllText(_server.VCenterFile));
+            change(inventory);
+            File.WriteAllText(_server.VCenterFile, inventory.ToString());
+        }
+
+        private void AddMachine(string name)
+        {
+            VCenter(v =>
+            {
+                ((JArray)v["DataStores"][0]["Files"]).Add($"{name}/{name}.vmdk");
+                ((JArray)v["Machines"]).Add(JObject.FromObject(new
+                {
+                    Id = "vm-" + name, Name = name, Host = "esx01.amlab.local", DataStore = "datastore1", Network = "VM Network",
+                    PowerState = "PoweredOn", Disks = new[] { $"[datastore1] {name}/{name}.vmdk" }
+                }));
+            });
+        }
+
+        private JObject Inventory => JObject.Parse(File.ReadAllText(_server.VCenterFile));
+
+        private static object Configuration(string vCenterPassword, string domainPassword, string folder, string account = "jdoe")
+        {
+            return new
+            {
+                activeDirectoryConfiguration = new { serviceAccount = @"AMLAB\" + account, serviceAccountPassword = domainPassword, domainFqdn = "amlab.local" },
+                vCenterConfiguration = new
+                {
+                    serviceAccount = "administrator@vsphere.local", serviceAccountPassword = vCenterPassword, server = "https://vcenter.amlab.local/sdk",
+                    acceptAllCertificates = true, imageLocation = $"[datastore1] {folder}"
+                },
+                imageSchedulingConfiguration = new { schedulingEnabled = false }
+            };
+        }
+
+        /// <summary>
+        /// An environment whose image location is a folder of its own on the stand-in vCenter's datastore, holding the given disks.
+        /// </summary>
+        private async Task<(HttpClient Client, string Id, string Folder)> NewEnvironment(string name, params string[] disks)
+        {
+            var client = await _server.Client();
+            var id = (string)(await AmServer.CreateEnvironment(client, name, await AmServer.FirstTenant(client)))["id"];
+            var folder = "images-" + name.ToLowerInvariant();
+            VCenter(v => disks.Select(d => $"{folder}/{d}").Append(folder + "/readme.txt").ToList().ForEach(f => ((JArray)v["DataStores"][0]["Files"]).Add(f)));
+            (await client.PutAsync($"/api/imagemanagement/configuration/{id}",
+                AmServer.Body(Configuration(AmServer.VCenterPassword, AmServer.DomainPassword, folder)))).EnsureSuccessStatusCode();
+            return (client, id, folder);
+        }
+
+        private static JObject Recipe(Guid id, string name, int cpu, string localPassword, params object[] packages)
+        {
+            return JObject.FromObject(new
+            {
+                recipeSelection = new { id, name, description = "Golden image", isNew = id == Guid.Empty },
+                virtualMachine = new
+                {
+                    cpu, memory = 4096, host = "esx01.amlab.local", storage = "datastore1", network = "VM Network", createFromOption = "Template",
+                    template = "W2019-TPL", guestOsFirmware = "EFI", efiSecureBootEnabled = true, vmName = "GOLD"
+                },
+                collectionOuPath = "AM/Golden images", targetPlatform = new { }, credentials = new { userName = "Administrator", password = localPassword },
+                imageCapture = new { sealCommand = "sysprep.exe", waitForSealCmd = true, shouldShutdown = true, shouldCreateSnapshot = false, imageFinalizationAction = 1 },
+                windowsUpdatesConfiguration = new { autoinstallWindowsUpdates = true },
+                packageList = packages, layerList = new object[0],
+                imageSchedulingConfiguration = new { schedulingEnabled = true, startTime = "2024-01-01T03:30:00Z", regularity = 1, buildRecurrence = 2 }
+            });
+        }
+
+        private static async Task<JToken> SaveRecipe(HttpClient client, string environmentId, JObject recipe)
+        {
+            var response = await client.PostAsync($"/api/imagemanagement/persist/recipe/{environmentId}", AmServer.Body(recipe));
+            response.EnsureSuccessStatusCode();
+            return await AmServer.Json(response);
+        }
+
+        [Fact]
+        public async Task VCenterIsReachedWithTheEnvironmentsCredentials()
+        {
+            var (client, env, folder) = await NewEnvironment("VCenter", "win2019.vmdk");
+            var recipe = (string)(await SaveRecipe(client, env, Recipe(Guid.Empty, "VCenter recipe", 2, "Local-Pass1")))["id"];
+            AddMachine("VC-A");
+            AddMachine("VC-B");
+
+            var connect = "/api/hypervisors/vmware/connect/" + env;
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync(connect, AmServer.Body(new { server = "vcenter.amlab.local", user = "administrator@vsphere.local", password = "" }))).StatusCode);
+            var refused = await client.PostAsync(connect, AmServer.Body(new { server = "vcenter.amlab.local", user = "administrator@vsphere.local", password = "wrong" }));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("incorrect user name or password", await refused.Content.ReadAsStringAsync());
+
+            var resources = await AmServer.Json(await client.GetAsync("/api/hypervisors/vmware/resources?environment=" + env));
+            Assert.Equal("esx01.amlab.local", (string)resources["hosts"][0]);
+            Assert.Equal("W2019-TPL", (string)resources["templates"][0]);
+            Assert.Equal(new[] { "win2019.vmdk" }, (await AmServer.Json(await client.GetAsync($"/api/hypervisors/vmware/virtualdisks?environment={env}&recipe={recipe}"))).Values<string>());
+            var picker = new { environmentId = env, connectionInfo = new { server = "vcenter.amlab.local", user = "administrator@vsphere.local", password = "" }, path = "[datastore1]" };
+            Assert.Contains(await AmServer.Json(await client.PostAsync("/api/hypervisors/vmware/directories", AmServer.Body(picker))), d => (string)d["path"] == $"[datastore1] {folder}");
+            Assert.Contains(":vm-VC-A:", (string)(await AmServer.Json(await client.GetAsync($"/api/hypervisors/vmware/machine/VC-A/vsphere?environment={env}&recipe={recipe}")))["url"]);
+
+            (await client.DeleteAsync($"/api/hypervisors/vmware/machine/VC-A?environment={env}&recipe={recipe}&detach=false&deleteFromDisk=true")).EnsureSuccessStatusCode();
+            (await client.DeleteAsync($"/api/hypervisors/vmware/machine/VC-B?environment={env}&recipe={recipe}&detach=true&deleteFromDisk=true&subscriberId=s&actionId={Guid.NewGuid()}")).EnsureSuccessStatusCode();
+            Assert.DoesNotContain(Inventory["Machines"], m => ((string)m["Name"]).StartsWith("VC-"));
+            var files = Inventory["DataStores"][0]["Files"].Values<string>().ToList();
+            Assert.DoesNotContain("VC-A/VC-A.vmdk", files);
+            Assert.Contains($"{folder}/VC-B.vmdk", files);
+        }
+
+        [Fact]
+        public async Task ConfigurationKeepsStoredPasswordsAndChecksTheDomain()
+        {
+            var (client, env, folder) = await NewEnvironment("Configuration");
+            (await client.PutAsync($"/api/imagemanagement/configuration/{env}", AmServer.Body(Configuration("", "", folder)))).EnsureSuccessStatusCode();
+            var configuration = await AmServer.Json(await client.GetAsync($"/api/imagemanagement/configuration/{env}"));
+            Assert.True((bool)configuration["isVCenterPasswordSet"] && (bool)configuration["isServiceAccountPasswordSet"]);
+            Assert.Equal("", (string)configuration["vCenterPassword"]);
+            Assert.Equal($"[datastore1] {folder}", (string)configuration["imageLocationPath"]);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/hypervisors/vmware/connect/" + env,
+                AmServer.Body(new { server = "vcenter.amlab.local", user = "administrator@vsphere.local", password = "" }))).StatusCode);
+
+            async Task<bool> Test(string password) => (bool)await AmServer.Json(await client.PostAsync($"/api/imagemanagement/configuration/test/{env}",
+                AmServer.Body(new { username = @"AMLAB\jdoe", password, domain = "amlab.local" })));
+            Assert.True(await Test(""));
+            Assert.False(await Test("wrong"));
+
+            async Task<JToken> Verify(string path) => await AmServer.Json(await client.PostAsync($"/api/imagemanagement/verifyCollectionOuPath/{env}", AmServer.Body(new JValue(path))));
+            Assert.Equal(JObject.FromObject(new { pathExists = true, writingPermitted = true }), await Verify("AM/Golden images"));
+            Assert.Equal(JObject.FromObject(new { pathExists = false, writingPermitted = false }), await Verify("AM/Servers"));
+            (await client.PutAsync($"/api/imagemanagement/configuration/{env}", AmServer.Body(Configuration("", AmServer.DomainPassword, folder, "asmith")))).EnsureSuccessStatusCode();
+            Assert.Equal(JObject.FromObject(new { pathExists = true, writingPermitted = false }), await Verify("AM/Golden images"));
+        }
+
+        [Fact]
+        public async Task ARecipeIsCreatedValidatedUpdatedAndDeleted()
+        {
+            var (client, env, _) = await NewEnvironment("Recipes");
+            var package = await AmServer.Json(await client.PostAsync($"/api/data/environments/{env}/packages", AmServer.Body(new { name = "7-Zip", description = "d", categoryId = "" })));
+            var created = await SaveRecipe(client, env, Recipe(Guid.Empty, "Win2019 Golden", 2, "Local-Pass1"));
+            var id = (Guid)created["id"];
+            Assert.Equal("AM/Golden images", (string)created["collectionOuPath"]);
+
+            async Task<JToken> Validate(string name, object recipeId) => await AmServer.Json(await client.PostAsync($"/api/imagemanagement/isCollectionNameValid/{env}", AmServer.Body(new { name, recipeId })));
+            Assert.Equal("Name \"Win2019 Golden\" is already in use", (string)(await Validate("Win2019 Golden", ""))[0]);
+            Assert.True((bool)await Validate("Win2019 Golden", id));
+            Assert.Contains("cannot contain the symbols", (string)(await Validate("Win/2019?", ""))[0]);
+
+            var updated = await SaveRecipe(client, env, Recipe(id, "Win2019 Golden", 4, "", new { id = package["id"], orderNumber = 0 }));
+            Assert.Equal(4, (int)updated["virtualMachineDetailsModel"]["cpu"]);
+            Assert.True((bool)updated["localAdminAccount"]["isPasswordSet"]);
+            Assert.Equal(1, (int)updated["imageSchedulingConfiguration"]["regularity"]);
+            Assert.Equal("7-Zip", (string)updated["packageListDetails"]["entityPackages"][0]["name"]);
+
+            (await client.PostAsync($"/api/imagemanagement/persist/packages/{env}/{id}", AmServer.Body(new object[0]))).EnsureSuccessStatusCode();
+            Assert.Equal("7-Zip", (string)(await AmServer.Json(await client.GetAsync($"/api/imagemanagement/packageListDetails/{env}/{id}")))["availablePackages"][0]["name"]);
+            Assert.Empty((await AmServer.Json(await client.GetAsync($"/api/imagemanagement/layerListDetails/{env}/{id}")))["entityLayers"]);
+            Assert.Equal("Win2019 Golden", (string)(await AmServer.Json(await client.GetAsync($"/api/imagemanagement/load/{env}/{id}")))["name"]);
+            Assert.Equal(id, (Guid)(await AmServer.Json(await client.GetAsync($"/api/imagemanagement/recipes/{env}")))[0]["id"]);
+            Assert.Contains(await AmServer.Json(await client.GetAsync("/api/imagemanagement/environments")), e => (string)e["id"] == env);
+
+            (await client.DeleteAsync($"/api/imagemanagement/delete/{env}/{id}")).EnsureSuccessStatusCode();
+            Assert.Empty(await AmServer.Json(await client.GetAsync($"/api/imagemanagement/recipes/{env}")));
+        }
+
+        [Fact]
+        public async Task ImagesAreListedWithTheirDiskAndDeleted()
+        {
+            var (client, env, folder) = await NewEnvironment("Images", "kept.vmdk");
+            var recipe = (string)(await SaveRecipe(client, env, Recipe(Guid.Empty, "Images recipe", 2, "Local-Pass1")))["id"];
+            File.WriteAllText(Path.Combine(_server.CentralPath, env, "config", "RecipeImages.xml"), "<ArrayOfRecipeImage>" + string.Concat(new[] { "kept", "lost" }.Select(d =>
+                $"<RecipeImage><CreationDate>2024-01-02T00:00:00Z</CreationDate><EnvironmentId>{env}</EnvironmentId><RecipeId>{recipe}</RecipeId>" +
+                $"<ImagePath>[datastore1] {folder}/{d}.vmdk</ImagePath></RecipeImage>")) + "</ArrayOfRecipeImage>");
+
+            var images = await AmServer.Json(await client.GetAsync($"/api/imagemanagement/images/{env}?includeRecipeInfo=true"));
+            Assert.Equal("Images recipe", (string)images[0]["name"]);
+            Assert.Equal(new[] { "kept.vmdk", "lost.vmdk" }, images[0]["images"].Select(i => (string)i["imageName"]));
+            async Task<int[]> Statuses() => (await AmServer.Json(await client.GetAsync($"/api/imagemanagement/images/{env}/status")))[0]["imageStatuses"].Select(s => (int)s["imageStatus"]).ToArray();
+            Assert.Equal(new[] { 1, 2 }, await Statuses());
+
+            (await client.DeleteAsync($"/api/imagemanagement/images/{env}/{recipe}/kept.vmdk/delete?delete_disk=true")).EnsureSuccessStatusCode();
+            Assert.DoesNotContain($"{folder}/kept.vmdk", Inventory["DataStores"][0]["Files"].Values<string>());
+            Assert.Equal(new[] { 2 }, await Statuses());
+            (await client.DeleteAsync($"/api/imagemanagement/images/{env}/{recipe}/lost.vmdk/delete?delete_disk=false")).EnsureSuccessStatusCode();
+            Assert.Empty((await AmServer.Json(await client.GetAsync($"/api/imagemanagement/images/{env}")))[0]["images"]);
+        }
+    }
+}
