@@ -94,6 +94,12 @@ builder.Services.AddTransient<IVmWareActionService, VmWareActionService>();
 builder.Services.AddTransient<ILightweightService, LightweightService>();
 builder.Services.AddTransient(_ => DispatchProxy.Create<IImageCreationService, ImageBuildsMissing>());
 builder.Services.AddTransient(_ => DispatchProxy.Create<IDeploymentProgressFileService, ImageBuildsMissing>());
+// Remote actions, maintenance, errors, remote desktop and tracking data (issue 7)
+builder.Services.AddTransient<AM.Web.Services.Actions.IRemoteActionService, AM.Web.Services.Actions.RemoteActionService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.IMaintenanceActionService, AM.Web.Services.Actions.MaintenanceActionService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.IRemoteDesktopActionService, AM.Web.Services.Actions.RemoteDesktopActionService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.IComputerErrorService, AM.Web.Services.Actions.ComputerErrorService>();
+builder.Services.AddTransient<AM.Web.Services.Actions.ITrackingDataService, AM.Web.Services.Actions.TrackingDataService>();
 EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();

@@ -30,6 +30,11 @@ namespace AM.Web.Tests
 
         public string VCenterFile => Path.Combine(CentralPath, "vcenter.json");
 
+        /// <summary>
+        /// The stand-in computers: a folder per host name.
+        /// </summary>
+        public string ComputersFolder => CentralPath + "-computers";
+
         public AmServer()
         {
             Directory.CreateDirectory(CentralPath);
@@ -55,6 +60,7 @@ namespace AM.Web.Tests
             Environment.SetEnvironmentVariable("Registry__InstallPath", CentralPath);
             Environment.SetEnvironmentVariable("Domain__File", domainFile);
             Environment.SetEnvironmentVariable("TokenSecret", TokenSecret);
+            Environment.SetEnvironmentVariable("Computers__Folder", ComputersFolder);
         }
 
         /// <summary>

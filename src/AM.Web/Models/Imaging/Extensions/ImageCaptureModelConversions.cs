@@ -1,4 +1,3 @@
-using AM.Data.Manager.Images.Scheduling;
 using AutomationMachine.Data.BusinessObjects;
 using System;
 using System.Collections.Generic;
