@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using AM.Data.Manager.Images;
 using AM.Data.Services.Configuration;
 using AM.Reporting.AppUsage.Server;
 using AM.Reporting.AppUsage.Server.DataProcessing;
@@ -15,6 +17,7 @@ using AM.Web.Models;
 using AM.Web.Models.Reporting.UsageReporting;
 using AM.Web.Services;
 using AM.Web.Services.Account;
+using AM.Web.Services.Actions;
 using AM.Web.Services.Configuration;
 using AM.Web.Services.Data;
 using AM.Web.Services.Data.ChangeManagement;
@@ -24,6 +27,7 @@ using AM.Web.Services.Data.EnvironmentCompare.EntityRelocation;
 using AM.Web.Services.Data.Layers;
 using AM.Web.Services.Data.TenantReport;
 using AM.Web.Services.File;
+using AM.Web.Services.Imaging;
 using AM.Web.Services.Packaging;
 using AM.Web.Services.Sccm;
 using AM.Web.Services.Wizard;
@@ -118,6 +122,16 @@ builder.Services.AddTransient<IEntityMoveInboundService, EntityMoveInboundServic
 builder.Services.AddTransient<IFileClientService, FileClientService>();
 builder.Services.AddSingleton<IAmSynchronizationService, AmSynchronizationService>();
 builder.Services.AddSingleton<IDataPortalService, DataPortalRepository>();
+// Image management (issue 9): vCenter, recipes, configuration and images; image records kept in the data store.
+builder.Services.AddTransient<IImageDataReader, ImageDataRepository>();
+builder.Services.AddTransient<IImageDataWriter, ImageDataRepository>();
+builder.Services.AddTransient<IImageManagementService, ImageManagementService>();
+builder.Services.AddTransient<IImageManagementConfigurationService, ImageManagementConfigurationService>();
+builder.Services.AddTransient<IWizardUtilitiesService, WizardUtilitiesService>();
+builder.Services.AddTransient<IVirtualDiskManagementService, VirtualDiskManagementService>();
+builder.Services.AddTransient<IVmWareActionService, VmWareActionService>();
+builder.Services.AddTransient(_ => DispatchProxy.Create<IImageCreationService, ImageBuildsMissing>());
+builder.Services.AddTransient(_ => DispatchProxy.Create<IDeploymentProgressFileService, ImageBuildsMissing>());
 // Remote actions, maintenance, errors, remote desktop and tracking data (issue 7)
 builder.Services.AddTransient<AM.Web.Services.Actions.IRemoteActionService, AM.Web.Services.Actions.RemoteActionService>();
 builder.Services.AddTransient<AM.Web.Services.Actions.IMaintenanceActionService, AM.Web.Services.Actions.MaintenanceActionService>();
@@ -178,4 +192,13 @@ app.Run();
 
 public partial class Program
 {
+}
+
+// Image management (issue 9): the image builds' services (issue 10) answer that they are missing until they compile.
+public class ImageBuildsMissing : DispatchProxy
+{
+    protected override object Invoke(MethodInfo targetMethod, object[] args)
+    {
+        throw new NotSupportedException("Image builds are not part of this build yet.");
+    }
 }

@@ -236,7 +236,7 @@ namespace AM.Web.Services.Imaging
                 imagingPluginId.CreateSnapshotAfterSealCommandVariable.Id, false)?.Value ?? false;
             viewModel.ImageFinalizationAction =
                 ImageCaptureModelConversions.ConvertImageFinalizationActionToEnum(GetVariableFromPlugin(environmentId,
-                    imagingPluginId.Id, imagingPluginId.ImageCaptureAction.Id, false)?.Value?.ToString());
+                    imagingPluginId.Id, imagingPluginId.ImageFinalizationAction.Id, false)?.Value?.ToString());
             return viewModel;
         }
 
