@@ -1,8 +1,7 @@
-using System;
-using System.Reflection;
 using AM.Data.Manager.Images;
 using AM.Data.Services.Configuration;
 using AM.Web.Hubs;
+using AM.Web.Imaging.Progress;
 using AM.Web.Models;
 using AM.Web.Models.Reporting.UsageReporting;
 using AM.Web.Services;
@@ -31,6 +30,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -83,17 +83,6 @@ builder.Services.AddTransient<IValidationService, ValidationService>();
 // vCenter stand-in (issue 9, hypervisor part): the VMware services of the DI file
 builder.Services.AddTransient<AM.Web.Services.Hypervisors.IHypervisorService, AM.Web.Services.Hypervisors.VmWareVimService>();
 builder.Services.AddTransient<AM.Web.Services.Hypervisors.IVmWareFileService, AM.Web.Services.Hypervisors.VmWareFileService>();
-// Image management (issue 9): vCenter, recipes, configuration and images; image records kept in the data store.
-builder.Services.AddTransient<IImageDataReader, ImageDataRepository>();
-builder.Services.AddTransient<IImageDataWriter, ImageDataRepository>();
-builder.Services.AddTransient<IImageManagementService, ImageManagementService>();
-builder.Services.AddTransient<IImageManagementConfigurationService, ImageManagementConfigurationService>();
-builder.Services.AddTransient<IWizardUtilitiesService, WizardUtilitiesService>();
-builder.Services.AddTransient<IVirtualDiskManagementService, VirtualDiskManagementService>();
-builder.Services.AddTransient<IVmWareActionService, VmWareActionService>();
-builder.Services.AddTransient<ILightweightService, LightweightService>();
-builder.Services.AddTransient(_ => DispatchProxy.Create<IImageCreationService, ImageBuildsMissing>());
-builder.Services.AddTransient(_ => DispatchProxy.Create<IDeploymentProgressFileService, ImageBuildsMissing>());
 // Remote actions, maintenance, errors, remote desktop and tracking data (issue 7)
 builder.Services.AddTransient<AM.Web.Services.Actions.IRemoteActionService, AM.Web.Services.Actions.RemoteActionService>();
 builder.Services.AddTransient<AM.Web.Services.Actions.IMaintenanceActionService, AM.Web.Services.Actions.MaintenanceActionService>();
@@ -103,6 +92,25 @@ builder.Services.AddTransient<AM.Web.Services.Actions.ITrackingDataService, AM.W
 EnvironmentsInfoUtilities.RegisterEnvironments();
 ApplicationContext.Current.RegisterContext<IAmDtapRepository>(new DtapXmlRepository());
 builder.Services.AddAmDataServices();
+
+// Image management and image builds (issues 9-10): vCenter, recipes, configuration and images (image records kept in the
+// data store); builds with their queue, schedule and deployment tasks, whose hub updates carry DeploymentTask's fields;
+// the stand-in of AM's runtime scripts on the share; deployment tasks that a stopped server left running end as failed.
+builder.Services.AddTransient<IImageDataReader, ImageDataRepository>();
+builder.Services.AddTransient<IImageDataWriter, ImageDataRepository>();
+builder.Services.AddTransient<IImageManagementService, ImageManagementService>();
+builder.Services.AddTransient<IImageManagementConfigurationService, ImageManagementConfigurationService>();
+builder.Services.AddTransient<IWizardUtilitiesService, WizardUtilitiesService>();
+builder.Services.AddTransient<IVirtualDiskManagementService, VirtualDiskManagementService>();
+builder.Services.AddTransient<IVmWareActionService, VmWareActionService>();
+builder.Services.AddTransient<ILightweightService, LightweightService>();
+builder.Services.AddSingleton<IImageCreationQueueService, ImageCreationQueueService>();
+builder.Services.AddTransient<IImageCreationService, ImageCreationService>();
+builder.Services.AddTransient<IDeploymentProgressFileService, DeploymentProgressFileService>();
+builder.Services.AddHostedService<ScheduledImageCreationService>();
+builder.Services.Configure<JsonHubProtocolOptions>(options => options.PayloadSerializerOptions.IncludeFields = true);
+AM.Stubs.StandInAmRuntime.Install();
+DeploymentTaskFileUtilities.CheckEnvironmentsForAbandonedTasks();
 
 var app = builder.Build();
 
@@ -133,13 +141,4 @@ app.Run();
 
 public partial class Program
 {
-}
-
-// Image management (issue 9): the image builds' services (issue 10) answer that they are missing until they compile.
-public class ImageBuildsMissing : DispatchProxy
-{
-    protected override object Invoke(MethodInfo targetMethod, object[] args)
-    {
-        throw new NotSupportedException("Image builds are not part of this build yet.");
-    }
 }

@@ -9,7 +9,8 @@
 // runspace whose scripts see the computer's folder as $AMDataPath and its host name as $AMComputerName; a host
 // without a folder fails as an unreachable computer does. The environment's Initialize-AM.ps1 on the central share
 // (AM's runtime, which this build lacks) is answered by the computer when the file is missing: it records its
-// initialization and writes it to its live log. Local runspaces (RunspaceFactory.CreateRunspace(host)) are the
+// initialization and writes it to its live log; for an image build (-ImageManagementDeployment) AM's agent then builds
+// and seals the image (stubs/AmRuntime.cs). Local runspaces (RunspaceFactory.CreateRunspace(host)) are the
 // real ones.
 using System;
 using System.IO;
@@ -49,6 +50,7 @@ Add-Content $log ""$(Get-Date -Format s) Initializing Automation Machine for env
 [pscustomobject]@{ EnvironmentId = $environmentId; Time = (Get-Date).ToUniversalTime().ToString('o'); Reboot = -not $NoReboot; ImageManagementDeployment = [bool]$ImageManagementDeployment } |
     ConvertTo-Json | Set-Content (Join-Path $AMDataPath 'Initialized.json')
 Write-Host ""Automation Machine is initialized on $AMComputerName for environment $environmentId""
+if ($ImageManagementDeployment) { [AM.Stubs.StandInAmAgent]::DeployImage($AMComputerName, $environmentId) }
 if (-not $NoReboot) {
     Add-Content $log ""$(Get-Date -Format s) Restarting the computer""
     Write-Host ""Restarting $AMComputerName""

@@ -4,10 +4,13 @@
 // Operations finish at once: progress is reported through ProgressChanged, a finished ProgressTask with a
 // Success result is returned, and a failed vCenter task throws (after reporting the failure), as a vSphere fault does.
 // Disks of a machine lie in its folder "[datastore] machine name"; a machine made from a virtual disk works on a
-// copy of that disk made beside it at the image location; converting to a template and deleting first power the
-// machine off.
+// copy of that disk made beside it at the image location (a disk copied or moved to the image location takes the
+// machine's name, with "_1", "_2"... when a disk already has it); converting to a template and deleting first power
+// the machine off. A started machine's Windows answers over WinRM at its IP address: it is a stand-in computer of
+// stubs/Computers.cs (a folder of that name under Computers:Folder, when that setting is given).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using AM.Stubs;
@@ -31,9 +34,9 @@ namespace AM.Web.Services.Hypervisors
 
         public Task<ProgressTask> CopyVirtualDiskAsync(ConnectionInfo connectionInfo, VirtualMachineInfo virtualMachineInfo, string imageLocation)
         {
-            var copy = virtualMachineInfo.Name + ".vmdk";
             return Run(connectionInfo, virtualMachineInfo.TaskId, virtualMachineInfo.MainTaskId, $"Copying virtual disk {virtualMachineInfo.VirtualDiskName}", inventory =>
             {
+                var copy = FreeFileName(inventory, imageLocation, virtualMachineInfo.Name);
                 inventory.CopyFile(VCenterInventory.Combine(imageLocation, virtualMachineInfo.VirtualDiskName), VCenterInventory.Combine(imageLocation, copy));
                 virtualMachineInfo.VirtualDiskName = copy;
             });
@@ -118,6 +121,11 @@ namespace AM.Web.Services.Hypervisors
                 RequirePowerState(machine, VirtualMachinePowerState.PoweredOff);
                 machine.PowerState = VirtualMachinePowerState.PoweredOn;
                 machine.IpAddress = string.IsNullOrEmpty(machine.IpAddress) ? inventory.IpAddress ?? DefaultIpAddress : machine.IpAddress;
+                var computers = StandInSettings.Get("Computers:Folder");
+                if (!string.IsNullOrEmpty(computers))
+                {
+                    Directory.CreateDirectory(Path.Combine(computers, machine.IpAddress));
+                }
             });
         }
 
@@ -200,10 +208,10 @@ namespace AM.Web.Services.Hypervisors
 
         public Task<ProgressTask> MoveVirtualDiskAsync(ConnectionInfo connectionInfo, VirtualMachineInfo virtualMachineInfo, string imageLocation)
         {
-            var fileName = virtualMachineInfo.Name + ".vmdk";
-            return Run(connectionInfo, virtualMachineInfo.TaskId, virtualMachineInfo.MainTaskId, $"Moving virtual disk {fileName} to {imageLocation}", inventory =>
+            return Run(connectionInfo, virtualMachineInfo.TaskId, virtualMachineInfo.MainTaskId, $"Moving virtual disk of {virtualMachineInfo.Name} to {imageLocation}", inventory =>
             {
-                inventory.MoveFile($"[{virtualMachineInfo.DataStoreName}] {virtualMachineInfo.Name}/{fileName}", VCenterInventory.Combine(imageLocation, fileName));
+                var fileName = FreeFileName(inventory, imageLocation, virtualMachineInfo.Name);
+                inventory.MoveFile($"[{virtualMachineInfo.DataStoreName}] {virtualMachineInfo.Name}/{virtualMachineInfo.Name}.vmdk", VCenterInventory.Combine(imageLocation, fileName));
                 virtualMachineInfo.VirtualDiskName = fileName;
             });
         }
@@ -301,6 +309,17 @@ namespace AM.Web.Services.Hypervisors
             inventory.DataStore(machine.DataStore).Folders.Add(machine.Name);
             inventory.Machines.Add(machine);
             return machine;
+        }
+
+        private static string FreeFileName(VCenterInventory inventory, string folderPath, string name)
+        {
+            var fileName = name + ".vmdk";
+            for (var i = 1; inventory.FileExists(VCenterInventory.Combine(folderPath, fileName)); i++)
+            {
+                fileName = $"{name}_{i}.vmdk";
+            }
+
+            return fileName;
         }
 
         private static string Require(List<string> names, string name, string kind)

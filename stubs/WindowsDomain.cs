@@ -5,7 +5,8 @@
 //     "OrganizationalUnits": [ { "Path": "AM/Golden images", "Writers": [ "jdoe" ] } ] }
 // "OrganizationalUnits" (optional) are the domain's OUs, each as its path from the domain root ("parent/child"; the
 // parents of a listed OU exist too) with the accounts that may create objects in it ("Writers"; absent: every account).
-// They are read through System.DirectoryServices.DirectoryEntry ("LDAP://<domain>" with an account of the domain).
+// They are read through System.DirectoryServices.DirectoryEntry ("LDAP://<domain>" with an account of the domain), and
+// computers join the domain into them (stubs/WinRm.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,6 +53,40 @@ namespace AM.Stubs
         {
             var parts = (qualifiedName ?? string.Empty).Split('\\');
             return parts.Length == 2 ? FindByName(parts[0], parts[1]) : null;
+        }
+
+        /// <summary>
+        /// Whether a DNS name ("amlab.local") or NetBIOS name ("AMLAB") names this domain.
+        /// </summary>
+        public bool IsNamed(string name)
+        {
+            return !string.IsNullOrEmpty(Name) && (string.Equals(name, Name, StringComparison.OrdinalIgnoreCase)
+                || (name ?? string.Empty).StartsWith(Name + ".", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The account that a user name ("AMLAB\\jdoe", "jdoe@amlab.local" or "jdoe") and password log on as, or null.
+        /// </summary>
+        public StandInDomainAccount Authenticate(string userName, string password)
+        {
+            var qualified = (userName ?? string.Empty).Split('\\');
+            var name = qualified.Length == 2 ? qualified[1] : qualified[0].Split('@')[0];
+            var account = Accounts.FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase));
+            return account == null || account.Password != password || (qualified.Length == 2 && !IsNamed(qualified[0])) ? null : account;
+        }
+
+        public bool HasOrganizationalUnit(string path)
+        {
+            return OrganizationalUnits.Any(o => (o.Path?.Trim('/') + "/").StartsWith(path.Trim('/') + "/", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Whether an account may create objects in an OU (one that the file lists).
+        /// </summary>
+        public bool MayWrite(string path, StandInDomainAccount account)
+        {
+            var ou = OrganizationalUnits.FirstOrDefault(o => string.Equals(o.Path?.Trim('/'), path.Trim('/'), StringComparison.OrdinalIgnoreCase));
+            return ou != null && (ou.Writers == null || ou.Writers.Any(w => string.Equals(w, account.Name, StringComparison.OrdinalIgnoreCase)));
         }
     }
 
@@ -239,11 +274,9 @@ namespace System.DirectoryServices
         public void RefreshCache(string[] propertyNames)
         {
             var (domain, account) = Bind();
-            var ou = domain.OrganizationalUnits.FirstOrDefault(o => string.Equals(o.Path?.Trim('/'), _ouPath, StringComparison.OrdinalIgnoreCase));
-            var writable = ou != null && (ou.Writers == null || ou.Writers.Any(w => string.Equals(w, account.Name, StringComparison.OrdinalIgnoreCase)));
             if (propertyNames.Contains("allowedAttributesEffective"))
             {
-                Properties["allowedAttributesEffective"].Value = writable ? new[] { "name", "description", "objectClass" } : null;
+                Properties["allowedAttributesEffective"].Value = domain.MayWrite(_ouPath, account) ? new[] { "name", "description", "objectClass" } : null;
             }
         }
 
@@ -252,7 +285,7 @@ namespace System.DirectoryServices
             var (domain, _) = Bind();
             var child = name.StartsWith("OU=", StringComparison.OrdinalIgnoreCase) ? name.Substring(3) : name;
             var childPath = _ouPath.Length == 0 ? child : _ouPath + "/" + child;
-            if (!domain.OrganizationalUnits.Any(o => (o.Path?.Trim('/') + "/").StartsWith(childPath + "/", StringComparison.OrdinalIgnoreCase)))
+            if (!domain.HasOrganizationalUnit(childPath))
             {
                 throw new DirectoryServicesCOMException("There is no such object on the server.");
             }
@@ -263,23 +296,12 @@ namespace System.DirectoryServices
         private (StandInDomain Domain, StandInDomainAccount Account) Bind()
         {
             var domain = StandInDomain.Load();
-            var host = (_path ?? string.Empty).Replace("LDAP://", string.Empty, StringComparison.OrdinalIgnoreCase).Split('/')[0];
-            if (string.IsNullOrEmpty(domain.Name) || !(string.Equals(host, domain.Name, StringComparison.OrdinalIgnoreCase)
-                    || host.StartsWith(domain.Name + ".", StringComparison.OrdinalIgnoreCase)))
+            if (!domain.IsNamed((_path ?? string.Empty).Replace("LDAP://", string.Empty, StringComparison.OrdinalIgnoreCase).Split('/')[0]))
             {
                 throw new DirectoryServicesCOMException("The server is not operational.");
             }
 
-            var user = _userName ?? string.Empty;
-            var qualified = user.Split('\\');
-            var name = qualified.Length == 2 ? qualified[1] : user.Split('@')[0];
-            var account = domain.Accounts.FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (account == null || account.Password != _password || (qualified.Length == 2 && !string.Equals(qualified[0], domain.Name, StringComparison.OrdinalIgnoreCase)))
-            {
-                throw new DirectoryServicesCOMException("The user name or password is incorrect.");
-            }
-
-            return (domain, account);
+            return (domain, domain.Authenticate(_userName, _password) ?? throw new DirectoryServicesCOMException("The user name or password is incorrect."));
         }
     }
 

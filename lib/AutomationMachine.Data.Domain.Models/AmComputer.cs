@@ -62,7 +62,7 @@ namespace AutomationMachine.Data.Domain.Models
 
     public class DashboardStatus
     {
-        public string Value { get; set; }
+        public string Value { get; set; } = string.Empty;
     }
 
     public class DashboardError

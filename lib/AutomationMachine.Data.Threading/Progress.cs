@@ -32,9 +32,7 @@ namespace AutomationMachine.Data.Threading
         SuccessWithWarnings,
         Warning,
         Error,
-        Cancelled,
-        Fail = Error,
-        Failure = Error
+        Cancelled
     }
 
     public interface IAmTaskResult

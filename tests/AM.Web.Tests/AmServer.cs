@@ -47,7 +47,7 @@ namespace AM.Web.Tests
             {
                 Server = "vcenter.amlab.local", User = "administrator@vsphere.local", Password = VCenterPassword, InstanceUuid = "c0ffee00-0000-4000-8000-000000000001",
                 Hosts = new[] { "esx01.amlab.local" }, Networks = new[] { "VM Network" }, GuestOperatingSystems = new[] { "windows2019srv_64Guest" },
-                DataStores = new[] { new { Name = "datastore1", Folders = new[] { "templates" }, Files = new string[0] } },
+                DataStores = new[] { new { Name = "datastore1", Folders = new[] { "templates" }, Files = new[] { "templates/W2019-TPL.vmdk" } } },
                 Machines = new[] { new { Id = "vm-1001", Name = "W2019-TPL", IsTemplate = true, Host = "esx01.amlab.local", DataStore = "datastore1",
                     Network = "VM Network", CpuNum = 2, MemoryMb = 4096, Disks = new[] { "[datastore1] templates/W2019-TPL.vmdk" } } }
             }));

@@ -1,4 +1,7 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -197,6 +200,128 @@ namespace AM.Web.Tests
             Assert.Equal(new[] { 2 }, await Statuses());
             (await client.DeleteAsync($"/api/imagemanagement/images/{env}/{recipe}/lost.vmdk/delete?delete_disk=false")).EnsureSuccessStatusCode();
             Assert.Empty((await AmServer.Json(await client.GetAsync($"/api/imagemanagement/images/{env}")))[0]["images"]);
+        }
+        /// <summary>
+        /// A golden-image recipe saved for a build: from the template, or from a disk when one is named; the recipe's VM name is unique.
+        /// </summary>
+        private static async Task<string> BuildRecipe(HttpClient client, string env, string vmName, int finalization, string disk = null, object schedule = null)
+        {
+            var recipe = Recipe(Guid.Empty, vmName + " recipe", 2, "Local-Pass1");
+            recipe["virtualMachine"]["vmName"] = vmName;
+            recipe["imageCapture"]["imageFinalizationAction"] = finalization;
+            recipe["imageSchedulingConfiguration"] = JObject.FromObject(schedule ?? new { schedulingEnabled = false });
+            recipe["virtualMachine"]["guestOperatingSystem"] = "windows2019srv_64Guest";
+            if (disk != null)
+            {
+                recipe["virtualMachine"]["createFromOption"] = "VirtualDisk";
+                recipe["virtualMachine"]["virtualDisk"] = disk;
+            }
+
+            return (string)(await SaveRecipe(client, env, recipe))["id"];
+        }
+
+        private static async Task<string> Deploy(HttpClient client, string env, string recipe, string disk = null)
+        {
+            var taskId = Guid.NewGuid().ToString();
+            var response = await client.PostAsync($"/api/imagemanagement/deploy/{recipe}/{env}", AmServer.Body(new { taskId, virtualDiskName = disk }));
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            Assert.NotNull((await AmServer.Json(response))["createVm"]);
+            return taskId;
+        }
+
+        private static async Task<JToken[]> Tasks(HttpClient client, params string[] environments)
+        {
+            var tasks = new List<JToken>();
+            foreach (var env in environments)
+            {
+                tasks.AddRange(await AmServer.Json(await client.GetAsync($"/api/imagemanagement/tasks/{env}")));
+            }
+
+            return tasks.ToArray();
+        }
+
+        private HubConnection Hub(string path)
+        {
+            return new HubConnectionBuilder().WithUrl(_server.Server.BaseAddress + path, o => o.HttpMessageHandlerFactory = _ => _server.Server.CreateHandler()).Build();
+        }
+
+        [Fact]
+        public async Task ImagesAreBuiltDeployedScheduledAndFollowedToTheirFinalization()
+        {
+            var hub = Hub("imageManagementHub");
+            var updates = new ConcurrentQueue<JsonElement>();
+            hub.On<JsonElement>("ReceiveDeploymentTaskUpdate", updates.Enqueue);
+            await hub.StartAsync();
+            var (client, a, folderA) = await NewEnvironment("BuildsA", "win2019.vmdk");
+            var (_, b, _) = await NewEnvironment("BuildsB", "stored.vmdk");
+            var (_, c, _) = await NewEnvironment("BuildsC");
+            var stored = await Deploy(client, a, await BuildRecipe(client, a, "BLDA1", 1, "win2019.vmdk"));
+            var template = await Deploy(client, a, await BuildRecipe(client, a, "BLDA2", 2));
+            var doNothing = await BuildRecipe(client, b, "BLDB", 0);
+            var computer = Guid.NewGuid();
+            File.WriteAllText(Path.Combine(_server.CentralPath, b, "config", "Computers.xml"), $"<ArrayOfAmComputer><AmComputer><Id>{computer}</Id>" +
+                $"<Name>EXIST</Name><CollectionId>{doNothing}</CollectionId></AmComputer></ArrayOfAmComputer>");
+            await Deploy(client, b, doNothing, "stored.vmdk");
+            var existing = client.PostAsync($"/api/imagemanagement/create/{b}/{doNothing}/{computer}/{Guid.NewGuid()}", null);
+            var now = DateTime.UtcNow;
+            var due = now.AddSeconds(now.Second > 50 ? 120 : 60);
+            await BuildRecipe(client, c, "BLDC", 0, null, new { schedulingEnabled = true, startTime = due.ToString("yyyy-MM-ddTHH:mm:00Z"), regularity = 1, buildRecurrence = 1 });
+
+            for (var i = 0; i < 120 && (await Tasks(client, a, b, c)).Count(t => (int)t["state"] == 2) < 5; i++)
+            {
+                await Task.Delay(2000);
+            }
+
+            Assert.Equal(new[] { 2, 2, 2, 2, 2 }, (await Tasks(client, a, b, c)).Select(t => (int)t["state"]));
+            Assert.True((await existing).IsSuccessStatusCode);
+            var machines = Inventory["Machines"].ToDictionary(m => (string)m["Name"]);
+            Assert.False(machines.ContainsKey("BLDA1-0"));
+            Assert.Equal($"[datastore1] {folderA}/BLDA1-0.vmdk", (string)(await AmServer.Json(await client.GetAsync($"/api/imagemanagement/images/{a}")))
+                .SelectMany(r => r["images"]).Single()["imagePath"]);
+            Assert.True((bool)machines["BLDA2-0"]["IsTemplate"]);
+            Assert.Equal("PoweredOff", (string)machines["BLDB-0"]["PowerState"]);
+            Assert.Equal("[datastore1] images-buildsb/BLDB-0.vmdk", (string)machines["BLDB-0"]["Disks"][0]);
+            Assert.True(machines.ContainsKey("EXIST") && machines.ContainsKey("BLDC-0"));
+            Assert.Contains(_server.ComputersFolder + "/BLDB-0.amlab.local", Directory.GetDirectories(_server.ComputersFolder));
+            Assert.Contains(updates, u => u.GetProperty("taskId").GetString() == stored && u.GetProperty("state").GetInt32() == 2);
+            Assert.Contains(updates, u => u.GetProperty("taskId").GetString() == template && u.GetProperty("state").GetInt32() == 2);
+            await hub.DisposeAsync();
+        }
+
+        [Fact]
+        public async Task BuildTasksFailQueueAreCancelledAndRemoved()
+        {
+            var (client, env, _) = await NewEnvironment("Tasks");
+            var recipe = await BuildRecipe(client, env, "TSK", 0);
+            var failed = await Deploy(client, env, recipe, "missing.vmdk");
+            await Task.Delay(3000);
+            var failure = (await Tasks(client, env)).Single();
+            Assert.Equal(3, (int)failure["state"]);
+            Assert.Contains("missing.vmdk was not found", (string)failure["tasks"]["copyVirtualDisk"]["details"]);
+
+            var running = new[] { await Deploy(client, env, recipe), await Deploy(client, env, recipe) };
+            var queued = await Deploy(client, env, recipe);
+            await Task.Delay(3000);
+            (await client.DeleteAsync($"/api/imagemanagement/tasks/{env}")).EnsureSuccessStatusCode();
+            Assert.Equal(new[] { 0, 1, 1 }, (await Tasks(client, env)).Select(t => (int)t["state"]).OrderBy(s => s));
+            foreach (var task in running.Append(queued))
+            {
+                (await client.DeleteAsync($"/api/imagemanagement/tasks/{env}/{task}")).EnsureSuccessStatusCode();
+            }
+
+            await Task.Delay(3000);
+            Assert.Empty(await Tasks(client, env));
+            Assert.Equal(2, Inventory["Machines"].Count(m => ((string)m["Name"]).StartsWith("TSK-")));
+
+            var hub = Hub("progressHub");
+            var completed = new TaskCompletionSource<string>();
+            hub.On<string>("OnCompleted", r => completed.TrySetResult(r));
+            await hub.StartAsync();
+            var taskId = Guid.NewGuid().ToString();
+            await hub.InvokeAsync("RegisterTask", taskId);
+            (await client.PostAsync($"/api/imagemanagement/create/{env}/{Guid.NewGuid()}/{Guid.NewGuid()}/{taskId}", null)).EnsureSuccessStatusCode();
+            Assert.Equal(4, (int)JObject.Parse(await completed.Task.WaitAsync(TimeSpan.FromSeconds(10)))["ResultType"]);
+            await hub.DisposeAsync();
         }
     }
 }

@@ -266,7 +266,7 @@ namespace AM.Web.Imaging
         {
             var environmentPath = GetEnvironmentPath(environmentId);
 
-            var path = environmentPath + "\\" + JoinComputerToAdFile;
+            var path = System.IO.Path.Combine(environmentPath, JoinComputerToAdFile);
             return path;
         }
 
@@ -274,7 +274,7 @@ namespace AM.Web.Imaging
         {
             var environmentPath = GetEnvironmentPath(environmentId);
 
-            var path = environmentPath + "\\" + RenameComputerFile;
+            var path = System.IO.Path.Combine(environmentPath, RenameComputerFile);
             return path;
         }
 

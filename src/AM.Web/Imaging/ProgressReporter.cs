@@ -39,7 +39,7 @@ namespace AM.Web.Imaging
         {
             var key = _taskInfo.GetTaskKeyById(progressId);
 
-            if (_taskInfo.IsCanceled || _progressTaskManager.GetTask(_taskInfo.TaskId) == null)
+            if (_taskInfo.IsCanceled || (_progressTaskManager.GetTask(_taskInfo.TaskId) == null && !progressInfo.Failed))
             {
                 return;
             }
@@ -98,7 +98,7 @@ namespace AM.Web.Imaging
                             return;
                         }
                         break;
-                    case AmTaskResultType.Fail:
+                    case AmTaskResultType.Error:
                         {
                             parentTaskGroupKey = parentTaskKey;
                             break;

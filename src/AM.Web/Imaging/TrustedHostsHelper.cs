@@ -120,7 +120,7 @@ namespace AM.Web.Imaging
                 progressTask.Result = new AmTaskResult
                 {
                     Message = "Error message: Failed to add VM to the trusted hosts. " + e.Message,
-                    ResultType = AmTaskResultType.Fail
+                    ResultType = AmTaskResultType.Error
                 };
                 throw;
             }

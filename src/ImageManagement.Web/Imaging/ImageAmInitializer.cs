@@ -6,6 +6,7 @@ using AM.Web.Models.Imaging;
 using AM.Web.Services.Hypervisors;
 using AM.Web.Services.ProgressReporting;
 using AutomationMachine.Data;
+using AutomationMachine.Data.BusinessObjects.Dependencies;
 using AutomationMachine.Data.Domain;
 using AutomationMachine.Data.Domain.Models;
 using AutomationMachine.Data.Domain.Persistence;
@@ -77,7 +78,7 @@ namespace AM.Web.Imaging
                 var environmentPath = AmRepository.GetDataManagerRepository(imageCreationModel.EnvironmentId)
                     .GetEnvironmentPath();
 
-                var path = "& \"" + environmentPath + "\\" + InitializeAmScriptFile + "\" -ImageManagementDeployment";
+                var path = "& \"" + System.IO.Path.Combine(environmentPath, InitializeAmScriptFile) + "\" -ImageManagementDeployment";
 
                 var collection = AmCollection.GetCollection(imageCreationModel.CollectionId, imageCreationModel.EnvironmentId);
                 var serviceAccount = _variablesHandler.GetServiceAccount(collection);
@@ -156,7 +157,7 @@ namespace AM.Web.Imaging
                             task.Result = new AmTaskResult
                             {
                                 Message = computerStatus.Errors.FirstOrDefault().Value + " coming from task result. count: " + count,
-                                ResultType = AmTaskResultType.Failed
+                                ResultType = AmTaskResultType.Error
                             };
                         }
 
@@ -187,7 +188,7 @@ namespace AM.Web.Imaging
                 task.Result = new AmTaskResult
                 {
                     Message = ex.Message,
-                    ResultType = AmTaskResultType.Failed
+                    ResultType = AmTaskResultType.Error
                 };
                 throw;
             }

@@ -47,7 +47,7 @@ namespace AM.Web.Imaging.Progress
 
         private static string GetImageDeploymentFilePath(Guid environmentId, Guid taskId)
         {
-            var imageDeploymentFolderPath = $"{AmRegistry.GetCentralPath()}\\{environmentId}\\imagedeployment";
+            var imageDeploymentFolderPath = Path.Combine(AmRegistry.GetCentralPath(), environmentId.ToString(), "imagedeployment");
 
             var dir = new DirectoryInfo(imageDeploymentFolderPath);
             if (!dir.Exists)
@@ -72,7 +72,7 @@ namespace AM.Web.Imaging.Progress
         public static async Task<IEnumerable<DeploymentTask>> ReadTasksFromDirectory(Guid environmentId)
         {
             var tasks = new List<DeploymentTask>();
-            var imagesDeploymentPath = $"{AmRegistry.GetCentralPath()}\\{environmentId}\\imagedeployment";
+            var imagesDeploymentPath = Path.Combine(AmRegistry.GetCentralPath(), environmentId.ToString(), "imagedeployment");
 
             if (Directory.Exists(imagesDeploymentPath))
             {
@@ -100,7 +100,7 @@ namespace AM.Web.Imaging.Progress
         private static async Task<List<DeploymentTask>> ReadTasks(AmEnvironment environment)
         {
             var tasks = new List<DeploymentTask>();
-            var imagesDeploymentPath = $"{AmRegistry.GetCentralPath()}\\{environment.Id}\\imagedeployment";
+            var imagesDeploymentPath = Path.Combine(AmRegistry.GetCentralPath(), environment.Id.ToString(), "imagedeployment");
 
             if (Directory.Exists(imagesDeploymentPath))
             {
@@ -130,7 +130,7 @@ namespace AM.Web.Imaging.Progress
                 var tasks = await ReadTasks(environment);
                 foreach (var task in tasks)
                 {
-                    if (task.State != TaskState.Ready && task.State != TaskState.Started) continue;
+                    if (task.State != TaskState.Unstarted && task.State != TaskState.Started) continue;
                     task.State = TaskState.Failed;
                     var progressTasks = new Dictionary<string, IProgressInfo>();
                     var foundFirst = false;
@@ -157,7 +157,7 @@ namespace AM.Web.Imaging.Progress
         public static string[] GetTaskFilePaths(string directory)
         {
             var array = Directory.GetFiles(directory, "*.json")
-                .Where(fn => Regex.IsMatch(fn.Substring(fn.LastIndexOf(@"\", StringComparison.Ordinal) + 1), @"^[a-z0-9]{8}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{12}\.(json)$")).ToArray();
+                .Where(fn => Regex.IsMatch(Path.GetFileName(fn), @"^[a-z0-9]{8}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{12}\.(json)$")).ToArray();
             return array;
         }
 

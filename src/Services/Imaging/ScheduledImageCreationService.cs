@@ -4,6 +4,7 @@ using System.Reactive.Concurrency;
 using System.Threading;
 using System.Threading.Tasks;
 using AM.Data.Manager.Images.Scheduling;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using AutomationMachine.Data;
@@ -19,14 +20,14 @@ namespace AM.Web.Services.Imaging
         private const string DisplayName = "Scheduled Image Creation Service";
         
         private readonly ILogger<ScheduledImageCreationService> _logger;
-        private readonly IImageCreationService _imageCreationService;
+        private readonly IServiceProvider _services;
      
         private readonly TimeSpan _checkInterval = TimeSpan.FromMinutes(1);
 
-        public ScheduledImageCreationService(ILogger<ScheduledImageCreationService> logger, IImageCreationService imageCreationService)
+        public ScheduledImageCreationService(ILogger<ScheduledImageCreationService> logger, IServiceProvider services)
         {
             _logger = logger;
-            _imageCreationService = imageCreationService;
+            _services = services;
         }
 
         public Task StartAsync(CancellationToken cancellationToken)
@@ -83,7 +84,7 @@ namespace AM.Web.Services.Imaging
         
         private Task RunBuild(Environment environment, Collection recipe)
         {
-            return _imageCreationService.CreateImage(environment.Id, recipe.Id, null, Guid.NewGuid());
+            return _services.GetRequiredService<IImageCreationService>().CreateImage(environment.Id, recipe.Id, null, Guid.NewGuid());
         }
 
         private bool ShouldRun(DateTime now, Environment environment, Collection recipe)

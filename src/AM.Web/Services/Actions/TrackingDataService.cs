@@ -19,6 +19,7 @@ using AutomationMachine.Data.Exceptions;
 using AutomationMachine.PowerShellHost;
 using AutomationMachine.PowerShellHost.Utilities;
 using Newtonsoft.Json;
+using PowerShell = System.Management.Automation.PowerShell;
 
 namespace AM.Web.Services.Actions
 {

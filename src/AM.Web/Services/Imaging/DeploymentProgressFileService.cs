@@ -65,7 +65,7 @@ namespace AM.Web.Services.Imaging
 
             await Task.Run(() =>
             {
-                foreach (var inactiveTask in tasks.Where(t => t.State != TaskState.Started))
+                foreach (var inactiveTask in tasks.Where(t => t.State != TaskState.Started && t.State != TaskState.Unstarted))
                     DeleteTask(environmentId, inactiveTask.TaskId);
             });
         }
@@ -102,7 +102,7 @@ namespace AM.Web.Services.Imaging
                 _task.Tasks[taskKey] = new HypervisorProgressInfo
                 {
                     Completed = true,
-                    Failed = progressTask.Result.ResultType == AmTaskResultType.Failure,
+                    Failed = progressTask.Result.ResultType == AmTaskResultType.Error,
                     Details = progressTask.Result.Message,
                     Progress = 100,
                     StartingTime = startingTime,
@@ -117,13 +117,13 @@ namespace AM.Web.Services.Imaging
                 else
                     _task.FinishingTime = DateTime.UtcNow;
 
-                if (progressTask.Result.ResultType == AmTaskResultType.Failure)
+                if (progressTask.Result.ResultType == AmTaskResultType.Error)
                     _task.State = TaskState.Failed;
                 else
                 {
                     var taskIndex = _task.Tasks.Select(t => t.Key).ToList().IndexOf(taskKey);
 
-                    if (taskIndex == _task.Tasks.Count - 1)
+                    if (taskIndex == _task.Tasks.Count - 1 || progressTask.Id == taskInfo.TaskId)
                         _task.State = TaskState.Succeeded;
                 }
 

@@ -11,7 +11,7 @@ namespace AM.Web.Services.Imaging
 
         private const string LogFileName = "Deployment_{0}-{1}.log";
 
-        private const string PathToLogDirectory = @"{0}\logging\systems\{1}\";
+        private const string PathToLogDirectory = "{0}/logging/systems/{1}/";
 
         private const string TaskResultMessage = "{0}: {1}";
 
@@ -45,7 +45,7 @@ namespace AM.Web.Services.Imaging
                 case AmTaskResultType.SuccessWithWarnings:
                     taskResultType = "WARN";
                     break;
-                case AmTaskResultType.Failure:
+                case AmTaskResultType.Error:
                     taskResultType = "ERROR";
                     break;
                 default:
@@ -67,7 +67,7 @@ namespace AM.Web.Services.Imaging
                     case AmTaskResultType.SuccessWithWarnings:
                         taskResult.Message = "Succeeded with warnings";
                         break;
-                    case AmTaskResultType.Failure:
+                    case AmTaskResultType.Error:
                         taskResult.Message = "One or more errors have occured";
                         break;
                     default:

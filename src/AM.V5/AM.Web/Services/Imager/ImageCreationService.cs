@@ -143,7 +143,6 @@ namespace AM.Web.Services.Imaging
             try
             {
                 HypervisorService.ProgressChanged += HypervisorServiceOnProgressChanged;
-                ProgressTaskManager.TaskCompleted += ProgressTaskManagerOnTaskCompleted;
                 await ProgressTaskManager.StartTask(imageCreationModel.TaskId, async (cancellationToken) =>
                 {
                     var collection = AmCollection.GetCollection(imageCreationModel.CollectionId, imageCreationModel.EnvironmentId);
@@ -152,6 +151,7 @@ namespace AM.Web.Services.Imaging
                     var awsImageCreationLogger = new ImageCreationLogger(GetEnvironmentPath(imageCreationModel.EnvironmentId), imageCreationModel.ComputerId.ToString());
                     _progressReporter = new ProgressReporter(awsImageCreationLogger, TaskInfo, _progressHubContext, _logger, _deploymentPersistorservice, imageCreationModel.EnvironmentId,
                         ProgressTaskManager);
+                    ProgressTaskManager.TaskCompleted += ProgressTaskManagerOnTaskCompleted;
                     currentTaskId = imageCreationTaskInfo.TaskIdDictionary["waitInQueue"];
                     await WaitInQueue(imageCreationModel.TaskId, currentTaskId, imageCreationModel.EnvironmentId, cancellationToken);
                     isQueued = false;
@@ -262,7 +262,7 @@ namespace AM.Web.Services.Imaging
                     _imageCreationQueueService.RemoveTask(imageCreationModel.TaskId, imageCreationModel.EnvironmentId);
                 }
 
-                _progressReporter.BroadcastProgressInfo(new HypervisorProgressInfo { Text = SomethingWrongMessage, Details = exception.Message, Failed = true, TaskId = TaskInfo.TaskId }, currentTaskId.ToString());
+                _progressReporter?.BroadcastProgressInfo(new HypervisorProgressInfo { Text = SomethingWrongMessage, Details = exception.Message, Failed = true, TaskId = TaskInfo.TaskId }, currentTaskId.ToString());
             }
             finally
             {
