@@ -11,7 +11,7 @@ namespace AM.Web.Services.Imaging
 
         private const string LogFileName = "Deployment_{0}-{1}.log";
 
-        private const string PathToLogDirectory = @"{0}\logging\systems\{1}\";
+        private const string PathToLogDirectory = "{0}/logging/systems/{1}/";
 
         private const string TaskResultMessage = "{0}: {1}";
 
