@@ -1,6 +1,7 @@
 using AM.Data.Auditing.Charts;
 using AM.Data.Manager.Changes.Status;
 using AM.Data.Manager.Export;
+using AM.Data.Manager.Images;
 using AutomationMachine.Data.BusinessObjects.Dependencies;
 using AutomationMachine.Data.BusinessObjects.Validation;
 using AutomationMachine.Data.Domain.Persistence;
@@ -22,6 +23,8 @@ namespace AM.Data.Services.Configuration
             services.AddTransient<IItemStatusReader, ItemStatusStore>();
             services.AddTransient<IItemStatusWriter, ItemStatusStore>();
             services.AddTransient<IEnvironmentChangesChart, EnvironmentChangesChart>();
+            services.AddTransient<IImageDataReader, ImageDataRepository>();
+            services.AddTransient<IImageDataWriter, ImageDataRepository>();
             return services;
         }
     }
