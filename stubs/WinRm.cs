@@ -128,7 +128,7 @@ function Get-Item {
     param([Parameter(Mandatory, Position = 0)][string[]]$Path)
     if (""$Path"" -notlike 'WSMan:*') { return Microsoft.PowerShell.Management\Get-Item @PSBoundParameters }
     $file = Join-Path $AMDataPath (""$Path"" -replace '^WSMan:[\\/]*', 'WSMan/' -replace '\\', '/')
-    [pscustomobject]@{ Name = Split-Path $file -Leaf; Value = if (Test-Path $file) { (Get-Content $file -Raw).TrimEnd() } else { '' } }
+    [pscustomobject]@{ Name = Split-Path $file -Leaf; Value = ""$(if (Test-Path $file) { Get-Content $file -Raw })"".TrimEnd() }
 }
 function Set-Item {
     [CmdletBinding()]
