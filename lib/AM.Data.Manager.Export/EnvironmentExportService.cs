@@ -33,19 +33,8 @@ namespace AM.Data.Manager.Export
             var archive = AmTemp.NewTempFile(Guid.NewGuid() + ".amenv");
             using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
             {
-                var folder = EnvironmentXmlRepository.GetEnvironmentFolder(environmentId);
-                using (var entry = zip.CreateEntry(EnvironmentEntry).Open())
-                {
-                    new System.Xml.Serialization.XmlSerializer(typeof(AmEnvironment)).Serialize(entry, environment);
-                }
-
-                if (Directory.Exists(folder))
-                {
-                    foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                    {
-                        zip.CreateEntryFromFile(file, FolderEntry + Path.GetRelativePath(folder, file).Replace('\\', '/'));
-                    }
-                }
+                EnvironmentXmlRepository.Write(zip, EnvironmentEntry, environment);
+                EnvironmentXmlRepository.AddFolder(zip, EnvironmentXmlRepository.GetEnvironmentFolder(environmentId), FolderEntry);
             }
 
             return new FileStream(archive, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
@@ -69,20 +58,7 @@ namespace AM.Data.Manager.Export
                     environment.Id = Guid.NewGuid();
                 }
 
-                var folder = EnvironmentXmlRepository.GetEnvironmentFolder(environment.Id);
-                var files = zip.Entries.Where(e => e.FullName.StartsWith(FolderEntry) && e.Name != string.Empty).ToList();
-                for (var i = 0; i < files.Count; i++)
-                {
-                    var target = Path.GetFullPath(Path.Combine(folder, files[i].FullName.Substring(FolderEntry.Length)));
-                    if (!target.StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar))
-                    {
-                        throw new InvalidDataException($"The archive entry {files[i].FullName} leaves the environment folder.");
-                    }
-
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    files[i].ExtractToFile(target, true);
-                    progress?.Report(new ProgressInfo { Progress = (i + 1) * 100 / files.Count, Text = "Importing " + files[i].Name });
-                }
+                EnvironmentXmlRepository.ExtractFolder(zip, FolderEntry, EnvironmentXmlRepository.GetEnvironmentFolder(environment.Id), progress);
 
                 repository.AddEnvironment(environment);
                 return environment;

@@ -232,16 +232,9 @@ namespace AutomationMachine.Data.XmlPersistor.Dtap
 
         internal static void CopyFolder(string source, string target)
         {
-            if (!Directory.Exists(source))
+            if (Directory.Exists(source))
             {
-                return;
-            }
-
-            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                var destination = Path.Combine(target, Path.GetRelativePath(source, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                File.Copy(file, destination, true);
+                DirectoryUtilities.CopyDirectory(source, target, null, null);
             }
         }
     }

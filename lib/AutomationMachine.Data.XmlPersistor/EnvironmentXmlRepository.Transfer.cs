@@ -21,7 +21,7 @@ namespace AutomationMachine.Data.XmlPersistor
     {
         private const string ManifestEntry = "Manifest.xml";
 
-        private static void Write<T>(ZipArchive zip, string entryName, T data)
+        internal static void Write<T>(ZipArchive zip, string entryName, T data)
         {
             using var stream = zip.CreateEntry(entryName).Open();
             new XmlSerializer(typeof(T)).Serialize(stream, data);
@@ -39,7 +39,7 @@ namespace AutomationMachine.Data.XmlPersistor
             return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
         }
 
-        private static void AddFolder(ZipArchive zip, string folder, string prefix)
+        internal static void AddFolder(ZipArchive zip, string folder, string prefix)
         {
             if (!Directory.Exists(folder))
             {
@@ -52,19 +52,21 @@ namespace AutomationMachine.Data.XmlPersistor
             }
         }
 
-        private static void ExtractFolder(ZipArchive zip, string prefix, string folder)
+        internal static void ExtractFolder(ZipArchive zip, string prefix, string folder, IProgress<IProgressInfo> progress = null)
         {
             var root = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;
-            foreach (var entry in zip.Entries.Where(e => e.FullName.StartsWith(prefix) && e.Name != string.Empty))
+            var entries = zip.Entries.Where(e => e.FullName.StartsWith(prefix) && e.Name != string.Empty).ToList();
+            for (var i = 0; i < entries.Count; i++)
             {
-                var target = Path.GetFullPath(Path.Combine(folder, entry.FullName.Substring(prefix.Length)));
+                var target = Path.GetFullPath(Path.Combine(folder, entries[i].FullName.Substring(prefix.Length)));
                 if (!target.StartsWith(root))
                 {
-                    throw new InvalidDataException($"The archive entry {entry.FullName} leaves its folder.");
+                    throw new InvalidDataException($"The archive entry {entries[i].FullName} leaves its folder.");
                 }
 
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                entry.ExtractToFile(target, true);
+                entries[i].ExtractToFile(target, true);
+                progress?.Report(new ProgressInfo { Progress = (i + 1) * 100 / entries.Count, Text = "Importing " + entries[i].Name });
             }
         }
 
