@@ -63,9 +63,9 @@ namespace AM.Stubs
         {
             lock (FileLock)
             {
-                var file = FilePath();
-                var inventory = JsonConvert.DeserializeObject<VCenterInventory>(File.ReadAllText(file)) ?? new VCenterInventory();
+                var inventory = Load();
                 var result = change(inventory);
+                var file = FilePath();
                 var temp = file + ".tmp";
                 File.WriteAllText(temp, JsonConvert.SerializeObject(inventory, Formatting.Indented));
                 File.Move(temp, file, true);

@@ -33,13 +33,7 @@ namespace AM.Data.Manager.Changes.Status
 
         private static void Change(Guid environmentId, Action<List<ItemChange>> change)
         {
-            var file = FileOf(environmentId);
-            lock (XmlStore.LockOf(file))
-            {
-                var items = XmlStore.Load<List<ItemChange>>(file);
-                change(items);
-                XmlStore.Save(file, items);
-            }
+            XmlStore.Change(FileOf(environmentId), change);
         }
 
         public Task<ItemChange> ReadStatus(Guid itemId, ItemType itemType, string version, Guid environmentId)

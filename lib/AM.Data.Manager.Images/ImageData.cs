@@ -72,13 +72,7 @@ namespace AM.Data.Manager.Images
 
         private static void Change(Guid environmentId, Action<List<RecipeImage>> change)
         {
-            var file = FileOf(environmentId);
-            lock (XmlStore.LockOf(file))
-            {
-                var images = XmlStore.Load<List<RecipeImage>>(file);
-                change(images);
-                XmlStore.Save(file, images);
-            }
+            XmlStore.Change(FileOf(environmentId), change);
         }
     }
 }

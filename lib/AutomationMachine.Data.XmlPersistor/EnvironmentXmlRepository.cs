@@ -77,12 +77,7 @@ namespace AutomationMachine.Data.XmlPersistor
 
         protected void Change<T>(string kind, Action<List<T>> change)
         {
-            lock (XmlStore.LockOf(ConfigFile(kind)))
-            {
-                var items = LoadAll<T>(kind);
-                change(items);
-                SaveAll(kind, items);
-            }
+            XmlStore.Change(ConfigFile(kind), change);
         }
 
         public Environment GetEnvironment()

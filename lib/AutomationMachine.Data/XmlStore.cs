@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Xml.Serialization;
@@ -29,6 +30,19 @@ namespace AutomationMachine.Data
                 {
                     return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Loads a file, changes what it holds and saves it, with no other change to that file in between.
+        /// </summary>
+        public static void Change<T>(string path, Action<T> change) where T : new()
+        {
+            lock (LockOf(path))
+            {
+                var data = Load<T>(path);
+                change(data);
+                Save(path, data);
             }
         }
 
