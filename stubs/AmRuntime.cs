@@ -16,6 +16,7 @@ using AutomationMachine.Data;
 using AutomationMachine.Data.Domain.Models;
 using AutomationMachine.Data.Domain.Models.Environment;
 using AutomationMachine.Data.Domain.Persistence;
+using AutomationMachine.Data.XmlPersistor;
 using AutomationMachine.Hypervisor.Entities;
 
 namespace AM.Stubs
@@ -56,7 +57,7 @@ function Join-ComputerToAD {
                 return;
             }
 
-            Directory.CreateDirectory(Path.Combine(central, AmEnvironment.TemplateEnvironmentId.ToString()));
+            Directory.CreateDirectory(EnvironmentXmlRepository.GetEnvironmentFolder(AmEnvironment.TemplateEnvironmentId));
             foreach (var folder in Directory.GetDirectories(central).Where(d => Guid.TryParse(Path.GetFileName(d), out _)))
             {
                 Write(Path.Combine(folder, "Rename-AmComputer.ps1"), RenameComputerScript);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Management.Automation.Language;
-using AutomationMachine.Data;
+using AutomationMachine.Data.XmlPersistor;
 
 namespace AM.Actions.Remote
 {
@@ -62,7 +62,7 @@ if (Test-Path $trackingFile) {{
         /// </summary>
         public static string GetInitializeAmCommand(Guid environmentId, bool reboot)
         {
-            var script = Path.Combine(DataFilePath.GetCentralPath(), environmentId.ToString(), "Initialize-AM.ps1");
+            var script = Path.Combine(EnvironmentXmlRepository.GetEnvironmentFolder(environmentId), "Initialize-AM.ps1");
             return "& '" + CodeGeneration.EscapeSingleQuotedStringContent(script) + "'" + (reboot ? string.Empty : " -NoReboot");
         }
     }
