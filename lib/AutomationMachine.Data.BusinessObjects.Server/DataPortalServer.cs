@@ -128,7 +128,7 @@ namespace AutomationMachine.Data.BusinessObjects.Server
                     }
                     else
                     {
-                        repository.UpdateCollection(collection);
+                        repository.UpdateCollection(collection, true);
                     }
 
                     break;

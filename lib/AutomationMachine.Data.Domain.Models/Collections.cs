@@ -194,7 +194,7 @@ namespace AutomationMachine.Data.Domain.Models
             }
             else
             {
-                Repository.UpdateCollection(this);
+                Repository.UpdateCollection(this, true);
             }
         }
     }

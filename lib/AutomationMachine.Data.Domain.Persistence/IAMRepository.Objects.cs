@@ -50,7 +50,7 @@ namespace AutomationMachine.Data.Domain.Persistence
 
         void InsertCollection(AmCollection collection);
 
-        void UpdateCollection(AmCollection collection);
+        void UpdateCollection(AmCollection collection, bool newVersion = false);
 
         void DeleteCollection(Guid collectionId);
 

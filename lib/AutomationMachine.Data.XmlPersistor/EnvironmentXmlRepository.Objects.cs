@@ -250,9 +250,13 @@ namespace AutomationMachine.Data.XmlPersistor
             collection.IsNew = false;
         }
 
-        public void UpdateCollection(AmCollection collection)
+        public void UpdateCollection(AmCollection collection, bool newVersion = false)
         {
-            collection.Touch();
+            if (newVersion)
+            {
+                collection.Touch();
+            }
+
             InsertCollection(collection);
         }
 

@@ -74,7 +74,13 @@ namespace AutomationMachine.Data.XmlPersistor
         {
             return Task.Run(() =>
             {
-                var collections = GetAllCollections().Where(c => c.Id == objectId).ToList();
+                var allCollections = GetAllCollections();
+                var collections = allCollections.Where(c => c.Id == objectId).ToList();
+                for (var i = 0; i < collections.Count; i++)
+                {
+                    collections.AddRange(allCollections.Where(c => c.ParentId == collections[i].Id));
+                }
+
                 var layers = GetAllLayers().Where(l => l.Id == objectId || collections.Any(c => c.CollectionLayers.Any(cl => cl.LayerId == l.Id))).ToList();
                 var packages = GetAllPackages().Where(p => p.Id == objectId
                                                            || layers.Any(l => l.LayerPackages.Any(lp => lp.PackageId == p.Id))

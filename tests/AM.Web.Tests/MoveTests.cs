@@ -81,6 +81,46 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task ACollectionMovesWithItsSubCollectionAndKeepsItsVersionHereAndBetweenServers()
+        {
+            var client = await _server.Client();
+            var stages = await Stages.Create(_server, client, "SubMove");
+            var development = AmRepository.GetDataManagerRepository(stages.Development);
+            var sub = AutomationMachine.Data.Domain.Models.AmCollection.NewCollection(stages.Development);
+            sub.Name = "Office Sub";
+            sub.Parent = development.GetCollection(stages.Collection);
+            sub.CollectionPackages.Add(new AutomationMachine.Data.Domain.Models.AmEntityPackage(development.GetPackage(stages.Package), 0));
+            development.InsertCollection(sub);
+            var server = (Guid)(await AmServer.Json(await client.PostAsync("/api/amservers", AmServer.Body(new { address = _server.Second.Url }))))["id"];
+            var second = await _server.Second.Admin();
+            var remote = (Guid)(await AmServer.CreateEnvironment(second, "SubMoveRemote", await AmServer.FirstTenant(second)))["id"];
+            var pulled = (Guid)(await AmServer.CreateEnvironment(client, "SubMovePulled", await AmServer.FirstTenant(client)))["id"];
+
+            async Task MovedAndEqual(Guid source, Guid target, Guid sourceServer = default, Guid targetServer = default)
+            {
+                Assert.Equal(AmTaskResultType.Success, (await Move(client, new
+                {
+                    sourceEnvironmentKey = new { id = source, amServerId = sourceServer },
+                    targetEnvironmentKey = new { id = target, amServerId = targetServer },
+                    entityId = stages.Collection, objectType = 2, includeMedia = false
+                })).ResultType);
+                var model = await AmServer.Json(await client.PostAsync("/api/compare/comparemodel", AmServer.Body(new
+                {
+                    sourceEnvironmentKey = new { id = source, amServerId = sourceServer }, targetEnvironmentKey = new { id = target, amServerId = targetServer }
+                })));
+                foreach (var name in new[] { "Office", "Office Sub" })
+                {
+                    Assert.Equal(0, (int)model.SelectTokens("$..compareObjects[*]").First(o => (string)o["sourceObjectInfo"]["name"] == name)["sourceCompareState"]);
+                }
+            }
+
+            await MovedAndEqual(stages.Development, stages.Test);
+            await MovedAndEqual(stages.Development, remote, targetServer: server);
+            await MovedAndEqual(remote, pulled, sourceServer: server);
+            await client.DeleteAsync($"/api/amservers/{server}");
+        }
+
+        [Fact]
         public async Task RedundantPicksAreArrangedAwayAndALockedTargetRefusesTheMove()
         {
             var client = await _server.Client();
