@@ -172,6 +172,10 @@ namespace AutomationMachine.Data.BusinessObjects.Server
             {
                 repository.DeleteCollection(id);
             }
+            else if (type == typeof(AmLayer))
+            {
+                repository.DeleteLayer(id);
+            }
             else if (type == typeof(AmPackageCategory))
             {
                 repository.DeletePackageCategory(id);

@@ -54,6 +54,8 @@ namespace AutomationMachine.Data.Domain.Persistence
 
         void DeleteCollection(Guid collectionId);
 
+        void DeleteLayer(Guid layerId);
+
         AmPlugin GetPlugin(Guid pluginId);
 
         void SavePlugin(AmPlugin plugin);

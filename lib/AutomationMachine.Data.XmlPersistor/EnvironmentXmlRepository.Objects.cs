@@ -265,6 +265,11 @@ namespace AutomationMachine.Data.XmlPersistor
             Remove<AmCollection>(Collections, collectionId);
         }
 
+        public void DeleteLayer(Guid layerId)
+        {
+            Remove<AmLayer>(Layers, layerId);
+        }
+
         public AmPlugin GetPlugin(Guid pluginId)
         {
             var wellKnown = WellKnown.Plugins.FirstOrDefault(p => p.Id == pluginId);

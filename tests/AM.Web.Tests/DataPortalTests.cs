@@ -54,6 +54,38 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task ALayerCreatedThroughThePortalIsDeletedThroughIt()
+        {
+            var (client, environment, _) = await Environment("Portal layers");
+            var layer = new JObject { ["$type"] = "AutomationMachine.Data.Domain.Models.AmLayer, AM.Data.Domain", ["Id"] = Guid.NewGuid(), ["Name"] = "Portal layer" };
+            await client.PostAsync("/api/dataportal/create", AmServer.Body(new JObject { ["Context"] = new JObject { ["EnvironmentId"] = environment }, ["Request"] = layer }));
+            var list = $"/api/data/environments/{environment}/layers";
+            Assert.Contains("Portal layer", await client.GetStringAsync(list));
+
+            var criteria = new { ObjectType = "AutomationMachine.Data.Domain.Models.AmLayer, AM.Data.Domain", ObjectId = (Guid)layer["Id"], EnvironmentId = environment };
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync("/api/dataportal/delete", AmServer.Body(new { Request = criteria }))).StatusCode);
+            Assert.DoesNotContain("Portal layer", await client.GetStringAsync(list));
+        }
+
+        [Fact]
+        public async Task AFileUploadedInSectionsIsDownloadedBack()
+        {
+            var client = await _server.Client();
+            var fileName = Guid.NewGuid() + ".bin";
+            var form = new MultipartFormDataContent();
+            foreach (var part in new[] { new byte[] { 1, 2, 3 }, new byte[] { 4, 5 } })
+            {
+                var section = new ByteArrayContent(part);
+                section.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data") { Name = "file", FileName = fileName };
+                form.Add(section);
+            }
+
+            var upload = await client.PostAsync("/api/dataportal/uploadfile/fileUploadAction", form);
+            Assert.Equal(HttpStatusCode.NoContent, upload.StatusCode);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, await client.GetByteArrayAsync($"/api/dataportal/download/{fileName}"));
+        }
+
+        [Fact]
         public async Task CommandsRunSyncAndAsyncWithTheirFilesAndProgress()
         {
             var (client, environment, packageId) = await Environment("Portal commands");

@@ -27,6 +27,14 @@ namespace AM.Web.Utilities.FileUpload
 			{
 				factories.Remove(jQueryFormValueProviderFactory);
 			}
+
+			var formFileValueProviderFactory =
+				factories.OfType<FormFileValueProviderFactory>().FirstOrDefault();
+
+			if (formFileValueProviderFactory != null)
+			{
+				factories.Remove(formFileValueProviderFactory);
+			}
 		}
 
 		public void OnResourceExecuted(ResourceExecutedContext context)

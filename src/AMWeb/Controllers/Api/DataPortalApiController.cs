@@ -4,6 +4,7 @@ using AM.Web.Services;
 using AM.Web.Services.Data;
 using AM.Web.Services.File;
 using AM.Web.Utilities;
+using AM.Web.Utilities.FileUpload;
 using AutomationMachine.Data;
 using AutomationMachine.Data.Api;
 using AutomationMachine.Data.BusinessObjects;
@@ -371,6 +372,7 @@ namespace AM.Web.Controllers.Api
         /// <returns></returns>
         [Route("uploadfile/{dest}")]
         [HttpPost]
+        [DisableFormValueModelBinding]
         public async Task<IActionResult> UploadTempFile(string dest)
         {
             var boundary = UploadUtilities.GetBoundary(this.Request.ContentType);
