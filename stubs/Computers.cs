@@ -89,23 +89,6 @@ if (-not $NoReboot) {
         }
 
         /// <summary>
-        /// The live log of a computer by its host name ("" while it has none).
-        /// </summary>
-        public static string ReadLiveLog(string hostName)
-        {
-            var file = Path.Combine(GetFolder(hostName) ?? throw Unreachable(hostName), LiveLogFile);
-            if (!File.Exists(file))
-            {
-                return string.Empty;
-            }
-
-            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
-        /// <summary>
         /// What WinRM gives for a computer that it cannot reach.
         /// </summary>
         private static PSRemotingTransportException Unreachable(string hostName)

@@ -250,10 +250,9 @@ namespace AM.Web.Services.Hypervisors
                 var machine = inventory.Machine(machineName);
                 var disk = machine.Disks.FirstOrDefault();
                 machine.Disks.Clear();
-                var destination = disk == null ? null : VCenterInventory.Combine(destinationPath, VCenterInventory.FileName(disk));
-                if (disk != null && !VCenterInventory.SamePath(disk, destination))
+                if (disk != null && !VCenterInventory.SamePath(disk, VCenterInventory.Combine(destinationPath, VCenterInventory.FileName(disk))))
                 {
-                    inventory.MoveFile(disk, destination);
+                    inventory.MoveFile(disk, VCenterInventory.Combine(destinationPath, FreeFileName(inventory, destinationPath, machine.Name)));
                 }
 
                 machine.PowerState = VirtualMachinePowerState.PoweredOff;
