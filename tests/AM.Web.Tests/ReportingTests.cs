@@ -152,6 +152,34 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task AnEnvironmentSyncedToATenantWithoutUsageKeepsItsUsageThere()
+        {
+            var (environment, computer, admin) = await NewEnvironment();
+            var agent = await Agent(environment, computer);
+            async Task<HttpStatusCode> Upload(string path, int daysAgo) => (await agent.PostAsync("/api/appusage/sendApplicationUsageReports",
+                AmServer.Body(new { environmentId = environment, applicationUsages = new[] { Use("alice", path, Today.AddDays(-daysAgo).AddHours(9)) } }))).StatusCode;
+            Assert.Equal(HttpStatusCode.OK, await Upload(@"C:\Office\WINWORD.EXE", 2));
+            var tenant = AmDtapChain.NewAmDtapChain();
+            tenant.Name = "Tenant " + tenant.Id;
+            AmRepository.GetDtapRepository().AddDtapChain(tenant);
+
+            await _server.CreateClient().PostAsync("/api/dataportal/sync", AmServer.Body(new[] { new { dtapId = tenant.Id, environmentId = environment } }));
+            var moved = $"select count(*) from Environments where Id = $environment and DtapId = '{tenant.Id}'";
+            for (var i = 0; i < 50 && Rows("ApplicationUsage.db", moved, environment) == 0; i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.Equal(HttpStatusCode.OK, await Upload(@"C:\Windows\notepad.exe", 1));
+            await BuildSummaries();
+            var report = await AmServer.Json(await admin.PostAsync("/api/appusage/report", AmServer.Body(new
+            {
+                environmentIds = new[] { environment.ToString() }, dateFrom = Today.AddDays(-3), dateTo = Today
+            })));
+            Assert.Equal(new[] { "WINWORD.EXE", "notepad.exe" }, report["usages"].Select(u => (string)u["executableName"]).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public async Task OnlyAComputerCallingFromItsOwnAddressReportsUsage()
         {
             var (environment, computer, admin) = await NewEnvironment("no-such-computer.invalid");

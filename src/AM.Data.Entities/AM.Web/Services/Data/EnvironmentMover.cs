@@ -52,6 +52,10 @@ namespace AM.Web.Services.Data
 
             var dtap = dbContext.Dtaps.FirstOrDefault(d => d.Id == targetDtapId.ToString());
             var env = dbContext.Environments.FirstOrDefault(e => e.Id == environmentId.ToString());
+            if (env != null && dtap == null && AmRepository.GetDtapRepository().GetDtapChain(targetDtapId) != null)
+            {
+                dtap = dbContext.Dtaps.Add(new DtapDbModel { Id = targetDtapId.ToString() }).Entity;
+            }
 
             if (env != null && dtap != null)
             {
