@@ -10,6 +10,7 @@ namespace AM.Web.Tests
     public class DataPortalTests
     {
         private const string PackageType = "AutomationMachine.Data.Domain.Models.AmPackage, AM.Data.Domain";
+        private const string LayerType = "AutomationMachine.Data.Domain.Models.AmLayer, AM.Data.Domain";
         private const string ExportCommand = "AutomationMachine.Data.Domain.Models.AmExportCommand";
 
         private readonly AmServer _server;
@@ -57,12 +58,12 @@ namespace AM.Web.Tests
         public async Task ALayerCreatedThroughThePortalIsDeletedThroughIt()
         {
             var (client, environment, _) = await Environment("Portal layers");
-            var layer = new JObject { ["$type"] = "AutomationMachine.Data.Domain.Models.AmLayer, AM.Data.Domain", ["Id"] = Guid.NewGuid(), ["Name"] = "Portal layer" };
+            var layer = new JObject { ["$type"] = LayerType, ["Id"] = Guid.NewGuid(), ["Name"] = "Portal layer" };
             await client.PostAsync("/api/dataportal/create", AmServer.Body(new JObject { ["Context"] = new JObject { ["EnvironmentId"] = environment }, ["Request"] = layer }));
             var list = $"/api/data/environments/{environment}/layers";
             Assert.Contains("Portal layer", await client.GetStringAsync(list));
 
-            var criteria = new { ObjectType = "AutomationMachine.Data.Domain.Models.AmLayer, AM.Data.Domain", ObjectId = (Guid)layer["Id"], EnvironmentId = environment };
+            var criteria = new { ObjectType = LayerType, ObjectId = (Guid)layer["Id"], EnvironmentId = environment };
             Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync("/api/dataportal/delete", AmServer.Body(new { Request = criteria }))).StatusCode);
             Assert.DoesNotContain("Portal layer", await client.GetStringAsync(list));
         }
