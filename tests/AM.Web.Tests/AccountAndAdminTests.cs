@@ -51,6 +51,7 @@ namespace AM.Web.Tests
             Assert.Equal(HttpStatusCode.OK, (await _server.SignIn("AMLAB\\jdoe", AmServer.DomainPassword)).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await _server.SignIn("jdoe@AMLAB", AmServer.DomainPassword)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _server.SignIn("AMLAB\\jdoe", "wrong")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _server.SignIn("AMLAB\\jdoe", "<default-password>")).StatusCode);
 
             Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync("/api/AdminApi/" + user["userId"])).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _server.SignIn("AMLAB\\jdoe", AmServer.DomainPassword)).StatusCode);
@@ -83,6 +84,24 @@ namespace AM.Web.Tests
 
             Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/AdminApi/DeleteInBulk", AmServer.Body(new JArray(user)))).StatusCode);
             Assert.DoesNotContain(await AmServer.Json(await admin.GetAsync("/api/AdminApi")), u => (string)u["userId"] == (string)user["userId"]);
+        }
+
+        [Fact]
+        public async Task AUserThatCannotBeCreatedAndBulkChangesWithAnInvalidUserAreRefused()
+        {
+            var admin = await _server.Client();
+            var nameless = await CreateDomainUser(admin, null);
+            Assert.False((bool)nameless["requestState"]["validationResult"]["isValid"]);
+
+            var user = await CreateDomainUser(admin, "AMLAB\\asmith");
+            var invalid = user.DeepClone();
+            invalid["adAccount"] = "AMLAB\\nobody";
+            user["groups"] = await Groups(admin, "Users", "Administrators");
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/AdminApi/UpdateInBulk", AmServer.Body(new JArray(invalid, user)))).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/AdminApi/DeleteInBulk", AmServer.Body(new JArray(invalid, user)))).StatusCode);
+            var kept = (await AmServer.Json(await admin.GetAsync("/api/AdminApi"))).Single(u => (string)u["userId"] == (string)user["userId"]);
+            Assert.Single(kept["groups"]);
+            Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync("/api/AdminApi/" + user["userId"])).StatusCode);
         }
 
         [Fact]

@@ -96,7 +96,10 @@ namespace AM.Web.Utilities.Startup {
             User user = await userManager.FindByNameAsync(newUser.UserName);
 
             if (user == null) {
-                await userManager.CreateAsync(newUser, "<default-password>");
+                IdentityResult result = await userManager.CreateAsync(newUser, "<default-password>");
+                if (!result.Succeeded) {
+                    throw new InvalidOperationException(string.Join(" ", result.Errors.Select(e => e.Description)));
+                }
 
                 user = await userManager.FindByNameAsync(newUser.UserName);
             }

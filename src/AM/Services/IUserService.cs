@@ -16,8 +16,8 @@ namespace AM.Web.Services
         /// <param name="user">A new user containing the minimum required info.</param>
         /// <param name="password">User's password. Must conform with the password policy,
         /// i.e. contain at least one small letter, one capital letter, one number and one special character.
-        /// By default, it is set to 'Password!1'.</param>
-        Task<IdentityResult> CreateUser(User user, string password = "Password!1");
+        /// Without one, the user has no password and signs in with the Windows account.</param>
+        Task<IdentityResult> CreateUser(User user, string password = null);
 
         /// <summary>
         /// Updates an already existing user.
@@ -43,7 +43,8 @@ namespace AM.Web.Services
         /// Deletes multiple users in a single transaction.
         /// </summary>
         /// <param name="users">Collection of user to delete.</param>
-        void DeleteUsersInBulk(IEnumerable<User> users);
+        /// <returns><see cref="IdentityResult"/> of the changes.</returns>
+        IdentityResult DeleteUsersInBulk(IEnumerable<User> users);
 
         /// <summary>
         /// Gets all users.

@@ -79,10 +79,12 @@ namespace AM.Web.Controllers.Api
                 return ReturnObjectResult(userModel);
             }
 
-            if (isNew)
-                await CreateUser(userModel);
-            else
-                await UpdateUser(userModel);
+            var result = isNew ? await CreateUser(userModel) : await UpdateUser(userModel);
+
+            if (!ModelState.IsValid || userModel.RequestState.StatusCode != 200)
+            {
+                return result;
+            }
 
             var savedUser = _userService.GetUser(userModel.UserId);
             return new ObjectResult(savedUser.ToUserViewModel(_userService));
@@ -100,7 +102,9 @@ namespace AM.Web.Controllers.Api
             var usersToUpdate = new List<User>(usersToUpdateModels.Length);
             if (!ValidateAndConvertToUsers(usersToUpdateModels, usersToUpdate)) return new BadRequestResult();
 
-            await _userService.UpdateUsersInBulk(usersToUpdate);
+            var updateResult = await _userService.UpdateUsersInBulk(usersToUpdate);
+            if (!updateResult.Succeeded) return new StatusCodeResult(500);
+
             for (var i = 0; i < usersToUpdateModels.Length; i++)
             {
                 await _userService.UpdateUserRoles(usersToUpdate[i],
@@ -138,9 +142,10 @@ namespace AM.Web.Controllers.Api
             if (usersToDelete.Any(delegate(UserViewModel u) { return u.UserId == currentUser.Id; })) return new BadRequestResult();
 
             var usersToDeleteDomain = new List<User>(usersToDelete.Length);
-            ValidateAndConvertToUsers(usersToDelete, usersToDeleteDomain);
+            if (!ValidateAndConvertToUsers(usersToDelete, usersToDeleteDomain)) return new BadRequestResult();
 
-            _userService.DeleteUsersInBulk(usersToDeleteDomain);
+            var result = _userService.DeleteUsersInBulk(usersToDeleteDomain);
+            if (!result.Succeeded) return new StatusCodeResult(500);
 
             return new StatusCodeResult(200);
         }
@@ -162,14 +167,26 @@ namespace AM.Web.Controllers.Api
             userModel.UserId = Guid.NewGuid().ToString();
             var userDomainModel = userModel.ToUserDomainModel();
 
-            var identityResult = await _userService.CreateUser(userDomainModel, "<default-password>");
+            var identityResult = await _userService.CreateUser(userDomainModel);
             if (!identityResult.Succeeded)
-                return ReturnObjectResult(userModel);
+            {
+                userModel.UserId = null;
+                foreach (var error in identityResult.Errors)
+                {
+                    ModelState.AddModelError(string.Empty, error.Description);
+                }
 
+                return ReturnObjectResult(userModel);
+            }
 
             var createdUser = _userService.GetUser(userModel.UserId, u => u.Roles);
             var roleResult = await _userService.UpdateUserRoles(createdUser,
                 userModel.Groups.Select(g => g.Name).ToArray());
+
+            if (!roleResult.Succeeded)
+            {
+                userModel.RequestState.StatusCode = 500;
+            }
 
             return ReturnObjectResult(userModel);
         }
@@ -195,9 +212,8 @@ namespace AM.Web.Controllers.Api
         private bool ValidateAndConvertToUsers(IEnumerable<UserViewModel> userModels, ICollection<User> users)
         {
             foreach (var user in userModels
-                .Where(delegate(UserViewModel userModel) { return ValidateUser(userModel, false); })
                 .Select(delegate(UserViewModel userViewModel)
-                    { return _userService.GetUser(userViewModel.UserId, u => u.Roles); }))
+                    { return ValidateUser(userViewModel, false) ? _userService.GetUser(userViewModel.UserId, u => u.Roles) : null; }))
             {
                 if (user == null) return false;
 

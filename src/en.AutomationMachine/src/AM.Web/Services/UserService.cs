@@ -20,13 +20,13 @@ namespace AM.Web.Services
             _roleManager = roleManager;
         }
 
-        public async Task<IdentityResult> CreateUser(User user, string password = "Password!1")
+        public async Task<IdentityResult> CreateUser(User user, string password = null)
         {
             var alreadyExists = _userManager.Users.FirstOrDefault(u => u.Id == user.Id);
             if (alreadyExists != null)
                 throw new ArgumentException($"User with id {user.Id} already exists");
 
-            var result = await _userManager.CreateAsync(user, password);
+            var result = password == null ? await _userManager.CreateAsync(user) : await _userManager.CreateAsync(user, password);
             return result;
         }
 
@@ -48,20 +48,24 @@ namespace AM.Web.Services
 
         public async Task<IdentityResult> UpdateUsersInBulk(IEnumerable<User> users)
         {
+            var errors = new List<IdentityError>();
             foreach (var user in users)
             {
-                await _userManager.UpdateAsync(user);
+                errors.AddRange((await _userManager.UpdateAsync(user)).Errors);
             }
 
-            return IdentityResult.Success;
+            return errors.Any() ? IdentityResult.Failed(errors.ToArray()) : IdentityResult.Success;
         }
 
-        public void DeleteUsersInBulk(IEnumerable<User> users)
+        public IdentityResult DeleteUsersInBulk(IEnumerable<User> users)
         {
+            var errors = new List<IdentityError>();
             foreach (var user in users)
             {
-                _userManager.DeleteAsync(user).GetAwaiter().GetResult();
+                errors.AddRange(_userManager.DeleteAsync(user).GetAwaiter().GetResult().Errors);
             }
+
+            return errors.Any() ? IdentityResult.Failed(errors.ToArray()) : IdentityResult.Success;
         }
 
         public IEnumerable<User> GetAllUsers(params Expression<Func<User, object>>[] includeProperties)

@@ -31,7 +31,10 @@ namespace AM.Web.Utilities.Validation
         {
             foreach (var entry in modelStateDictionary)
             {
-                _errors.Add(entry.Key, entry.Value.Errors.Select(e => e.ErrorMessage).ToList());
+                foreach (var error in entry.Value.Errors)
+                {
+                    AddError(entry.Key, error.ErrorMessage);
+                }
             }
         }
     }
