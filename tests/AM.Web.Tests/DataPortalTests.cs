@@ -87,6 +87,17 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task AFileNamedOutsideTheTempFolderIsRefused()
+        {
+            var client = await _server.Client();
+            var fileName = Guid.NewGuid() + ".bin";
+            var section = new ByteArrayContent(new byte[] { 1 });
+            section.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data") { Name = "file", FileName = "../" + fileName };
+            Assert.False((await client.PostAsync("/api/dataportal/uploadfile/fileUploadAction", new MultipartFormDataContent { section })).IsSuccessStatusCode);
+            Assert.False(File.Exists(Path.Combine(_server.CentralPath, fileName)));
+        }
+
+        [Fact]
         public async Task CommandsRunSyncAndAsyncWithTheirFilesAndProgress()
         {
             var (client, environment, packageId) = await Environment("Portal commands");

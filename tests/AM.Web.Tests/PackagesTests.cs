@@ -193,5 +193,18 @@ namespace AM.Web.Tests
             await client.DeleteAsync($"/api/file/upload/{uploadId}");
             Assert.False(Directory.Exists(folder));
         }
+
+        [Fact]
+        public async Task AnUploadNamedOutsideItsFolderIsRefused()
+        {
+            var client = await _server.Client();
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { id = Guid.NewGuid(), name = "outside", currentChunkIndex = 0, totalChunks = 1 })), "uploadFileDetails" },
+                { new ByteArrayContent(new byte[] { 1 }), "chunk", "../../outside.tmp" }
+            };
+            Assert.False((await client.PostAsync("/api/file/upload", form)).IsSuccessStatusCode);
+            Assert.False(File.Exists(Path.Combine(_server.CentralPath, "outside")));
+        }
     }
 }

@@ -340,7 +340,7 @@ namespace AM.Web.Controllers.Api
         [HttpGet]
         public FileStreamResult DownloadTempFile(string id)
         {
-            string path = Path.Combine(AmTemp.GetTempPath(), id);
+            string path = UploadUtilities.CombineInsideFolder(AmTemp.GetTempPath(), id);
 
             var fileInfo = new FileInfo(path);
 
@@ -386,7 +386,7 @@ namespace AM.Web.Controllers.Api
             {
                 buffer = new byte[4096];
 
-                string path = dest == "fileUploadAction" ? Path.Combine(AmTemp.GetTempPath(), UploadUtilities.GetFileName(section.ContentDisposition)) : Path.Combine(UploadUtilities.GetDestinationDirectory(dest, section.ContentDisposition));
+                string path = dest == "fileUploadAction" ? UploadUtilities.CombineInsideFolder(AmTemp.GetTempPath(), UploadUtilities.GetFileName(section.ContentDisposition)) : Path.Combine(UploadUtilities.GetDestinationDirectory(dest, section.ContentDisposition));
 
                 if (section.ContentDisposition == null)
                     break;

@@ -22,6 +22,24 @@ namespace AM.Web.Utilities
         }
 
         /// <summary>
+        /// Combines a folder with a name that the client gave, refusing a name that leads out of the folder.
+        /// </summary>
+        /// <param name="folder">The folder.</param>
+        /// <param name="name">The name.</param>
+        /// <returns></returns>
+        public static string CombineInsideFolder(string folder, string name)
+        {
+            var path = Path.Combine(folder, name);
+            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+            if (!(Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ArgumentException("The file name must refer to a location inside its folder.");
+            }
+
+            return path;
+        }
+
+        /// <summary>
         /// Gets the boundary from a content type header
         /// </summary>
         /// <param name="contentType"></param>
@@ -65,7 +83,7 @@ namespace AM.Web.Utilities
         public static string GetDestinationDirectory(string destination, string contentDisposition)
         {
             var destinationPath = Path.Combine(destination.Split(','));
-            var directoryPath = Path.Combine(AmTemp.GetTempPath(), destinationPath);
+            var directoryPath = CombineInsideFolder(AmTemp.GetTempPath(), destinationPath);
 
             if (!Directory.Exists(directoryPath))
             {
@@ -73,7 +91,7 @@ namespace AM.Web.Utilities
             }
 
             var fileName = contentDisposition != null ? GetFileName(contentDisposition) : string.Empty;
-            return Path.Combine(directoryPath, fileName);
+            return CombineInsideFolder(directoryPath, fileName);
         }
 
         public static string PersistFormFileToTemp(IFormFile incomingFile)
@@ -120,7 +138,7 @@ namespace AM.Web.Utilities
         {
             using (var readStream = formFile.OpenReadStream())
             {
-                var filePath = Path.Combine(destination, formFile.FileName);
+                var filePath = CombineInsideFolder(destination, formFile.FileName);
                 var fileInfo = new FileInfo(filePath);
 
                 var directory = fileInfo.DirectoryName;

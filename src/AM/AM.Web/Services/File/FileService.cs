@@ -64,7 +64,7 @@ namespace AM.Web.Services.File
         private static bool IsInsideFolder(string path, string baseFolder)
         {
             string fullBase = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseFolder)) + Path.DirectorySeparatorChar;
-            string fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)) + Path.DirectorySeparatorChar;
+            string fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
             return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }
     }
