@@ -151,7 +151,9 @@ namespace AM.Web.Tests
             await hub.StartAsync();
 
             var anonymous = _server.CreateClient();
-            await anonymous.PostAsync("/api/dataportal/sync", AmServer.Body(new[] { new { dtapId = tenant, environmentId = environment } }));
+            var update = new[] { new { dtapId = tenant, environmentId = environment } };
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("/api/dataportal/sync", AmServer.Body(update))).StatusCode);
+            await client.PostAsync("/api/dataportal/sync", AmServer.Body(update));
             for (var i = 0; i < 50 && AmRepository.GetDtapRepository().GetAmDtapChainByEnvironmentId(environment).Id != tenant; i++)
             {
                 await Task.Delay(100);

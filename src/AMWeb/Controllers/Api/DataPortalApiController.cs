@@ -406,7 +406,6 @@ namespace AM.Web.Controllers.Api
         }
 
 
-        [AllowAnonymous]
         [Route("sync")]
         [HttpPost]
         public async void ReceiveSynchronizationMessage([FromBody] List<AM.Services.Synchronization.Models.Update> updates)
