@@ -34,7 +34,7 @@ namespace AM.Web.Services.Certificates
                 if (request.RequestUri.AbsolutePath.StartsWith("/api/", StringComparison.InvariantCultureIgnoreCase)
                     || request.RequestUri.AbsolutePath.StartsWith("/progressHub", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    return ValidateAmServerCertificate(request.Address) || sslPolicyErrors == SslPolicyErrors.None;
+                    return ValidateAmServerCertificate(request.Address);
                 }
             }
 
