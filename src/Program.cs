@@ -46,7 +46,7 @@ builder.Services.AddSignalR();
 builder.Services.ConfigureAmDependencyInjection();
 builder.Services.Configure<JsonHubProtocolOptions>(options => options.PayloadSerializerOptions.IncludeFields = true);
 AM.Stubs.StandInAmRuntime.Install();
-DeploymentTaskFileUtilities.CheckEnvironmentsForAbandonedTasks();
+_ = DeploymentTaskFileUtilities.CheckEnvironmentsForAbandonedTasks();
 
 var app = builder.Build();
 

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
+using AM.Data.WellKnown;
+using AutomationMachine.Data.Domain.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -147,6 +149,14 @@ namespace AM.Web.Tests
             Assert.Equal(JObject.FromObject(new { pathExists = false, writingPermitted = false }), await Verify("AM/Servers"));
             (await client.PutAsync($"/api/imagemanagement/configuration/{env}", AmServer.Body(Configuration("", AmServer.DomainPassword, folder, "asmith")))).EnsureSuccessStatusCode();
             Assert.Equal(JObject.FromObject(new { pathExists = true, writingPermitted = false }), await Verify("AM/Golden images"));
+
+            // The stored password goes to the stored server only
+            var moved = JObject.FromObject(Configuration("", "", folder));
+            moved["vCenterConfiguration"]["server"] = "https://vcenter2.amlab.local/sdk";
+            (await client.PutAsync($"/api/imagemanagement/configuration/{env}", AmServer.Body(moved))).EnsureSuccessStatusCode();
+            var blank = new { server = "vcenter.amlab.local", user = "administrator@vsphere.local", password = "" };
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/hypervisors/vmware/connect/" + env, AmServer.Body(blank))).StatusCode);
+            Assert.False((await client.PostAsync("/api/hypervisors/vmware/directories", AmServer.Body(new { environmentId = env, connectionInfo = blank, path = "[datastore1]" }))).IsSuccessStatusCode);
         }
 
         [Fact]
@@ -265,7 +275,11 @@ namespace AM.Web.Tests
             var existing = client.PostAsync($"/api/imagemanagement/create/{b}/{doNothing}/{computer}/{Guid.NewGuid()}", null);
             var now = DateTime.UtcNow;
             var due = now.AddSeconds(now.Second > 50 ? 120 : 60);
-            await BuildRecipe(client, c, "BLDC", 0, null, new { schedulingEnabled = true, startTime = due.ToString("yyyy-MM-ddTHH:mm:00Z"), regularity = 1, buildRecurrence = 1 });
+            var schedule = new { schedulingEnabled = true, startTime = due.ToString("yyyy-MM-ddTHH:mm:00Z"), regularity = 1, buildRecurrence = 1 };
+            var unreadable = AmCollection.GetCollection(Guid.Parse(await BuildRecipe(client, c, "BLDX", 0, null, schedule)), Guid.Parse(c));
+            unreadable.OverriddenVariables.First(v => v.Id == WellKnown.Plugins.Imaging.ImageBuildStartTimeVariable.Id).Value = "at night";
+            unreadable.Save();
+            await BuildRecipe(client, c, "BLDC", 0, null, schedule);
 
             for (var i = 0; i < 120 && (await Tasks(client, a, b, c)).Count(t => (int)t["state"] == 2) < 5; i++)
             {
@@ -299,6 +313,10 @@ namespace AM.Web.Tests
             Assert.Equal(3, (int)failure["state"]);
             Assert.Contains("missing.vmdk was not found", (string)failure["tasks"]["copyVirtualDisk"]["details"]);
 
+            var hub = Hub("progressHub");
+            var results = new ConcurrentQueue<string>();
+            hub.On<string>("OnCompleted", results.Enqueue);
+            await hub.StartAsync();
             var running = new[] { await Deploy(client, env, recipe), await Deploy(client, env, recipe) };
             var queued = await Deploy(client, env, recipe);
             await Task.Delay(3000);
@@ -306,17 +324,17 @@ namespace AM.Web.Tests
             Assert.Equal(new[] { 0, 1, 1 }, (await Tasks(client, env)).Select(t => (int)t["state"]).OrderBy(s => s));
             foreach (var task in running.Append(queued))
             {
+                await hub.InvokeAsync("RegisterTask", task);
                 (await client.DeleteAsync($"/api/imagemanagement/tasks/{env}/{task}")).EnsureSuccessStatusCode();
             }
 
             await Task.Delay(3000);
             Assert.Empty(await Tasks(client, env));
             Assert.Equal(2, Inventory["Machines"].Count(m => ((string)m["Name"]).StartsWith("TSK-")));
+            Assert.Empty(results); // a cancelled build is not completed as failed
 
-            var hub = Hub("progressHub");
             var completed = new TaskCompletionSource<string>();
             hub.On<string>("OnCompleted", r => completed.TrySetResult(r));
-            await hub.StartAsync();
             var taskId = Guid.NewGuid().ToString();
             await hub.InvokeAsync("RegisterTask", taskId);
             (await client.PostAsync($"/api/imagemanagement/create/{env}/{Guid.NewGuid()}/{Guid.NewGuid()}/{taskId}", null)).EnsureSuccessStatusCode();

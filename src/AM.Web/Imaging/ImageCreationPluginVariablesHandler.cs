@@ -154,10 +154,10 @@ namespace AM.Web.Imaging
             virtualMachineDetails.Template = templateNameVariable.Value?.ToString();
 
             var cpuVariable = GetHypervisorVariable(collection, plugin.VmCpuConfigurationVariable.Id);
-            virtualMachineDetails.Cpu = int.Parse(cpuVariable.Value?.ToString());
+            virtualMachineDetails.Cpu = cpuVariable.Value == null ? null : int.Parse(cpuVariable.Value.ToString());
 
             var memoryVariable = GetHypervisorVariable(collection, plugin.VmMemoryConfigurationVariable.Id);
-            virtualMachineDetails.Memory = int.Parse(memoryVariable.Value?.ToString());
+            virtualMachineDetails.Memory = memoryVariable.Value == null ? null : int.Parse(memoryVariable.Value.ToString());
 
             var networkNameVariable = GetHypervisorVariable(collection, plugin.NetworkNameVariable.Id);
             virtualMachineDetails.Network = networkNameVariable.Value?.ToString();

@@ -61,7 +61,7 @@ namespace AM.Web.Imaging
                 var orderNumber = _taskInfo.TaskGroups[key].OrderNumber;
                 if (orderNumber > 1)
                 {
-                    progressInfo.Progress += 100 / orderNumber;
+                    progressInfo.Progress += (orderNumber - 1) * 100 / taskCount;
                 }
 
                 _logger.Log(progressInfo);

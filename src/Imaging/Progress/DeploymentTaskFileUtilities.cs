@@ -64,7 +64,7 @@ namespace AM.Web.Imaging.Progress
             using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             json = await reader.ReadToEndAsync();
 
-            var model = JsonConvert.DeserializeObject<DeploymentTask>(json);
+            var model = JsonConvert.DeserializeObject<DeploymentTask>(json, SerializerSettings);
 
             return model;
         }
@@ -121,7 +121,7 @@ namespace AM.Web.Imaging.Progress
             return tasks;
         }
 
-        public static async void CheckEnvironmentsForAbandonedTasks()
+        public static async Task CheckEnvironmentsForAbandonedTasks()
         {
             var persistor = ApplicationContext.Current.GetContext<IAmDtapRepository>();
             var environments = persistor.GetAllEnvironments();
@@ -148,7 +148,13 @@ namespace AM.Web.Imaging.Progress
                         }
                     }
                     task.Tasks = progressTasks;
-                    SaveTaskToFile(environment.Id, task);
+                    try
+                    {
+                        SaveTaskToFile(environment.Id, task);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }

@@ -24,6 +24,10 @@ namespace AM.Web.Services.Imaging
      
         private readonly TimeSpan _checkInterval = TimeSpan.FromMinutes(1);
 
+        private IDisposable _firstCheck;
+
+        private IDisposable _periodicChecks;
+
         public ScheduledImageCreationService(ILogger<ScheduledImageCreationService> logger, IServiceProvider services)
         {
             _logger = logger;
@@ -34,10 +38,10 @@ namespace AM.Web.Services.Imaging
         {
             _logger.LogInformation($"Starting {DisplayName}");
             
-            Scheduler.Schedule(Scheduler.Default, TimeSpan.FromSeconds(60 - DateTime.Now.Second), () =>
+            _firstCheck = Scheduler.Schedule(Scheduler.Default, TimeSpan.FromSeconds(60 - DateTime.Now.Second), () =>
             {
                 DoWork();
-                Scheduler.SchedulePeriodic(Scheduler.Default, _checkInterval, DoWork);
+                _periodicChecks = Scheduler.SchedulePeriodic(Scheduler.Default, _checkInterval, DoWork);
             });
 
             return Task.CompletedTask;
@@ -71,12 +75,20 @@ namespace AM.Web.Services.Imaging
                 var recipes = environment.Collections.Where(c => c.EventMapId == WellKnown.WellKnown.EventMaps.GoldenImageEventMap.Id);
                 foreach (var recipe in recipes)
                 {
-                    var shouldRun = await Task.Run(() => ShouldRun(now, environment, recipe));
-                    
-                    if (shouldRun)
+                    try
                     {
-                        _logger.LogInformation($"Queuing image build for recipe \"{recipe.Name}\" (environment \"{environment.Name}\"");
-                        await RunBuild(environment, recipe);
+                        var shouldRun = await Task.Run(() => ShouldRun(now, environment, recipe));
+
+                        if (shouldRun)
+                        {
+                            _logger.LogInformation($"Queuing image build for recipe \"{recipe.Name}\" (environment \"{environment.Name}\"");
+                            await RunBuild(environment, recipe);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        // One recipe that fails leaves the others to be checked
+                        _logger.LogError($"{DisplayName}'s task failed for recipe \"{recipe.Name}\". " + e.Message);
                     }
                 }
             }
@@ -146,6 +158,8 @@ namespace AM.Web.Services.Imaging
         public Task StopAsync(CancellationToken cancellationToken)
         {
             _logger.LogInformation($"Stopping {DisplayName}");
+            _firstCheck?.Dispose();
+            _periodicChecks?.Dispose();
 
             return Task.CompletedTask;
         }

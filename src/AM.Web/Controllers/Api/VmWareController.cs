@@ -5,6 +5,7 @@ using AM.Data.WellKnown;
 using AM.Web.Models.Imaging;
 using AM.Web.Services.Actions;
 using AM.Web.Services.Hypervisors;
+using AM.Web.Services.Hypervisors.Utilities;
 using AM.Web.Services.Imaging;
 using AutomationMachine.Data.BusinessObjects;
 using AutomationMachine.Data.Domain.Models;
@@ -78,10 +79,12 @@ namespace AM.Web.Controllers.Api
             AmPlugin plugin = AmPlugin.GetPlugin(WellKnown.Plugins.Hypervisor.Id, environmentId);
 
             Credentials credentials = (Credentials)plugin.GlobalVariables.GetItem(WellKnown.Plugins.Hypervisor.CredentialsVariable.Id).Value;
+            string storedServer = plugin.GlobalVariables.GetItem(WellKnown.Plugins.Hypervisor.ServerUrlVariable.Id)?.Value as string;
 
             Server = connectionInfo.Server;
             Username = connectionInfo.User;
-            Password = !string.IsNullOrEmpty(connectionInfo.Password) ? connectionInfo.Password : credentials.Password;
+            Password = !string.IsNullOrEmpty(connectionInfo.Password) || !HypervisorConnectionInfoResolver.IsServer(connectionInfo.Server, storedServer)
+                ? connectionInfo.Password : credentials.Password;
             
             IgnoreCertificateErrors = connectionInfo.IgnoreCertificateErrors;
 

@@ -11,7 +11,8 @@ namespace AM.Web.Models.Imaging
                 ServiceAccountPassword = string.Empty,
                 Server = model.Server,
                 AcceptAllCertificates = model.AcceptAllCertificates,
-                IsServiceAccountPasswordSet = model.ServiceAccountPassword != string.Empty
+                ImageLocation = model.ImageLocation,
+                IsServiceAccountPasswordSet = !string.IsNullOrEmpty(model.ServiceAccountPassword)
             };
         }
     }

@@ -33,7 +33,8 @@ namespace AM.Web.Services.Imaging
             _taskSubject.Sample(TimeSpan.FromSeconds(SavingFrequencySeconds)).Subscribe(t =>
             {
                 if (_environmentId != Guid.Empty)
-                    DeploymentTaskFileUtilities.SaveTaskToFile(_environmentId, t);
+                    lock (t) // the progress updates change its tasks meanwhile
+                        DeploymentTaskFileUtilities.SaveTaskToFile(_environmentId, t);
             });
 
             _taskSubject.Subscribe( async t =>
@@ -79,8 +80,11 @@ namespace AM.Web.Services.Imaging
                     ? progressInfo.StartingTime
                     : _task.Tasks[taskKey].StartingTime;
 
-                _task.Tasks[taskKey] = progressInfo;
-                _task.Tasks[taskKey].StartingTime = startingTime;
+                lock (_task)
+                {
+                    _task.Tasks[taskKey] = progressInfo;
+                    _task.Tasks[taskKey].StartingTime = startingTime;
+                }
 
                 _taskSubject.OnNext(_task);
             }
@@ -99,15 +103,18 @@ namespace AM.Web.Services.Imaging
                        ? progressTask.FinishingTime
                        : _task.Tasks[taskKey].FinishingTime;
 
-                _task.Tasks[taskKey] = new HypervisorProgressInfo
+                lock (_task)
                 {
-                    Completed = true,
-                    Failed = progressTask.Result.ResultType == AmTaskResultType.Error,
-                    Details = progressTask.Result.Message,
-                    Progress = 100,
-                    StartingTime = startingTime,
-                    FinishingTime = finishingTime
-                };
+                    _task.Tasks[taskKey] = new HypervisorProgressInfo
+                    {
+                        Completed = true,
+                        Failed = progressTask.Result.ResultType == AmTaskResultType.Error,
+                        Details = progressTask.Result.Message,
+                        Progress = 100,
+                        StartingTime = startingTime,
+                        FinishingTime = finishingTime
+                    };
+                }
 
                 if (taskKey == "waitInQueue")
                 {

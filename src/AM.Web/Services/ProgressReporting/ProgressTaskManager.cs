@@ -168,6 +168,10 @@ public class ProgressTaskManager : IProgressTaskManager
             taskResult.ResultType = AmTaskResultType.Success;
             task.Result = taskResult;
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // Canceled by CancelTask, which has set the Cancelled result and finished the task
+        }
         catch (Exception ex)
         {
             taskResult.ResultType = AmTaskResultType.Error;
@@ -179,7 +183,10 @@ public class ProgressTaskManager : IProgressTaskManager
         }
         finally
         {
-            this.FinishTask(task);
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                this.FinishTask(task);
+            }
         }
     }
 

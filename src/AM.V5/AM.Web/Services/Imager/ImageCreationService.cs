@@ -454,7 +454,11 @@ namespace AM.Web.Services.Imaging
                 },
                 MainTaskId = TaskInfo.TaskId
             };
-            _progressReporter.BroadcastProgressInfo(new ProgressInfo { Completed = true, Details = "Successfully retrieved IP address: " + ipAddress, Progress = 100, TaskId = taskId }, taskId.ToString());
+            if (!string.IsNullOrEmpty(ipAddress))
+            {
+                _progressReporter.BroadcastProgressInfo(new ProgressInfo { Completed = true, Details = "Successfully retrieved IP address: " + ipAddress, Progress = 100, TaskId = taskId }, taskId.ToString());
+            }
+
             task.Finish();
             if (string.IsNullOrEmpty(ipAddress))
             {
@@ -464,6 +468,7 @@ namespace AM.Web.Services.Imaging
                     Message = errorMessage,
                     ResultType = AmTaskResultType.Error
                 };
+                ProgressTaskManagerOnTaskCompleted(this, new AmTaskCompletedEventArgs { Task = task });
                 throw new OperationCanceledException(errorMessage);
             }
             ProgressTaskManagerOnTaskCompleted(this, new AmTaskCompletedEventArgs { Task = task });

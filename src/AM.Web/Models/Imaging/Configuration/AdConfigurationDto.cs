@@ -11,7 +11,7 @@ namespace AM.Web.Models.Imaging.Configuration
                 ServiceAccountPassword = string.Empty,
                 RootOu = model.RootOu,
                 DomainFqdn = model.DomainFqdn,
-                IsServiceAccountPasswordSet = model.ServiceAccountPassword != string.Empty
+                IsServiceAccountPasswordSet = !string.IsNullOrEmpty(model.ServiceAccountPassword)
             };
         }
     }

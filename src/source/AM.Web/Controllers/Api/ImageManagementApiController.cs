@@ -128,6 +128,10 @@ namespace AM.Web.Controllers.Api
                 collection.Metadata.OverrideAuthor = true;
                 collection.Save();
             }
+            else
+            {
+                return NotFound();
+            }
             
             return new JsonResult(true);
         }
