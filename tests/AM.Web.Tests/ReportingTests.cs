@@ -115,6 +115,26 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task ADayWithoutUsersAddsNoUserToItsMonth()
+        {
+            var (environment, computer, admin) = await NewEnvironment();
+            var agent = await Agent(environment, computer);
+            await agent.PostAsync("/api/UsageReportingApi/sendsession", AmServer.Body(new[]
+            {
+                Session(environment, computer, "alice", Today.AddDays(-3).AddHours(9), Today.AddDays(-3).AddHours(10)),
+                Session(environment, computer, "bob", Today.AddDays(-1), Today.AddDays(-1).AddHours(1)) // from midnight: the day before has none
+            }));
+
+            await BuildSummaries();
+
+            var unique = await AmServer.Json(await admin.PostAsync("/api/UsageReportingApi/unique", AmServer.Body(new
+            {
+                environmentIds = new[] { environment.ToString() }, dateFrom = Today.AddDays(-3), dateTo = Today, timeFrame = "permonth"
+            })));
+            Assert.Equal(2, unique["concurentUsers"].Sum(i => (int)i["count"]));
+        }
+
+        [Fact]
         public async Task AnAgentsApplicationUseBecomesAReportWithItsTendency()
         {
             var (environment, computer, admin) = await NewEnvironment();
@@ -143,6 +163,12 @@ namespace AM.Web.Tests
             Assert.Equal(new[] { 1, 2 }, usages[0]["chartData"]["points"].Select(p => (int)p["y"]));
             Assert.Equal(new[] { 1, 1, -2 }, new[] { (int)usages[1]["numberOfUse"], (int)usages[1]["numberOfUsers"], (int)usages[1]["tendency"] });
             Assert.Equal(Today.AddDays(-4), (DateTime)report["minDate"]);
+
+            var night = await AmServer.Json(await admin.PostAsync("/api/appusage/report", AmServer.Body(new
+            {
+                environmentIds = new[] { environment.ToString() }, dateFrom = Today.AddHours(-4), dateTo = Today.AddHours(4)
+            })));
+            Assert.Equal(new[] { 2 }, night["usages"][0]["chartData"]["points"].Select(p => (int)p["y"]));
 
             var longer = await AmServer.Json(await admin.PostAsync("/api/appusage/report", AmServer.Body(new
             {

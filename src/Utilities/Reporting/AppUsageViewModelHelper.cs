@@ -115,7 +115,7 @@ namespace AM.Web.Utilities.Reporting
 		{
 			if (timeFrame <= TimeSpan.FromDays(31))
 			{
-				return timeFrame.ToTotalDaysInt();
+				return Math.Max(1, timeFrame.ToTotalDaysInt()); // a range shorter than half a day is one step
 			}
 			
 			if (timeFrame <= TimeSpan.FromDays(365))

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using AM.Web.Models.Data;
 using AM.Web.Services.Data;
 using AM.Web.Services.DataHouseKeeping;
+using Serilog;
 
 namespace AM.Web.Services.Reporting
 {
@@ -47,7 +48,16 @@ namespace AM.Web.Services.Reporting
 
             while (!token.IsCancellationRequested)
             {
-                await StartCleanupJob(daysToKeepRawAppReportData, token);
+                try
+                {
+                    await StartCleanupJob(daysToKeepRawAppReportData, token);
+                }
+                catch (Exception e) when (!token.IsCancellationRequested)
+                {
+                    // A run that fails (a database error) is tried again at the next cycle
+                    Log.Error(e, "Raw application report data clean-up failed");
+                }
+
                 if (token.IsCancellationRequested)
                     break;
                 token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);

@@ -42,10 +42,10 @@ namespace AM.Web.Services.Reporting.Summary
 		{
 			await Task.Delay(delay, token);
 
-			while (!_cancellationTokenSource.Token.IsCancellationRequested)
+			while (!token.IsCancellationRequested)
 			{
 				await StartSummaryReportJob(token);
-				_cancellationTokenSource.Token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
+				token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
 			}
 		}
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Serilog;
 
 
 using AM.Web.Models.Data;
@@ -61,7 +62,16 @@ namespace AM.Web.Services.Reporting
 
 			while (!token.IsCancellationRequested)
 			{
-				await StartCleanupJob(daysToKeepRawUserReportData, token);
+				try
+				{
+					await StartCleanupJob(daysToKeepRawUserReportData, token);
+				}
+				catch (Exception e) when (!token.IsCancellationRequested)
+				{
+					// A run that fails (a database error) is tried again at the next cycle
+					Log.Error(e, "Raw user report data clean-up failed");
+				}
+
 				token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
 			}
 		}

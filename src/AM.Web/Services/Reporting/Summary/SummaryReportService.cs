@@ -155,10 +155,11 @@ namespace AM.Web.Services.Reporting.Summary
                     if (_taskCancelled)
                         break;
                 }
+
+                await context.SaveChangesAsync();
             }
             finally
             {
-                await context.SaveChangesAsync();
                 context.Dispose();
             }
         }

@@ -125,7 +125,7 @@ namespace AM.Web.Controllers.Api.Dashboard
         /// <param name="destinationEnvironment">ID of the destination environment (optional)</param>
         /// <returns>Item changes</returns>
         ///<remarks>
-        /// <b>Environment ID & Item ID</b> <code>api/data/environments/changes/items/C9AA850A-A9A3-45E0-8D80-5A95849D5108?item-type=Layer&environment=0B9AB2C0-6E75-4458-9231-5383A286BB16&destination-environment=5DA3AB8E-6D52-4FF6-ACE3-7EBA666B5865</code>
+        /// <b>Environment ID & Item ID</b> <code>api/data/environments/changes/items/C9AA850A-A9A3-45E0-8D80-5A95849D5108?itemType=Layer&environment=0B9AB2C0-6E75-4458-9231-5383A286BB16&destinationEnvironment=5DA3AB8E-6D52-4FF6-ACE3-7EBA666B5865</code>
         ///
         /// <b>URL Parameters</b><br/>
         /// <c>itemId</c> - Guid of the item<p></p>

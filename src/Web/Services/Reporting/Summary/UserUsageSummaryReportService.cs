@@ -92,7 +92,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
     public async Task CreateUserUsageSummary(string environmentId, DateTime startDate, DateTime endDate)
     {
         // start from the start date to the end date in a loop
-        for (var date = startDate.ToLocalTime().Date; date < endDate; date = date.AddDays(1))
+        for (var date = startDate.ToLocalTime().Date; date < endDate.ToLocalTime(); date = date.AddDays(1))
         {
             // Delete the records for the current date
             await DeleteSummaryRecords(environmentId, date);
@@ -162,10 +162,11 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
                     break;
                 }
             }
+
+            await context.SaveChangesAsync();
         }
         finally
         {
-            await context.SaveChangesAsync();
             context.Dispose();
         }
     }
@@ -289,7 +290,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
             report.Add(new ReportItem
             {
                 Date = month.ToString(YearMonthString),
-                Count = query.SelectMany(s =>s.UniqueUserIds.Split(';')).Distinct().Count()
+                Count = query.SelectMany(s =>s.UniqueUserIds.Split(';', StringSplitOptions.RemoveEmptyEntries)).Distinct().Count()
             });
         }
         return report;

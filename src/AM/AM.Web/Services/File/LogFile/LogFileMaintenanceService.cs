@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AM.Web.Models.Utilities;
+using Serilog;
 namespace AM.Web.Services.File.LogFile
 {
     public class LogFileMaintenanceService : ILogFileMaintenanceService
@@ -52,7 +53,16 @@ namespace AM.Web.Services.File.LogFile
         {
             while (!token.IsCancellationRequested)
             {
-                await StartLogFileMaintenanceJob(daysToKeepLogFiles, token);
+                try
+                {
+                    await StartLogFileMaintenanceJob(daysToKeepLogFiles, token);
+                }
+                catch (Exception e) when (!token.IsCancellationRequested)
+                {
+                    // A file that cannot be deleted now (locked, access denied) is tried again at the next run
+                    Log.Error(e, "Log file maintenance failed");
+                }
+
                 token.WaitHandle.WaitOne(_maintenanceCycleInMilliseconds);
             }
         }
