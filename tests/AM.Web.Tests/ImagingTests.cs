@@ -139,10 +139,11 @@ namespace AM.Web.Tests
             Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/hypervisors/vmware/connect/" + env,
                 AmServer.Body(new { server = "vcenter.amlab.local", user = "administrator@vsphere.local", password = "" }))).StatusCode);
 
-            async Task<bool> Test(string password) => (bool)await AmServer.Json(await client.PostAsync($"/api/imagemanagement/configuration/test/{env}",
-                AmServer.Body(new { username = @"AMLAB\jdoe", password, domain = "amlab.local" })));
+            async Task<bool> Test(string password, string domain = "amlab.local") => (bool)await AmServer.Json(await client.PostAsync($"/api/imagemanagement/configuration/test/{env}",
+                AmServer.Body(new { username = @"AMLAB\jdoe", password, domain })));
             Assert.True(await Test(""));
             Assert.False(await Test("wrong"));
+            Assert.False(await Test("", "dc.other.local"));
 
             async Task<JToken> Verify(string path) => await AmServer.Json(await client.PostAsync($"/api/imagemanagement/verifyCollectionOuPath/{env}", AmServer.Body(new JValue(path))));
             Assert.Equal(JObject.FromObject(new { pathExists = true, writingPermitted = true }), await Verify("AM/Golden images"));

@@ -264,8 +264,10 @@ namespace AM.Web.Services.Imaging
 
             var credentialsVariable = (Credentials)plugin.GlobalVariables
                 .GetItem(WellKnown.Plugins.Hypervisor.AdCredentialsConfigVariable.Id).Value;
+            var storedDomain = plugin.GlobalVariables.GetItem(WellKnown.Plugins.Hypervisor.AdDomainConfigVariable.Id)?.Value as string;
 
-            var password = !string.IsNullOrEmpty(credentialsModel.Password)
+            // The stored password is only tried on the stored domain
+            var password = !string.IsNullOrEmpty(credentialsModel.Password) || !string.Equals(credentialsModel.Domain, storedDomain, StringComparison.OrdinalIgnoreCase)
                 ? credentialsModel.Password
                 : credentialsVariable.Password;
 
