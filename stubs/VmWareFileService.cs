@@ -1,7 +1,7 @@
 // Stand-in for VmWareFileService, the vSphere datastore browser of a vCenter server, which this machine lacks.
 // It logs in to the stand-in vCenter of stubs/VCenter.cs (setting "VCenter:File") and lists the folders of its
 // datastores: no path gives the datastores ("[datastore1]"), a path ("[datastore1] images") gives its subfolders.
-// A blank password is the one stored in the environment's Hypervisor plugin, as for the vSphere file service.
+// A blank password is the one stored in the environment's Hypervisor plugin when the stored server is named, as for the vSphere file service.
 using System;
 using System.Collections.Generic;
 using System.Linq;
