@@ -33,7 +33,7 @@ namespace AM.Web.Tests
 
             var converted = await AmServer.Json(await client.GetAsync($"/api/sccm/convertToAmPackageSmpl/{environmentId}/AML00001/AML00001-Install/7-Zip Install"));
             Assert.True((bool)converted["isSccmProgram"]);
-            var left = await AmServer.Json(await client.GetAsync($"/api/sccm/getAllProgramsSmpl/{environmentId}/sccm.amlab.local/{Uri.EscapeDataString(@"AMLAB\sccm")}/Sccm-Pass1"));
+            var left = await AmServer.Json(await client.GetAsync($"/api/sccm/getAllProgramsSmpl/{environmentId}"));
             Assert.Equal("Notepad Install", (string)Assert.Single(left["sccmPrograms"])["displayName"]);
 
             var bulk = await client.PostAsync("/api/sccm/convertToAmPackageBulk", AmServer.Body(new

@@ -42,15 +42,16 @@ namespace AM.Web.Controllers.Api
             return new JsonResult(serverInfo);
         }
 
-        [Route("getAllProgramsSmpl/{environmentId}/{serverUrl}/{userName}/{password}")]
+        [Route("getAllProgramsSmpl/{environmentId}")]
         [HttpGet]
-        public IActionResult GetAllSccmPrograms(string environmentId, string serverUrl, string userName, string password)
+        public IActionResult GetAllSccmPrograms(string environmentId)
         {
+            SccmConnectionInfo serverInfo = _sccmConversionService.GetServerConnectionInfo(new CollectionIdentifier() { EnvironmentId = GuidUtilities.ParseGuid(environmentId) });
             var settings = new SccmProgramsQuerySettings()
             {
-                User = userName,
-                Password = password,
-                Server = serverUrl,
+                User = serverInfo.User,
+                Password = serverInfo.Password,
+                Server = serverInfo.Server,
                 EnvironmentId = environmentId
             };
             return GetAllSccmPrograms(settings);
