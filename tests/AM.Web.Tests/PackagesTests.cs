@@ -85,6 +85,26 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task ActionsAreSavedFromATreeThatLacksAGroupOrAChosenFile()
+        {
+            var (client, environment) = await NewEnvironment("Partial actions");
+            var package = await CreatePackage(client, environment, "Notepad");
+            var tree = (JArray)package["actionsTree"];
+            var copy = Action(WellKnown.ActionItemTemplates.CopyFileTemplate, "Copy setup", ("Destination", @"C:\Temp"));
+            ((JArray)copy["variables"]).Add(JObject.FromObject(new { name = "Source", value = (object)null, uploadInfo = new { uploadIds = new string[0] } }));
+            tree[0]["children"] = new JArray(JObject.FromObject(new
+            {
+                id = Guid.NewGuid(), title = "Install", enabled = true, orderNumber = 0, pluginId = WellKnown.Plugins.Deployment.Id, children = new[] { copy }
+            }));
+            tree[1]["variables"] = new JArray();
+            tree[2].Remove();
+
+            var saved = await client.PostAsync($"{environment}/packages/{package["id"]}/actions", AmServer.Body(new { actionsTree = tree }));
+            Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+            Assert.Equal("Copy setup", (string)(await AmServer.Json(saved))["actionsTree"][0]["children"][0]["children"][0]["title"]);
+        }
+
+        [Fact]
         public async Task CategoriesAreCreatedRenamedCheckedAndDeleted()
         {
             var (client, environment) = await NewEnvironment("Categories");

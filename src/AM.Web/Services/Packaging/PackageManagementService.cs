@@ -419,7 +419,7 @@ namespace AM.Web.Services.Packaging
             var actionGroupEnabled = plugin.GlobalVariables.FirstOrDefault(variable => variable.Id == wellKnownId);
 
             var actionGroupEnabledOverride = AmOverriddenVariable.OverrideVariable(actionGroupEnabled);
-            actionGroupEnabledOverride.Value = actionGroup.Variables.FirstOrDefault(variable => variable.Id == wellKnownId.ToString()).Value;
+            actionGroupEnabledOverride.Value = actionGroup?.Variables?.FirstOrDefault(variable => variable.Id == wellKnownId.ToString())?.Value ?? false;
 
             var overridenVariable = package.OverriddenVariables.FirstOrDefault(variable =>
                 variable.OriginId == actionGroupEnabledOverride.OriginId);
@@ -479,7 +479,12 @@ namespace AM.Web.Services.Packaging
                     if (clActionVariable is AmImportedFileVariableModel importedFileVariableModel)
                     {
                         var value = (ImportedFileSystemObject)convertedValue;
-                        value.PackageGuid = package.Id;
+
+                        if (value != null)
+                        {
+                            value.PackageGuid = package.Id;
+                        }
+
                         HandleUploads(importedFileVariableModel, convertedValue as ImportedFileSystemObject, environmentId);
                     }
                 }

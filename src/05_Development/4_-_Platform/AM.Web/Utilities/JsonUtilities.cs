@@ -23,7 +23,7 @@ namespace AM.Web.Utilities
 
         public static object ConvertToObject(object jsonValue, Type objecType)
         {
-            if (!IsJson(jsonValue))
+            if (jsonValue == null || !IsJson(jsonValue))
             {
                 return jsonValue;
             }
