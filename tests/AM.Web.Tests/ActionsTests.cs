@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Management.Automation.Runspaces;
 using System.Net;
 using AM.Data.WellKnown;
 using AutomationMachine.Data.Domain.Models;
@@ -75,6 +76,16 @@ namespace AM.Web.Tests
 
             await hub.DisposeAsync();
             return actionIds.Select(id => (string)end(id)?["Status"]).ToArray();
+        }
+
+        /// <summary>
+        /// The sessions on a computer that are still open in this process.
+        /// </summary>
+        private static int OpenSessions(string hostName)
+        {
+            using var powerShell = System.Management.Automation.PowerShell.Create().AddCommand("Get-Runspace");
+            return powerShell.Invoke<Runspace>().Count(r => r.RunspaceStateInfo.State == RunspaceState.Opened
+                && r.InitialSessionState?.Variables["AMComputerName"].Any(v => (string)v.Value == hostName) == true);
         }
 
         [Fact]
@@ -180,6 +191,7 @@ namespace AM.Web.Tests
             var actionSet = Assert.Single(await AmServer.Json(await client.GetAsync(route)))["actionSets"][0];
             Assert.False((bool)actionSet["completed"]);
             Assert.Equal("a1", (string)Assert.Single(actionSet["actions"])["id"]);
+            Assert.Equal(0, OpenSessions("pc-tracked"));
 
             var unreachable = await client.GetAsync($"/api/data/environments/{environmentId}/computers/{computers[1]}/tracking-data");
             Assert.Contains("Connecting to remote server pc-off failed", await unreachable.Content.ReadAsStringAsync());

@@ -44,7 +44,7 @@ namespace AM.Web.Services.Actions
             string computerName = computer.GetHostName();
             var connInfo = CredSspConnectionBuilder.BuildConnectionInfo(computerName, serviceAccount);
 
-            Runspace remoteRunspace = RunspaceFactory.CreateRunspace(new AMPSHost(new AMPSHostDefaultUI(), "CustomPSHost"), connInfo);
+            using Runspace remoteRunspace = RunspaceFactory.CreateRunspace(new AMPSHost(new AMPSHostDefaultUI(), "CustomPSHost"), connInfo);
             remoteRunspace.Open();
             remoteRunspace.CreatePipeline();
 
@@ -93,7 +93,7 @@ namespace AM.Web.Services.Actions
             string computerName = computer.GetHostName();
             var connInfo = CredSspConnectionBuilder.BuildConnectionInfo(computerName, serviceAccount);
 
-            Runspace remoteRunspace = RunspaceFactory.CreateRunspace(new AMPSHost(new AMPSHostDefaultUI(), "CustomPSHost"), connInfo);
+            using Runspace remoteRunspace = RunspaceFactory.CreateRunspace(new AMPSHost(new AMPSHostDefaultUI(), "CustomPSHost"), connInfo);
             remoteRunspace.Open();
             remoteRunspace.CreatePipeline();
 
