@@ -147,7 +147,7 @@ namespace AM.Web.Services.Data.Collections
             }
 
             var newCollection = initialCollection.Clone();
-            var existingCollections = GetCollectionList(environmentId.ParseGuid()).ToList();
+            var existingCollections = amCollections.Select(CollectionDto.FromAmCollection).ToList();
 
             newCollection.Name = GetAvailableName(existingCollections, newCollection.Name);
 
@@ -237,8 +237,9 @@ namespace AM.Web.Services.Data.Collections
 
                 amPlugin.Save();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new Exception("Cannot save the directory configuration.", e);
             }
         }
 
@@ -327,9 +328,9 @@ namespace AM.Web.Services.Data.Collections
                 InsertOverridenVariable(collection, collectionOuPathVariable);
                 InsertOverridenVariable(collection, autoCreateCollectionOuVariable);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                return;
+                throw new Exception("Cannot save the collection settings.", e);
             }
 
             collection.Save();
