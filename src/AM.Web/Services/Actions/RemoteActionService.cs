@@ -42,9 +42,15 @@ namespace AM.Web.Services.Actions
 
             ProgressTask task = await _progressTaskManager.AddProgressTask(subscriberId);
             command.ProgressReporter = new ProgressReporter(task);
-            var result = command.Execute();
 
-            await _progressTaskManager.Finish(task.Id);
+            try
+            {
+                var result = command.Execute();
+            }
+            finally
+            {
+                await _progressTaskManager.Finish(task.Id);
+            }
         }
 
         private IAmRemoteCommand CreateAmRemoteCommandInstance(Guid environmentId, Guid computerId, string commandId, Guid actionId)

@@ -48,7 +48,7 @@ namespace AM.Web.Controllers.Api.Actions
 
             var rdpFileBytes = Encoding.UTF8.GetBytes(rdpFileContent);
 
-            return File(rdpFileBytes, "application/octet-stream");
+            return File(rdpFileBytes, "application/octet-stream", $"{computerId}.rdp");
         }
     }
 }
