@@ -105,6 +105,18 @@ namespace AM.Web.Tests
             Assert.Equal(@"D:\Editor", (string)(await Variables("package", stages.Package, 1, true))[0]["packageVariable"]["value"]);
             Assert.Contains("InstallDir", (await Variables("layer", stages.Layer, 3)).ToString());
             Assert.Contains(@"E:\\Editor", (await Variables("collection", stages.Collection, 2)).ToString());
+
+            var development = AmRepository.GetDataManagerRepository(stages.Development);
+            var viewer = AmPackage.NewPackage(stages.Development);
+            viewer.Name = "Viewer";
+            viewer.GlobalVariables.Add(new AmVariable { Id = Guid.NewGuid(), Name = "ViewerDir", Type = typeof(string), Value = @"C:\Viewer", OriginId = viewer.Id, VariableScope = VariableScope.Global });
+            development.InsertPackage(viewer);
+            var collection = development.GetCollection(stages.Collection);
+            collection.CollectionPackages.Add(new AmEntityPackage(viewer, 1));
+            development.UpdateCollection(collection);
+            var perPackage = await AmServer.Json(await client.GetAsync($"/api/remote/collection/variables/{stages.Development}/{stages.Collection}"));
+            Assert.Empty(perPackage["result"].Single(p => (string)p["packageName"] == "Viewer")["overridenVariableModels"]);
+            Assert.Single(perPackage["result"].Single(p => (string)p["packageName"] == "Editor")["overridenVariableModels"]);
         }
 
         [Fact]
@@ -133,6 +145,70 @@ namespace AM.Web.Tests
             var chart = await AmServer.Json(await client.GetAsync($"/api/data/environments/{stages.Development}/changes/chart"));
             Assert.Equal(1, (int)chart["packageCount"]);
             Assert.True((int)chart["currentWeekChangeCount"] >= 4);
+        }
+
+        [Fact]
+        public async Task RejectingAndRevokingReachEveryLevelOfNestedCollections()
+        {
+            var client = await _server.Client();
+            var stages = await Stages.Create(_server, client, "Nested");
+            var development = AmRepository.GetDataManagerRepository(stages.Development);
+            AmCollection Insert(Guid environment, string name, AmCollection parent, AmPackage package = null, Guid id = default)
+            {
+                var collection = AmCollection.NewCollection(environment);
+                collection.Id = id == default ? collection.Id : id;
+                collection.Name = name;
+                collection.Parent = parent;
+                if (package != null)
+                {
+                    collection.CollectionPackages.Add(new AmEntityPackage(package, 0));
+                }
+
+                AmRepository.GetDataManagerRepository(environment).InsertCollection(collection);
+                return collection;
+            }
+            async Task<JToken> Status(Guid id, string itemType, string version, string status)
+            {
+                return await AmServer.Json(await client.PostAsync("/api/data/environments/changes/items/status", AmServer.Body(new[]
+                {
+                    new { itemId = id, itemType, version, status, environmentId = stages.Development }
+                })));
+            }
+
+            // Office > A > A1 and Office > B > B1: rejecting Office rejects the children of both
+            var office = development.GetCollection(stages.Collection);
+            var a1 = Insert(stages.Development, "A1", Insert(stages.Development, "A", office));
+            var b1 = Insert(stages.Development, "B1", Insert(stages.Development, "B", office));
+            var rejected = await Status(stages.Collection, "Collection", "1", "Rejected");
+            Assert.Contains(rejected, c => (Guid)c["ItemId"] == a1.Id && (int)c["status"] == 2);
+            Assert.Contains(rejected, c => (Guid)c["ItemId"] == b1.Id && (int)c["status"] == 2);
+
+            // Root > Sub > Player, alike in both environments: a new change of the approved Player revokes Root's approval too
+            var player = AmPackage.NewPackage(stages.Development);
+            player.Name = "Player";
+            var (rootId, subId) = (Guid.NewGuid(), Guid.NewGuid());
+            foreach (var environment in new[] { stages.Test, stages.Development })
+            {
+                AmRepository.GetDataManagerRepository(environment).InsertPackage(player);
+                Insert(environment, "Sub", Insert(environment, "Root", null, id: rootId), player, subId);
+            }
+
+            var root = development.GetCollection(rootId);
+            root.Description = "changed";
+            root.Save();
+            AmPackage Change()
+            {
+                var package = development.GetPackage(player.Id);
+                package.Description += "changed";
+                package.Save();
+                return package;
+            }
+
+            var approved = await Status(player.Id, "Package", Change().Version.ToString(), "Approved");
+            Assert.Contains(approved, c => (Guid)c["ItemId"] == rootId && (int)c["status"] == 1);
+            Change();
+            var report = await AmServer.Json(await client.PostAsync("/api/data/environments/changes/getChangeManagementModel", AmServer.Body(new { tenantId = stages.Tenant })));
+            Assert.Equal(0, (int)report["tableModel"]["tableElements"].Single(e => (string)e["id"] == rootId.ToString())["status"]);
         }
     }
 }

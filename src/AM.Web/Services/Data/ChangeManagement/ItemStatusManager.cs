@@ -257,10 +257,10 @@ namespace AM.Web.Services.Data.ChangeManagement
                                                  && c.Parent != null 
                                                  && c.Parent.Id == topmostCollection.Id)) return true;
             
-            var collection = environment.Collections
-                .FirstOrDefault(c => c.Parent != null && c.Parent.Id == topmostCollection.Id);
+            var collections = environment.Collections
+                .Where(c => c.Parent != null && c.Parent.Id == topmostCollection.Id);
 
-            return collection != null && ApproveNestedCollection(collection, environment, collectionId);
+            return collections.Any(collection => ApproveNestedCollection(collection, environment, collectionId));
         }
         
         private static bool RejectNestedCollection(Collection bottommostCollection, Environment environment, Guid collectionId)
@@ -342,8 +342,8 @@ namespace AM.Web.Services.Data.ChangeManagement
                         .Where(c => c.Layers.Any(p => p.Layer.Id == layer.Id)).ToList(), environment, new List<Collection>()));
             }
 
-            bottommostCollections.AddRange(environment.Collections
-                .Where(c => c.Packages.Any(p => p.Package.Id == packageId)));
+            bottommostCollections.AddRange(DeleteCollectionParentsStatuses(environment.Collections
+                .Where(c => c.Packages.Any(p => p.Package.Id == packageId)).ToList(), environment, new List<Collection>()));
             
             _itemStatusWriter.DeleteStatus(packages.Select(p => p.Id).ToList(), ItemType.Package, environmentId);
             _itemStatusWriter.DeleteStatus(layers.Select(l => l.Id).ToList(), ItemType.Layer, environmentId);

@@ -148,7 +148,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 
 
                 List<AmOverriddenVariable> overridenvariable =
-                    collection.OverriddenVariables.Where(x => x.Parent.Id == collectionId)
+                    collection.OverriddenVariables.Where(x => x.Parent.Id == collectionId && x.OriginId == package.Id)
                               .ToList();
 
                 variableModel.OverridenVariableModels =
