@@ -132,6 +132,17 @@ namespace AM.Web.Tests
                 new { entityId = stages.Package, objectType = 1, sourceEnvironmentId = stages.Development }
             })));
             Assert.Equal(stages.Collection, (Guid)Assert.Single(arranged)["entityId"]);
+            async Task<string[]> Arranged(params (Guid Id, int Type, Guid Environment)[] picks)
+            {
+                var result = await AmServer.Json(await client.PostAsync("/api/entity/arrange", AmServer.Body(picks.Select(p => new { entityId = p.Id, objectType = p.Type, sourceEnvironmentId = p.Environment }))));
+                return result.Select(e => $"{e["objectType"]} {e["sourceEnvironmentId"]}").ToArray();
+            }
+
+            // the same layer and package in Test are not held by Development's collection or layer
+            Assert.Equal(new[] { $"2 {stages.Development}", $"3 {stages.Test}" },
+                await Arranged((stages.Collection, 2, stages.Development), (stages.Layer, 3, stages.Test), (stages.Package, 1, stages.Test)));
+            Assert.Equal(new[] { $"2 {stages.Development}", $"1 {stages.Test}" },
+                await Arranged((stages.Collection, 2, stages.Development), (stages.Layer, 3, stages.Development), (stages.Package, 1, stages.Test)));
 
             var test = AmRepository.GetDataManagerRepository(stages.Test);
             var package = test.GetPackage(stages.Package);
@@ -183,6 +194,40 @@ namespace AM.Web.Tests
             Assert.NotNull(repository.GetPackage(pulledId));
             Assert.True(Directory.Exists(AutomationMachine.Data.AmTemp.GetTempPath()));
             await client.DeleteAsync($"/api/amservers/{server["id"]}");
+        }
+
+        [Fact]
+        public async Task AMoveThatFailsAtTheOtherServerEndsInAnError()
+        {
+            var client = await _server.Client();
+            var environment = (Guid)(await AmServer.CreateEnvironment(client, "Failing", await AmServer.FirstTenant(client)))["id"];
+            var down = (Guid)(await AmServer.Json(await client.PostAsync("/api/amservers", AmServer.Body(new { address = "http://127.0.0.1:9" }))))["id"];
+            var pull = await Move(client, new
+            {
+                sourceEnvironmentKey = new { id = Guid.NewGuid(), amServerId = down },
+                targetEnvironmentKey = new { id = environment },
+                entityId = Guid.NewGuid(), objectType = 1, includeMedia = false
+            });
+            Assert.Equal(AmTaskResultType.Error, pull.ResultType);
+            await client.DeleteAsync($"/api/amservers/{down}");
+
+            // a package whose media revision is not on the share
+            var package = await AmServer.Json(await client.PostAsync($"/api/data/environments/{environment}/packages", AmServer.Body(new { name = "No media", description = "p", categoryId = "" })));
+            var repository = AmRepository.GetDataManagerRepository(environment);
+            var amPackage = repository.GetPackage((Guid)package["id"]);
+            amPackage.MediaRevision = new AutomationMachine.Data.Domain.Models.Media.AmMediaRevision { MediaId = Guid.NewGuid(), RevisionNo = 1 };
+            repository.UpdatePackage(amPackage, false);
+            var second = await _server.Second.Admin();
+            var remoteEnvironment = (Guid)(await AmServer.CreateEnvironment(second, "Failing to", await AmServer.FirstTenant(second)))["id"];
+            var server = (Guid)(await AmServer.Json(await client.PostAsync("/api/amservers", AmServer.Body(new { address = _server.Second.Url }))))["id"];
+            var push = await Move(client, new
+            {
+                sourceEnvironmentKey = new { id = environment },
+                targetEnvironmentKey = new { id = remoteEnvironment, amServerId = server },
+                entityId = amPackage.Id, objectType = 1, includeMedia = true
+            });
+            Assert.Equal(AmTaskResultType.Error, push.ResultType);
+            await client.DeleteAsync($"/api/amservers/{server}");
         }
     }
 }

@@ -62,7 +62,8 @@ namespace AM.Web.Controllers.Api.Environments
 
             if (entityMoveRequest.SourceEnvironmentKey.Local && entityMoveRequest.TargetEnvironmentKey.Remote)
             {
-                var targetAmServer = _remoteServerConfigurationService.GetAmServers().FirstOrDefault(s => s.Id == entityMoveRequest.TargetEnvironmentKey.AmServerId);
+                var targetAmServer = _remoteServerConfigurationService.GetAmServers().FirstOrDefault(s => s.Id == entityMoveRequest.TargetEnvironmentKey.AmServerId)
+                    ?? throw new InvalidOperationException("Could not find remote server details.");
                 using var tokenHttpClient = new TokenHttpClient(authorizationContext);
 
                 var actionUrl = $"{targetAmServer.Url}/{AmRoutes.RemoteCheckForLockAction}/{entityMoveRequest.TargetEnvironmentKey.Id}/{entityMoveRequest.EntityId}";

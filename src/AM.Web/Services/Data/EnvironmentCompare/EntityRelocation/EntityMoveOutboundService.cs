@@ -85,14 +85,21 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                                                  entityMoveRequest.SourceEnvironmentKey.AmServerId,
                                                  authorizationContext);
 
-                            await ImportRemotelyExportedArchive(entityMoveRequest,
-                                                                downloadedArchiveFilePath,
-                                                                subscriberGroupName,
-                                                                true);
+                            try
+                            {
+                                await ImportRemotelyExportedArchive(entityMoveRequest,
+                                                                    downloadedArchiveFilePath,
+                                                                    subscriberGroupName,
+                                                                    true);
+                            }
+                            catch (Exception e)
+                            {
+                                BroadcastFailedTask(subscriberGroupName, e);
+                            }
                         },
                                   err => BroadcastFailedTask(subscriberGroupName, err));
-                }
-                      );
+                },
+                           err => BroadcastFailedTask(subscriberGroupName, err));
         }
         catch (Exception e)
         {
@@ -120,10 +127,19 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                 {
                     _logger.LogTrace("Upload ID: " + uploadId);
 
-                    await UploadMedia(entityMoveRequest, subscriberGroupName, new Guid(uploadId), authorizationContext);
-                    await ImportArchive(entityMoveRequest, subscriberGroupName, uploadId, filenameIdentifier, authorizationContext);
-
-                    AmTemp.DeleteTempFile(filenameIdentifier);
+                    try
+                    {
+                        await UploadMedia(entityMoveRequest, subscriberGroupName, new Guid(uploadId), authorizationContext);
+                        await ImportArchive(entityMoveRequest, subscriberGroupName, uploadId, filenameIdentifier, authorizationContext);
+                    }
+                    catch (Exception e)
+                    {
+                        BroadcastFailedTask(subscriberGroupName, e);
+                    }
+                    finally
+                    {
+                        AmTemp.DeleteTempFile(filenameIdentifier);
+                    }
                 },
                            err => { _logger.LogError(err, err.Message); });
         }
@@ -231,7 +247,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                 BroadcastFailedTask(publicSubscriberGroupName, e);
             }
 
-            return Disposable.Empty;
+            return Disposable.Create(() => hubConnection.DisposeAsync());
         });
     }
 
@@ -449,6 +465,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                                {
                                    await HubContext.Clients.Group(publicSubscriberGroupName)
                                                    .SendAsync("OnComplete", taskResult);
+                                   await hubConnection.DisposeAsync();
                                }
                               );
 
@@ -462,12 +479,20 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
             MoveRequest         = entityMoveRequest,
         };
 
-        HttpResponseMessage message = await client.PostAsync($"{remoteServer.Url}/api/entity/import/",
-                                                             importRequest);
+        try
+        {
+            HttpResponseMessage message = await client.PostAsync($"{remoteServer.Url}/api/entity/import/",
+                                                                 importRequest);
 
-        await ValidateResponse(message);
+            await ValidateResponse(message);
 
-        _logger.LogTrace($"Upload request response code: {message.StatusCode}.");
+            _logger.LogTrace($"Upload request response code: {message.StatusCode}.");
+        }
+        catch
+        {
+            await hubConnection.DisposeAsync();
+            throw;
+        }
     }
 
     private async Task DeleteRemoteTempFile(string fileId, Guid remoteServerId, AmAuthorizationContext authorizationContext)

@@ -130,7 +130,8 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
         {
             foreach (AmCollection childCollection in _allCollections.Where(c => c.Parent != null && c.Parent.Id == rootCollection.Id))
             {
-                _relatedCollections.Add(GetCollectionChildren(childCollection));
+                _relatedCollections.Add(childCollection);
+                GetCollectionChildren(childCollection);
             }
             return rootCollection;
         }

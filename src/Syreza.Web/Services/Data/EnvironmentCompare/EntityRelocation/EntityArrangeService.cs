@@ -50,7 +50,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
                     {
                         foreach (EntityArrangeModel layer in layers)
                         {
-                            if (collectionData != null &&
+                            if (collectionData != null && layer.SourceEnvironmentId == collection.SourceEnvironmentId &&
                                 collectionData.Layers.Exists(
                                     l => l.Layer.Id == layer.EntityId))
                             {
@@ -72,7 +72,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
                     {
                         foreach (EntityArrangeModel package in packages)
                         {
-                            if (collectionData != null)
+                            if (collectionData != null && package.SourceEnvironmentId == collection.SourceEnvironmentId)
                             {
                                 if (collectionData.Packages.Exists(p => p.Package.Id == package.EntityId) ||
                                     collectionData.Layers.Exists(
@@ -124,7 +124,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
                     {
                         foreach (EntityArrangeModel package in packages)
                         {
-                            if (layerData != null &&
+                            if (layerData != null && package.SourceEnvironmentId == layer.SourceEnvironmentId &&
                                 layerData.Packages.Exists(p => p.Package.Id == package.EntityId))
                             {
                                 EntityArrangeModel packageModel =
