@@ -33,7 +33,7 @@ namespace AM.Web.Models
             var builder = new SqliteConnectionStringBuilder { DataSource = ConfigurationUtilities.GetUsersDatabasePath() };
             var connectionString = builder.ToString();
             var connection = new SqliteConnection(connectionString);
-            optionsBuilder.UseSqlite(connection);
+            optionsBuilder.UseSqlite(connection, contextOwnsConnection: true);
         }
     }
 }

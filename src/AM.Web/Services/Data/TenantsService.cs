@@ -72,6 +72,11 @@ namespace AM.Web.Services.Data
         {
             var environmentRepository = ApplicationContext.Current.GetContext<IAmDtapRepository>();
             var dtapChain = environmentRepository.GetDtapChain(tenant.Id);
+            if (dtapChain == null)
+            {
+                throw new ArgumentException("Tenant was not found in share");
+            }
+
             dtapChain.Name = tenant.Name;
             dtapChain.Description = tenant.Description;
             environmentRepository.EditDtapChain(dtapChain);

@@ -44,10 +44,10 @@ namespace AM.Web.Services.Data
             }
         }
 
-        public async void UpdateDatabaseDtap(Guid targetDtapId, Guid environmentId)
+        public void UpdateDatabaseDtap(Guid targetDtapId, Guid environmentId)
         {
             var dbName = "ApplicationUsage.db";
-            var dbContext = new ApplicationUsageServerDbContext(DataFilePath.GetServersidePathToDb(dbName));
+            using var dbContext = new ApplicationUsageServerDbContext(DataFilePath.GetServersidePathToDb(dbName));
             dbContext.Database.EnsureCreated();
 
             var dtap = dbContext.Dtaps.FirstOrDefault(d => d.Id == targetDtapId.ToString());
@@ -62,7 +62,7 @@ namespace AM.Web.Services.Data
                 env.Dtap = dtap;
                 dbContext.Environments.Update(env);
 
-                await dbContext.SaveChangesAsync();
+                dbContext.SaveChanges();
             }
         }
 
