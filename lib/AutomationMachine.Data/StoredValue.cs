@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace AutomationMachine.Data
 {
@@ -8,7 +9,7 @@ namespace AutomationMachine.Data
     /// </summary>
     public static class StoredValue
     {
-        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new VariableTypeBinder() };
 
         public static string Write(object value)
         {
@@ -34,6 +35,20 @@ namespace AutomationMachine.Data
         public static Type TypeOf(string name)
         {
             return string.IsNullOrEmpty(name) ? null : Type.GetType(name);
+        }
+
+        /// <summary>
+        /// Reads back the type names that Write embeds only where they name a variable type (AutomationMachine.Data.Types).
+        /// </summary>
+        private class VariableTypeBinder : DefaultSerializationBinder
+        {
+            private static readonly Type VariableType = typeof(Types.Credentials);
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = assemblyName == VariableType.Assembly.GetName().Name ? VariableType.Assembly.GetType(typeName) : null;
+                return type?.Namespace == VariableType.Namespace ? type : throw new JsonSerializationException($"Type '{typeName}' is not a variable type.");
+            }
         }
     }
 }

@@ -108,6 +108,20 @@ namespace AM.Web.Tests
         }
 
         [Fact]
+        public async Task AStoredValueIsReadBackOnlyAsAVariableType()
+        {
+            var client = await _server.Client();
+            var environment = (Guid)(await AmServer.CreateEnvironment(client, "StoredValues", await AmServer.FirstTenant(client)))["id"];
+            var package = AmPackage.NewPackage(environment);
+            package.Name = "Stored";
+            package.PrivateVariables.Add(new AmVariable { Id = Guid.NewGuid(), Name = "Host", Value = new AmComputer { Name = "pc-1" }, OriginId = package.Id });
+            AmRepository.GetDataManagerRepository(environment).InsertPackage(package);
+
+            var variables = await AmServer.Json(await client.GetAsync($"/api/remote/package/variables/{environment}/{package.Id}"));
+            Assert.NotNull((string)variables["errorMessage"]);
+        }
+
+        [Fact]
         public async Task ChangeManagementReportsAndApprovesTheChangesOfATenant()
         {
             var client = await _server.Client();
