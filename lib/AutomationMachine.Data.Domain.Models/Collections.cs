@@ -159,7 +159,8 @@ namespace AutomationMachine.Data.Domain.Models
         /// </summary>
         public List<AmPackage> GetPackagesWithVariables()
         {
-            return GetCollectionPackages(Id, EnvironmentInfo.Id, false)
+            return CollectionPackages.Concat(CollectionLayers.Where(l => l.Layer != null).SelectMany(l => l.Layer.LayerPackages))
+                .DistinctBy(p => p.PackageId)
                 .Select(p => p.Package)
                 .Where(p => p != null && (p.GlobalVariables.Any() || p.PrivateVariables.Any()))
                 .ToList();
@@ -172,8 +173,8 @@ namespace AutomationMachine.Data.Domain.Models
             clone.IsNew = true;
             clone.Metadata = new AmMetadata();
             clone.Version = new Types.AMVersion(1, null);
-            clone.CollectionPackages = CollectionPackages.Select(p => new AmEntityPackage(p.Package, p.OrderNumber)).ToList();
-            clone.CollectionLayers = CollectionLayers.Select(l => new AmCollectionLayer(l.Layer, l.OrderNumber)).ToList();
+            clone.CollectionPackages = CollectionPackages.Select(p => new AmEntityPackage { Package = p.Package, PackageId = p.PackageId, OrderNumber = p.OrderNumber }).ToList();
+            clone.CollectionLayers = CollectionLayers.Select(l => new AmCollectionLayer { Layer = l.Layer, LayerId = l.LayerId, OrderNumber = l.OrderNumber }).ToList();
             clone.OverriddenVariables = OverriddenVariables.Select(v =>
             {
                 var copy = AmOverriddenVariable.OverrideVariable(v);
