@@ -38,6 +38,11 @@ namespace AutomationMachine.PowerShellHost
             Raise(value);
         }
 
+        public override void WriteLine(ConsoleColor foregroundColor, ConsoleColor backgroundColor, string value)
+        {
+            Raise(value);
+        }
+
         public override void WriteErrorLine(string value)
         {
             Raise(value);
