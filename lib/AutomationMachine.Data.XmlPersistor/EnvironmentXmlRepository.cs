@@ -179,11 +179,16 @@ namespace AutomationMachine.Data.XmlPersistor
 
         public void ResetMaintenance(Guid collectionId)
         {
-            if (Directory.Exists(MaintenanceFolder(collectionId)))
+            lock (MaintenanceLock) // computers of one collection are reset side by side
             {
-                Directory.Delete(MaintenanceFolder(collectionId), true);
+                if (Directory.Exists(MaintenanceFolder(collectionId)))
+                {
+                    Directory.Delete(MaintenanceFolder(collectionId), true);
+                }
             }
         }
+
+        private static readonly object MaintenanceLock = new object();
 
         public virtual string GetCollectionName(Guid collectionId)
         {

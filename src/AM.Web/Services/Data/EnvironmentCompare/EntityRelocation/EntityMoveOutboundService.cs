@@ -243,8 +243,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
             }
             catch (Exception e)
             {
-                observer.OnError(e);
-                BroadcastFailedTask(publicSubscriberGroupName, e);
+                observer.OnError(e); // the subscriber broadcasts it
             }
 
             return Disposable.Create(() => hubConnection.DisposeAsync());
