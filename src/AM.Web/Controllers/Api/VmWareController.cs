@@ -76,15 +76,9 @@ namespace AM.Web.Controllers.Api
         public IActionResult Connect([FromBody]ConnectionInfo connectionInfo, Guid environmentId)
 
         {
-            AmPlugin plugin = AmPlugin.GetPlugin(WellKnown.Plugins.Hypervisor.Id, environmentId);
-
-            Credentials credentials = (Credentials)plugin.GlobalVariables.GetItem(WellKnown.Plugins.Hypervisor.CredentialsVariable.Id).Value;
-            string storedServer = plugin.GlobalVariables.GetItem(WellKnown.Plugins.Hypervisor.ServerUrlVariable.Id)?.Value as string;
-
             Server = connectionInfo.Server;
             Username = connectionInfo.User;
-            Password = !string.IsNullOrEmpty(connectionInfo.Password) || !HypervisorConnectionInfoResolver.IsServer(connectionInfo.Server, storedServer)
-                ? connectionInfo.Password : credentials.Password;
+            Password = connectionInfo.ResolveConnectionInfo(environmentId).Password;
             
             IgnoreCertificateErrors = connectionInfo.IgnoreCertificateErrors;
 

@@ -26,7 +26,7 @@ namespace AM.Web.Services.Hypervisors.Utilities
         /// <summary>
         /// Whether a server named by a caller is the stored one (its host name), the only server that gets the stored password
         /// </summary>
-        public static bool IsServer(string server, string storedServer)
+        private static bool IsServer(string server, string storedServer)
         {
             static string Host(string value) => Uri.TryCreate(value.Contains("://") ? value : "https://" + value, UriKind.Absolute, out var uri) ? uri.Host : value;
             return !string.IsNullOrWhiteSpace(server) && !string.IsNullOrWhiteSpace(storedServer)
