@@ -3,19 +3,16 @@ using System;
 using AM.Web.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 #nullable disable
 
-namespace AM.Web.source.AM.Web.Migrations.UsersDb
+namespace AM.Web.Migrations.UsersDb
 {
     [DbContext(typeof(AmDbContext))]
-    [Migration("20261210171600_AmDbInitial")]
-    partial class AmDbInitial
+    partial class AmDbContextModelSnapshot : ModelSnapshot
     {
-        /// <inheritdoc />
-        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        protected override void BuildModel(ModelBuilder modelBuilder)
         {
 #pragma warning disable 612, 618
             modelBuilder.HasAnnotation("ProductVersion", "10.0.15");
