@@ -59,7 +59,7 @@ using (var scope = app.Services.CreateScope())
     await StartupUtilities.AddGroupToUserIfNotAddedYet(userManager, administrator, "Administrators");
 }
 
-// Reporting (issue 8): the summaries and clean-ups run at the times that their services give.
+// Reporting: the summaries and clean-ups run at the times that their services give.
 app.Services.GetRequiredService<ISummaryReportMaintenanceService>().StartSummaryCreation();
 app.Services.GetRequiredService<IRawAppReportDataHouseKeepingService>().StartCleanup();
 app.Services.GetRequiredService<IRawUserReportDataHouseKeepingService>().StartCleanup();
