@@ -24,13 +24,13 @@ namespace AM.Web.Utilities
             return retVal;
         }
 
-        private const string AmDomainAsseblyName = "AM.Data.Domain";
+        private const string AmDomainAssemblyName = "AM.Data.Domain";
 
         public static object GetRequestObject(DataPortalRequest request)
         {
             var jrequestObject = (request.Request as JObject);
             var requestObjectText = jrequestObject.ToString();
-            var requestType = Type.GetType($"{request.RequestType}, {AmDomainAsseblyName}");
+            var requestType = Type.GetType($"{request.RequestType}, {AmDomainAssemblyName}");
             var requestSerializerSettings = AmJsonSerializerSettings.GetDeserializerSettings();
             var requestSimulated = JsonConvert.DeserializeObject(requestObjectText, requestType, requestSerializerSettings);
 

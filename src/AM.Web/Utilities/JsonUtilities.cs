@@ -21,14 +21,14 @@ namespace AM.Web.Utilities
             }
         }
 
-        public static object ConvertToObject(object jsonValue, Type objecType)
+        public static object ConvertToObject(object jsonValue, Type objectType)
         {
             if (jsonValue == null || !IsJson(jsonValue))
             {
                 return jsonValue;
             }
 
-            return JsonConvert.DeserializeObject(jsonValue.ToString(), objecType);
+            return JsonConvert.DeserializeObject(jsonValue.ToString(), objectType);
         }
     }
 }

@@ -66,8 +66,8 @@ namespace AM.Web.Utilities
         {
             try
             {
-                var securityIdentifier = new NTAccount(username);
-                var userSid = securityIdentifier.Translate(typeof(SecurityIdentifier));
+                var ntAccount = new NTAccount(username);
+                var userSid = ntAccount.Translate(typeof(SecurityIdentifier));
                 if (userSid != null)
                 {
                     return userSid.Value;

@@ -133,9 +133,9 @@ namespace AM.Web.Controllers.Api
         {
             return InvokeDataPortalRequest(() =>
                 {
-                    Type insertType = Type.GetType($"AutomationMachine.Data.Domain.Models.Am{objectTypeName}, AM.Data.Domain", true, true);
+                    Type objectType = Type.GetType($"AutomationMachine.Data.Domain.Models.Am{objectTypeName}, AM.Data.Domain", true, true);
 
-                    DataPortalRequest request = DataPortalUtilities.CreateDataPortalRequest(environmentId, insertType, id);
+                    DataPortalRequest request = DataPortalUtilities.CreateDataPortalRequest(environmentId, objectType, id);
 
                     object result = DataPortalRepository.Fetch(request).Result;
 
@@ -260,9 +260,9 @@ namespace AM.Web.Controllers.Api
 
                 request.Request = DataPortalUtilities.GetRequestObject(request);
 
-                var progressId = await DataPortalRepository.SendRequestAsync(request);
+                var progressTask = await DataPortalRepository.SendRequestAsync(request);
 
-                return new ObjectResult(progressId.Id.ToString());
+                return new ObjectResult(progressTask.Id.ToString());
             }
             catch (ObjectNotFoundDataPortalException ex)
             {
@@ -317,9 +317,9 @@ namespace AM.Web.Controllers.Api
                 }
 
                 request.Request = DataPortalUtilities.GetRequestObject(request);
-                var progressId = await DataPortalRepository.ExecuteAsync(request);
+                var progressTask = await DataPortalRepository.ExecuteAsync(request);
 
-                return new ObjectResult(progressId.Id.ToString());
+                return new ObjectResult(progressTask.Id.ToString());
             }
             catch (ObjectNotFoundDataPortalException ex)
             {
@@ -346,9 +346,9 @@ namespace AM.Web.Controllers.Api
 
             this.Response.Headers.Add("Content-Length", fileInfo.Length.ToString());
 
-            FileStream memory = new FileStream(path, FileMode.Open, FileAccess.Read);
+            FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 
-            return File(memory, "application/octet-stream");
+            return File(stream, "application/octet-stream");
         }
 
         /// <summary>
@@ -416,10 +416,10 @@ namespace AM.Web.Controllers.Api
                 {
                     _synchronizationService.ReceiveUpdate(updates);
 
-                    var temp = new EnvironmentMover();
+                    var environmentMover = new EnvironmentMover();
                     foreach (var update in updates)
                     {
-                        temp.UpdateDatabaseDtap(update.DtapId, update.EnvironmentId);
+                        environmentMover.UpdateDatabaseDtap(update.DtapId, update.EnvironmentId);
                     }
 
                 }

@@ -47,9 +47,9 @@ namespace AM.Web.Controllers.Api
         {
             string guid = id.ToString();
             string path = AutomationMachine.Data.AmTemp.GetTempPath(guid);
-            FileStream memory = new FileStream(path, FileMode.Open, FileAccess.Read);
+            FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 
-            return File(memory, "application/octet-stream");
+            return File(stream, "application/octet-stream");
         }
 
 

@@ -108,8 +108,8 @@ namespace AM.Web.Services.Account
             if (repository != null)
             {
                 var computer = repository.GetComputer(model.ComputerId);
-                var hostOutput = computer.GetHostName();
-                var ipAddresses = await Dns.GetHostAddressesAsync(hostOutput);
+                var hostName = computer.GetHostName();
+                var ipAddresses = await Dns.GetHostAddressesAsync(hostName);
                 if (ipAddresses.Any(ip => (clientIpAddress.IsIPv4MappedToIPv6 ? clientIpAddress.MapToIPv4() : clientIpAddress).Equals(ip)))
                 {
                     return new AmTokenModel()
