@@ -57,11 +57,11 @@ namespace AM.Web.Services.File
             {
                 if (variableValue is ImportedFile file)
                 {
-                    importedFileObject = repository.ImportFile(sourcePath, file.ExtensionFilter, variableValue.PackageGuid, Guid.Empty) as ImportedFileSystemObject;
+                    importedFileObject = repository.ImportFile(sourcePath, file.ExtensionFilter, variableValue.PackageGuid, Guid.Empty);
                 }
                 else if (variableValue is ImportedFolder)
                 {
-                    importedFileObject = repository.ImportFolder(sourcePath, variableValue.PackageGuid, Guid.Empty) as ImportedFileSystemObject;
+                    importedFileObject = repository.ImportFolder(sourcePath, variableValue.PackageGuid, Guid.Empty);
                 }
                 _fileService.Delete(uploadId);
             }
