@@ -26,8 +26,7 @@ namespace AM.Web.Services
             if (alreadyExists != null)
                 throw new ArgumentException($"User with id {user.Id} already exists");
 
-            var result = password == null ? await _userManager.CreateAsync(user) : await _userManager.CreateAsync(user, password);
-            return result;
+            return password == null ? await _userManager.CreateAsync(user) : await _userManager.CreateAsync(user, password);
         }
 
         public async Task<IdentityResult> UpdateUser(User user)
@@ -36,14 +35,12 @@ namespace AM.Web.Services
             if (alreadyExists == null)
                 throw new ArgumentException($"User with id {user.Id} doesn't exist");
 
-            var result = await _userManager.UpdateAsync(user);
-            return result;
+            return await _userManager.UpdateAsync(user);
         }
 
         public async Task<IdentityResult> DeleteUser(User user)
         {
-            var result = await _userManager.DeleteAsync(user);
-            return result;
+            return await _userManager.DeleteAsync(user);
         }
 
         public async Task<IdentityResult> UpdateUsersInBulk(IEnumerable<User> users)
@@ -141,15 +138,13 @@ namespace AM.Web.Services
 
             if (rolesToRemove.Any())
             {
-                var rResult = await _userManager.RemoveFromRolesAsync(user, rolesToRemove);
-                result = rResult;
+                result = await _userManager.RemoveFromRolesAsync(user, rolesToRemove);
                 updateRolesInDb = true;
             }
 
             if (!result.Errors.Any() && rolesToAdd.Any())
             {
-                var aResult = await _userManager.AddToRolesAsync(user, rolesToAdd);
-                result = aResult;
+                result = await _userManager.AddToRolesAsync(user, rolesToAdd);
                 updateRolesInDb = true;
             }
 

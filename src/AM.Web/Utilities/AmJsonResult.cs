@@ -10,9 +10,7 @@ namespace AM.Web.Utilities
             var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
 
             var resultJson = JsonConvert.SerializeObject(result, settings);
-            var returnedResult = new ContentResult { Content = resultJson, ContentType = "application/json" };
-
-            return returnedResult;
+            return new ContentResult { Content = resultJson, ContentType = "application/json" };
         }
     }
 }

@@ -17,11 +17,9 @@ namespace AM.Web.Utilities
         {
             var criteria = new Criteria(objectType, objectId, environmentId);
 
-            var retVal = new DataPortalRequest(
+            return new DataPortalRequest(
                 criteria,
                 new ContextInfo(new Guid(environmentId), string.Empty));
-
-            return retVal;
         }
 
         private const string AmDomainAssemblyName = "AM.Data.Domain";
@@ -32,17 +30,14 @@ namespace AM.Web.Utilities
             var requestObjectText = jrequestObject.ToString();
             var requestType = Type.GetType($"{request.RequestType}, {AmDomainAssemblyName}");
             var requestSerializerSettings = AmJsonSerializerSettings.GetDeserializerSettings();
-            var requestSimulated = JsonConvert.DeserializeObject(requestObjectText, requestType, requestSerializerSettings);
-
-            return requestSimulated;
+            return JsonConvert.DeserializeObject(requestObjectText, requestType, requestSerializerSettings);
         }
 
         public static Criteria GetCriteria(DataPortalRequest request)
         {
             var jrequestCriteria = (request.Request as JObject);
             var requestCriteriaText = jrequestCriteria.ToString();
-            var criteriaObject = JsonConvert.DeserializeObject<Criteria>(requestCriteriaText);
-            return criteriaObject;
+            return JsonConvert.DeserializeObject<Criteria>(requestCriteriaText);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace AM.Web.Controllers.Api
         public IEnumerable<UserViewModel> Get()
         {
             var users = _userService.GetAllUsers(u => u.Roles).ToList();
-            var res = users.Select(user => new UserViewModel
+            return users.Select(user => new UserViewModel
             {
                 UserId = user.Id,
                 UserName = user.UserName,
@@ -39,8 +39,6 @@ namespace AM.Web.Controllers.Api
                 IsVisible = false,
                 AdAccount = WindowsAccount.GetUserNameBySid(user.UserSid)
             }).ToList();
-
-            return res;
         }
 
         [HttpGet("{id}")]

@@ -47,10 +47,9 @@ namespace AM.Web.Models.DataPortal {
       var progress = new AmProgress(new Guid(request.Id));
       progress.ProgressChanged += ProgressOnProgressChanged;
       var cancellationToken = default(CancellationToken);
-      var result = await ProgressTaskManager.StartTask(new Guid(request.Id),
+      return await ProgressTaskManager.StartTask(new Guid(request.Id),
         () => _dataPortalServer.ExecuteAsync(request, progress, cancellationToken),
         new AmTaskResult<DataPortalActionResponse>());
-      return result;
     }
 
     private void ProgressOnProgressChanged(object sender, IProgressInfo progressInfo) {
@@ -69,10 +68,9 @@ namespace AM.Web.Models.DataPortal {
       var progress = new AmProgress(new Guid(request.Id));
       progress.ProgressChanged += ProgressOnProgressChanged;
       var cancellationToken = default(CancellationToken);
-      var result = await ProgressTaskManager.StartTask<DataPortalActionResponse>(new Guid(request.Id),
+      return await ProgressTaskManager.StartTask<DataPortalActionResponse>(new Guid(request.Id),
         () => _dataPortalServer.SendRequestAsync(request, progress, cancellationToken),
         new AmTaskResult<DataPortalActionResponse>());
-      return result;
     }
   }
 }

@@ -95,9 +95,8 @@ namespace AM.Web.Services.Account
                 }
             }
 
-            var result = await this._signInManager.WindowsAccountSignInAsync(this._userManager, userName,
+            return await this._signInManager.WindowsAccountSignInAsync(this._userManager, userName,
                 model.Password, model.RememberMe);
-            return result;
         }
 
         public async Task<AmTokenModel> Authenticate(ReportingUserModel model)

@@ -5,9 +5,7 @@ namespace AM.Web.Utilities.Startup.Authorization {
         public static string WriteTokenToString(this JwtSecurityToken token) {
             var jwtSecurityTokenHandler = new JwtSecurityTokenHandler();
 
-            string tokenString = jwtSecurityTokenHandler.WriteToken(token);
-
-            return tokenString;
+            return jwtSecurityTokenHandler.WriteToken(token);
         }
     }
 }
