@@ -51,12 +51,12 @@ namespace AM.Web.Imaging
                     try
                     {
                         var pluginInstance = AmPlugin.GetPlugin(WellKnown.Plugins.Hypervisor.Id, imageCreationModel.EnvironmentId);
-                        var xd = pluginInstance.GlobalVariables.FirstOrDefault(v => v.Id == WellKnown.Plugins.Hypervisor.AdCredentialsConfigVariable.Id);
-                        if (xd == null)
+                        var serviceAccountVariable = pluginInstance.GlobalVariables.FirstOrDefault(v => v.Id == WellKnown.Plugins.Hypervisor.AdCredentialsConfigVariable.Id);
+                        if (serviceAccountVariable == null)
                         {
                             throw new Exception("Service account variable does not exist.");
                         }
-                        if (!(xd.Value is AutomationMachine.Data.Types.Credentials ad))
+                        if (!(serviceAccountVariable.Value is AutomationMachine.Data.Types.Credentials serviceAccount))
                         {
                             throw new Exception("Service account credentials are not set.");
                         }
@@ -75,7 +75,7 @@ namespace AM.Web.Imaging
 
                         powerShell.AddCommand("Invoke-Command")
                             .AddParameter("ComputerName", System.Environment.MachineName)
-                            .AddParameter("Credential", new PSCredential(ad.UserName ?? string.Empty, ToSecureString(ad.Password)))
+                            .AddParameter("Credential", new PSCredential(serviceAccount.UserName ?? string.Empty, ToSecureString(serviceAccount.Password)))
                             .AddParameter("ScriptBlock", ScriptBlock.Create(script))
                             .AddParameter("ArgumentList", new object[] { ipAddress });
                         powerShell.Invoke();

@@ -27,13 +27,13 @@ namespace AM.Web.Utilities
             }
             else
             {
-                var model2 = ImageCreationPluginVariablesHandler.GetVCenterConfigurationFromHyperVisorPlugin(model.EnvironmentId);
+                var vCenterConfiguration = ImageCreationPluginVariablesHandler.GetVCenterConfigurationFromHyperVisorPlugin(model.EnvironmentId);
                 connectionInfo = new ConnectionInfo()
                 {
-                    User = model2.ServiceAccount,
-                    Password = model2.ServiceAccountPassword,
-                    Server = model2.Server,
-                    IgnoreCertificateErrors = model2.AcceptAllCertificates
+                    User = vCenterConfiguration.ServiceAccount,
+                    Password = vCenterConfiguration.ServiceAccountPassword,
+                    Server = vCenterConfiguration.Server,
+                    IgnoreCertificateErrors = vCenterConfiguration.AcceptAllCertificates
                 };
             }
             return connectionInfo;

@@ -31,10 +31,10 @@ namespace AM.Web.Services.Imaging
         /// Deletes a virtual image.
         /// </summary>
         /// <param name="environmentId">Environment id in which the image is attached to a tenant</param>
-        /// <param name="reciped">The identifier of the recipe</param>
+        /// <param name="recipeId">The identifier of the recipe</param>
         /// <param name="imageName">Name of the image to delete.</param>
         /// <param name="deleteVirtualDisk">Whether or not to delete the virtual disk that the image is based off</param>
-        Task DeleteImage(Guid environmentId, Guid reciped, string imageName, bool deleteVirtualDisk);
+        Task DeleteImage(Guid environmentId, Guid recipeId, string imageName, bool deleteVirtualDisk);
 
         /// <summary>
         /// Saves a new recipe.

@@ -148,8 +148,8 @@ namespace AM.Web.Services.Imaging
                     var collection = AmCollection.GetCollection(imageCreationModel.CollectionId, imageCreationModel.EnvironmentId);
                     _deploymentPersistorservice.SaveTask(imageCreationModel.EnvironmentId, collection, imageCreationTaskInfo);
                     TaskInfo = imageCreationTaskInfo;
-                    var awsImageCreationLogger = new ImageCreationLogger(GetEnvironmentPath(imageCreationModel.EnvironmentId), imageCreationModel.ComputerId.ToString());
-                    _progressReporter = new ProgressReporter(awsImageCreationLogger, TaskInfo, _progressHubContext, _logger, _deploymentPersistorservice, imageCreationModel.EnvironmentId,
+                    var imageCreationLogger = new ImageCreationLogger(GetEnvironmentPath(imageCreationModel.EnvironmentId), imageCreationModel.ComputerId.ToString());
+                    _progressReporter = new ProgressReporter(imageCreationLogger, TaskInfo, _progressHubContext, _logger, _deploymentPersistorservice, imageCreationModel.EnvironmentId,
                         ProgressTaskManager);
                     ProgressTaskManager.TaskCompleted += ProgressTaskManagerOnTaskCompleted;
                     currentTaskId = imageCreationTaskInfo.TaskIdDictionary["waitInQueue"];

@@ -62,7 +62,7 @@ namespace AM.Web.Services.Imaging
 
             var week = WeekDaysConverter.ConvertToEnumList(weekDays);
 
-            var buildStartTime = ParseBuildStarTime(startTime);
+            var buildStartTime = ParseBuildStartTime(startTime);
 
             var configuration = new ImageSchedulingConfigurationModel()
             {
@@ -115,7 +115,7 @@ namespace AM.Web.Services.Imaging
             var configuration = new ImageSchedulingConfigurationModel()
             {
                 SchedulingEnabled = collectionEnabled,
-                StartTime = ParseBuildStarTime(collectionStartTime),
+                StartTime = ParseBuildStartTime(collectionStartTime),
                 Regularity = collectionRegularity is not null ? ParseTaskRegularity(collectionRegularity) : null,
                 BuildRecurrence = collectionRecurrence is not null ? buildRecurrence : null,
                 WeekDays = collectionWeekDays is not null ? WeekDaysConverter.ConvertToEnumList(collectionWeekDays) : null
@@ -135,7 +135,7 @@ namespace AM.Web.Services.Imaging
             return regularity;
         }
 
-        private static DateTime? ParseBuildStarTime(string startTimeValue)
+        private static DateTime? ParseBuildStartTime(string startTimeValue)
         {
             DateTime? dateTime = null;
             if (!string.IsNullOrEmpty(startTimeValue))

@@ -16,7 +16,7 @@ public class AmObservableProgress : AmProgress
     public IObservable<IProgressInfo> ObserveProgress()
     {
         // Observe the progress events for updates to progress (and send those to client) unless job is complete
-        IObservable<IProgressInfo> x = Observable
+        IObservable<IProgressInfo> progressUpdates = Observable
           .FromEventPattern<IProgressInfo>(
             (handler) => ProgressChanged += handler,
             (handler) => ProgressChanged -= handler)
@@ -31,6 +31,6 @@ public class AmObservableProgress : AmProgress
             Details = string.Empty,
         });
 
-        return x.Concat(finalUpdate);
+        return progressUpdates.Concat(finalUpdate);
     }
 }
