@@ -66,8 +66,8 @@ namespace AM.Web.Imaging
 
         public T GetPluginVariableValue<T>(Guid environmentId, Guid pluginId, Guid variableId)
         {
-            var hypervisorPlugin = AmPlugin.GetPlugin(pluginId, environmentId);
-            var variable = hypervisorPlugin.GlobalVariables.FirstOrDefault(v => v.Id == variableId);
+            var plugin = AmPlugin.GetPlugin(pluginId, environmentId);
+            var variable = plugin.GlobalVariables.FirstOrDefault(v => v.Id == variableId);
             return AmVariableHandler.CastVariableValue<T>(variable?.Value);
         }
 

@@ -40,10 +40,10 @@ namespace AM.Web.Services.Imaging
 
         public VirtualMachineDetails GetDefaultVirtualMachineDetails(Guid environmentId)
         {
-            var hypervisorPluginId = WellKnown.Plugins.Hypervisor;
-            var efiVariableResult = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id, hypervisorPluginId.EfiSecureBootVariable.Id, false)?.Value;
+            var hypervisorPlugin = WellKnown.Plugins.Hypervisor;
+            var efiVariableResult = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id, hypervisorPlugin.EfiSecureBootVariable.Id, false)?.Value;
             var efiSecureBootEnabled = efiVariableResult == null || (bool)efiVariableResult;
-            var guestOsFirmwareVariable = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id, hypervisorPluginId.GuestOperatingSystemFirmwareVariable.Id, false)
+            var guestOsFirmwareVariable = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id, hypervisorPlugin.GuestOperatingSystemFirmwareVariable.Id, false)
                 ?.Value.ToString();
             if (string.IsNullOrEmpty(guestOsFirmwareVariable))
             {
@@ -51,61 +51,61 @@ namespace AM.Web.Services.Imaging
             }
             var viewModel = new VirtualMachineDetailsModel
             {
-                VmName = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.VmNameVariable.Id)?.Value.ToString(),
-                Cpu = int.Parse(GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.VmCpuConfigurationVariable.Id)?.Value.ToString()),
-                Memory = int.Parse(GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.VmMemoryConfigurationVariable.Id)?.Value.ToString()),
-                Host = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.HostNameVariable.Id)?.Value.ToString(),
-                Storage = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.StorageNameVariable.Id)?.Value.ToString(),
-                Network = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.NetworkNameVariable.Id)?.Value.ToString(),
-                CreateFromOption = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.CreateVmFromOptionVariable.Id, false)?.Value.ToString(),
-                VirtualDisk = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.VirtualDiskNameVariable.Id, false)?.Value.ToString(),
-                GuestOperatingSystem = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.GuestOperatingSystemNameVariable.Id, false)?.Value.ToString() ?? "windows9Server64Guest",
+                VmName = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.VmNameVariable.Id)?.Value.ToString(),
+                Cpu = int.Parse(GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.VmCpuConfigurationVariable.Id)?.Value.ToString()),
+                Memory = int.Parse(GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.VmMemoryConfigurationVariable.Id)?.Value.ToString()),
+                Host = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.HostNameVariable.Id)?.Value.ToString(),
+                Storage = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.StorageNameVariable.Id)?.Value.ToString(),
+                Network = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.NetworkNameVariable.Id)?.Value.ToString(),
+                CreateFromOption = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.CreateVmFromOptionVariable.Id, false)?.Value.ToString(),
+                VirtualDisk = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.VirtualDiskNameVariable.Id, false)?.Value.ToString(),
+                GuestOperatingSystem = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.GuestOperatingSystemNameVariable.Id, false)?.Value.ToString() ?? "windows9Server64Guest",
                 GuestOsFirmware = guestOsFirmwareVariable,
                 EfiSecureBootEnabled = efiSecureBootEnabled,
-                Template = GetVariableFromPlugin(environmentId, hypervisorPluginId.Id,
-                    hypervisorPluginId.TemplateNameVariable.Id)?.Value.ToString(),
+                Template = GetVariableFromPlugin(environmentId, hypervisorPlugin.Id,
+                    hypervisorPlugin.TemplateNameVariable.Id)?.Value.ToString(),
             };
             return viewModel;
         }
 
         public VirtualMachineDetails GetVirtualMachineDetails(CollectionIdentifier collectionIdentifier)
         {
-            var hypervisorPluginId = WellKnown.Plugins.Hypervisor;
-            string cpu = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.VmCpuConfigurationVariable.Id)
+            var hypervisorPlugin = WellKnown.Plugins.Hypervisor;
+            string cpu = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.VmCpuConfigurationVariable.Id)
                 ?.Value.ToString();
-            string memory = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.VmMemoryConfigurationVariable.Id)
+            string memory = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.VmMemoryConfigurationVariable.Id)
                 ?.Value.ToString();
             VirtualMachineDetails viewModel = new VirtualMachineDetailsModel
             {
-                VmName = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.VmNameVariable.Id)?.Value.ToString(),
+                VmName = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.VmNameVariable.Id)?.Value.ToString(),
                 Cpu = !string.IsNullOrEmpty(cpu) ? int.Parse(cpu) : (int?) null,
                 Memory = !string.IsNullOrEmpty(memory) ? int.Parse(memory) : (int?) null,
-                Host = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.HostNameVariable.Id)?.Value.ToString(),
-                Storage = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.StorageNameVariable.Id)?.Value.ToString(),
-                Network = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.NetworkNameVariable.Id)?.Value.ToString(),
+                Host = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.HostNameVariable.Id)?.Value.ToString(),
+                Storage = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.StorageNameVariable.Id)?.Value.ToString(),
+                Network = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.NetworkNameVariable.Id)?.Value.ToString(),
                 CreateFromOption =
-                    GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.CreateVmFromOptionVariable.Id)
+                    GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.CreateVmFromOptionVariable.Id)
                         ?.Value.ToString(),
                 VirtualDisk =
-                    GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.VirtualDiskNameVariable.Id)?.Value.ToString(),
+                    GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.VirtualDiskNameVariable.Id)?.Value.ToString(),
                 GuestOperatingSystem =
-                    GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.GuestOperatingSystemNameVariable.Id)
+                    GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.GuestOperatingSystemNameVariable.Id)
                         ?.Value.ToString(),
                 GuestOsFirmware =
-                    GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.GuestOperatingSystemFirmwareVariable.Id)?.Value.ToString(),
+                    GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.GuestOperatingSystemFirmwareVariable.Id)?.Value.ToString(),
                 EfiSecureBootEnabled =
-                    (bool?) GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.EfiSecureBootVariable.Id)
+                    (bool?) GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.EfiSecureBootVariable.Id)
                         ?.Value,
-                Template = GetVariableFromCollection(collectionIdentifier, hypervisorPluginId.TemplateNameVariable.Id)
+                Template = GetVariableFromCollection(collectionIdentifier, hypervisorPlugin.TemplateNameVariable.Id)
                     ?.Value.ToString()
             };
 
@@ -161,15 +161,15 @@ namespace AM.Web.Services.Imaging
         public AdConfigurationModel GetDefaultAdConfiguration(Guid environmentId)
         {
             AdConfigurationModel viewModel = new AdConfigurationModel();
-            var adPluginId = WellKnown.Plugins.ActiveDirectory;
+            var adPlugin = WellKnown.Plugins.ActiveDirectory;
             viewModel.ServiceAccount =
-                (GetVariableFromPlugin(environmentId, adPluginId.Id, adPluginId.ServiceAccountVariable.Id)?.Value as
+                (GetVariableFromPlugin(environmentId, adPlugin.Id, adPlugin.ServiceAccountVariable.Id)?.Value as
                     Credentials)?.UserName;
-            viewModel.ServiceAccountPassword = (GetVariableFromPlugin(environmentId, adPluginId.Id, adPluginId.ServiceAccountVariable.Id)?.Value as
+            viewModel.ServiceAccountPassword = (GetVariableFromPlugin(environmentId, adPlugin.Id, adPlugin.ServiceAccountVariable.Id)?.Value as
                 Credentials)?.Password;
-            viewModel.RootOu = GetVariableFromPlugin(environmentId, adPluginId.Id, adPluginId.RootOuVariable.Id)
+            viewModel.RootOu = GetVariableFromPlugin(environmentId, adPlugin.Id, adPlugin.RootOuVariable.Id)
                 ?.Value.ToString();
-            viewModel.DomainFqdn = GetVariableFromPlugin(environmentId, adPluginId.Id, adPluginId.DomainFqdnVariable.Id)
+            viewModel.DomainFqdn = GetVariableFromPlugin(environmentId, adPlugin.Id, adPlugin.DomainFqdnVariable.Id)
                 ?.Value.ToString();
             return viewModel;
         }
@@ -192,51 +192,51 @@ namespace AM.Web.Services.Imaging
 
         public LocalAdminAccountDto GetDefaultLocalAdminAccount(Guid environmentId)
         {
-            var hypervisorPluginId = WellKnown.Plugins.Hypervisor;
-            var localAdminCrentialsVariable = GetVariableFromPlugin(environmentId,
-                hypervisorPluginId.Id, hypervisorPluginId.LocalAdminCredentialsVariable.Id);
+            var hypervisorPlugin = WellKnown.Plugins.Hypervisor;
+            var localAdminCredentialsVariable = GetVariableFromPlugin(environmentId,
+                hypervisorPlugin.Id, hypervisorPlugin.LocalAdminCredentialsVariable.Id);
             var localAdminDto = new LocalAdminAccountDto
             {
-                UserName = (localAdminCrentialsVariable.Value as Credentials)?.UserName,
+                UserName = (localAdminCredentialsVariable.Value as Credentials)?.UserName,
             };
             return localAdminDto;
         }
 
         public LocalAdminAccountDto GetLocalAdminAccount(CollectionIdentifier collectionIdentifier)
         {
-            var localAdminCrentialsVariable = GetVariableFromCollection(collectionIdentifier,
+            var localAdminCredentialsVariable = GetVariableFromCollection(collectionIdentifier,
                 WellKnown.Plugins.Hypervisor.LocalAdminCredentialsVariable.Id);
             var localAdminDto = new LocalAdminAccountDto
             {
-                UserName = (localAdminCrentialsVariable?.Value as Credentials)?.UserName,
-                Password = (localAdminCrentialsVariable?.Value as Credentials)?.Password != null ? string.Empty : null,
-                IsPasswordSet = !string.IsNullOrEmpty((localAdminCrentialsVariable?.Value as Credentials)?.Password)
+                UserName = (localAdminCredentialsVariable?.Value as Credentials)?.UserName,
+                Password = (localAdminCredentialsVariable?.Value as Credentials)?.Password != null ? string.Empty : null,
+                IsPasswordSet = !string.IsNullOrEmpty((localAdminCredentialsVariable?.Value as Credentials)?.Password)
             };
             return localAdminDto;
         }
 
         public ImageCaptureDetails GetDefaultImageCaptureDetails(Guid environmentId)
         {
-            var imagingPluginId = WellKnown.Plugins.Imaging;
+            var imagingPlugin = WellKnown.Plugins.Imaging;
             var viewModel = new ImageCaptureDetails();
-            viewModel.SealCommand = GetVariableFromPlugin(environmentId, imagingPluginId.Id,
-                imagingPluginId.SealCommandVariable.Id)?.Value.ToString();
-            viewModel.SealCommandArguments = GetVariableFromPlugin(environmentId, imagingPluginId.Id,
-                imagingPluginId.SealCommandParametersVariable.Id)?.Value.ToString();
+            viewModel.SealCommand = GetVariableFromPlugin(environmentId, imagingPlugin.Id,
+                imagingPlugin.SealCommandVariable.Id)?.Value.ToString();
+            viewModel.SealCommandArguments = GetVariableFromPlugin(environmentId, imagingPlugin.Id,
+                imagingPlugin.SealCommandParametersVariable.Id)?.Value.ToString();
 
-            var shouldWait = (bool?) GetVariableFromPlugin(environmentId, imagingPluginId.Id,
-                imagingPluginId.WaitForSealCommandVariable.Id)?.Value;
+            var shouldWait = (bool?) GetVariableFromPlugin(environmentId, imagingPlugin.Id,
+                imagingPlugin.WaitForSealCommandVariable.Id)?.Value;
             viewModel.WaitForSealCmd = shouldWait == null || (bool) shouldWait;
-            viewModel.ShouldShutdown = (bool?) GetVariableFromPlugin(environmentId, imagingPluginId.Id,
-                imagingPluginId.ShutdownMachineVariable.Id, false)?.Value == null
+            viewModel.ShouldShutdown = (bool?) GetVariableFromPlugin(environmentId, imagingPlugin.Id,
+                imagingPlugin.ShutdownMachineVariable.Id, false)?.Value == null
                 ? true
-                : (bool?) GetVariableFromPlugin(environmentId, imagingPluginId.Id,
-                    imagingPluginId.ShutdownMachineVariable.Id, false)?.Value;
-            viewModel.ShouldCreateSnapshot = (bool?) GetVariableFromPlugin(environmentId, imagingPluginId.Id,
-                imagingPluginId.CreateSnapshotAfterSealCommandVariable.Id, false)?.Value ?? false;
+                : (bool?) GetVariableFromPlugin(environmentId, imagingPlugin.Id,
+                    imagingPlugin.ShutdownMachineVariable.Id, false)?.Value;
+            viewModel.ShouldCreateSnapshot = (bool?) GetVariableFromPlugin(environmentId, imagingPlugin.Id,
+                imagingPlugin.CreateSnapshotAfterSealCommandVariable.Id, false)?.Value ?? false;
             viewModel.ImageFinalizationAction =
                 ImageCaptureModelConversions.ConvertImageFinalizationActionToEnum(GetVariableFromPlugin(environmentId,
-                    imagingPluginId.Id, imagingPluginId.ImageFinalizationAction.Id, false)?.Value?.ToString());
+                    imagingPlugin.Id, imagingPlugin.ImageFinalizationAction.Id, false)?.Value?.ToString());
             return viewModel;
         }
 
@@ -349,8 +349,8 @@ namespace AM.Web.Services.Imaging
         private IAmVariable GetVariableFromPlugin(Guid environmentId, Guid pluginId, Guid variableId,
             bool throwException = true)
         {
-            var hypervisorPlugin = AmPlugin.GetPlugin(pluginId, environmentId);
-            var globalVar = hypervisorPlugin.GlobalVariables.FirstOrDefault(v => v.Id == variableId);
+            var plugin = AmPlugin.GetPlugin(pluginId, environmentId);
+            var globalVar = plugin.GlobalVariables.FirstOrDefault(v => v.Id == variableId);
             if (globalVar == null && throwException)
             {
                 throw new NullReferenceException(string.Format(MissingVariableMessage, variableId));
@@ -361,15 +361,15 @@ namespace AM.Web.Services.Imaging
 
         private IAmVariable GetVariableFromCollection(CollectionIdentifier collectionIdentifier, Guid variableId)
         {
-            IAmVariable from = null;
+            IAmVariable variable = null;
             if (collectionIdentifier.CollectionId != Guid.Empty)
             {
                 var collection = AmCollection.GetCollection(collectionIdentifier.CollectionId,
                     collectionIdentifier.EnvironmentId);
-                from = collection.OverriddenVariables.FirstOrDefault(v => v.Id == variableId);
+                variable = collection.OverriddenVariables.FirstOrDefault(v => v.Id == variableId);
             }
 
-            return from;
+            return variable;
         }
 
         private ConnectionInfo GetConnectionInfoFromPlugin(Guid environmentId)

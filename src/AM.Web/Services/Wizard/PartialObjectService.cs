@@ -115,9 +115,9 @@ namespace AM.Web.Services.Wizard
                     AmVariableModels = new List<AmVariableModel>()
                 };
                 
-                foreach (AmVariable packageGlobalVariables in environmentPackage.GlobalVariables)
+                foreach (AmVariable globalVariable in environmentPackage.GlobalVariables)
                 {
-                    AmVariableModel variableModel = AmVariableModel.CreateAmVariableModel(packageGlobalVariables);
+                    AmVariableModel variableModel = AmVariableModel.CreateAmVariableModel(globalVariable);
                     package.AmVariableModels.Add(variableModel);
                 }
 
@@ -132,12 +132,12 @@ namespace AM.Web.Services.Wizard
             var layers = new List<AmVariablesContainerModel>();
             foreach (AmLayer environmentLayer in environmentLayers)
             {
-                var package = new AmVariablesContainerModel
+                var layer = new AmVariablesContainerModel
                 {
                     Id = environmentLayer.Id.ToString(),
                     Name = environmentLayer.Name
                 };
-                layers.Add(package);
+                layers.Add(layer);
             }
 
             return layers;
@@ -176,9 +176,9 @@ namespace AM.Web.Services.Wizard
                     package.AmVariableModels.Add(variableModel);
                 }
 
-                foreach (AmVariable packageGlobalVariables in environmentPackage.GlobalVariables)
+                foreach (AmVariable globalVariable in environmentPackage.GlobalVariables)
                 {
-                    AmVariableModel variableModel = AmVariableModel.CreateAmVariableModel(packageGlobalVariables);
+                    AmVariableModel variableModel = AmVariableModel.CreateAmVariableModel(globalVariable);
                     package.AmVariableModels.Add(variableModel);
                 }
 
