@@ -309,7 +309,7 @@ namespace AM.Web.Controllers.Api
                     State = TaskState.Canceled
                 };
                 
-                await _imageManagementHubContext.Clients.Group("ImageManagementGroup")
+                await _imageManagementHubContext.Clients.Group(ImageManagementHub.GroupName)
                     .SendAsync("ReceiveDeploymentTaskUpdate", cancelledTask);
             });
             

@@ -40,7 +40,7 @@ namespace AM.Web.Services.Imaging
             _taskSubject.Subscribe( async t =>
                 { 
                     t.EnvironmentId = _environmentId;
-                    await _imageManagementHub.Clients.Group("ImageManagementGroup").SendAsync("ReceiveDeploymentTaskUpdate", t);
+                    await _imageManagementHub.Clients.Group(ImageManagementHub.GroupName).SendAsync("ReceiveDeploymentTaskUpdate", t);
                 }
             );
         }

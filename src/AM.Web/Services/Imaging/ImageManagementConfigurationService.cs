@@ -126,7 +126,7 @@ namespace AM.Web.Services.Imaging
 
         private static TaskRegularity ParseTaskRegularity(List regularityValue)
         {
-            var regularity = (TaskRegularity)0;
+            var regularity = TaskRegularity.OneTime;
             if (!string.IsNullOrEmpty(regularityValue?.Value))
             {
                 regularity = Enum.Parse<TaskRegularity>(regularityValue.Value);

@@ -48,7 +48,7 @@ public class ProgressTaskManager : IProgressTaskManager
             return null;
         }
 
-        return (ProgressTask?)task;
+        return task;
     }
 
     /// <summary>
