@@ -266,23 +266,20 @@ namespace AM.Web.Imaging
         {
             var environmentPath = GetEnvironmentPath(environmentId);
 
-            var path = System.IO.Path.Combine(environmentPath, JoinComputerToAdFile);
-            return path;
+            return System.IO.Path.Combine(environmentPath, JoinComputerToAdFile);
         }
 
         private string GetRenameComputerCommand(Guid environmentId)
         {
             var environmentPath = GetEnvironmentPath(environmentId);
 
-            var path = System.IO.Path.Combine(environmentPath, RenameComputerFile);
-            return path;
+            return System.IO.Path.Combine(environmentPath, RenameComputerFile);
         }
 
         private static string GetEnvironmentPath(Guid environmentId)
         {
             var dataManager = ApplicationContext.Current.GetContext<IDataManagerContainer>().GetById(environmentId);
-            var path = dataManager.Repository.GetEnvironmentPath();
-            return path;
+            return dataManager.Repository.GetEnvironmentPath();
         }
 
     }

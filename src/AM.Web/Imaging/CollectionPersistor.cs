@@ -139,8 +139,7 @@ namespace AM.Web.Imaging
             var computerName = (vmName == string.Empty) ? collection.Name : vmName;
 
             var computerPersistor = new ComputerPersistor();
-            var amComputer = computerPersistor.CreateComputer(environmentId, collection.Id, computerName);
-            return amComputer;
+            return computerPersistor.CreateComputer(environmentId, collection.Id, computerName);
         }
         #endregion
 

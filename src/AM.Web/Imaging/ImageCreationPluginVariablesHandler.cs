@@ -313,8 +313,7 @@ namespace AM.Web.Imaging
         public Credentials GetLocalAccountFromCollection(AmCollection collection)
         {
             var localAdmin = GetHypervisorVariable(collection, WellKnown.Plugins.Hypervisor.LocalAdminCredentialsVariable.Id);
-            var localAdminCredentials = localAdmin.Value as Credentials;
-            return localAdminCredentials;
+            return localAdmin.Value as Credentials;
         }
 
         private static IAmVariable GetPluginVariableForCollection(AmCollection collection, Guid pluginId, Guid variableId, bool throwException = true)

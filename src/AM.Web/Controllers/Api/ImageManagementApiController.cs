@@ -287,8 +287,7 @@ namespace AM.Web.Controllers.Api
         [HttpGet("tasks/{environmentId}")]
         public async Task<IEnumerable<DeploymentTask>> GetTasks(Guid environmentId)
         {
-            var tasks = await _deploymentProgressFileService.ReadTasksFromDirectory(environmentId);
-            return tasks;
+            return await _deploymentProgressFileService.ReadTasksFromDirectory(environmentId);
         }
 
         [HttpDelete("tasks/{environmentId}/{taskId}")]

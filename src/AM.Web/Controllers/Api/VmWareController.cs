@@ -98,16 +98,14 @@ namespace AM.Web.Controllers.Api
         [HttpGet]
         public async Task<HypervisorResourcesModel> GetVmWareConfiguration([FromQuery]Guid environment)
         {
-            var result = await _imageManagementService.GetVirtualMachineDetails(environment);
-            return result;
+            return await _imageManagementService.GetVirtualMachineDetails(environment);
         }
 
         [Route("virtualdisks")]
         [HttpGet]
         public async Task<List<string>> GetVirtualDisks([FromQuery] Guid environment, Guid recipe)
         {
-            var result = await _imageManagementService.GetVirtualDisks(environment, recipe);
-            return result;
+            return await _imageManagementService.GetVirtualDisks(environment, recipe);
         }
 
         [Route("machine/{name}/vsphere")]

@@ -64,9 +64,7 @@ namespace AM.Web.Imaging.Progress
             using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             json = await reader.ReadToEndAsync();
 
-            var model = JsonConvert.DeserializeObject<DeploymentTask>(json, SerializerSettings);
-
-            return model;
+            return JsonConvert.DeserializeObject<DeploymentTask>(json, SerializerSettings);
         }
 
         public static async Task<IEnumerable<DeploymentTask>> ReadTasksFromDirectory(Guid environmentId)
@@ -92,8 +90,7 @@ namespace AM.Web.Imaging.Progress
                 }
             }
 
-            var results = tasks.OrderBy(t => t.StartingTime);
-            return results;
+            return tasks.OrderBy(t => t.StartingTime);
 
         }
 
@@ -162,9 +159,8 @@ namespace AM.Web.Imaging.Progress
 
         public static string[] GetTaskFilePaths(string directory)
         {
-            var array = Directory.GetFiles(directory, "*.json")
+            return Directory.GetFiles(directory, "*.json")
                 .Where(fn => Regex.IsMatch(Path.GetFileName(fn), @"^[a-z0-9]{8}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{4}-[a-z0-9]{12}\.(json)$")).ToArray();
-            return array;
         }
 
         public static void SaveTaskToFile(Guid environmentId, DeploymentTask task)

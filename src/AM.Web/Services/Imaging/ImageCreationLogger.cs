@@ -105,9 +105,8 @@ namespace AM.Web.Services.Imaging
         {
             var rnd = new Random().Next();
             var time = DateTime.Now.ToString(DateTimeFormat);
-            var fileName = string.Format(LogFileName, time, rnd);
 
-            return fileName;
+            return string.Format(LogFileName, time, rnd);
         }
 
         private static string ConstructLogMessage(IProgressInfo progressInfo)
@@ -116,9 +115,7 @@ namespace AM.Web.Services.Imaging
 
             var progress = progressInfo.Progress.ToString() + "%";
 
-            var logMessage = $"{progress} {details}";
-
-            return logMessage;
+            return $"{progress} {details}";
         }
 
         private bool ShouldAddToLog(string infoToLog)

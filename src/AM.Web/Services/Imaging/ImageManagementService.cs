@@ -52,8 +52,7 @@ namespace AM.Web.Services.Imaging
             var connectionInfo = HypervisorConnectionHelper.GetConnectionInfo(environmentId);
             var configurationModel = Web.Imaging.ImageCreationPluginVariablesHandler.GetVCenterConfigurationFromHyperVisorPlugin(environmentId);
             
-            var hypervisorResources = await _hypervisorService.GetVirtualMachineDetailsAsync(connectionInfo, configurationModel.ImageLocation);
-            return hypervisorResources;
+            return await _hypervisorService.GetVirtualMachineDetailsAsync(connectionInfo, configurationModel.ImageLocation);
         }
         
         public async Task<List<string>> GetVirtualDisks(Guid environmentId, Guid recipeId)
@@ -183,9 +182,7 @@ namespace AM.Web.Services.Imaging
             var collectionPersistor = new CollectionPersistor(_fileVariableService);
             var collection = collectionPersistor.PersistCollection(imageManagementModel);
 
-            var recipeModel= GetRecipeModel(environmentId, collection.Id);
-
-            return recipeModel;
+            return GetRecipeModel(environmentId, collection.Id);
         }
 
         public async Task DeleteImage(Guid environmentId, Guid recipeId, string imageName, bool deleteVirtualDisk)

@@ -152,10 +152,8 @@ namespace AM.Web.Services.Imaging
                 .GetById(environmentId)
                 .Repository;
 
-            var lightweightMachines = repository
+            return repository
                 .GetAllCollectionsLightweight(WellKnown.EventMaps.GoldenImageEventMap.Id);
-
-            return lightweightMachines;
         }
     }
 }

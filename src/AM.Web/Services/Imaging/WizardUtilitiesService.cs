@@ -318,9 +318,7 @@ namespace AM.Web.Services.Imaging
 
         public async Task<TargetPlatformModel> GetTargetPlatformDetails(CollectionIdentifier imageCreationModel)
         {
-            var connectionDetailsTask = await Task.Run(() => GetTargetPlatformDetailsFromPlugin(imageCreationModel.EnvironmentId));
-            var connectioDetails = connectionDetailsTask;
-            return connectioDetails;
+            return await Task.Run(() => GetTargetPlatformDetailsFromPlugin(imageCreationModel.EnvironmentId));
         }
 
         private static TargetPlatformModel ConvertToTargetPlatformDetails(ConnectionInfo connectionInfo)
