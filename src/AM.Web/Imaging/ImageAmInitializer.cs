@@ -21,7 +21,7 @@ using ConnectionInfo = AutomationMachine.Hypervisor.Entities.ConnectionInfo;
 namespace AM.Web.Imaging
 {
     /// <summary>
-    /// responsible for initiative the bravidor on the image after an image has been created
+    /// responsible for initializing Automation Machine on the image after an image has been created
     /// </summary>
     public class ImageAmInitializer
     {

@@ -31,7 +31,7 @@ using VirtualMachineDetails = AM.Web.Models.Imaging.VirtualMachineDetailsModel;
 namespace AM.Web.Services.Imaging
 {
     /// <summary>
-    /// Утилиты для мастера для работы с полями мастера.
+    /// Utilities for the wizard, to work with the wizard's fields.
     /// </summary>
     public class WizardUtilitiesService : IWizardUtilitiesService
     {
