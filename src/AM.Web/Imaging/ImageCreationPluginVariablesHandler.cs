@@ -66,8 +66,8 @@ namespace AM.Web.Imaging
 
         public T GetPluginVariableValue<T>(Guid environmentId, Guid pluginId, Guid variableId)
         {
-            var hypervisorPlugin = AmPlugin.GetPlugin(pluginId, environmentId);
-            var variable = hypervisorPlugin.GlobalVariables.FirstOrDefault(v => v.Id == variableId);
+            var plugin = AmPlugin.GetPlugin(pluginId, environmentId);
+            var variable = plugin.GlobalVariables.FirstOrDefault(v => v.Id == variableId);
             return AmVariableHandler.CastVariableValue<T>(variable?.Value);
         }
 
@@ -313,8 +313,7 @@ namespace AM.Web.Imaging
         public Credentials GetLocalAccountFromCollection(AmCollection collection)
         {
             var localAdmin = GetHypervisorVariable(collection, WellKnown.Plugins.Hypervisor.LocalAdminCredentialsVariable.Id);
-            var localAdminCredentials = localAdmin.Value as Credentials;
-            return localAdminCredentials;
+            return localAdmin.Value as Credentials;
         }
 
         private static IAmVariable GetPluginVariableForCollection(AmCollection collection, Guid pluginId, Guid variableId, bool throwException = true)

@@ -287,8 +287,7 @@ namespace AM.Web.Controllers.Api
         [HttpGet("tasks/{environmentId}")]
         public async Task<IEnumerable<DeploymentTask>> GetTasks(Guid environmentId)
         {
-            var tasks = await _deploymentProgressFileService.ReadTasksFromDirectory(environmentId);
-            return tasks;
+            return await _deploymentProgressFileService.ReadTasksFromDirectory(environmentId);
         }
 
         [HttpDelete("tasks/{environmentId}/{taskId}")]
@@ -309,7 +308,7 @@ namespace AM.Web.Controllers.Api
                     State = TaskState.Canceled
                 };
                 
-                await _imageManagementHubContext.Clients.Group("ImageManagementGroup")
+                await _imageManagementHubContext.Clients.Group(ImageManagementHub.GroupName)
                     .SendAsync("ReceiveDeploymentTaskUpdate", cancelledTask);
             });
             
