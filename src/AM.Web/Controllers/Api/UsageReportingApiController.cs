@@ -23,10 +23,10 @@ namespace AM.Web.Controllers.Api
         [HttpPost("concurrent")]
         public JsonResult GetConcurrentUsers([FromBody] UsageReportingRequest request)
         {
-            var bla = _summaryService.GetConcurrentUsersReport(request.EnvironmentIds, request.DateFrom, request.DateTo, request.TimeFrame);
+            var report = _summaryService.GetConcurrentUsersReport(request.EnvironmentIds, request.DateFrom, request.DateTo, request.TimeFrame);
             return Json(new UsageReportingResponse
             {
-                ConcurentUsers = bla,
+                ConcurentUsers = report,
                 MinDate = _summaryService.GetFirstUsageDate(request.EnvironmentIds)
             });
         }
@@ -34,10 +34,10 @@ namespace AM.Web.Controllers.Api
         [HttpPost("unique")]
         public JsonResult GeUniqueUsers([FromBody] UsageReportingRequest request)
         {
-            var bla = _summaryService.GetUniqueUsersReport(request.EnvironmentIds, request.DateFrom, request.DateTo, request.TimeFrame);
+            var report = _summaryService.GetUniqueUsersReport(request.EnvironmentIds, request.DateFrom, request.DateTo, request.TimeFrame);
             return Json(new UsageReportingResponse
             {
-                ConcurentUsers = bla,
+                ConcurentUsers = report,
                 MinDate = _summaryService.GetFirstUsageDate(request.EnvironmentIds)
             });
         }
