@@ -53,14 +53,14 @@ namespace AM.Web.Controllers.Api
             {
                 var startDate = dateFrom;
                 var previousTermStartDate = startDate.Subtract(dateTo - dateFrom);
-                var previousTermSummary = _summaryReportService.GetUsageSummary(
+                var currentTermSummary = _summaryReportService.GetUsageSummary(
                     request.EnvironmentIds, startDate, dateTo, request.Search);
 
-                var currentTermSummary = _summaryReportService.GetUsageSummary(
+                var previousTermSummary = _summaryReportService.GetUsageSummary(
                     request.EnvironmentIds, previousTermStartDate, startDate, request.Search);
 
                 var applicationUsages = AppUsageViewModelHelper.ToViewModel(
-                    previousTermSummary, currentTermSummary, dateFrom, dateTo);
+                    currentTermSummary, previousTermSummary, dateFrom, dateTo);
 
                 response.Usages = applicationUsages
                     .OrderByDescending(au => au.NumberOfUse)
