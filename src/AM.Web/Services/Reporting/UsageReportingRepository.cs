@@ -252,8 +252,8 @@ namespace AM.Web.Services.Reporting
 	        var userInfoList = new List<UsageReportingSessionInformation>();
 	        foreach (var userInfo in distinctUserBySID)
 	        {
-		        var doesNameExist = _users.All(u=>u.SID != userInfo.UserSID);
-		        if (doesNameExist)
+		        var isNewUser = _users.All(u=>u.SID != userInfo.UserSID);
+		        if (isNewUser)
 		        {
 			        userInfoList.Add(userInfo);
 		        }
