@@ -67,7 +67,7 @@ namespace AM.Web.Controllers.Api.Utilities
 
             logFileMaintenanceSettings = _logFileMaintenanceService.SetLogFileMaintenanceSettings(logFileMaintenanceSettings);
             
-            var dataAnonymizationSettings = new DataHouseKeepingSettings
+            var dataHouseKeepingSettings = new DataHouseKeepingSettings
             {
                 DaysToKeepRawAppReportData = request.DaysToKeepRawAppReportData,
                 DaysToKeepRawUserReportData = request.DaysToKeepRawUserReportData,
@@ -75,7 +75,7 @@ namespace AM.Web.Controllers.Api.Utilities
                 RawUserReportDataServiceIsRunning = request.RawUserDataServiceIsRunning
             };
 
-            _dataHouseKeepingSettingsService.SaveReportSumaryMaintenanceSettings(dataAnonymizationSettings);
+            _dataHouseKeepingSettingsService.SaveReportSumaryMaintenanceSettings(dataHouseKeepingSettings);
             // The raw-data clean-ups read their settings when they start.
             _rawAppReportDataHouseKeepingService.StartCleanup();
             _rawUserReportDataHouseKeepingService.StartCleanup();
@@ -83,11 +83,11 @@ namespace AM.Web.Controllers.Api.Utilities
             return new JsonResult(new
             {
                 logFilesMaintenenseServiceIsRunning = logFileMaintenanceSettings.ServiceIsRunning,
-                rawAppDataServiceIsRunning = dataAnonymizationSettings.RawAppReportDataServiceIsRunning,
-                rawUserDataServiceIsRunning = dataAnonymizationSettings.RawUserReportDataServiceIsRunning,
+                rawAppDataServiceIsRunning = dataHouseKeepingSettings.RawAppReportDataServiceIsRunning,
+                rawUserDataServiceIsRunning = dataHouseKeepingSettings.RawUserReportDataServiceIsRunning,
                 daysToKeepLogFiles = logFileMaintenanceSettings.DaysToKeepLogFiles,
-                daysToKeepRawAppReportData = dataAnonymizationSettings.DaysToKeepRawAppReportData,
-                daysToKeepRawUserReportData = dataAnonymizationSettings.DaysToKeepRawUserReportData
+                daysToKeepRawAppReportData = dataHouseKeepingSettings.DaysToKeepRawAppReportData,
+                daysToKeepRawUserReportData = dataHouseKeepingSettings.DaysToKeepRawUserReportData
             });
         }
     }
