@@ -19,7 +19,7 @@ namespace AM.Web.Services.Reporting.Summary;
 public class UserUsageSummaryReportService : IUserUsageSummaryReportService
 {
     private readonly string _summaryDatabasePath;
-    private readonly IUsageReportingRepository _usageReportingService;
+    private readonly IUsageReportingRepository _usageReportingRepository;
     private readonly IEnvironmentsService _environmentsService;
     private readonly ILogger _logger;
     private const string PerDay = "perday";
@@ -29,7 +29,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
     
     public UserUsageSummaryReportService(IUsageReportingRepository usageReportingRepository, IEnvironmentsService environmentsService, ILogger<UserUsageSummaryReportService> logger)
     {
-        _usageReportingService = usageReportingRepository;
+        _usageReportingRepository = usageReportingRepository;
         _environmentsService = environmentsService;
         _summaryDatabasePath = DataFilePath.GetServersidePathToDb("ReportSummaries.db");
         _logger = logger;
@@ -78,7 +78,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
         {
             startDate = await Task.Run(() =>
             {
-                return _usageReportingService.GetReportMinDate();
+                return _usageReportingRepository.GetReportMinDate();
             });
         }
 
@@ -98,10 +98,10 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
             await DeleteSummaryRecords(environmentId, date);
             var nextDay = date.AddDays(1);
             // Retrieve the needed data from the report dbs (takes a while)
-            var allSessions = _usageReportingService.GetAllSessions(new List<string> { environmentId }, date, nextDay).ToList();
-            var concurrentUsages = await Task.Run(() => _usageReportingService.GetMaxConcurrentUsersReport(allSessions, 
+            var allSessions = _usageReportingRepository.GetAllSessions(new List<string> { environmentId }, date, nextDay).ToList();
+            var concurrentUsages = await Task.Run(() => _usageReportingRepository.GetMaxConcurrentUsersReport(allSessions, 
                 new List<string>{environmentId}, date, nextDay, PerDay));
-            var uniqueUsages = await Task.Run(() => _usageReportingService.GetUniqueUsersReport(allSessions, new List<string>{environmentId}, date, nextDay).ToList());
+            var uniqueUsages = await Task.Run(() => _usageReportingRepository.GetUniqueUsersReport(allSessions, new List<string>{environmentId}, date, nextDay).ToList());
             // Map the report items to the UserUsageSummary DbModel and save it to the database
             var summaryRecords = await Task.Run(() => concurrentUsages
                 .Where(u=>u.Date == date.ToShortDateString())
@@ -174,12 +174,12 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
     public DateTime? GetFirstUsageDate(IEnumerable<string> environmentIds)
     {
         using var context = new SummaryDbContext(_summaryDatabasePath);
-        var maxDayString = context.UserUsageSummary
-            .Where(s => environmentIds.Contains((string)s.EnvironmentId))
+        var firstDayString = context.UserUsageSummary
+            .Where(s => environmentIds.Contains(s.EnvironmentId))
             .OrderBy(s => s.Date)
             .Min(r => r.Date);
-        var parseSucceeded = DateTime.TryParse(maxDayString, out var maxDay);
-        return parseSucceeded ? maxDay : null;
+        var parseSucceeded = DateTime.TryParse(firstDayString, out var firstDay);
+        return parseSucceeded ? firstDay : null;
     }
 
     public IEnumerable<ReportItem> GetConcurrentUsersReport(IEnumerable<string> environmentIds, DateTime dateFrom,
@@ -188,7 +188,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
         _logger.LogInformation($"Getting concurrent logons report {timeFrame} from {dateFrom} to {dateTo}");
         using var context = new SummaryDbContext(_summaryDatabasePath);
         
-        var query = context.UserUsageSummary.Where(s => environmentIds.Contains((string)s.EnvironmentId) && 
+        var query = context.UserUsageSummary.Where(s => environmentIds.Contains(s.EnvironmentId) && 
                                                                s.Date.CompareTo(dateFrom.ToString(SummaryDateFormat)) >= 0 &&
                                                                s.Date.CompareTo(dateTo.ToString(SummaryDateFormat)) < 0)
             .OrderBy(s => s.Date)
@@ -198,8 +198,8 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
                     Count = s.ConcurrentUserCount
                 });
         var maxDate = query.Max(r => r.Date);
-        var maxDayForPerDayReport = query.ToList();
-        var report = timeFrame == "perday"? maxDayForPerDayReport : GetConcurrentUsersPerMonth(query).ToList();
+        var perDayReport = query.ToList();
+        var report = timeFrame == PerDay? perDayReport : GetConcurrentUsersPerMonth(query).ToList();
         AddEmptyReportItems(report, maxDate, dateTo, timeFrame);
         return report;
     }
@@ -210,7 +210,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
         var maxDayForFinalReport = string.IsNullOrEmpty(maxDateString)?DateTime.MinValue : DateTime.Parse(maxDateString);
         var dateFormat = timeFrame == PerDay ? SummaryDateFormat : YearMonthString;
         var firstDateMonth = maxDayForFinalReport.AddMonths(1);
-        var startDate = timeFrame == "perday"? maxDayForFinalReport.AddDays(1) : new DateTime(firstDateMonth.Year, firstDateMonth.Month, 1);
+        var startDate = timeFrame == PerDay? maxDayForFinalReport.AddDays(1) : new DateTime(firstDateMonth.Year, firstDateMonth.Month, 1);
         if (maxDayForFinalReport != DateTime.MinValue)
         {
             for (var date = startDate; date <= dateTo; date = timeFrame == PerDay ? date.AddDays(1) : date.AddMonths(1))
@@ -283,7 +283,7 @@ public class UserUsageSummaryReportService : IUserUsageSummaryReportService
         for (var month = minDate; month <= maxDate; month = month.AddMonths(1))
         {
             var nextMonth = month.AddMonths(1);
-            var query = context.UserUsageSummary.Where(s => environmentIds.Contains((string)s.EnvironmentId) &&
+            var query = context.UserUsageSummary.Where(s => environmentIds.Contains(s.EnvironmentId) &&
                                                             s.Date.CompareTo(month.ToString(SummaryDateFormat)) >= 0 &&
                                                             s.Date.CompareTo(nextMonth.ToString(SummaryDateFormat)) < 0)
                 .AsEnumerable();
