@@ -25,9 +25,7 @@ namespace AM.Web.Controllers.Api
                 throw new ObjectNotFoundException($"Computer with {computerId} not found");
             }
 
-            var result = environment.Repository.ReadComputerMetrics(computerId);
-
-            return result;
+            return environment.Repository.ReadComputerMetrics(computerId);
         }
     }
 }

@@ -88,21 +88,17 @@ public class ApplicationUsageServerRepository : IApplicationUsageServerRepositor
 
     public List<AppUsageModel> GetUsages(string dtapId, DateTime fromDate, DateTime toDate)
     {
-        var result = GetUsagesByDtapAndTimeFrame(dtapId, fromDate, toDate);
-        return result;
+        return GetUsagesByDtapAndTimeFrame(dtapId, fromDate, toDate);
     }
 
     public List<AppUsageModel> GetUsages(List<string> environmentIds, DateTime fromDate, DateTime toDate)
     {
-        var result = GetUsagesByEnvironmentsAndTimeFrame(environmentIds, fromDate, toDate);
-        return result;
+        return GetUsagesByEnvironmentsAndTimeFrame(environmentIds, fromDate, toDate);
     }
 
     public List<AppUsageModel> GetUsages(string dtapId)
     {
-        var result = GetUsagesByDtapAndTimeFrame(dtapId);
-
-        return result;
+        return GetUsagesByDtapAndTimeFrame(dtapId);
     }
 
     private List<AppUsageModel> GetUsagesByDtapAndTimeFrame(string dtapId, DateTime? fromDate = null, DateTime? toDate = null)
@@ -286,8 +282,7 @@ public class ApplicationUsageServerRepository : IApplicationUsageServerRepositor
     public DateTime GetFirstUsageDate()
     {
         using var context = new ApplicationUsageServerDbContext(_dbPath);
-        var Date = context.Applications.Min(x => x.StartTime);
-        return Date.GetValueOrDefault().Date;
+        return context.Applications.Min(x => x.StartTime).GetValueOrDefault().Date;
     }
 
     public void Dispose() 
