@@ -21,7 +21,7 @@ namespace AM.Web.Services.Reporting
         public AppUsageReportCleaner()
         {
             _summaryDatabasePath = DataFilePath.GetServersidePathToDb(FileName);
-            _rawDatabasePath = DataFilePath.GetServersidePathToDb(@"ApplicationUsage.db");
+            _rawDatabasePath = DataFilePath.GetServersidePathToDb(ApplicationUsageServerRepository.DbFileName);
             using var rawDatabase = new ApplicationUsageServerDbContext(_rawDatabasePath);
             rawDatabase.Database.EnsureCreated();
         }
