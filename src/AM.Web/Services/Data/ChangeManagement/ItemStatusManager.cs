@@ -90,7 +90,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                     collectionChanges.AddRange(allChanges.Where(i => i.EnvironmentId == environment.Id 
                                                                      && i.Type == "Collection"
                                                                      && (i.Id == collection.Id
-                                                                         || RejectNestedCollection(bottommostCollection, environment, i.Id))));
+                                                                         || IsParentCollection(bottommostCollection, environment, i.Id))));
                 }
                 
                 await SaveSiblingStatus(change, packageGroupChanges, ItemType.Layer, resultChanges);
@@ -122,7 +122,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                     collectionChanges.AddRange(allChanges.Where(i => i.EnvironmentId == environment.Id
                                                                 && i.Type == "Collection" 
                                                                 && (i.Id == collection.Id
-                                                                    || RejectNestedCollection(bottommostCollection,
+                                                                    || IsParentCollection(bottommostCollection,
                                                                         environment, i.Id))));
                 }
 
@@ -170,7 +170,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                 var bottommostCollection = environment.Collections.FirstOrDefault(c => c.Id == change.Id);
                 var collectionChanges = allChanges
                     .Where(i => i.EnvironmentId == environment.Id && i.Type == "Collection" 
-                                                                  && RejectNestedCollection(bottommostCollection, environment, i.Id));
+                                                                  && IsParentCollection(bottommostCollection, environment, i.Id));
 
                 await SaveSiblingStatus(change, collectionChanges, ItemType.Collection, resultChanges);
             }
@@ -182,12 +182,12 @@ namespace AM.Web.Services.Data.ChangeManagement
                     var collectionChanges = allChanges
                         .Where(i => i.EnvironmentId == environment.Id && i.Type == "Collection" 
                                                                       && (i.Id == topmostCollection.Id 
-                                                                          || ApproveNestedCollection(topmostCollection, environment, i.Id)))
+                                                                          || IsNestedCollection(topmostCollection, environment, i.Id)))
                         .ToList();
 
                     var collections = environment.Collections
                         .Where(i => i.Id == topmostCollection.Id 
-                                    || ApproveNestedCollection(topmostCollection, environment, i.Id))
+                                    || IsNestedCollection(topmostCollection, environment, i.Id))
                         .ToList();
                     
                     
@@ -251,7 +251,7 @@ namespace AM.Web.Services.Data.ChangeManagement
             }
         }
         
-        private static bool ApproveNestedCollection(Collection topmostCollection, Environment environment, Guid collectionId)
+        private static bool IsNestedCollection(Collection topmostCollection, Environment environment, Guid collectionId)
         {
             if (environment.Collections.Any(c => c.Id == collectionId 
                                                  && c.Parent != null 
@@ -260,10 +260,10 @@ namespace AM.Web.Services.Data.ChangeManagement
             var collections = environment.Collections
                 .Where(c => c.Parent != null && c.Parent.Id == topmostCollection.Id);
 
-            return collections.Any(collection => ApproveNestedCollection(collection, environment, collectionId));
+            return collections.Any(collection => IsNestedCollection(collection, environment, collectionId));
         }
         
-        private static bool RejectNestedCollection(Collection bottommostCollection, Environment environment, Guid collectionId)
+        private static bool IsParentCollection(Collection bottommostCollection, Environment environment, Guid collectionId)
         {
             if (environment.Collections.Any(c => c.Id == collectionId 
                                                  && bottommostCollection.Parent != null 
@@ -273,7 +273,7 @@ namespace AM.Web.Services.Data.ChangeManagement
                 .FirstOrDefault(c => bottommostCollection.Parent != null 
                                      && c.Id == bottommostCollection.Parent.Id);
 
-            return collection != null && RejectNestedCollection(collection, environment, collectionId);
+            return collection != null && IsParentCollection(collection, environment, collectionId);
         }
         
         private async Task SaveSiblingStatus(ItemChange change, IEnumerable<TenantObjectModel> siblings, 
