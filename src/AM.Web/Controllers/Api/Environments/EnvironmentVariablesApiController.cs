@@ -79,10 +79,10 @@ namespace AM.Web.Controllers.Api.Environments
 					_remoteServerConfigurationService.GetAmServers()
 					                                 .FirstOrDefault(s => s.Id == entityMoveRequest.TargetEnvironmentKey.AmServerId);
 
-				var remotePackageVariables = _variableOverrideService.GetPackageVariables(entityMoveRequest.SourceEnvironmentKey.Id,
+				var sourcePackageVariables = _variableOverrideService.GetPackageVariables(entityMoveRequest.SourceEnvironmentKey.Id,
 				                                                                          entityMoveRequest.EntityId);
 
-				remotePackageVariables.ForEach(package => AddToMap(variableMap, package, ItemType.EntityPackage));
+				sourcePackageVariables.ForEach(package => AddToMap(variableMap, package, ItemType.EntityPackage));
 
 				using (var client = new TokenHttpClient(authorizationContext))
 				{

@@ -61,9 +61,9 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 			// make all non parent root objects
 			foreach (var amCollection in combinedAmCollections.Where(c => c.Parent == null))
 			{
-				var firstOrDefault = collectionCompareObjects.FirstOrDefault(c => c.Id == amCollection.Id);
-				resolvedRootObjects.Add(firstOrDefault);
-				collectionCompareObjects.Remove(firstOrDefault);
+				var compareObject = collectionCompareObjects.FirstOrDefault(c => c.Id == amCollection.Id);
+				resolvedRootObjects.Add(compareObject);
+				collectionCompareObjects.Remove(compareObject);
 			}
 
 			foreach (var resolvedRootObject in resolvedRootObjects)
@@ -85,11 +85,11 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 			// map child collections
 			foreach (var childCollection in childCollections)
 			{
-				var firstOrDefault = collectionCompareObjects.FirstOrDefault(c => c.Id == childCollection.Id);
-				if (firstOrDefault != null)
+				var childCompareObject = collectionCompareObjects.FirstOrDefault(c => c.Id == childCollection.Id);
+				if (childCompareObject != null)
 				{
-					resolvedCompareObject.CompareObjects.Add(firstOrDefault);
-					AssignChildCompareObjects(firstOrDefault, combinedAmCollections, collectionCompareObjects);
+					resolvedCompareObject.CompareObjects.Add(childCompareObject);
+					AssignChildCompareObjects(childCompareObject, combinedAmCollections, collectionCompareObjects);
 				}
 			}
 		}
@@ -121,10 +121,10 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 		private async Task<List<AmLightweightObject>> GetCombinedLightweightCollections()
 		{
 			var sourceCollections = await Task.Run(() => _environmentComparePair.Source.GetCollections());
-			var tco = await Task.Run(() => _environmentComparePair.Target.GetCollections());
+			var targetCollections = await Task.Run(() => _environmentComparePair.Target.GetCollections());
 
 			var combinedAmCollections = new List<AmLightweightObject>(sourceCollections);
-			combinedAmCollections.AddRange(tco.Where(tc => !sourceCollections.Any(sc => sc.Id == tc.Id)));
+			combinedAmCollections.AddRange(targetCollections.Where(tc => !sourceCollections.Any(sc => sc.Id == tc.Id)));
 			return combinedAmCollections;
 		}
 	}

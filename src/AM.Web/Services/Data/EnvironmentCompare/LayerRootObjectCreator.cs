@@ -79,9 +79,9 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 			var sourceLayers = await Task.Run(() => _environmentComparePair.Source.GetLayers());
 			var targetLayers = await Task.Run(() => _environmentComparePair.Target.GetLayers());
 
-			var combinedAmCollections = new List<AmLightweightObject>(sourceLayers);
-			combinedAmCollections.AddRange(targetLayers.Where(tl => !sourceLayers.Any(sl => sl.Id == tl.Id)));
-			return combinedAmCollections;
+			var combinedAmLayers = new List<AmLightweightObject>(sourceLayers);
+			combinedAmLayers.AddRange(targetLayers.Where(tl => !sourceLayers.Any(sl => sl.Id == tl.Id)));
+			return combinedAmLayers;
 		}
 	}
 }

@@ -120,7 +120,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 
             AmCollection collection =
                 environmentService.Repository.GetAllCollections()
-                                  .FirstOrDefault(env => env.Id == collectionId);
+                                  .FirstOrDefault(c => c.Id == collectionId);
 
             if (collection == null)
             {
@@ -147,12 +147,12 @@ namespace AM.Web.Services.Data.EnvironmentCompare
                     package.PrivateVariables.Select(AmVariableModel.CreateAmVariableModel).ToList();
 
 
-                List<AmOverriddenVariable> overridenvariable =
+                List<AmOverriddenVariable> overriddenVariables =
                     collection.OverriddenVariables.Where(x => x.Parent.Id == collectionId && x.OriginId == package.Id)
                               .ToList();
 
                 variableModel.OverridenVariableModels =
-                    overridenvariable.Select((variable) =>
+                    overriddenVariables.Select((variable) =>
                                              {
                                                  AmVariableType type =
                                                      AmVariableTypeResolver

@@ -50,8 +50,8 @@ namespace AM.Web.Models.Data.EnvironmentCompare.Utilities
         /// <returns></returns>
         public CompareState GetOverallCompareState()
         {
-            bool children = CompareObjects.All(co => co.GetOverallCompareState() == CompareState.Equal);
-            if (!(children && SourceCompareState == CompareState.Equal))
+            bool childrenEqual = CompareObjects.All(co => co.GetOverallCompareState() == CompareState.Equal);
+            if (!(childrenEqual && SourceCompareState == CompareState.Equal))
             {
                 return CompareState.Unequal;
             }

@@ -13,7 +13,7 @@ namespace AM.Web.Models.Data.EnvironmentCompare.Utilities
 
         public static PackageCategoryCompareObject GetLostAndFoundCategory()
         {
-            var llpc = new PackageCategoryCompareObject("Lost and Found")
+            var lostAndFoundCategory = new PackageCategoryCompareObject("Lost and Found")
             {
                 Id = Guid.Empty,
                 SourceCompareState = CompareState.Equal,
@@ -21,10 +21,10 @@ namespace AM.Web.Models.Data.EnvironmentCompare.Utilities
             };
 
             var placeHolderVersion = GetPlaceholderVersionForCategory();
-            llpc.SourceObjectInfo.Version = placeHolderVersion;
-            llpc.TargetObjectInfo.Version = placeHolderVersion;
+            lostAndFoundCategory.SourceObjectInfo.Version = placeHolderVersion;
+            lostAndFoundCategory.TargetObjectInfo.Version = placeHolderVersion;
 
-            return llpc;
+            return lostAndFoundCategory;
         }
 
         public static AMVersion GetPlaceholderVersionForCategory()

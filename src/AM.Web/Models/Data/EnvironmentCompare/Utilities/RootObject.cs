@@ -18,10 +18,10 @@ namespace AM.Web.Models.Data.EnvironmentCompare.Utilities
             SourceCompareState = TargetCompareState = equal ? CompareState.Equal : CompareState.Unequal;
         }
 
-        private static bool ResolveCompareStatesForChildren(IEnumerable<CompareObject> compareObject)
+        private static bool ResolveCompareStatesForChildren(IEnumerable<CompareObject> compareObjects)
         {
             var equal = true;
-            foreach(var co in compareObject)
+            foreach(var co in compareObjects)
             {
                 if (co.CompareObjects.Any())
                 {

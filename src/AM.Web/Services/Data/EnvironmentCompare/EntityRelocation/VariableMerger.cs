@@ -27,19 +27,19 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
         private ObjectType ObjectType { get; set; }
         private Guid EnvironmentId { get; set; }
 
-        public VariableMerger(MergeVariablesRequest entityMoveRequest)
+        public VariableMerger(MergeVariablesRequest mergeVariablesRequest)
         {
             _environmentRepository = ApplicationContext.Current.GetContext<IDataManagerContainer>()
-                .GetById(entityMoveRequest.EnvironmentKey.Id).Repository;
-            List<AmVariableModel> modifiedPackageVariables = entityMoveRequest.ModifiedPackageVariables ?? new List<AmVariableModel>();
+                .GetById(mergeVariablesRequest.EnvironmentKey.Id).Repository;
+            List<AmVariableModel> modifiedPackageVariables = mergeVariablesRequest.ModifiedPackageVariables ?? new List<AmVariableModel>();
             _modifiedPackagePrivateVariables = modifiedPackageVariables
                 .Where(v => v.VariableScope == VariableScope.Private).ToList();
             _modifiedPackageGlobalVariables = modifiedPackageVariables
                 .Where(v => v.VariableScope == VariableScope.Global).ToList();
-            _modifiedCollectionVariables = entityMoveRequest.CollectionLevelVariableOverrides ?? new List<AmVariableModel>();
+            _modifiedCollectionVariables = mergeVariablesRequest.CollectionLevelVariableOverrides ?? new List<AmVariableModel>();
 
-            ObjectType = entityMoveRequest.ObjectType;
-            EnvironmentId = entityMoveRequest.EnvironmentKey.Id;
+            ObjectType = mergeVariablesRequest.ObjectType;
+            EnvironmentId = mergeVariablesRequest.EnvironmentKey.Id;
         }
 
         public void MergeVariables(Guid id)
