@@ -38,8 +38,7 @@ namespace AM.Web.Controllers.Api.Environments
         [HttpPost("arrange")]
         public List<EntityArrangeModel> ArrangeEntities([FromBody] List<EntityArrangeModel> entitiesArrangeRequest)
         {
-            List<EntityArrangeModel> entityArrangeModels = _entityArrangeService.ArrangeEntities(entitiesArrangeRequest);
-            return entityArrangeModels;
+            return _entityArrangeService.ArrangeEntities(entitiesArrangeRequest);
         }
 
         [HttpPost("move/{subscriberGroupName}")]

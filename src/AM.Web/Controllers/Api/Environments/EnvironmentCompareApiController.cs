@@ -23,8 +23,7 @@ namespace AM.Web.Controllers.Api.Environments
         public async Task<EnvironmentCompareModel> GetRemoteEnvironmentCompareModel([FromBody] RemoteEnvironmentCompareRequest environmentCompareRequest)
         {
             var authorizationContext = AmAuthorizationContext.FromHttpContext(HttpContext);
-            var result = await _environmentCompareService.CompareEnvironments(environmentCompareRequest, authorizationContext);
-            return result;
+            return await _environmentCompareService.CompareEnvironments(environmentCompareRequest, authorizationContext);
         }
     }
 }

@@ -50,8 +50,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 
 			// map differences
 			MapDifferences(collectionCompareObjects);
-			var resolvedRootObjects = ResolveRelationships(combinedAmCollections, collectionCompareObjects);
-			return resolvedRootObjects;
+			return ResolveRelationships(combinedAmCollections, collectionCompareObjects);
 		}
 
 		private static IEnumerable<CompareObject> ResolveRelationships(List<AmLightweightObject> combinedAmCollections, List<CompareObject> collectionCompareObjects)

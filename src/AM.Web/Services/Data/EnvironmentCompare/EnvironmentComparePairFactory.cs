@@ -33,20 +33,16 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 				AmServerId = remoteEnvironmentCompareRequest.TargetEnvironmentKey.AmServerId
 			};
 
-			var result = new EnvironmentComparePair
+			return new EnvironmentComparePair
 			{
 				Source = CreateEnvironmentCompareDataStore(sourceEnvironmentKey),
 				Target = CreateEnvironmentCompareDataStore(targetEnvironmentKey)
 			};
-
-			return result;
 		}
 
 		private IEnvironmentCompareDataStore CreateEnvironmentCompareDataStore(EnvironmentCompareKey environmentKey)
 		{
-			var compareDataStore = environmentKey.Local ? (IEnvironmentCompareDataStore) new LocalEnvironmentCompareDataStore {EnvironmentKey = environmentKey} : new RemoteEnvironmentCompareDataStore(_remoteServerConfigurationService) {EnvironmentKey = environmentKey};
-
-			return compareDataStore;
+			return environmentKey.Local ? new LocalEnvironmentCompareDataStore {EnvironmentKey = environmentKey} : new RemoteEnvironmentCompareDataStore(_remoteServerConfigurationService) {EnvironmentKey = environmentKey};
 		}
 	}
 }

@@ -46,8 +46,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 
 		private static async Task CreateRootNode(IComparisonRootObjectCreator comparisonRootObjectCreator, EnvironmentCompareModel environmentCompareModel)
 		{
-			var collectionRootObject = await comparisonRootObjectCreator.GetRootObject();
-			environmentCompareModel.RootObjects.Add(collectionRootObject);
+			environmentCompareModel.RootObjects.Add(await comparisonRootObjectCreator.GetRootObject());
 		}
 
 		public async Task<RemoteComparisonDto> GetDeferredComparisonModel(Guid environmentId)
@@ -65,7 +64,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 				}
 			};
 
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				return new RemoteComparisonDto
 				{
@@ -76,8 +75,6 @@ namespace AM.Web.Services.Data.EnvironmentCompare
 					Packages = localCompareDataStore.GetPackages().ToList()
 				};
 			});
-
-			return result;
 		}
 	}
 }

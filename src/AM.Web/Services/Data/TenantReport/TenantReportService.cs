@@ -87,7 +87,7 @@ namespace AM.Web.Services.Data.TenantReport
                 accumulationObject.ResetMissingObjects();
             }
 
-            TenantEnvironmentsReport result = new TenantEnvironmentsReport
+            return new TenantEnvironmentsReport
             {
                 EnvironmentChainModel = new EnvironmentChainModel
                 {
@@ -98,16 +98,12 @@ namespace AM.Web.Services.Data.TenantReport
                 },
                 TableModel = new DashboardTableModel { TableElements = await GetTenantObjectModels(tenantId, accumulationObject) }
             };
-
-            return result;
         }
 
         private static EnvironmentsComparisonMetadata GetMetadataForEnvironmentType(EnvironmentType type, IEnumerable<EnvironmentsComparisonMetadata> comparisons)
         {
-            var metadata = comparisons.FirstOrDefault(c => c.Type == type) ??
+            return comparisons.FirstOrDefault(c => c.Type == type) ??
                            new EnvironmentsComparisonMetadata {Type = type, EnvironmentIsMissing = true};
-
-            return metadata;
         }
 
         private EnvironmentsComparisonMetadata GetComparisonMetadataBetweenEnvironments(EnvironmentType sourceEnviornmentType, IEnumerable<AmEnvironment> sourceEnvironments, IIdObject targetEnvironment, MetadataAccumulationHelper accumulationObject)

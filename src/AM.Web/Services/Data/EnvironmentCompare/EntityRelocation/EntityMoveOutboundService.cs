@@ -392,9 +392,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                 break;
         }
 
-        IEnumerable<AmMediaRevision> mediaRevisions = objectToMove.GetMediaRevisions();
-
-        return mediaRevisions;
+        return objectToMove.GetMediaRevisions();
     }
 
     private async Task ImportArchive(EntityMoveRequest   entityMoveRequest,

@@ -104,8 +104,7 @@ namespace AM.Web.Services.Data.EnvironmentCompare.EntityRelocation
 
         private object CastVariableValue(object variableValue, AmVariableType variableType)
         {
-            Type type = TypeFromAmVariableTypeResolver.GetType(variableType);
-            return CastVariableValue(variableValue, type);
+            return CastVariableValue(variableValue, TypeFromAmVariableTypeResolver.GetType(variableType));
         }
 
         private void MapVariableFilters(AmVariableModel model, IAmVariable variable)
