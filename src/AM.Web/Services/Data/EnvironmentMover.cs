@@ -46,8 +46,7 @@ namespace AM.Web.Services.Data
 
         public void UpdateDatabaseDtap(Guid targetDtapId, Guid environmentId)
         {
-            var dbName = "ApplicationUsage.db";
-            using var dbContext = new ApplicationUsageServerDbContext(DataFilePath.GetServersidePathToDb(dbName));
+            using var dbContext = new ApplicationUsageServerDbContext(DataFilePath.GetServersidePathToDb(ApplicationUsageServerRepository.DbFileName));
             dbContext.Database.EnsureCreated();
 
             var dtap = dbContext.Dtaps.FirstOrDefault(d => d.Id == targetDtapId.ToString());

@@ -175,7 +175,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                                .Select(args => JsonConvert.DeserializeObject<ProgressInfoPayload>(args.ToString()))
                                .Select(payload => payload.ProgressInfo)
                                .TakeWhile(progressInfo => !progressInfo.Completed)
-                               .Sample(TimeSpan.FromMilliseconds(500))
+                               .Sample(TimeSpan.FromMilliseconds(ProgressReportFrequency))
                                .PublicBroadcast(HubContext, publicSubscriberGroupName, "Export")
                                .Subscribe();
 
@@ -260,7 +260,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
 
         AmObservableProgress progress = new();
         progress.ObserveProgress()
-                .Sample(TimeSpan.FromMilliseconds(500))
+                .Sample(TimeSpan.FromMilliseconds(ProgressReportFrequency))
                 .PublicBroadcast(HubContext, subscriberGroupName, "Transfer")
                 .Subscribe();
 
@@ -288,7 +288,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
 
                 AmObservableProgress progress = new();
                 progress.ObserveProgress()
-                        .Sample(TimeSpan.FromMilliseconds(500))
+                        .Sample(TimeSpan.FromMilliseconds(ProgressReportFrequency))
                         .PublicBroadcast(HubContext, publicSubscriberGroupName, "Transfer")
                         .Subscribe();
 
@@ -332,7 +332,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
 
         AmObservableProgress progress = new AmObservableProgress();
         progress.ObserveProgress()
-                .Sample(TimeSpan.FromMilliseconds(500))
+                .Sample(TimeSpan.FromMilliseconds(ProgressReportFrequency))
                 .PublicBroadcast(HubContext, publicSubscriberGroupName, "Transfer")
                 .Subscribe();
 
@@ -431,7 +431,7 @@ public class EntityMoveOutboundService : EntityMoveLocalService, IEntityMoveOutb
                               )
                            .Select(payload => payload.ProgressInfo)
                            .TakeWhile(progressInfo => !progressInfo.Completed)
-                           .Sample(TimeSpan.FromMilliseconds(500))
+                           .Sample(TimeSpan.FromMilliseconds(ProgressReportFrequency))
                            .PublicBroadcast(HubContext, publicSubscriberGroupName, "Transfer")
                            .Subscribe();
 
