@@ -3,7 +3,7 @@ using AM.Web.Models.Variables;
 
 namespace AM.Web.Models.Packages
 {
-    public class ActionsGroupNodeDto : PackgeActionTreeNodeDto<ActionsSetNodeDto>
+    public class ActionsGroupNodeDto : PackageActionTreeNodeDto<ActionsSetNodeDto>
     {
         public List<AmVariableModel> Variables { get; set; }
     }

@@ -5,7 +5,7 @@ using AM.Web.Models.Variables;
 
 namespace AM.Web.Models.Packages
 {
-    public class ActionsNodeDto : PackgeActionTreeNodeDto<ActionsNodeDto>
+    public class ActionsNodeDto : PackageActionTreeNodeDto<ActionsNodeDto>
     {
         public List<AmVariableModel> Variables { get; set; }
         public Guid? ActionItemTemplateId { get; set; }

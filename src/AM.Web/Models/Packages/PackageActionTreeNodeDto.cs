@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace AM.Web.Models.Packages
 {
-    public abstract class PackgeActionTreeNodeDto<T>
+    public abstract class PackageActionTreeNodeDto<T>
     {
         public Guid Id { get; set; }
         public Guid PluginId { get; set; }
