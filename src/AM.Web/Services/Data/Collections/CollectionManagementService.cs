@@ -379,14 +379,14 @@ namespace AM.Web.Services.Data.Collections
         {
             var searchPattern = collectionName;
             var currentIndex = 1;
-            var result = collections.FirstOrDefault(pckg => pckg.Name == searchPattern);
+            var result = collections.FirstOrDefault(collection => collection.Name == searchPattern);
 
             if (result != null)
             {
                 while (result != null)
                 {
                     searchPattern = $"{collectionName} ({currentIndex})";
-                    result = collections.FirstOrDefault(pckg => pckg.Name == searchPattern);
+                    result = collections.FirstOrDefault(collection => collection.Name == searchPattern);
                     currentIndex++;
                 }
 
