@@ -13,14 +13,13 @@ namespace AM.Web.Models.Data
 
         public static TenantModel FromAmDtapChain(AmDtapChain dtapChain)
         {
-            var tenantModel = new TenantModel
+            return new TenantModel
             {
                 Id = dtapChain.Id,
                 Name = dtapChain.Name,
                 Description = dtapChain.Description,
                 Environments = dtapChain.Environments.Select(EnvironmentModel.FromAmEnvironment).ToArray()
             };
-            return tenantModel;
         }
 
         public static AmDtapChain FromTenant(TenantModel tenant)

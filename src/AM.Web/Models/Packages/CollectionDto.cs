@@ -14,7 +14,7 @@ namespace AM.Web.Models.Packages
 
         public static CollectionDto FromAmCollection(AmCollection collection)
         {
-            var collectionModel = new CollectionDto
+            return new CollectionDto
             {
                 Id = collection.Id,
                 Name = collection.Name,
@@ -22,8 +22,6 @@ namespace AM.Web.Models.Packages
                 TypeId = collection.EventMapId,
                 TypeName = collection.EventMap.Name
             };
-
-            return collectionModel;
         }
     }
 }

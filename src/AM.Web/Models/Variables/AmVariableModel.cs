@@ -36,7 +36,7 @@ namespace AM.Web.Models.Variables
         public static AmVariableModel CreateAmVariableModel(AmVariable variable)
         {
             var variableType = AmVariableTypeResolver.GetAmVariableType(variable.Type);
-            var amVariableModel = new AmVariableModel
+            return new AmVariableModel
             {
                 FriendlyName = variable.FriendlyName,
                 Id = variable.Id.ToString(),
@@ -55,7 +55,6 @@ namespace AM.Web.Models.Variables
                     Value = f.Value
                 }).ToList()
             };
-            return amVariableModel;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace AM.Web.Services.Actions
 
             try
             {
-                var result = command.Execute();
+                command.Execute();
             }
             finally
             {
@@ -67,8 +67,7 @@ namespace AM.Web.Services.Actions
             var collection = AmCollection.GetCollection(computer.CollectionId, environmentId);
             var pluginVariablesHandler = new ImageCreationPluginVariablesHandler();
             Credentials serviceAccount = pluginVariablesHandler.GetServiceAccount(collection);
-            var command = GetCommand(commandId, environmentId, computer, serviceAccount, actionId);
-            return command;
+            return GetCommand(commandId, environmentId, computer, serviceAccount, actionId);
         }
 
         private IAmRemoteCommand GetCommand(string commandId, Guid environmentId, AmComputer computer, Credentials serviceAccount, Guid actionId)

@@ -27,9 +27,7 @@ namespace AM.Web.Services.Actions
                 throw new Exception($"Cannot resolve FQDN of the {computer.Name}.");
             }
 
-            string fileContent = RdpGenerator.GenerateContent(computerName);
-
-            return fileContent;
+            return RdpGenerator.GenerateContent(computerName);
         }
     }
 }

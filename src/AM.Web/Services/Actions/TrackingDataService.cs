@@ -63,8 +63,7 @@ namespace AM.Web.Services.Actions
                         throw error.Exception;
                     }
 
-                    var resultObjects = GetTrackingDataFromPsObject(invokeResult);
-                    return resultObjects;
+                    return GetTrackingDataFromPsObject(invokeResult);
                 }
                 catch (Exception ex)
                 {
@@ -105,7 +104,7 @@ namespace AM.Web.Services.Actions
 
                 try
                 {
-                    var invokeRes = await Task.Run(() => psRemoteExecutor.Invoke());
+                    await Task.Run(() => psRemoteExecutor.Invoke());
 
                     if (psRemoteExecutor.Streams.Error.Any())
                     {

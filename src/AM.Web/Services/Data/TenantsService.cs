@@ -42,8 +42,7 @@ namespace AM.Web.Services.Data
         {
             var environmentRepository = ApplicationContext.Current.GetContext<IAmDtapRepository>();
             var dtapChain =  environmentRepository.GetDtapChain(id);
-            var tenant = TenantModel.FromAmDtapChain(dtapChain);
-            return tenant;
+            return TenantModel.FromAmDtapChain(dtapChain);
         }
 
         public TenantModel CreateTenant(TenantModel tenant)
@@ -58,8 +57,7 @@ namespace AM.Web.Services.Data
                 throw new ArgumentException("Tenant was not saved in share");
             }
 
-            var createdTenant = TenantModel.FromAmDtapChain(dtapChain);
-            return createdTenant;
+            return TenantModel.FromAmDtapChain(dtapChain);
         }
 
         public void DeleteTenant(Guid id)
@@ -103,8 +101,7 @@ namespace AM.Web.Services.Data
                 throw new ArgumentException("Tenant copy was not saved in share");
             }
 
-            var createdTenant = TenantModel.FromAmDtapChain(dtapChain);
-            return createdTenant;
+            return TenantModel.FromAmDtapChain(dtapChain);
         }
 
         public async Task<List<TenantModel>> GetRemoteTenants(AmServer amServer, AmAuthorizationContext authorizationContext)

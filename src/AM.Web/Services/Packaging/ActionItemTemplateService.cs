@@ -33,7 +33,7 @@ public class ActionItemTemplateService : IActionItemTemplateService
             WellKnown.Plugins.Security.Id,
         };
 
-        var result = pluginsWithAdditionalBlacklistedTemplates.Select(id =>
+        return pluginsWithAdditionalBlacklistedTemplates.Select(id =>
         {
             var result = new PluginActionItemTemplatesDto();
             result.Id = id;
@@ -44,8 +44,6 @@ public class ActionItemTemplateService : IActionItemTemplateService
                 });
             return result;
         });
-
-        return result;
     }
 
     private IEnumerable<ActionItemTemplateDto> GetPluginActionTemplates(IEnumerable<AmActionItemTemplate> templates, Guid pluginId, params Guid[] blackListedActionIds)

@@ -185,9 +185,7 @@ namespace AM.Web.Services.Packaging
             await _amObjectTransferService.ExportAmObject(environmentId.ParseGuid(), packageId.ParseGuid(), true, 
                 null, path);
 
-            var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
-
-            return fileStream;
+            return new FileStream(path, FileMode.Open, FileAccess.Read);
         }
 
         public string DeleteEnvironmentPackage(string environmentId, string packageId)

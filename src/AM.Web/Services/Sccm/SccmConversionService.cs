@@ -28,8 +28,7 @@ namespace AM.Web.Services.Sccm
 
         public SccmConnectionInfo GetServerConnectionInfo(CollectionIdentifier collectionIdentifier)
         {
-            var sccmConnectionInfo = collectionIdentifier.CollectionId == Guid.Empty ? GetConnectionInfoFromPlugin(collectionIdentifier.EnvironmentId) : GetConnectionInfoFromCollection(collectionIdentifier);
-            return sccmConnectionInfo;
+            return collectionIdentifier.CollectionId == Guid.Empty ? GetConnectionInfoFromPlugin(collectionIdentifier.EnvironmentId) : GetConnectionInfoFromCollection(collectionIdentifier);
         }
 
         private SccmConnectionInfo GetConnectionInfoFromCollection(CollectionIdentifier collectionIdentifier)
@@ -73,10 +72,7 @@ namespace AM.Web.Services.Sccm
             if (!(connectionCredentials is Credentials credentials))
                 throw new InvalidOperationException($"Sccm connector plugin is not configured for environment '{environmentId}'.");
 
-            var connectionUserName = credentials.UserName;
-            var connectionPassword = credentials.Password;
-
-            return new SccmConnectionInfo { Server = serverAddress, User = connectionUserName, Password = connectionPassword };
+            return new SccmConnectionInfo { Server = serverAddress, User = credentials.UserName, Password = credentials.Password };
         }
 
         public SccmProgramsModel GetSccmPackages(SccmProgramsQuerySettings programQuerySettings, bool excludeExistingSccmPackages = true)
@@ -114,14 +110,13 @@ namespace AM.Web.Services.Sccm
         {
             var converter = new SccmProgramConverter(rootedSccmPackageModel);
             var amConvertedPackage = converter.ConvertSccmProgram();
-            var model = new AmVariablesContainerModel
+            return new AmVariablesContainerModel
             {
                 Id = amConvertedPackage.Id.ToString(),
                 Name = amConvertedPackage.Name,
                 IsSccmProgram = true,
                 AmVariableModels = amConvertedPackage.GlobalVariables.Select(AmVariableModel.CreateAmVariableModel).ToList()
             };
-            return model;
         }
     }
 }

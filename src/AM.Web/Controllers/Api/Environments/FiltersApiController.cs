@@ -30,8 +30,7 @@ namespace AM.Web.Controllers.Api.Environments
         public IEnumerable<Filter> GetPackageFilters(string environmentId)
         {
             var repo = (Dependencies.ApplicationContext.Current.GetContext<IDataManagerContainer>()).GetById(GuidUtilities.ParseGuid(environmentId)).Repository;
-            var filters = repo.GetFilters();
-            return filters;
+            return repo.GetFilters();
         }
     }
 }

@@ -48,8 +48,7 @@ namespace AM.Web.Controllers.Api.Environments
         [HttpGet("environments/{environmentId}/layers")]
         public IEnumerable<LayerDetailsDto> GetEnvironmentLayers(Guid environmentId)
         {
-            var layers = _layerManagementService.GetLayerList(environmentId);
-            return layers;
+            return _layerManagementService.GetLayerList(environmentId);
         }
 
         /// <summary>

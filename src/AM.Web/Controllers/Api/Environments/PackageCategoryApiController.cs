@@ -68,9 +68,7 @@ namespace AM.Web.Controllers.Api.Environments
         {
             var packageCategory = AmPackageCategory.GetPackageCategory(categoryId,
                                                environmentId);
-            PackageCategoryDto category = new PackageCategoryDto {Id = packageCategory.Id, Name = packageCategory.Name};
-
-            return category;
+            return new PackageCategoryDto {Id = packageCategory.Id, Name = packageCategory.Name};
         }
         
         /// <summary>

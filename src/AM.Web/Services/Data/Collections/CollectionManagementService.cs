@@ -122,9 +122,7 @@ namespace AM.Web.Services.Data.Collections
                 {
                     var jsonString = await response.Content.ReadAsStringAsync();
 
-                    var result = JsonConvert.DeserializeObject<CollectionDetailsDto>(jsonString);
-
-                    return result;
+                    return JsonConvert.DeserializeObject<CollectionDetailsDto>(jsonString);
                 }
 
                 throw new Exception("Cannot retrieve remote collection details.");

@@ -40,12 +40,10 @@ namespace AM.Web.Services.Data.Layers
         public IEnumerable<LayerDetailsDto> GetLayerList(Guid environmentId)
         {
             IAMRepository repository = ApplicationContext.Current.GetContext<IDataManagerContainer>().GetById(environmentId).Repository;
-            IEnumerable<LayerDetailsDto> result = repository
+            return repository
                 .GetAllLayers()
                 .Where(l => l.EnvironmentInfo.Id == environmentId)
                 .Select(LayerDetailsDto.FromAmLayer);
-
-            return result;
         }
 
         /// <inheritdoc/>
@@ -69,9 +67,7 @@ namespace AM.Web.Services.Data.Layers
                 if (response.IsSuccessStatusCode)
                 {
                     string data = await response.Content.ReadAsStringAsync();
-                    LayerDetailsDto result = JsonConvert.DeserializeObject<LayerDetailsDto>(data);
-
-                    return result;
+                    return JsonConvert.DeserializeObject<LayerDetailsDto>(data);
                 }
 
                 throw new Exception("Cannot retrieve remote layer details.");
