@@ -122,9 +122,7 @@ namespace AM.Web.Services.Data.Collections
                 {
                     var jsonString = await response.Content.ReadAsStringAsync();
 
-                    var result = JsonConvert.DeserializeObject<CollectionDetailsDto>(jsonString);
-
-                    return result;
+                    return JsonConvert.DeserializeObject<CollectionDetailsDto>(jsonString);
                 }
 
                 throw new Exception("Cannot retrieve remote collection details.");
@@ -379,14 +377,14 @@ namespace AM.Web.Services.Data.Collections
         {
             var searchPattern = collectionName;
             var currentIndex = 1;
-            var result = collections.FirstOrDefault(pckg => pckg.Name == searchPattern);
+            var result = collections.FirstOrDefault(collection => collection.Name == searchPattern);
 
             if (result != null)
             {
                 while (result != null)
                 {
                     searchPattern = $"{collectionName} ({currentIndex})";
-                    result = collections.FirstOrDefault(pckg => pckg.Name == searchPattern);
+                    result = collections.FirstOrDefault(collection => collection.Name == searchPattern);
                     currentIndex++;
                 }
 
