@@ -4,25 +4,6 @@ using System.Linq;
 using AutomationMachine.Data;
 using AutomationMachine.Data.Domain.Persistence;
 
-namespace AM.Data.Auditing.Charts.Models
-{
-    public class EnvironmentChartData
-    {
-        public int PackageCount { get; set; }
-
-        public int PackageGroupCount { get; set; }
-
-        public int CollectionCount { get; set; }
-
-        /// <summary>
-        /// The number of changes in each of the last weeks, the current week last.
-        /// </summary>
-        public IEnumerable<int> Changes { get; set; }
-
-        public int CurrentWeekChangeCount { get; set; }
-    }
-}
-
 namespace AM.Data.Auditing.Charts
 {
     using AM.Data.Auditing.Charts.Models;

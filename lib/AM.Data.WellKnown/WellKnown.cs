@@ -7,18 +7,6 @@ using System.Text;
 using AM.Data.WellKnown.Interfaces;
 using AutomationMachine.Data.Types;
 
-namespace AM.Data.WellKnown.Interfaces
-{
-    public interface IWellKnownVariable
-    {
-        Guid Id { get; }
-
-        string Name { get; }
-
-        string FriendlyName { get; }
-    }
-}
-
 namespace AM.Data.WellKnown
 {
     /// <summary>

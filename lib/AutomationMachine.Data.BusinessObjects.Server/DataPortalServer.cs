@@ -9,36 +9,6 @@ using AutomationMachine.Data.Domain.Models;
 using AutomationMachine.Data.Domain.Persistence;
 using AutomationMachine.Data.Threading;
 
-namespace AutomationMachine.Data.BusinessObjects.Server.Shared
-{
-    public interface IDataPortalServer
-    {
-        DataPortalResult Fetch(DataPortalRequest request);
-
-        void Insert(DataPortalRequest request);
-
-        void Update(DataPortalRequest request);
-
-        void Delete(DataPortalRequest request);
-
-        void Execute(DataPortalRequest request);
-
-        Task ExecuteAsync(DataPortalRequest request, IProgress<IProgressInfo> progress, CancellationToken cancellationToken);
-
-        DataPortalActionResponse SendRequest(DataPortalRequest request);
-
-        Task<DataPortalActionResponse> SendRequestAsync(DataPortalRequest request, IProgress<IProgressInfo> progress, CancellationToken cancellationToken);
-    }
-
-    /// <summary>
-    /// A command that the data portal runs on the server for a client.
-    /// </summary>
-    public interface IDataPortalCommand
-    {
-        Task<object> Run(Guid environmentId, IProgress<IProgressInfo> progress, CancellationToken cancellationToken);
-    }
-}
-
 namespace AutomationMachine.Data.BusinessObjects.Server
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using AM.Services.Synchronization.Contracts;
@@ -6,29 +5,6 @@ using AM.Services.Synchronization.Models;
 using AutomationMachine.Data.Domain.Persistence;
 using AutomationMachine.Data.XmlPersistor;
 using AutomationMachine.Data.XmlPersistor.Utilities.Environment;
-
-namespace AM.Services.Synchronization.Models
-{
-    /// <summary>
-    /// An environment that another AM server placed in a tenant.
-    /// </summary>
-    public class Update
-    {
-        public Guid DtapId { get; set; }
-
-        public Guid EnvironmentId { get; set; }
-    }
-}
-
-namespace AM.Services.Synchronization.Contracts
-{
-    public interface IAmSynchronizationService
-    {
-        void ReceiveUpdate(List<Update> updates);
-
-        void RefreshDtap();
-    }
-}
 
 namespace AM.Services.Synchronization.Service
 {
