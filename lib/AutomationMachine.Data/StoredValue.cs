@@ -23,8 +23,7 @@ namespace AutomationMachine.Data
                 return null;
             }
 
-            var value = JsonConvert.DeserializeObject(text, type ?? typeof(object), Settings);
-            return value;
+            return JsonConvert.DeserializeObject(text, type ?? typeof(object), Settings);
         }
 
         public static string TypeName(Type type)
